@@ -1,0 +1,15 @@
+using UnityEngine;
+
+public class DontDestroyOnLoad : MonoBehaviour
+{
+
+	void Start()
+	{
+		DontDestroyOnLoad(gameObject);
+	}
+
+	void Update()
+	{
+
+	}
+}

@@ -1,0 +1,11 @@
+using UnityEngine;
+using SmartLocalization;
+
+namespace PixelStarships
+{
+	public class MenuHelper : SingletonManager<MenuHelper>
+	{
+        public GameObject allianceMenu;
+
+	}
+}
