@@ -6,7 +6,6 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using PixelStarships;
-using Facebook.Unity;
 
 namespace PixelStarships
 {

@@ -782,6 +782,25 @@ namespace UnityEngine
 			}
 		}
 
+		internal static SceneData FindLoaded(string name) { return loadedScenes.LastOrDefault(s => s.name == name); }
+
+		internal static void SetActiveScene(SceneData scene)
+		{
+			if (scene != null && loadedScenes.Contains(scene))
+				ActiveSceneData = scene;
+		}
+
+		internal static void Unload(SceneData scene)
+		{
+			if (scene == null || scene == DontDestroyScene || !loadedScenes.Contains(scene))
+				return;
+			foreach (GameObject go in SceneObjects().Where(o => o.scene == scene && o.transform.parent == null))
+				DestroyNow(go);
+			loadedScenes.Remove(scene);
+			if (ActiveSceneData == scene)
+				ActiveSceneData = loadedScenes.LastOrDefault(s => s != DontDestroyScene) ?? new SceneData("Untitled");
+		}
+
 		static void LoadNow(string name, bool additive)
 		{
 			if (!sceneTable.TryGetValue(name, out Type[] rootTypes))

@@ -1,11 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.Serialization;
 using System.Xml.Serialization;
-using DG.Tweening;
-using DarkTonic.MasterAudio;
-using EZObjectPools;
-using BestHTTP.SocketIO;
 #if FACEBOOK
 using Facebook.Unity;
 #endif

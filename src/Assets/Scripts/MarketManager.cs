@@ -6,9 +6,7 @@ using System.Collections.Generic;
 using System.Xml.Serialization;
 using System.Linq;
 using SmartLocalization;
-using BestHTTP.SocketIO;
 #if !UNITY_WEBGL
-using iBoxDB.LocalServer;
 #endif
 
 namespace PixelStarships

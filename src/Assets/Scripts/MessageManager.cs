@@ -1,9 +1,6 @@
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using iBoxDB.LocalServer;
-using DG.Tweening;
-using DarkTonic.MasterAudio;
 using System;
 using System.Collections;
 using System.Collections.Generic;

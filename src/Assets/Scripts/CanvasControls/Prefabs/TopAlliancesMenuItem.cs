@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 using PixelStarships;
-using DarkTonic.MasterAudio;
 
 namespace PixelStarships
 {

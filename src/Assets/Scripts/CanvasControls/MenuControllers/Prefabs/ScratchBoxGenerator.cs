@@ -5,9 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System;
 using SmartLocalization;
-using OrbCreationExtensions;
 using System.Linq;
-using DarkTonic.MasterAudio;
 using UnityEngine.EventSystems;
 
 namespace PixelStarships

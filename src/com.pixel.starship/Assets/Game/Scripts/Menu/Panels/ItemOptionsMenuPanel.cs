@@ -1,4 +1,3 @@
-using PixelstarshipsServer;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
