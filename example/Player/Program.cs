@@ -186,6 +186,10 @@ namespace Player
 			Add("CrewDisplayScene", "CrewDisplaySceneController");
 			Add("CrewMergeScene", "CrewMergeSceneController");
 			Add("StoryScene", "StorySceneController");
+			// Entities refer to each other at run time; the prefabs leave those references empty.
+			Engine.LeaveUnset(GameType("GameEntity"));
+			Engine.LeaveUnset(GameType("Grid"));
+			Engine.SetArrayLength(typeof(UnityEngine.UI.Extensions.UILineRenderer), "Points", 2);
 			Engine.RegisterAsset("BackgroundScroller", typeof(Material));
 			Engine.RegisterAsset("HSBMaterial", typeof(Material));
 		}

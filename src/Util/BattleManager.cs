@@ -1380,7 +1380,7 @@ namespace PixelStarships
             return missileEntity;
         }
 
-        public void AddCommand(GameEntity actor, GameEntity target, BattleCommandType commandType, int parameter, bool manual)
+        public void AddCommand(GameEntity actor, GameEntity target, BattleCommandType commandType, int parameter = 0, bool manual = true)
         {
             actor.AddBattleCommand(
                 commandType,
@@ -2338,7 +2338,7 @@ namespace PixelStarships
             gameManager.defendingShipEntity.ExposeValue = playerDetect - enemyCloak;
         }
 
-        public void DownloadBattles(SimpleManager.DownloadDelegate del, Action failAction = null)
+        public void DownloadBattles(SimpleManager.DownloadDelegate del = null, Action failAction = null)
         {
             StartCoroutine(DownloadBattles(SingletonManager<Configuration>.Instance.ServerUrl + "/BattleService/ListBattles?take=100&skip=0&accessToken=" + SingletonManager<UserManager>.Instance.userLogin.accessToken, del, failAction));
         }
@@ -2412,7 +2412,7 @@ namespace PixelStarships
             return thisBattle;
         }
 
-        public void LoadBattles(SimpleManager.DownloadDelegate del)
+        public void LoadBattles(SimpleManager.DownloadDelegate del = null)
         {
             ReadBattlesXML(SingletonManager<Configuration>.Instance.ServerUrl + "/BattleService/ListBattles?take=100&skip=0&accessToken=" + SingletonManager<UserManager>.Instance.userLogin.accessToken, del);
         }
@@ -2935,14 +2935,14 @@ namespace PixelStarships
             if (syncBattle != null)
             {
                 string savedFrameFile = SingletonManager<Configuration>.Instance.DeviceStoragePath + "/Data/" + SingletonManager<Configuration>.Instance.ServerName + "/SyncTest/" + syncBattle.BattleId + "/" + frame + ".txt";
-                if (File.Exists(savedFrameFile))
+                if (System.IO.File.Exists(savedFrameFile))
                 {
-                    String savedContent = File.ReadAllText(savedFrameFile);
+                    String savedContent = System.IO.File.ReadAllText(savedFrameFile);
                     string settingVersion = savedContent.Contains("ServerSettingVersion") ? savedContent.Split(new string[] { "ServerSettingVersion=\"" }, StringSplitOptions.None)[1].Split(new string[] { "\"" }, StringSplitOptions.None)[0].Trim() : "0";
                     int savedVersion = int.Parse(settingVersion);
                     if (forceDownload || savedVersion != SingletonManager<SystemManager>.Instance.settings.ServerSettingVersion)
                     {
-                        File.Delete(savedFrameFile);
+                        System.IO.File.Delete(savedFrameFile);
                         DownloadSyncTestFrame(syncBattle, frame, doSyncTest);
                         return;
                     }

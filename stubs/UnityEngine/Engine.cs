@@ -38,6 +38,7 @@ namespace UnityEngine
 
 		static readonly Dictionary<string, Type[]> sceneTable = new Dictionary<string, Type[]>();
 		static readonly Dictionary<string, int> arrayLengths = new Dictionary<string, int>();
+		static readonly List<Type> leftUnset = new List<Type>();
 		static readonly List<GameObject> objects = new List<GameObject>();
 		static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
 		static readonly List<Coroutine> coroutines = new List<Coroutine>();
@@ -70,6 +71,7 @@ namespace UnityEngine
 			sceneRoots.Clear();
 			sceneTable.Clear();
 			arrayLengths.Clear();
+			leftUnset.Clear();
 			loadedScenes.Clear();
 			ActiveSceneData = new SceneData("Untitled");
 			loadedScenes.Add(ActiveSceneData);
@@ -85,6 +87,10 @@ namespace UnityEngine
 
 		/// <summary>The length a serialized array field of placeholder components starts with (empty otherwise).</summary>
 		public static void SetArrayLength(Type type, string field, int length) { arrayLengths[type.Name + "." + field] = length; }
+
+		/// <summary>Reference fields of this component type (or a kind of it) are left empty on placeholders, as the
+		/// scenes and prefabs leave them: the game sets them itself at run time.</summary>
+		public static void LeaveUnset(Type type) { leftUnset.Add(type); }
 
 		/// <summary>Names the type of an asset that the game loads by path alone (a material, say); prefabs need no entry.</summary>
 		public static void RegisterAsset(string path, Type type) { Resources.RegisterAsset(path, type); }
@@ -733,7 +739,7 @@ namespace UnityEngine
 				return CreatePlaceholder(name, owner, asset).transform;
 			if (typeof(Component).IsAssignableFrom(type))
 			{
-				if (type.IsAbstract)
+				if (type.IsAbstract || leftUnset.Any(t => t.IsAssignableFrom(type)))
 					return null;
 				Component inChain = fillChain.LastOrDefault(c => c.GetType() == type);
 				if (inChain != null)

@@ -64,6 +64,7 @@ namespace UnityEngine
 		public Material(Material source) { if (source != null) foreach (var p in source.floats) floats[p.Key] = p.Value; }
 
 		public Color color { get; set; } = Color.white;
+		public Vector2 mainTextureOffset { get; set; }
 		public float GetFloat(string name) { return floats.TryGetValue(name, out float v) ? v : 0f; }
 		public void SetFloat(string name, float value) { floats[name] = value; }
 	}

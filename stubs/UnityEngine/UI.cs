@@ -55,9 +55,17 @@ namespace UnityEngine.UI
 		}
 	}
 
+	public struct SpriteState
+	{
+		public Sprite highlightedSprite { get; set; }
+		public Sprite pressedSprite { get; set; }
+		public Sprite disabledSprite { get; set; }
+	}
+
 	public class Selectable : UIBehaviour
 	{
 		public bool interactable = true;
+		public SpriteState spriteState;
 	}
 
 	public class Button : Selectable
@@ -117,5 +125,6 @@ namespace UnityEngine.UI
 
 	public class AspectRatioFitter : UIBehaviour
 	{
+		public float aspectRatio = 1f;
 	}
 }

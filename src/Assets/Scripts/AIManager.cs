@@ -30,12 +30,12 @@ if (SceneManager.GetActiveScene().name != "LoadingScene")
 }
 }
 
-public void DownloadConditionTypes(DownloadDelegate del, Action failAction = null)
+public void DownloadConditionTypes(SimpleManager.DownloadDelegate del, Action failAction = null)
 {
 StartCoroutine(DownloadConditionTypes(Configuration.Instance.ServerUrl + "/RoomService/ListConditionTypes2?languageKey=" + LocalizationManager.Instance.CurrentServerLanguage, del, failAction));
 }
 
-IEnumerator DownloadConditionTypes(string url, DownloadDelegate del, Action failAction = null)
+IEnumerator DownloadConditionTypes(string url, SimpleManager.DownloadDelegate del, Action failAction = null)
 {
 var w = new WWW(url);
 Debug.LogWarning(w.url);
@@ -70,12 +70,12 @@ conditionTypeList.Add(ct);
 }
 }
 
-public void DownloadActionTypes(DownloadDelegate del, Action failAction = null)
+public void DownloadActionTypes(SimpleManager.DownloadDelegate del, Action failAction = null)
 {
 StartCoroutine(DownloadActionTypes(Configuration.Instance.ServerUrl + "/RoomService/ListActionTypes2?languageKey=" + LocalizationManager.Instance.CurrentServerLanguage, del, failAction));
 }
 
-IEnumerator DownloadActionTypes(string url, DownloadDelegate del, Action failAction = null)
+IEnumerator DownloadActionTypes(string url, SimpleManager.DownloadDelegate del, Action failAction = null)
 {
 var w = new WWW(url);
 yield return w;
@@ -109,13 +109,13 @@ void ParseActionTypes(string xml)
     }
 }
 
-public void LoadConditionTypes(DownloadDelegate del = null)
+public void LoadConditionTypes(SimpleManager.DownloadDelegate del = null)
 {
 conditionTypeList.Clear();
 ReadXML(Configuration.Instance.ServerUrl + "/RoomService/ListConditionTypes2?languageKey=" + LocalizationManager.Instance.CurrentServerLanguage, del, LoadXML("ConditionTypes.txt"), "ConditionTypes", ParseConditionTypes, null);
 }
 
-public void LoadActionTypes(DownloadDelegate del = null)
+public void LoadActionTypes(SimpleManager.DownloadDelegate del = null)
 {
 actionTypeList.Clear();
 ReadXML(Configuration.Instance.ServerUrl + "/RoomService/ListActionTypes2?languageKey=" + LocalizationManager.Instance.CurrentServerLanguage, del, LoadXML("ActionTypes.txt"), "ActionTypes", ParseActionTypes, null);

@@ -169,7 +169,7 @@ namespace PixelStarships
 					clonedObject.barText.gameObject.SetActive(false);
 					for (int i = 0; i < clonedObject.parts.Length; i++)
 					{
-						CharacterPart characterPart = clonedObject.parts[i];
+						CharacterPartObject characterPart = clonedObject.parts[i];
 						Sprite replacingSprite = (i == 0 ? entity.parts[i].characterPart.ActionSprite : entity.parts[i].characterPart.StandardSprite);
 						Singleton<SharedManager>.Instance.SetImageWithUnitySprite(characterPart.GetComponent<Image>(), replacingSprite);
 					}

@@ -2182,7 +2182,7 @@ namespace PixelStarships
 			GameObject particlePrefab = Resources.Load("ParticleObject") as GameObject;
 			for (int i = 1; i <= 3; ++i)
 			{
-				Sprite sprite = Resources.Load ("Props/charactersUpgradeEffect" + i, typeof(Sprite)) as Sprite;
+				UnityEngine.Sprite sprite = Resources.Load ("Props/charactersUpgradeEffect" + i, typeof(UnityEngine.Sprite)) as UnityEngine.Sprite;
 				GameObject p = Instantiate (particlePrefab, gameObject.transform) as GameObject;
 				var ps = p.GetComponent<ParticleSystem>();
 				var mainModule = ps.main;
@@ -2204,7 +2204,7 @@ namespace PixelStarships
 			GameObject particlePrefab = Resources.Load("ParticleObject") as GameObject;
 			for (int i = 1; i <= 5; ++i)
 			{
-				Sprite sprite = Resources.Load ("Props/charactersUpgradeEffect" + i, typeof(Sprite)) as Sprite;
+				UnityEngine.Sprite sprite = Resources.Load ("Props/charactersUpgradeEffect" + i, typeof(UnityEngine.Sprite)) as UnityEngine.Sprite;
 				GameObject p = Instantiate (particlePrefab, gameObject.transform) as GameObject;
 				var ps = p.GetComponent<ParticleSystem>();
 				var mainModule = ps.main;

@@ -920,7 +920,7 @@ namespace PixelStarships
 
             GameObject thrusterBase = shipThrusters[index];
 
-            foreach (var anim in SingletonManager<AnimationManager>.Instance.animationStack.ToArray())
+            foreach (Animation anim in SingletonManager<AnimationManager>.Instance.animationStack.ToArray())
             {
                 if (anim.AnimationId == design.ThrustLineAnimationId)
                 {

@@ -1209,7 +1209,7 @@ namespace PixelStarships
 				{
 					var chosenBackgroundList = new Stack<Background>();
 					var randomNum = 0;
-					foreach (var background in SingletonManager<SceneViewManager>.Instance.backgroundStack.ToArray())
+					foreach (Background background in SingletonManager<SceneViewManager>.Instance.backgroundStack.ToArray())
 					{
 						if (background.BackgroundType == BackgroundType.Day || background.BackgroundType == BackgroundType.Both)
 						{
@@ -1245,7 +1245,7 @@ namespace PixelStarships
 				//Set to Specific Image
 				else
 				{
-					foreach (var background in SingletonManager<SceneViewManager>.Instance.backgroundStack.ToArray())
+					foreach (Background background in SingletonManager<SceneViewManager>.Instance.backgroundStack.ToArray())
 					{
 						if (background.BackgroundId == this.systemManager.settings.BackgroundId)
 						{

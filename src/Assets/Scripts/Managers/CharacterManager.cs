@@ -339,7 +339,7 @@ namespace PixelStarships
             return characterEntity.gameObject;
         }
 
-        public CharacterEntity CreateNonStandardCrew (ShipEntity shipEntity , GameObject parent , Character character , CrewButtonClickDelegate del , bool showsStats = false)
+        public CharacterEntity CreateNonStandardCrew (ShipEntity shipEntity , GameObject parent , Character character , CrewButtonClickDelegate del = null , bool showsStats = false)
         {
             CharacterEntity characterEntity = CreateCharacter (shipEntity , null , character , del);
 

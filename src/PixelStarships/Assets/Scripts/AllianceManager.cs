@@ -507,7 +507,7 @@ namespace PixelStarships
       }
     }
 
-    public void SetMembership(int userId, string allianceMembership, SimpleManager.DownloadDelegate del){
+    public void SetMembership(int userId, string allianceMembership, SimpleManager.DownloadDelegate del = null){
       StartCoroutine(SetMembership(SingletonManager<Configuration>.Instance.ServerUrl + "/AllianceService/SetMembership?" +
         "userId=" + userId + "&" +
         "allianceMembership=" + allianceMembership + "&" +

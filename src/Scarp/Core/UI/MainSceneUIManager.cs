@@ -173,7 +173,6 @@ namespace PixelStarships
         public List<GameObject> hpBars = new List<GameObject>();
 
         public bool mouseDragging;
-        public bool mouseAttached;
 
         public GameObject mouseObject;
         public GameObject selectedObject;

@@ -46,7 +46,7 @@ namespace PixelStarships
 
         public virtual void CloseMenu()
         {
-            SingletonManager<TutorialManager>.Instance.StepComplete(TutorialStep.OpenArenaMenu);
+            SingletonManager<TutorialManager>.Instance.StepComplete((int)TutorialStep.OpenArenaMenu);
             CloseMenu(null);
         }
 

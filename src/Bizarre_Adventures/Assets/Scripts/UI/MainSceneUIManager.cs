@@ -10,24 +10,11 @@ namespace PixelStarships
 {
     public partial class MainSceneUIManager : TempSingleton<MainSceneUIManager>
     {
-        public MainSceneController gameManager;
-        public GameObject selectionBlocker;
-        public GameObject menuPanel;
-        public GameObject characterInventoryIcon;
 
-        public Text characterSortText;
-        public GameObject inventoryCharacterList;
 
-        public SortType CurrentSort { get; set; }
 
-        CharacterEntity selectedCharacter;
-        RoomEntity selectedRoom;
         public bool mouseAttached = false;
-        public GameObject selectedObject;
-        SharedManager sharedManager;
-        LocalizationManager localizationManager;
 
-        Action optionsPanelYesAction;
 
         public IEnumerator CheckCrewPlacement(GameObject crew)
         {

@@ -29,12 +29,12 @@ namespace PixelStarships
 
 		#region achievementDesigns
 
-		public void DownloadAchievementDesigns(DownloadDelegate del, Action failAction = null)
+		public void DownloadAchievementDesigns(SimpleManager.DownloadDelegate del, Action failAction = null)
 		{
 			StartCoroutine(this.DownloadAchievementDesigns(SingletonManager<Configuration>.Instance.ServerUrl + "/AchievementService/ListAchievementDesigns2?languageKey=" + SingletonManager<LocalizationManager>.Instance.CurrentServerLanguage, del, failAction));
 		}
 
-		IEnumerator DownloadAchievementDesigns(string url, DownloadDelegate del, Action failAction = null)
+		IEnumerator DownloadAchievementDesigns(string url, SimpleManager.DownloadDelegate del, Action failAction = null)
 		{
 			WWW w = new WWW(url);
 
@@ -154,7 +154,7 @@ namespace PixelStarships
 			return sortingAchievements;
 		}
 
-		public void LoadAchievementDesigns(DownloadDelegate del)
+		public void LoadAchievementDesigns(SimpleManager.DownloadDelegate del)
 		{
 			achievementDesignList.Clear();
 
@@ -171,12 +171,12 @@ namespace PixelStarships
 
 
 		#region achievements
-		public void DownloadAchievements(DownloadDelegate del, Action failAction = null)
+		public void DownloadAchievements(SimpleManager.DownloadDelegate del = null, Action failAction = null)
 		{
 			StartCoroutine(this.DownloadAchievements(SingletonManager<Configuration>.Instance.ServerUrl + "/AchievementService/ListAchievementsOfAUser?accessToken=" + SingletonManager<UserManager>.Instance.userLogin.accessToken, del, failAction));
 		}
 
-		IEnumerator DownloadAchievements(string url, DownloadDelegate del, Action failAction = null)
+		IEnumerator DownloadAchievements(string url, SimpleManager.DownloadDelegate del, Action failAction = null)
 		{
 			WWW w = new WWW(url);
 
@@ -222,7 +222,7 @@ namespace PixelStarships
 			achievementsDownloaded = true;
 		}
 
-		public void LoadAchievements(DownloadDelegate del)
+		public void LoadAchievements(SimpleManager.DownloadDelegate del = null)
 		{
 			achievementList.Clear();
 

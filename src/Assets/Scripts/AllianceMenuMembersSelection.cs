@@ -1,0 +1,21 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace PixelStarships
+{
+    /// <summary>
+    /// A member line of the alliance menu.
+    /// </summary>
+    public class AllianceMenuMembersSelection : MonoBehaviour
+    {
+        public User user;
+        public Text indexText;
+        public GameObject playerLogoIcon;
+        public Text playerNameText;
+        public Text playerRoleText;
+        public Text crewDonatedText;
+        public Text crewReceivedText;
+        public Text trophyText;
+        public GameObject settingsButton;
+    }
+}

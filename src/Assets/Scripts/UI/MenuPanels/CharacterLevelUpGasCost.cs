@@ -1,0 +1,47 @@
+namespace PixelStarships
+{
+    /// <summary>Gas to level a crew up from each level (taken by Enum.GetValues index = Character.Level, levels 0 to 39 as MAX_CHARACTER_LEVEL is 40): the experience its next level asks for, CharacterManager's LEVEL_XPS.</summary>
+    public enum CharacterLevelUpGasCost
+    {
+        Level0 = 0,
+        Level1 = 90,
+        Level2 = 360,
+        Level3 = 810,
+        Level4 = 1440,
+        Level5 = 2250,
+        Level6 = 3270,
+        Level7 = 4500,
+        Level8 = 5940,
+        Level9 = 7590,
+        Level10 = 9450,
+        Level11 = 11580,
+        Level12 = 13980,
+        Level13 = 16650,
+        Level14 = 19590,
+        Level15 = 22800,
+        Level16 = 26340,
+        Level17 = 30210,
+        Level18 = 34410,
+        Level19 = 38940,
+        Level20 = 43800,
+        Level21 = 49020,
+        Level22 = 54600,
+        Level23 = 60540,
+        Level24 = 66840,
+        Level25 = 73500,
+        Level26 = 80550,
+        Level27 = 87990,
+        Level28 = 95820,
+        Level29 = 104040,
+        Level30 = 112650,
+        Level31 = 121680,
+        Level32 = 131130,
+        Level33 = 141000,
+        Level34 = 151290,
+        Level35 = 162000,
+        Level36 = 173160,
+        Level37 = 184770,
+        Level38 = 196830,
+        Level39 = 209340
+    }
+}

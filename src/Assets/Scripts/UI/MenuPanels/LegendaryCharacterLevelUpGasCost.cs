@@ -1,0 +1,47 @@
+namespace PixelStarships
+{
+    /// <summary>Gas to level a legendary crew up from each level: three times CharacterLevelUpGasCost, as a legendary needs three times the experience (CharacterManager.GetXPRequired).</summary>
+    public enum LegendaryCharacterLevelUpGasCost
+    {
+        Level0 = 0,
+        Level1 = 270,
+        Level2 = 1080,
+        Level3 = 2430,
+        Level4 = 4320,
+        Level5 = 6750,
+        Level6 = 9810,
+        Level7 = 13500,
+        Level8 = 17820,
+        Level9 = 22770,
+        Level10 = 28350,
+        Level11 = 34740,
+        Level12 = 41940,
+        Level13 = 49950,
+        Level14 = 58770,
+        Level15 = 68400,
+        Level16 = 79020,
+        Level17 = 90630,
+        Level18 = 103230,
+        Level19 = 116820,
+        Level20 = 131400,
+        Level21 = 147060,
+        Level22 = 163800,
+        Level23 = 181620,
+        Level24 = 200520,
+        Level25 = 220500,
+        Level26 = 241650,
+        Level27 = 263970,
+        Level28 = 287460,
+        Level29 = 312120,
+        Level30 = 337950,
+        Level31 = 365040,
+        Level32 = 393390,
+        Level33 = 423000,
+        Level34 = 453870,
+        Level35 = 486000,
+        Level36 = 519480,
+        Level37 = 554310,
+        Level38 = 590490,
+        Level39 = 628020
+    }
+}

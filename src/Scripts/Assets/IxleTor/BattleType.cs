@@ -1,0 +1,9 @@
+namespace PixelStarships
+{
+    public enum BattleType
+    {
+        PVP,
+        PVPLocked,
+        PVPRevenge
+    }
+}
