@@ -190,6 +190,14 @@ namespace Player
 			Engine.LeaveUnset(GameType("GameEntity"));
 			Engine.LeaveUnset(GameType("Grid"));
 			Engine.SetArrayLength(typeof(UnityEngine.UI.Extensions.UILineRenderer), "Points", 2);
+			foreach (string controller in new[] { "MainSceneController", "BattleSceneController", "InspectSceneController", "AdventureSceneController" })
+				Engine.SetArrayLength(GameType(controller), "canvas", 1);
+			Engine.SetArrayLength(GameType("IntroSceneController"), "storyTexts", 6);
+			Engine.SetArrayLength(GameType("IntroSceneController"), "storyObjects", 1);
+			Engine.SetArrayLength(GameType("CharacterEntity"), "parts", 3);
+			Engine.SetArrayLength(GameType("AIMenuPanel"), "aiMenuSelectionPosition", 1);
+			Engine.SetArrayLength(GameType("AdventureSceneController"), "battleLines", 1);
+			Engine.SetArrayLength(GameType("RewardItemBox"), "layers", 1);
 			Engine.RegisterAsset("BackgroundScroller", typeof(Material));
 			Engine.RegisterAsset("HSBMaterial", typeof(Material));
 		}

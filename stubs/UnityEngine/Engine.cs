@@ -61,7 +61,11 @@ namespace UnityEngine
 		public static void Reset()
 		{
 			foreach (GameObject go in objects.ToArray())
+			{
 				go.destroyed = true;
+				foreach (Component c in go.components)
+					c.destroyed = true;
+			}
 			objects.Clear();
 			behaviours.Clear();
 			coroutines.Clear();
@@ -700,6 +704,13 @@ namespace UnityEngine
 				{
 					Type type = field.FieldType;
 					object current = field.GetValue(component);
+					if (current is Array initialized && typeof(Object).IsAssignableFrom(type.GetElementType()))
+					{
+						for (int i = 0; i < initialized.Length; i++)
+							if (initialized.GetValue(i) == null)
+								initialized.SetValue(PlaceholderFor(type.GetElementType(), field.Name + i, component.gameObject), i);
+						continue;
+					}
 					if (current != null && !(current is Object o && o.destroyed))
 						continue;
 					if (type == typeof(string))

@@ -1,5 +1,5 @@
 // Stand-in for Unity (WWW, WWWForm): real HTTP to the address given, done in the background.
-// A coroutine that yields a WWW waits, within its frame, until the answer has come: runs repeat frame for frame.
+// A request is done from the frame after the one that made it (its answer waited for then): runs repeat frame for frame.
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -21,6 +21,7 @@ namespace UnityEngine
 		static readonly HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
 		readonly Task task;
 		readonly string address;
+		readonly int frame = Time.frameCount;
 		byte[] body = new byte[0];
 		string failure;
 
@@ -58,11 +59,13 @@ namespace UnityEngine
 
 		void Wait() { task.Wait(); }
 
-		public override bool keepWaiting { get { Wait(); return false; } }
+		// A request is in progress during the frame that made it; from the next frame on it is done, its answer
+		// waited for if need be, so that a run takes the same frames whatever the network's speed.
+		public bool isDone { get { if (Time.frameCount == frame) return false; Wait(); return true; } }
+		public override bool keepWaiting { get { return !isDone; } }
 		public string url { get { return address; } }
-		public bool isDone { get { return task.IsCompleted; } }
 		public float progress { get { return isDone ? 1f : 0f; } }
-		public string error { get { Wait(); return failure; } }
+		public string error { get { return isDone ? failure : null; } }
 		public byte[] bytes { get { Wait(); return body; } }
 		public string text { get { Wait(); return Encoding.UTF8.GetString(body); } }
 

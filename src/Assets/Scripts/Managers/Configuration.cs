@@ -35,6 +35,12 @@ namespace PixelStarships
 			}
 		}
 
+		/// <summary>Where the game's files (images, sounds) are downloaded from: the game's server.</summary>
+		public string FileServerUrl
+		{
+			get { return ServerUrl + "/"; }
+		}
+
 		/// <summary>The server's host and port.</summary>
 		public string Server
 		{

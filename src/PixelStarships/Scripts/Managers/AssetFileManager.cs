@@ -87,8 +87,8 @@ namespace PixelStarships
             if (System.IO.File.Exists(fullPath))
                 System.IO.File.Delete(fullPath);
             string urlPath = (SingletonManager<Configuration>.Instance.IsUsingWebPlayer) ?
-                "https://cdn.example/" :
-                ((Debug.isDebugBuild || Application.isEditor) ? "http://storage.example/" : "http://cdn.example/");
+                SingletonManager<Configuration>.Instance.FileServerUrl :
+                ((Debug.isDebugBuild || Application.isEditor) ? SingletonManager<Configuration>.Instance.FileServerUrl : SingletonManager<Configuration>.Instance.FileServerUrl);
             WWW w = new WWW(urlPath + fileName);
             float lastProgress = 0;
             float lastProgressTimeElapsed = 0;

@@ -1,0 +1,49 @@
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace PixelStarships.Tests
+{
+	public class StartTests
+	{
+		[Fact]
+		public void LoadingSceneRefusesTheUnsafeBuildAndBehindItLogsInAndReachesTheShip()
+		{
+			using (var run = new GameRun())
+			{
+				run.Do("frames 5");
+				Assert.Equal("LoadingScene", Engine.ActiveSceneName);
+				Assert.Contains("Unauthorized changes to the application has been detected", run.Screen());
+				Assert.False(SingletonManager<SystemManager>.Instance.downloaded);
+
+				run.ToMainScene();
+
+				Assert.Equal("Captain Sample", SingletonManager<UserManager>.Instance.user.Name);
+				ShipEntity ship = run.MainScene.playerShipEntity;
+				Assert.Equal("Sample Starship", ship.ship.ShipName);
+				Assert.Equal(new[] { "Bedroom", "Bridge", "Laser", "Lift", "Lift", "Mineral Storage", "Reactor", "Shield" },
+					ship.roomEntities.Select(r => r.room.RoomDesign.RoomName).OrderBy(n => n).ToArray());
+				Assert.Equal(3, SingletonManager<CharacterManager>.Instance.allCharacters.Count);
+				Assert.True(run.Screen().Contains("Lv.1 Captain Sample"), run.Screen() + run.Log);
+			}
+		}
+
+		[Fact]
+		public void MaintenanceSettingsStopTheLoadingSceneAtTheMaintenanceNotice()
+		{
+			using (var run = new GameRun(data =>
+			{
+				string settings = Path.Combine(data, "SettingService", "GetLatestVersion3.xml");
+				System.IO.File.WriteAllText(settings, System.IO.File.ReadAllText(settings).Replace("<Setting ", "<Setting MaintenanceMessage=\"Back in an hour.\" "));
+			}))
+			{
+				string said = run.Do("call DownloadSceneController.DownloadSettings", "frames 60");
+				Assert.True(said == "" && run.Screen().Contains("Maintenance"), said + run.Screen() + run.Log);
+				Assert.Contains("Back in an hour.", run.Screen());
+				Assert.Null(SingletonManager<UserManager>.Instance.userLogin?.accessToken);
+				Assert.Equal("LoadingScene", Engine.ActiveSceneName);
+			}
+		}
+	}
+}
