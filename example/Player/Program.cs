@@ -3,8 +3,9 @@
 // that the game's code indexes on them), loads LoadingScene, runs frames, and reads commands on standard input,
 // as a person's taps would reach the game through the scenes' buttons:
 //   frames N                  run N frames
-//   call Type.Method [args]   call a public method of the active component of that type
-//   set Type.field value      set an InputField's text or a Slider's value (or a plain field)
+//   call Type.Method [args]   call a public method of the active component of that type (Type#n: the n-th of them)
+//   tap Type                  tap the object of that component (a list cell, a room, a crew member): its (or its part's) EventTrigger's click
+//   set Type.field value      set an InputField's text (the field's or its object's) or a Slider's value (or a plain field)
 //   screen                    print the active texts, with the scene's name
 // At the end of its input it prints the screen once and exits.
 using System;
@@ -57,6 +58,9 @@ namespace Player
 				case "set":
 					Set(words[1], words.Count > 2 ? words[2] : "", output);
 					break;
+				case "tap":
+					Find(words[1], output)?.GetComponentsInChildren<UnityEngine.EventSystems.EventTrigger>().FirstOrDefault(t => t.triggers.Count > 0)?.Execute(UnityEngine.EventSystems.EventTriggerType.PointerClick, new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+					break;
 				default:
 					output.WriteLine("unknown command: " + words[0]);
 					break;
@@ -70,10 +74,14 @@ namespace Player
 				output.WriteLine(text);
 		}
 
+		// "Type" names the active component of that type; "Type#n" the n-th of them (a cell of a list), counting from 1.
 		static Component Find(string typeName, TextWriter output)
 		{
-			Type type = Scenes.GameType(typeName);
-			Component component = type == null ? null : UnityEngine.Object.FindObjectOfType(type) as Component;
+			string[] parts = typeName.Split('#');
+			Type type = Scenes.GameType(parts[0]);
+			Component component = type == null ? null : parts.Length == 1 ? UnityEngine.Object.FindObjectOfType(type) as Component
+				: ((Array)typeof(UnityEngine.Object).GetMethod("FindObjectsOfType", Type.EmptyTypes).MakeGenericMethod(type).Invoke(null, null))
+					.Cast<Component>().Skip(int.Parse(parts[1], CultureInfo.InvariantCulture) - 1).FirstOrDefault();
 			if (component == null)
 				output.WriteLine("no active " + typeName);
 			return component;
@@ -108,6 +116,8 @@ namespace Player
 				return;
 			FieldInfo field = component.GetType().GetField(target.Substring(dot + 1), BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
 			object current = field?.GetValue(component);
+			if (current is GameObject holder)
+				current = holder.GetComponent<InputField>();
 			if (current is InputField input)
 				input.text = value;
 			else if (current is Slider slider)
@@ -173,6 +183,19 @@ namespace Player
 			Engine.RegisterScene(scene, roots.Select(GameType).Where(t => t != null).ToArray());
 		}
 
+		/// <summary>A prefab holds the objects its script's fields refer to, as its children, so that a copy holds its own.</summary>
+		static void PrefabHoldsItsParts(string path)
+		{
+			var prefab = (GameObject)Resources.Load(path);
+			foreach (Component held in prefab.GetComponents<MonoBehaviour>())
+				for (Type t = held.GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
+					foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+						foreach (object value in field.GetValue(held) is Array array ? array.Cast<object>() : new[] { field.GetValue(held) })
+							if (((value as GameObject)?.transform ?? (value as Component)?.transform) is Transform part && part.parent == null && part != prefab.transform
+								&& field.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) < 0)
+								part.SetParent(prefab.transform, false);
+		}
+
 		public static void Register()
 		{
 			Add("LoadingScene", "DownloadSceneController");
@@ -189,17 +212,58 @@ namespace Player
 			// Entities refer to each other at run time; the prefabs leave those references empty.
 			Engine.LeaveUnset(GameType("GameEntity"));
 			Engine.LeaveUnset(GameType("Grid"));
+			// A ship's grid cell (GridBoxPrefab, with its Grid) holds no room until the game puts one on it.
+			Engine.RegisterAsset("GridBoxPrefab", GameType("Grid"));
+			GameType("Grid").GetField("room").SetValue(((GameObject)Resources.Load("GridBoxPrefab")).GetComponent(GameType("Grid")), null);
 			Engine.SetArrayLength(typeof(UnityEngine.UI.Extensions.UILineRenderer), "Points", 2);
 			foreach (string controller in new[] { "MainSceneController", "BattleSceneController", "InspectSceneController", "AdventureSceneController" })
 				Engine.SetArrayLength(GameType(controller), "canvas", 1);
 			Engine.SetArrayLength(GameType("IntroSceneController"), "storyTexts", 6);
-			Engine.SetArrayLength(GameType("IntroSceneController"), "storyObjects", 1);
+			Engine.SetArrayLength(GameType("IntroSceneController"), "storyObjects", 8);
+			foreach (string field in new[] { "characterOptions", "characterImages", "characterImageFrames", "shipObjects", "shipImages", "shipThrusters", "shipNames", "shipDescriptions", "raceNames", "shipSpriteIds" })
+				Engine.SetArrayLength(GameType("IntroSceneController"), field, 3);
+			Engine.SetArrayLength(GameType("LotterySceneController"), "scratchBoxes", 6);
+			Engine.SetArrayLength(GameType("RewardCollectionSceneController"), "rewardBoxes", 3);
 			Engine.SetArrayLength(GameType("CharacterEntity"), "parts", 3);
 			Engine.SetArrayLength(GameType("AIMenuPanel"), "aiMenuSelectionPosition", 1);
+			Engine.SetArrayLength(GameType("TabLineAnimator"), "lineArrows", 2);
+			foreach (string field in new[] { "aiMenuSetupSelectionsButton", "aiMenuSetupSelectionsText" })
+				Engine.SetArrayLength(GameType("AIMenuPanel"), field, 9);
 			Engine.SetArrayLength(GameType("AdventureSceneController"), "battleLines", 1);
 			Engine.SetArrayLength(GameType("RewardItemBox"), "layers", 1);
+			// Each menu prefab (Resources/MenuPrefabs) carries the panel script it is named after.
+			foreach (Type panel in Game.GetTypes().Where(t => typeof(MonoBehaviour).IsAssignableFrom(t) && t.Name.EndsWith("Panel")))
+				Engine.RegisterAsset("MenuPrefabs/" + panel.Name, panel);
+			// The chat menu's tab panels carry their tabs.
+			foreach (string tab in new[] { "Public", "Alliance", "Market", "Friends", "Inbox" })
+				Engine.SetFieldComponent(GameType("ChatMenuPanel"), tab.ToLower() + "ChatPanel", GameType(tab + "ChatTab"));
+			Engine.SetFieldComponent(GameType("PublicChatTab"), "publicChatCellControlPanel", GameType("PublicChatCellControlPanel"));
+			// Named "...Prefab", the chat tabs' list, text field and send button are parts of the menu all the same.
+			foreach (string field in new[] { "chatListPrefab", "chatTextFieldPrefab", "chatSendButtonPrefab" })
+				Engine.SetSceneField(GameType("ChatTab"), field);
+			Engine.SetSceneField(GameType("FriendsChatTab"), "chatFriendListPrefab");
 			Engine.RegisterAsset("BackgroundScroller", typeof(Material));
 			Engine.RegisterAsset("HSBMaterial", typeof(Material));
+			foreach (string field in new[] { "missionsMenuSingleplayerButtons", "missionsMenuSingleplayerButtonAttemptsPanels", "missionsMenuSingleplayerButtonText" })
+				Engine.SetArrayLength(GameType("MissionsMenuPanel"), field, 3);
+			foreach (string field in new[] { "leagueIcons", "leagueTrophyIcons", "leagueNameText", "leagueBonusText", "leagueTrophyRangeText" })
+				Engine.SetArrayLength(GameType("LeagueMenuPanel"), field, 1);
+			foreach (string menu in new[] { "MissionsMenuPanel", "LeagueMenuPanel", "TournamentMenuPanel", "ChallengeMenuPanel" })
+				PrefabHoldsItsParts("MenuPrefabs/" + menu);
+			foreach (string menu in new[] { "CharacterMenuPanel", "GymMenuPanel", "TrainingResultsMenuPanel" })
+				PrefabHoldsItsParts("MenuPrefabs/" + menu);
+			foreach (string menu in new[] { "RoomMenuPanel", "ShipColorPickerPanel" })
+				PrefabHoldsItsParts("MenuPrefabs/" + menu);
+			PrefabHoldsItsParts("MenuPrefabs/AIMenuPanel");
+			// The bank's five starbux packs; their buttons are the store's IAP buttons.
+			foreach (string field in new[] { "bankMenuPurchaseButton", "bankMenuPurchaseAmountIcon", "bankMenuPurchaseTitleText", "bankMenuPurchaseAmountText" })
+				Engine.SetArrayLength(GameType("BankMenuPanel"), field, 5);
+			PrefabHoldsItsParts("MenuPrefabs/BankMenuPanel");
+			foreach (GameObject pack in (GameObject[])GameType("BankMenuPanel").GetField("bankMenuPurchaseButton").GetValue(((GameObject)Resources.Load("MenuPrefabs/BankMenuPanel")).GetComponent(GameType("BankMenuPanel"))))
+				pack.AddComponent(GameType("IAPButtonExtended"));
+			// The ammo crafting menu's six item buttons and its build queue.
+			foreach (string field in new[] { "ammoCraftingMenuSelectionButtons", "ammoCraftingMenuSelectionInfoIcons", "ammoCraftingMenuSelectionNameTexts", "ammoCraftingMenuSelectionItemIcons", "ammoCraftingMenuSelectionCostIcons", "ammoCraftingMenuSelectionCostTexts", "ammoCraftingMenuSelectionStoredTexts", "ammoCraftingMenuBuildItems" })
+				Engine.SetArrayLength(GameType("AmmoCraftingMenuPanel"), field, 6);
 		}
 	}
 }

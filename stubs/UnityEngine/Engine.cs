@@ -38,6 +38,8 @@ namespace UnityEngine
 
 		static readonly Dictionary<string, Type[]> sceneTable = new Dictionary<string, Type[]>();
 		static readonly Dictionary<string, int> arrayLengths = new Dictionary<string, int>();
+		static readonly Dictionary<string, Type> fieldComponents = new Dictionary<string, Type>();
+		static readonly HashSet<string> sceneFields = new HashSet<string>();
 		static readonly List<Type> leftUnset = new List<Type>();
 		static readonly List<GameObject> objects = new List<GameObject>();
 		static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
@@ -75,6 +77,8 @@ namespace UnityEngine
 			sceneRoots.Clear();
 			sceneTable.Clear();
 			arrayLengths.Clear();
+			fieldComponents.Clear();
+			sceneFields.Clear();
 			leftUnset.Clear();
 			loadedScenes.Clear();
 			ActiveSceneData = new SceneData("Untitled");
@@ -91,6 +95,13 @@ namespace UnityEngine
 
 		/// <summary>The length a serialized array field of placeholder components starts with (empty otherwise).</summary>
 		public static void SetArrayLength(Type type, string field, int length) { arrayLengths[type.Name + "." + field] = length; }
+
+		/// <summary>The component that the object of a serialized GameObject field of placeholder components carries, as the
+		/// prefab's object would (a tab panel with its script, say).</summary>
+		public static void SetFieldComponent(Type type, string field, Type component) { fieldComponents[type.Name + "." + field] = component; }
+
+		/// <summary>A serialized field named like a prefab whose object is part of the scene all the same (a list's content, say).</summary>
+		public static void SetSceneField(Type type, string field) { sceneFields.Add(type.Name + "." + field); }
 
 		/// <summary>Reference fields of this component type (or a kind of it) are left empty on placeholders, as the
 		/// scenes and prefabs leave them: the game sets them itself at run time.</summary>
@@ -681,7 +692,8 @@ namespace UnityEngine
 
 		#region placeholders
 
-		/// <summary>A blank GameObject standing for a missing asset or scene object; in no scene when an asset.</summary>
+		/// <summary>A blank GameObject standing for a missing asset or scene object: a part of its owner, or an asset of its own
+		/// (in no scene).</summary>
 		internal static GameObject CreatePlaceholder(string name, GameObject owner, bool asset)
 		{
 			var go = new GameObject(name, null, true);
@@ -716,7 +728,19 @@ namespace UnityEngine
 					if (type == typeof(string))
 						field.SetValue(component, "");
 					else if (typeof(Object).IsAssignableFrom(type))
-						field.SetValue(component, PlaceholderFor(type, field.Name, component.gameObject));
+					{
+						bool sceneField = false;
+						for (Type t = component.GetType(); t != null && !sceneField; t = t.BaseType)
+							sceneField = sceneFields.Contains(t.Name + "." + field.Name);
+						object placeholder = PlaceholderFor(type, field.Name, component.gameObject, sceneField);
+						field.SetValue(component, placeholder);
+						for (Type t = component.GetType(); t != null; t = t.BaseType)
+							if (placeholder is GameObject go && fieldComponents.TryGetValue(t.Name + "." + field.Name, out Type carried))
+							{
+								go.GetComponent(carried);
+								break;
+							}
+					}
 					else if (type.IsArray && type.GetArrayRank() == 1)
 						field.SetValue(component, PlaceholderArray(type.GetElementType(), component.GetType(), field.Name, component.gameObject));
 					else if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
@@ -738,12 +762,17 @@ namespace UnityEngine
 			if (typeof(Object).IsAssignableFrom(element))
 				for (int i = 0; i < length; i++)
 					array.SetValue(PlaceholderFor(element, field + i, go), i);
+			else if (element == typeof(string))
+				for (int i = 0; i < length; i++)
+					array.SetValue("", i);
 			return array;
 		}
 
-		static object PlaceholderFor(Type type, string name, GameObject owner)
+		static object PlaceholderFor(Type type, string name, GameObject owner, bool sceneField = false)
 		{
-			bool asset = owner.scene == null || name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
+			// A field named for a prefab refers to an asset of its own; any other object is a part of its owner (of the
+			// scene, or of the prefab the owner belongs to, so that a copy of the prefab holds its own).
+			bool asset = !sceneField && name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
 			if (type == typeof(GameObject) || type == typeof(Object))
 				return CreatePlaceholder(name, owner, asset);
 			if (type == typeof(Transform) || type == typeof(RectTransform))

@@ -1,6 +1,7 @@
 // Stand-in for Unity (Resources): the game's assets are not in this build, so every load answers a blank placeholder
 // of the asked type, the same one for the same path. A load without a type answers a prefab (a placeholder
-// GameObject in no scene) unless the start named the path's type with Engine.RegisterAsset.
+// GameObject in no scene) unless the start named the path's type with Engine.RegisterAsset; a component type named so
+// is the prefab's root component (the script the prefab carries).
 using System;
 using System.Collections.Generic;
 
@@ -21,7 +22,7 @@ namespace UnityEngine
 
 		public static Object Load(string path)
 		{
-			return Load(path, assetTypes.TryGetValue(path, out Type type) ? type : typeof(GameObject));
+			return Load(path, assetTypes.TryGetValue(path, out Type type) && !typeof(Component).IsAssignableFrom(type) ? type : typeof(GameObject));
 		}
 
 		public static T Load<T>(string path) where T : Object { return Load(path, typeof(T)) as T; }
@@ -33,7 +34,11 @@ namespace UnityEngine
 				return asset;
 			string name = path.Substring(path.LastIndexOf('/') + 1);
 			if (systemTypeInstance == typeof(GameObject) || systemTypeInstance == typeof(Object))
+			{
 				asset = Engine.CreatePlaceholder(name, null, true);
+				if (assetTypes.TryGetValue(path, out Type root) && typeof(Component).IsAssignableFrom(root))
+					((GameObject)asset).GetComponent(root);
+			}
 			else if (typeof(Component).IsAssignableFrom(systemTypeInstance))
 				asset = Engine.CreatePlaceholder(name, null, true).GetComponent(systemTypeInstance);
 			else

@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using UnityEngine;
 
 namespace PixelStarships.Tests
@@ -30,9 +32,27 @@ namespace PixelStarships.Tests
 			server = new GameServer.Server(port, DataFolder);
 			Environment.SetEnvironmentVariable("PIXELSTARSHIPS_SERVER", "http://127.0.0.1:" + port);
 			Console.SetError(Log);
+			ResetGameStatics();
 			Engine.Reset();
 			Application.persistentDataPath = Path.Combine(root, "device");
 			Player.Program.Start();
+		}
+
+		static Dictionary<FieldInfo, object> initialStatics;
+
+		/// <summary>The game's static fields as a new process has them: each run starts as the program does.</summary>
+		static void ResetGameStatics()
+		{
+			if (initialStatics == null)
+			{
+				initialStatics = typeof(FadeAnimator).Assembly.GetTypes().Where(t => !t.ContainsGenericParameters)
+					.SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+					.Where(f => !f.IsInitOnly && !f.IsLiteral)
+					.ToDictionary(f => f, f => f.GetValue(null));
+				return;
+			}
+			foreach (var field in initialStatics)
+				field.Key.SetValue(null, field.Value);
 		}
 
 		static void CopyFolder(string from, string to)

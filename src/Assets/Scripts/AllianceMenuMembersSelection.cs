@@ -17,5 +17,12 @@ namespace PixelStarships
         public Text crewReceivedText;
         public Text trophyText;
         public GameObject settingsButton;
+
+        /// <summary>The line's button (interactable where the player may manage this member): opens the member's options.</summary>
+        public void SelectMember()
+        {
+            AllianceMenuPanel.selectedMember = user;
+            AllianceMenuPanel.GetGameObject().GetComponent<AllianceMenuPanel>().OpenMembersOptionsPanel();
+        }
     }
 }

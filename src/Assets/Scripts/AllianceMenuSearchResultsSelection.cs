@@ -13,5 +13,15 @@ namespace PixelStarships
         public Text allianceNameText;
         public Text membersText;
         public Text trophyText;
+
+        /// <summary>The result's join button: applies to the alliance, the menu waiting for the answer.</summary>
+        public void JoinAlliance()
+        {
+            SingletonManager<SoundManager>.Instance.PlaySound("Click.wav");
+            GameObject menu = AllianceMenuPanel.GetGameObject();
+            menu.GetComponent<CanvasGroup>().interactable = false;
+            ((MainSceneUIManager)TempSingleton<MainSceneUIManager>.Instance).loadingPanel.SetActive(true);
+            SingletonManager<AllianceManager>.Instance.JoinAlliance(menu.GetComponent<AllianceMenuPanel>().AllianceJoined, alliance);
+        }
     }
 }

@@ -60,6 +60,20 @@ namespace PixelStarships
         public string ActivityArgument { get; set; }
 
         /// <summary>
+        /// A message is the same message in every copy of it (a download, a Pusher event): the chat lists hold each once.
+        /// </summary>
+        public override bool Equals(object obj)
+        {
+            Message other = obj as Message;
+            return other != null && other.MessageId == MessageId;
+        }
+
+        public override int GetHashCode()
+        {
+            return MessageId;
+        }
+
+        /// <summary>
         /// Fills the message from a Pusher event's JSON object, whose keys are named as the properties.
         /// </summary>
         public void MapFromJson(string json)

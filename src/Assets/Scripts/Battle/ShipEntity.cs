@@ -62,6 +62,12 @@ namespace PixelStarships
 
         private List<Character> androidCharacters = new List<Character>();
 
+        //The ship is its own ship: its commands (an escape) are the ship's manual commands
+        public ShipEntity()
+        {
+            shipEntity = this;
+        }
+
         public override int Id
         {
             get { return ship.ShipId; }
@@ -811,6 +817,13 @@ namespace PixelStarships
 
         public override void RunNextFrame()
         {
+            foreach (Command command in commands.ToArray())
+            {
+                if (command.Frame == SingletonManager<BattleManager>.Instance.currentFrame)
+                {
+                    RunCommand(command);
+                }
+            }
             RunActions();
         }
 
@@ -823,8 +836,13 @@ namespace PixelStarships
         {
         }
 
+        //The captain's orders to the whole ship: an escape attempt, tried at the command's frame (as a replay takes it)
         public override void RunCommand(Command command)
         {
+            if (command.CommandType == BattleCommandType.Escape)
+            {
+                SingletonManager<BattleManager>.Instance.escapeFrame = command.Frame;
+            }
         }
 
         public override void AICheck()

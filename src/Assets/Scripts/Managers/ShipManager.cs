@@ -364,6 +364,7 @@ namespace PixelStarships
 
             ShipEntity shipEntity = newShip.GetComponent<ShipEntity>();
             shipEntity.ship = ship;
+            shipEntity.InitialHP = ship.Hp;
 
             Sprite exteriorSprite = ship.ShipDesign.ExteriorSprite;
             newShip.GetComponent<RectTransform>().sizeDelta = new Vector2((float)exteriorSprite.Width, (float)exteriorSprite.Height);

@@ -6,7 +6,7 @@ namespace PixelStarships
 {
     /// <summary>
     /// Base of the main scene's dialogs: a panel that pops up in the middle of the menu layer
-    /// over the grey screen, and shrinks away again when it is closed.
+    /// over the grey screen, and goes at once when it is closed (the main scene is free again for the next menu).
     /// </summary>
     public class DialogPanel : MonoBehaviour
     {
@@ -35,7 +35,7 @@ namespace PixelStarships
         {
             SingletonManager<SoundManager>.Instance.PlaySound("Click.wav");
             Singleton<SharedManager>.Instance.FadeImage(uiManager.uiGreyScreen, 0.0f, 0.5f, false);
-            iTween.ScaleTo(gameObject, iTween.Hash("scale", Vector3.zero, "time", 0.3f, "oncomplete", "DestroyMenu", "oncompletetarget", gameObject));
+            DestroyMenu();
         }
 
         public virtual void DestroyMenu()

@@ -1,0 +1,160 @@
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace PixelStarships.Tests
+{
+	public class BattleTests
+	{
+		static BattleManager Battles { get { return SingletonManager<BattleManager>.Instance; } }
+
+		static BattleSceneController Scene { get { return Object.FindObjectOfType<BattleSceneController>(); } }
+
+		// A run from the start (with a player past the tutorial if asked)
+		static GameRun Run(bool pastTutorial = false, System.Action<string> editData = null)
+		{
+			return new GameRun(data =>
+			{
+				if (pastTutorial)
+					Edit(data, "UserService/DeviceLogin.xml", x => x.Replace("TutorialStatus=\"0\"", "TutorialStatus=\"57\""));
+				editData?.Invoke(data);
+			});
+		}
+
+		static void Edit(string data, string file, System.Func<string, string> edit)
+		{
+			string path = Path.Combine(data, file);
+			System.IO.File.WriteAllText(path, edit(System.IO.File.ReadAllText(path)));
+		}
+
+		// From the ship to the battle scene: it finds the opponent (the Drifter) and the player attacks.
+		static void Attack(GameRun run)
+		{
+			run.ToMainScene();
+			run.Do("call MainSceneUIManager.GoToScene BattleScene");
+			Assert.True(run.FramesUntil(() => run.Screen().Contains("Drifter")), run.Screen() + run.Log);
+			run.Do("call BattleSceneUIManager.AttackEnemyShip");
+			Assert.True(run.FramesUntil(() => Battles.battleRunning), run.Log.ToString());
+		}
+
+		// The battle is over and its outcome decided (the game over comes a moment after the last frame)
+		static bool Ended { get { return !Battles.battleRunning && Battles.currentBattle.OutcomeType != OutcomeType.Playing; } }
+
+		[Fact]
+		public void AttackingTheSmallerShipWinsItsTrophiesAndGoesBackToTheShip()
+		{
+			using (var run = Run())
+			{
+				Attack(run);
+				Assert.True(run.FramesUntil(() => Ended, 6000), run.Log.ToString());
+
+				ShipEntity drifter = Scene.defendingShipEntity;
+				Assert.Equal(OutcomeType.AttackerWon, Battles.currentBattle.OutcomeType);
+				Assert.Equal(0, drifter.Hp);
+				Assert.Contains(drifter.roomEntities, r => r.Hp > 0 && r.Hp < r.MaxHp);
+				Assert.Equal(1000, Scene.attackingShipEntity.Hp);
+				Assert.Equal(1010, SingletonManager<UserManager>.Instance.user.Trophy);
+
+				run.Do("frames 60", "call BattleSceneController.GoToScene MainScene");
+				Assert.True(run.FramesUntil(() => Engine.ActiveSceneName == "MainScene" && run.MainScene.playerShipEntity != null), run.Screen());
+				Assert.Null(Battles.currentBattle);
+			}
+		}
+
+		[Fact]
+		public void AStrongerShipDestroysThePlayersShip()
+		{
+			using (var run = Run(editData: data =>
+			{
+				// The opponent with a hull of 3000, a shield, a second reactor and two lasers that target any room.
+				string file = Path.Combine(data, "BattleService", "CreateBattle3.xml");
+				XDocument answer = XDocument.Load(file);
+				XElement battle = answer.Descendants("Battle").Single();
+				XElement ship = XElement.Parse((string)battle.Attribute("DefendingShipXml"));
+				ship.SetAttributeValue("Hp", 3000);
+				int[][] rooms = { new[] { 104, 2, 0, 6 }, new[] { 105, 4, 1, 1 }, new[] { 106, 3, 1, 3 }, new[] { 107, 3, 1, 5 } };
+				foreach (int[] r in rooms)
+					ship.Element("Rooms").Add(XElement.Parse(string.Format("<Room RoomId=\"{0}\" ShipId=\"2\" RoomDesignId=\"{1}\" Row=\"{2}\" Column=\"{3}\" RoomStatus=\"Normal\">{4}</Room>", r[0], r[1], r[2], r[3],
+						r[1] == 3 ? "<RoomActions><RoomAction RoomActionId=\"" + r[0] + "\" RoomId=\"" + r[0] + "\" ConditionTypeId=\"1\" ActionTypeId=\"2\" /></RoomActions>" : "")));
+				battle.SetAttributeValue("DefendingShipXml", ship.ToString(SaveOptions.DisableFormatting));
+				System.IO.File.WriteAllText(file, answer.ToString(SaveOptions.DisableFormatting));
+			}))
+			{
+				Attack(run);
+				Assert.True(run.FramesUntil(() => Ended, 6000), run.Log.ToString());
+
+				Assert.Equal(OutcomeType.DefenderWon, Battles.currentBattle.OutcomeType);
+				Assert.Equal(0, Scene.attackingShipEntity.Hp);
+				Assert.True(Scene.defendingShipEntity.Hp > 0);
+				Assert.Equal(990, SingletonManager<UserManager>.Instance.user.Trophy);
+			}
+		}
+
+		[Fact]
+		public void AnEscapeTriedWhenTheRollFavoursItIsARetreat()
+		{
+			using (var run = Run())
+			{
+				Attack(run);
+				// The player taps ESCAPE at a frame whose roll is under the escape chance (the escape is tried the frame after).
+				int chance = 0;
+				Assert.True(run.FramesUntil(() => Battles.currentFrame > 60
+					&& Battles.GetRandomNumber(Battles.currentFrame + 1) < (chance = Scene.attackingShipEntity.GetEscapeProbability(Scene.defendingShipEntity.ship))));
+				Assert.Contains("ESCAPE: " + chance + "%", run.Screen());
+				run.Do("call BattleSceneUIManager.AttemptEscape");
+				Assert.True(run.FramesUntil(() => Ended), run.Log.ToString());
+
+				Assert.Equal(OutcomeType.AttackerRetreated, Battles.currentBattle.OutcomeType);
+				Assert.True(Scene.attackingShipEntity.Hp > 0 && Scene.defendingShipEntity.Hp > 0);
+				Assert.Equal(1000, SingletonManager<UserManager>.Instance.user.Trophy);
+			}
+		}
+
+		[Fact]
+		public void TheStarlogReplaysTheDefenceToItsRecordedEnd()
+		{
+			using (var run = Run(pastTutorial: true))
+			{
+				run.ToMainScene(); // the captain's log opens: the Drifter attacked since the last login
+				Assert.Contains("Defense against <color=white>Drifter</color>", run.Screen());
+				run.Do("call StarlogMenuItem.ViewReplay");
+				Assert.True(run.FramesUntil(() => Engine.ActiveSceneName == "BattleScene" && run.Screen().Contains("Sample Starship")), run.Screen() + run.Log);
+				Assert.True(Battles.currentBattle.isReplay);
+				run.Do("call BattleSceneUIManager.AttackEnemyShip");
+				Assert.True(run.FramesUntil(() => Battles.battleRunning));
+				Assert.True(run.FramesUntil(() => !Battles.battleRunning && Scene.attackingShipEntity.Hp == 0, 6000), run.Log.ToString());
+
+				// The Drifter attacked and lost: the replay ends with its ship destroyed; a replay changes nothing.
+				Assert.Equal("Drifter", Scene.attackingShipEntity.ship.ShipName);
+				Assert.Equal(0, Scene.attackingShipEntity.Hp);
+				Assert.True(Scene.defendingShipEntity.Hp > 0);
+				Assert.Equal(1000, SingletonManager<UserManager>.Instance.user.Trophy);
+				run.Do("call BattleSceneController.GoToScene MainScene");
+				Assert.True(run.FramesUntil(() => Engine.ActiveSceneName == "MainScene"));
+			}
+		}
+
+		[Fact]
+		public void ARoomAICommandMadeInTheAIMenuIsKeptOnTheRoom()
+		{
+			using (var run = Run())
+			{
+				run.ToMainScene();
+				run.Do("tap WeaponRoomEntity", "frames 30", "call MainSceneUIManager.ShowAIMenu false", "frames 60",
+					"call AIMenuPanel.NewAICommandClicked", "frames 30",
+					"call AIMenuPanel.AIMenuSetupSelectionClicked 0", "frames 30", // condition: Always
+					"call AIMenuPanel.AIMenuSetupSelectionClicked 0", "frames 30", // action: Target Any Room
+					"call AIMenuPanel.ConfirmAICommand", "frames 60");
+
+				// The laser had one line (Always: Target Any Room); the new one comes second.
+				Room laser = run.MainScene.playerShipEntity.ship.Rooms.Single(r => r.RoomType == RoomType.Laser);
+				Assert.Equal(2, laser.RoomActions.Count);
+				RoomAction action = laser.RoomActions[1];
+				Assert.Equal(new[] { "Always", "Target Any Room" }, new[] { action.ConditionType.ConditionTypeName, action.ActionType.ActionTypeName });
+				Assert.Contains("2. Always", run.Screen());
+			}
+		}
+	}
+}

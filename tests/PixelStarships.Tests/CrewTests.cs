@@ -1,0 +1,153 @@
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Xunit;
+
+namespace PixelStarships.Tests
+{
+	public class CrewTests
+	{
+		static readonly string[] CrewFiles = { "CharacterService/ListAllCharactersOfUser.xml", "ShipService/GetShipByUserId.xml" };
+
+		static void Edit(string data, string from, string to, params string[] files)
+		{
+			foreach (string file in files)
+			{
+				string path = Path.Combine(data, file);
+				System.IO.File.WriteAllText(path, System.IO.File.ReadAllText(path).Replace(from, to));
+			}
+		}
+
+		static CharacterEntity Crew(GameRun run, string name)
+		{
+			return run.MainScene.playerShipEntity.characterEntities.First(c => c.Character.CharacterName == name);
+		}
+
+		/// <summary>A tap on a crew member or room, as the event system hands it to the object's trigger.</summary>
+		static void Tap(Component target)
+		{
+			GameObject on = target is CharacterEntity crew ? crew.container : target.gameObject;
+			on.GetComponent<EventTrigger>().Execute(EventTriggerType.PointerClick, new PointerEventData(EventSystem.current));
+		}
+
+		[Fact]
+		public void CrewMemberIsSelectedEquippedLevelledUpAndStoredInTheInventory()
+		{
+			using (var run = new GameRun(data => Edit(data, "RoomId=\"2\" Level=\"1\" Xp=\"0\"", "RoomId=\"2\" Level=\"1\" Xp=\"90\"", CrewFiles)))
+			{
+				run.ToMainScene();
+				CharacterEntity ada = Crew(run, "Ensign Ada");
+				Tap(ada);
+				run.Do("frames 10");
+				Assert.Contains("Level Up", run.Screen());
+
+				run.Do("call MainSceneUIManager.OpenCharacterProfileMenu", "frames 30", "call CharacterMenuPanel.ToggleEquipMenu", "frames 10",
+					"call CharacterMenuPanel.ToggleEquipSelectedItem", "frames 10");
+				Assert.Contains("Level: 1/40", run.Screen());
+				Assert.Contains("Remove", run.Screen());
+				Assert.Equal("Helmet", ada.Character.EquippedItems.Single().ItemDesign.ItemDesignName);
+
+				run.Do("call CharacterMenuPanel.ToggleEquipMenu", "call CharacterMenuPanel.UpgradeCharacter", "frames 60");
+				Assert.Equal(2, ada.Character.Level);
+				Assert.Equal(410, run.MainScene.playerShipEntity.ship.TotalGas);
+				Assert.Contains("LV:2", run.Screen());
+
+				Tap(ada);
+				run.Do("frames 10", "call MainSceneUIManager.StoreCharacterToInventory", "frames 60");
+				Assert.Equal(0, ada.Character.RoomId);
+				Assert.Contains("2/3", run.Screen());
+			}
+		}
+
+		[Fact]
+		public void AnUpgradeTheServerRefusesShowsWhyAndCostsNothing()
+		{
+			using (var run = new GameRun(data =>
+			{
+				Edit(data, "RoomId=\"2\" Level=\"1\" Xp=\"0\"", "RoomId=\"2\" Level=\"1\" Xp=\"90\"", CrewFiles);
+				System.IO.File.WriteAllText(Path.Combine(data, "CharacterService/UpgradeCharacter.xml"), "<UpgradeCharacter errorMessage=\"Crew is busy.\" />");
+			}))
+			{
+				run.ToMainScene();
+				CharacterEntity ada = Crew(run, "Ensign Ada");
+				Tap(ada);
+				run.Do("frames 10", "call MainSceneUIManager.OpenCharacterProfileMenu", "frames 30", "call CharacterMenuPanel.UpgradeCharacter", "frames 60");
+				Assert.Contains("Crew is busy.", run.Screen());
+				Assert.Equal(1, ada.Character.Level);
+				Assert.Equal(500, run.MainScene.playerShipEntity.ship.TotalGas);
+			}
+		}
+
+		[Fact]
+		public void ABoughtCrewMemberIsShownInTheCrewDisplaySceneAndJoinsTheShip()
+		{
+			using (var run = new GameRun())
+			{
+				run.ToMainScene();
+				// The shop panel's script is not in src: its recruit button would hand the purchase to the scene's UI manager so.
+				var ui = Object.FindObjectOfType<MainSceneUIManager>();
+				SingletonManager<CharacterManager>.Instance.PurchaseStandardCharacter((character, url, message, success) => ui.CrewDownloaded(character));
+				Assert.True(run.FramesUntil(() => run.Screen().Contains("Recruit Dee")), run.Screen() + run.Log);
+				Assert.Equal("CrewDisplayScene", Engine.ActiveSceneName);
+				Assert.Contains("5.0/20.0", run.Screen());
+				Assert.Contains(SingletonManager<ShipManager>.Instance.playerShip.Characters, c => c.CharacterName == "Recruit Dee" && c.RoomId == 0);
+
+				run.Do("call CrewDisplaySceneController.ReturnToMainScene");
+				Assert.True(run.FramesUntil(() => Engine.ActiveSceneName == "MainScene"));
+			}
+		}
+
+		[Fact]
+		public void TwoTopLevelCrewInABedroomMergeIntoOneThroughTheCrewMergeScene()
+		{
+			using (var run = new GameRun(data =>
+			{
+				Edit(data, "RoomId=\"2\" Level=\"1\"", "RoomId=\"8\" Level=\"40\"", CrewFiles);
+				Edit(data, "CharacterDesignId=\"2\" ShipId=\"1\" OwnerShipId=\"1\" OwnerUsername=\"Captain Sample\" RoomId=\"7\" Level=\"1\"",
+					"CharacterDesignId=\"1\" ShipId=\"1\" OwnerShipId=\"1\" OwnerUsername=\"Captain Sample\" RoomId=\"8\" Level=\"40\"", CrewFiles);
+				Edit(data, "ItemDesignId=\"1\" ShipId=\"1\" Quantity=\"500\"", "ItemDesignId=\"1\" ShipId=\"1\" Quantity=\"700000\"", "ItemService/ListItemsOfAShip.xml", "ShipService/GetShipByUserId.xml");
+			}))
+			{
+				run.ToMainScene();
+				Tap(run.MainScene.playerShipEntity.roomEntities.First(r => r.room.RoomDesign.RoomType == RoomType.Bedroom));
+				run.Do("frames 10", "call MainSceneUIManager.RequestPrestigeMerge", "frames 100");
+				Assert.Contains("Do you want to spend 418.6K Minerals", run.Screen());
+
+				run.Do("call OptionPanelControoler.ButtonClicked true");
+				Assert.True(run.FramesUntil(() => Engine.ActiveSceneName == "CrewMergeScene"), run.Screen() + run.Log);
+				run.Do("frames 5");
+				Ship ship = SingletonManager<ShipManager>.Instance.playerShip;
+				Assert.Equal(new[] { 3, 4 }, ship.Characters.Select(c => c.CharacterId).OrderBy(id => id).ToArray());
+				Assert.Equal(700000 - 418680, ship.TotalMinerals);
+				Assert.True(run.FramesUntil(() => Engine.ActiveSceneName == "MainScene"));
+			}
+		}
+
+		[Fact]
+		public void CrewTrainsInTheGymAndARushShowsTheTrainingResults()
+		{
+			using (var run = new GameRun(data => Edit(data, "RoomId=\"2\" Level=\"1\"", "RoomId=\"9\" Level=\"1\"", CrewFiles)))
+			{
+				run.ToMainScene();
+				CharacterEntity ada = Crew(run, "Ensign Ada");
+				Tap(ada);
+				run.Do("frames 10", "call MainSceneUIManager.OpenGymMenu", "frames 30");
+				Assert.Contains("Treadmill", run.Screen());
+				Assert.Contains("50%", run.Screen());
+
+				run.Do("call GymMenuPanel.ConfirmTraining", "frames 30");
+				Assert.Equal(1, ada.Character.TrainingDesignId);
+				Assert.Equal(400, run.MainScene.playerShipEntity.ship.TotalGas);
+
+				Tap(ada);
+				run.Do("frames 10", "call MainSceneUIManager.RushCharacterClicked", "frames 5");
+				Assert.Contains("Speed up crew training for 1 Starbux?", run.Screen());
+				run.Do("call OptionPanelControoler.ButtonClicked true", "frames 60");
+				Assert.Contains("LVL: 1/40", run.Screen());
+				Assert.Contains("+5%", run.Screen());
+				Assert.Equal(new[] { 5, 40, 0, 99 }, new[] { ada.Character.HpImprovement, ada.Character.Xp, ada.Character.TrainingDesignId, SingletonManager<UserManager>.Instance.user.Credits });
+			}
+		}
+	}
+}

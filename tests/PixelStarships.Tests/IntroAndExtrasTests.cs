@@ -1,0 +1,213 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Xunit;
+
+namespace PixelStarships.Tests
+{
+	public class IntroAndExtrasTests
+	{
+		static string DataFile(string folder, string service, string method) { return Path.Combine(folder, service, method + ".xml"); }
+
+		static void Edit(string file, string from, string to) { System.IO.File.WriteAllText(file, System.IO.File.ReadAllText(file).Replace(from, to)); }
+
+		/// <summary>A person's tap on an object that the game wired with an EventTrigger.</summary>
+		static void Tap(Component target, EventTriggerType type)
+		{
+			target.GetComponent<EventTrigger>().triggers.First(t => t.eventID == type).callback.Invoke(new PointerEventData(EventSystem.current));
+		}
+
+		[Fact]
+		public void NewPlayerPicksGenderCrewNameAndShipAndGoesOnToTheMainScene()
+		{
+			string sampleShip = System.IO.File.ReadAllText(DataFile(Path.Combine(AppContext.BaseDirectory, "data"), "ShipService", "GetShipByUserId"));
+			using (var run = new GameRun(data => System.IO.File.WriteAllText(DataFile(data, "ShipService", "GetShipByUserId"),
+				"<ShipService><GetShipByUserId /></ShipService>")))
+			{
+				run.Do("call DownloadSceneController.DownloadSettings");
+				run.FramesUntil(() => DownloadSceneController.assetDownloadComplete);
+				run.Do("call DownloadSceneController.HideNotificationPanel", "frames 200");
+				Assert.True(Engine.ActiveSceneName == "IntroScene", Engine.ActiveSceneName + run.Log);
+				var intro = UnityEngine.Object.FindObjectOfType<IntroSceneController>();
+				UserManager users = SingletonManager<UserManager>.Instance;
+
+				run.Do("call IntroSceneController.ContinueClicked", "frames 60", "call IntroSceneController.SelectGender 2", "frames 120",
+					"call IntroSceneController.ContinueClicked", "frames 60", "call IntroSceneController.SelectCharacter 1", "frames 120");
+				Assert.True(intro.storyObjects[4].activeSelf && !intro.storyObjects[3].activeSelf, run.Log.ToString());
+
+				// An empty name is refused before the server; a taken one by the server's answer.
+				run.Do("set IntroSceneController.playerNameInputField \"\"", "call IntroSceneController.InputName", "frames 30");
+				Assert.True(intro.nameInputError.activeSelf);
+				Assert.Equal("Invalid username.", intro.nameInputErrorMessageText.text);
+				string validate = DataFile(run.DataFolder, "UserService", "ValidateUser");
+				string accepted = System.IO.File.ReadAllText(validate);
+				System.IO.File.WriteAllText(validate, "<UserService><ValidateUser errorMessage=\"This name is already taken.\" /></UserService>");
+				run.Do("call IntroSceneController.CloseNameInputError", "set IntroSceneController.playerNameInputField Nova", "call IntroSceneController.InputName", "frames 30");
+				Assert.Equal("This name is already taken.", intro.nameInputErrorMessageText.text);
+				Assert.True(intro.nameInputError.activeSelf && intro.storyObjects[4].activeSelf);
+				Assert.NotEqual("Nova", users.user.Name);
+
+				System.IO.File.WriteAllText(validate, accepted);
+				run.Do("call IntroSceneController.CloseNameInputError", "call IntroSceneController.InputName", "frames 60");
+				Assert.Equal("Nova", users.user.Name);
+				Assert.Contains("Captain Nova, time to look for your first Job!", run.Screen());
+
+				run.Do("call IntroSceneController.ContinueClicked", "frames 60", "call IntroSceneController.SelectShip", "frames 200");
+				Assert.Equal(1, SingletonManager<ShipManager>.Instance.playerShip.ShipId);
+				Assert.True(intro.storyObjects[7].activeSelf, run.Log.ToString());
+
+				// The server now has the ship: the intro's end goes back through LoadingScene to the main scene.
+				System.IO.File.WriteAllText(DataFile(run.DataFolder, "ShipService", "GetShipByUserId"), sampleShip);
+				run.Do("call IntroSceneController.EndStory", "frames 60");
+				Assert.Equal("LoadingScene", Engine.ActiveSceneName);
+				run.ToMainScene();
+				Assert.Equal("Sample Starship", run.MainScene.playerShipEntity.ship.ShipName);
+			}
+		}
+
+		[Fact]
+		public void UsingAScratchyTicketOpensTheLotteryWhoseScratchedBoxesRevealTheWonItem()
+		{
+			using (var run = new GameRun(data =>
+			{
+				Edit(DataFile(data, "ItemService", "ListItemDesigns2"), "</ItemDesigns>", "<ItemDesign ItemDesignId=\"2101\" ItemDesignKey=\"Scratchy\" ItemDesignName=\"Scratchy\" ItemType=\"Equipment\" ItemSubType=\"Scratchy\" Rarity=\"Common\" Rank=\"1\" Level=\"1\" RootItemDesignId=\"2101\" ItemSpace=\"1\" ImageSpriteId=\"1303\" LogoSpriteId=\"1353\" IngredientsString=\"\" /></ItemDesigns>");
+				foreach (string items in new[] { DataFile(data, "ItemService", "ListItemsOfAShip"), DataFile(data, "ShipService", "GetShipByUserId") })
+					Edit(items, "</Items>", "<Item ItemId=\"2101\" ItemDesignId=\"2101\" ShipId=\"1\" Quantity=\"1\" /></Items>");
+				System.IO.File.WriteAllText(DataFile(data, "ItemService", "ActivateItem"), "<ItemService><ActivateItem result=\"item:3x1\" /></ItemService>");
+			}))
+			{
+				run.ToMainScene();
+				Item helmet = SingletonManager<ShipManager>.Instance.playerShip.itemList.First(i => i.ItemDesignId == 3);
+				Tap(UnityEngine.Object.FindObjectsOfType<EquipmentInventoryItem>().First(e => e.item.ItemDesignId == 2101), EventTriggerType.PointerClick);
+				run.Do("call ItemOptionsMenuPanel.ShowActivatePanel", "call ItemOptionsMenuPanel.ActivateItem");
+				Assert.True(run.FramesUntil(() => Engine.ActiveSceneName == "LotteryScene"), run.Screen() + run.Log);
+				run.Do("frames 5");
+
+				var lottery = UnityEngine.Object.FindObjectOfType<LotterySceneController>();
+				Assert.Equal(3, LotterySceneController.lotteryItem.itemDesignId);
+				Assert.Equal(2, helmet.Quantity);
+				Assert.Equal(3, lottery.requiredScratches.Distinct().Count());
+				Assert.All(lottery.requiredScratches, box => Assert.Equal("1", box.GetComponent<ScratchBoxGenerator>().itemText.text));
+				Assert.Contains("Scratch All", run.Screen());
+				Assert.False(lottery.IsAllScratched());
+
+				run.Do("call LotterySceneController.ScratchAndReturn");
+				Assert.True(run.FramesUntil(() => lottery.returnButton.interactable), run.Log.ToString());
+				Assert.All(lottery.scratchBoxes, box => Assert.True(box.GetComponent<ScratchBoxGenerator>().revealed));
+				Assert.Contains("Return", run.Screen());
+				run.Do("call LotterySceneController.ScratchAndReturn");
+				Assert.True(run.FramesUntil(() => Engine.ActiveSceneName == "MainScene"));
+			}
+		}
+
+		static void AfterTheChallenge(string data)
+		{
+			Edit(DataFile(data, "UserService", "DeviceLogin"), "<User Id=\"1\"", "<User Id=\"1\" ChallengeDesignId=\"1\" ChallengeWins=\"3\"");
+		}
+
+		[Fact]
+		public void TheDailyBoxGivesStarbuxAndAFinishedChallengesRewardBoxesAreCollected()
+		{
+			using (var run = new GameRun(AfterTheChallenge))
+			{
+				run.ToMainScene();
+				User user = SingletonManager<UserManager>.Instance.user;
+				// The daily reward box rides in the drop ship: the scene holds it there, no code of the game makes it.
+				((GameObject)UnityEngine.Object.Instantiate(Resources.Load("DailyRewardBox"), run.MainScene.dropShip.transform)).GetComponent<DailyRewardBoxBehavior>();
+				run.Do("call DailyRewardBoxBehavior.BoxClicked", "frames 60");
+				Assert.Equal(200, user.Credits);
+				Assert.Equal(1, user.DailyRewardStatus);
+				Assert.Contains("200", run.Screen());
+
+				Item helmet = SingletonManager<ShipManager>.Instance.playerShip.itemList.First(i => i.ItemDesignId == 3);
+				run.Do("call MainSceneUIManager.MissionButtonClicked", "frames 10", "call MissionsMenuPanel.ShowChallengeMenu", "frames 10", "call ChallengeMenuPanel.CollectButtonClicked");
+				Assert.True(run.FramesUntil(() => Engine.ActiveSceneName == "RewardCollectionScene"), run.Screen() + run.Log);
+				var rewards = UnityEngine.Object.FindObjectOfType<RewardCollectionSceneController>();
+				Assert.True(run.FramesUntil(() => rewards.rewardBoxes[0].itemReward != null), run.Log.ToString());
+				run.Do("frames 90");
+				Assert.Equal(0, user.ChallengeDesignId);
+				Assert.Equal(2, helmet.Quantity);
+				Assert.Equal(new[] { "1", "100" }, rewards.rewardBoxes.Where(b => b.gameObject.activeSelf).Select(b => b.quantityText.text).ToArray());
+
+				run.Do("call RewardCollectionSceneController.CollectAndReturn", "frames 120");
+				Assert.All(rewards.rewardBoxes.Take(2), b => Assert.False(b.realBox.activeSelf));
+				Assert.False(rewards.collectButton.gameObject.activeSelf);
+				run.Do("call RewardCollectionSceneController.GoToScene MainScene");
+				Assert.True(run.FramesUntil(() => Engine.ActiveSceneName == "MainScene"));
+			}
+		}
+
+		[Fact]
+		public void ARewardTheServerRefusesShowsItsMessageInAPopupWhoseButtonGoesBackToTheShip()
+		{
+			using (var run = new GameRun(data =>
+			{
+				AfterTheChallenge(data);
+				System.IO.File.WriteAllText(DataFile(data, "ChallengeService", "CollectReward"), "<ChallengeService><CollectReward errorMessage=\"Reward already collected.\" /></ChallengeService>");
+			}))
+			{
+				run.ToMainScene();
+				Item helmet = SingletonManager<ShipManager>.Instance.playerShip.itemList.First(i => i.ItemDesignId == 3);
+				run.Do("call MainSceneUIManager.MissionButtonClicked", "frames 10", "call MissionsMenuPanel.ShowChallengeMenu", "frames 10", "call ChallengeMenuPanel.CollectButtonClicked");
+				Assert.True(run.FramesUntil(() => Engine.ActiveSceneName == "RewardCollectionScene"));
+				PopupPanel popup = UnityEngine.Object.FindObjectOfType<RewardCollectionSceneController>().popupPanel;
+				Assert.True(run.FramesUntil(() => popup.message.text != ""));
+				Assert.True(popup.gameObject.activeSelf);
+				Assert.Equal("Oops", popup.title.text);
+				Assert.Equal("Reward already collected.", popup.message.text);
+				Assert.Equal(1, helmet.Quantity);
+
+				run.Do("call RewardCollectionSceneController.HidePopupPanel");
+				Assert.False(popup.gameObject.activeSelf);
+				Assert.Null(popup.closeAction);
+				Assert.True(run.FramesUntil(() => Engine.ActiveSceneName == "MainScene"));
+			}
+		}
+
+		[Fact]
+		public void OptionsSetTheVolumesAndChatAndANewLanguageReloadsTheGameInIt()
+		{
+			using (var run = new GameRun())
+			{
+				run.ToMainScene();
+				run.Do("call MainSceneUIManager.ShowOptionsMenu", "frames 10");
+				Assert.Contains("Chat: Unmuted", run.Screen());
+				run.Do("set OptionsMenuPanel.optionsMenuMusicSlider 0.25", "call OptionsMenuPanel.UpdateMusicVolume", "call OptionsMenuPanel.ToggleChatMute",
+					"call OptionsMenuPanel.ShowLanguagePanel", "call OptionsMenuPanel.ChangeLocalizationLanguage French", "frames 5");
+				Assert.Equal(0.25f, PlayerPrefs.GetFloat("MusicVolume"));
+				Assert.Equal(1, PlayerPrefs.GetInt("ChatMuted"));
+				Assert.Contains("Chat: Muted", run.Screen());
+				Assert.Contains("French", run.Screen());
+				Assert.Equal("en", SingletonManager<UserManager>.Instance.user.LanguageKey);
+
+				run.Do("call OptionsMenuPanel.ConfirmOptions", "frames 60");
+				Assert.Equal("fr", SingletonManager<UserManager>.Instance.user.LanguageKey);
+				Assert.Equal("fr", SingletonManager<LocalizationManager>.Instance.CurrentServerLanguage);
+				Assert.False(PlayerPrefs.HasKey("ItemDesignVersion"));
+				Assert.Equal("LoadingScene", Engine.ActiveSceneName);
+			}
+		}
+
+		[Fact]
+		public void TheCaptainsLogOpensWithTheNewsAndTheBattlesSinceTheLastLoginAndInspectsTheAttacker()
+		{
+			using (var run = new GameRun(data => Edit(DataFile(data, "UserService", "DeviceLogin"), "TutorialStatus=\"0\"", "TutorialStatus=\"59\"")))
+			{
+				run.ToMainScene();
+				Assert.True(run.FramesUntil(() => UnityEngine.Object.FindObjectOfType<StarlogMenuItem>() != null), run.Log.ToString());
+				string screen = run.Screen();
+				Assert.Contains("CAP LOG", screen);
+				Assert.Contains("Welcome to the sample server.", screen);
+				StarlogMenuItem battle = UnityEngine.Object.FindObjectsOfType<StarlogMenuItem>().Single();
+				Assert.EndsWith("ago: <color=lime>SUCCESSFUL</color> Defense against <color=white>Drifter</color>", battle.infoText.text);
+				Assert.Equal("YOU WON:", battle.resultText.text);
+
+				run.Do("call StarlogMenuItem.InspectShip");
+				Assert.Equal(2, InspectSceneController.inspectedUserId);
+				Assert.True(run.FramesUntil(() => Engine.ActiveSceneName == "InspectScene"));
+			}
+		}
+	}
+}

@@ -1,0 +1,186 @@
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+
+namespace PixelStarships.Tests
+{
+	public class ShipAndRoomsTests
+	{
+		// A run from the start, as a fresh program: the game's static state as it starts.
+		static GameRun Run(System.Action<string> editData = null)
+		{
+			TutorialManager.tutorialing = TutorialManager.tutorialManagerExist = TutorialCanvasSingleton.tutorialCanvasExist = false;
+			MainSceneController.subMenuOpened = MainSceneController.selectionMenuOpened = false;
+			return new GameRun(editData);
+		}
+
+		static void Edit(string data, string file, string from, string to)
+		{
+			string path = Path.Combine(data, file);
+			System.IO.File.WriteAllText(path, System.IO.File.ReadAllText(path).Replace(from, to));
+		}
+
+		// Enough minerals (1000) for the laser's upgrade (800).
+		static void MoreMinerals(string data)
+		{
+			foreach (string file in new[] { "ItemService/ListItemsOfAShip.xml", "ShipService/GetShipByUserId.xml" })
+				Edit(data, file, "<Item ItemId=\"1\" ItemDesignId=\"1\" ShipId=\"1\" Quantity=\"500\" />", "<Item ItemId=\"1\" ItemDesignId=\"1\" ShipId=\"1\" Quantity=\"1000\" />");
+		}
+
+		// A tap on a room, a list cell...: its EventTrigger's click.
+		static void Tap(GameObject target)
+		{
+			target.GetComponent<EventTrigger>().Execute(EventTriggerType.PointerClick, new PointerEventData(EventSystem.current));
+		}
+
+		static RoomEntity Room(GameRun run, string name)
+		{
+			return run.MainScene.playerShipEntity.roomEntities.Single(r => r.room.RoomName == name);
+		}
+
+		[Fact]
+		public void TheShipShowsItsBackgroundCrewInTheirRoomsModulesAndItems()
+		{
+			using (var run = Run())
+			{
+				run.ToMainScene();
+				ShipEntity ship = run.MainScene.playerShipEntity;
+				Assert.Same(SingletonManager<SpriteManager>.Instance.GetSpriteById(1401).unitySprite, run.MainScene.background.GetComponent<Image>().sprite);
+				foreach (CharacterEntity crew in ship.characterEntities)
+				{
+					RoomEntity room = crew.CurrentRoom;
+					Assert.Equal(crew.Character.RoomId, room.room.RoomId);
+					Assert.Contains(crew, room.friendlyCharactersInRoom);
+					Assert.InRange(crew.transform.localPosition.x, room.transform.localPosition.x, room.transform.localPosition.x + room.RoomDesign.Columns * 25);
+					Assert.All(crew.parts, part => Assert.NotNull(part.GetComponent<Image>().sprite));
+				}
+				RoomEntity shield = Room(run, "Shield");
+				var trap = Assert.IsType<TrapModuleEntity>(shield.modules.Single());
+				Assert.Equal("Trap", trap.item.ItemDesign.ItemDesignName);
+				Assert.Same(shield.moduleContainer.transform, trap.transform.parent);
+				string[] equipment = run.MainScene.uiManager.inventoryEquipmentList.GetComponentsInChildren<EquipmentInventoryItem>()
+					.Select(e => e.item.ItemDesign.ItemDesignName + " " + e.equipmentText.text).ToArray();
+				Assert.Contains("Helmet 1(1)", equipment);
+				Assert.Contains("Trap 1(1)", equipment);
+				Assert.Equal(100, Room(run, "Mineral Storage").resourceObject.GetComponent<ItemEntity>().Quantity);
+			}
+		}
+
+		[Fact]
+		public void TheRoomMenuUpgradesALaserAndTheRushFinishesIt()
+		{
+			using (var run = Run(MoreMinerals))
+			{
+				run.ToMainScene();
+				RoomEntity laser = Room(run, "Laser");
+				Tap(laser.gameObject);
+				run.Do("frames 10", "call MainSceneUIManager.OpenRoomProfileMenu", "frames 20");
+				Assert.Contains("800", run.Screen());
+				run.Do("call RoomMenuPanel.UpgradeRoom", "frames 30");
+				Assert.Equal(RoomStatus.Upgrading, laser.room.RoomStatus);
+				Assert.Equal("Laser Lv2", laser.room.upgradeToRoomDesign.RoomName);
+				Assert.Equal(200, run.MainScene.playerShipEntity.ship.TotalMinerals);
+
+				Tap(laser.gameObject);
+				run.Do("frames 10");
+				Assert.Contains("Rush", run.Screen());
+				run.Do("call MainSceneUIManager.SelectionMenuRush", "frames 30");
+				Assert.Equal(RoomStatus.Normal, laser.room.RoomStatus);
+				Assert.Same(laser, Room(run, "Laser Lv2"));
+			}
+		}
+
+		[Fact]
+		public void CancellingAnUpgradeGivesBackHalfItsCost()
+		{
+			using (var run = Run(MoreMinerals))
+			{
+				run.ToMainScene();
+				RoomEntity laser = Room(run, "Laser");
+				Tap(laser.gameObject);
+				run.Do("frames 10", "call MainSceneUIManager.OpenRoomProfileMenu", "frames 20", "call RoomMenuPanel.UpgradeRoom", "frames 30");
+				Tap(laser.gameObject);
+				run.Do("frames 10", "call MainSceneUIManager.SelectionMenuCancel", "frames 100", "call OptionPanelControoler.ButtonClicked true", "frames 30");
+				Assert.Equal(RoomStatus.Normal, laser.room.RoomStatus);
+				Assert.Equal("Laser", laser.room.RoomName);
+				Assert.Equal(600, run.MainScene.playerShipEntity.ship.TotalMinerals);
+			}
+		}
+
+		[Fact]
+		public void ARemovedRoomLeavesTheShipForTheInventory()
+		{
+			using (var run = Run())
+			{
+				run.ToMainScene();
+				ShipEntity ship = run.MainScene.playerShipEntity;
+				Tap(Room(run, "Shield").gameObject);
+				run.Do("frames 10", "call MainSceneUIManager.StoreRoomToInventory", "frames 60");
+				Assert.DoesNotContain(ship.roomEntities, r => r.room.RoomName == "Shield");
+				Assert.Equal(RoomStatus.Inventory, ship.ship.Rooms.Single(r => r.RoomId == 4).RoomStatus);
+				Assert.Equal("Shield", run.MainScene.uiManager.inventoryRoomList.GetComponentInChildren<RoomEntity>().inventoryRoomDesign.RoomName);
+				Assert.Null(ship.gridMap.grid[6, 0].room);
+			}
+		}
+
+		[Fact]
+		public void AnUpgradeTheServerRefusesShowsItsErrorAndChangesNothing()
+		{
+			using (var run = Run(data =>
+			{
+				MoreMinerals(data);
+				System.IO.File.Delete(Path.Combine(data, "RoomService", "UpgradeRoom.xml"));
+			}))
+			{
+				run.ToMainScene();
+				RoomEntity laser = Room(run, "Laser");
+				Tap(laser.gameObject);
+				run.Do("frames 10", "call MainSceneUIManager.OpenRoomProfileMenu", "frames 20", "call RoomMenuPanel.UpgradeRoom", "frames 30");
+				Assert.Contains("Oops", run.Screen());
+				Assert.Equal(RoomStatus.Normal, laser.room.RoomStatus);
+				Assert.Equal(1000, run.MainScene.playerShipEntity.ship.TotalMinerals);
+			}
+		}
+
+		[Fact]
+		public void ANewPlayersTutorialResumesPastThePhasesTheShipHasDone()
+		{
+			using (var run = Run())
+			{
+				run.ToMainScene();
+				Assert.Equal(0, SingletonManager<UserManager>.Instance.user.TutorialStatus);
+				// The ship has a laser (phase 7), crew not special (32) and crew working in the laser (42).
+				Assert.Equal(42, SingletonManager<TutorialManager>.Instance.currentStep);
+				Assert.True(TutorialManager.tutorialing);
+			}
+		}
+
+		[Fact]
+		public void DraggingTheHueBarRepaintsTheShipAndSaveSendsIt()
+		{
+			using (var run = Run(data =>
+			{
+				Edit(data, "ResearchService/ListAllResearchDesigns2.xml", "</ResearchDesigns>", "<ResearchDesign ResearchDesignId=\"90\" ResearchName=\"Paint\" ResearchDescription=\"Paint.\" ResearchDesignType=\"Paint\" Argument=\"1\" SpriteId=\"1503\" ResearchTime=\"60\" GasCost=\"100\" StarbuxCost=\"0\" RequiredLabLevel=\"1\" RequiredResearchDesignId=\"0\" /></ResearchDesigns>");
+				Edit(data, "ResearchService/ListAllResearches.xml", "<Researches />", "<Researches><Research ResearchId=\"90\" ResearchDesignId=\"90\" ShipId=\"1\" ResearchStartDate=\"2016-01-01T00:00:00\" ResearchState=\"Completed\" /></Researches>");
+			}))
+			{
+				run.ToMainScene();
+				run.Do("call MainSceneUIManager.OpenShipColorPickerMenu", "frames 30");
+				var panel = Object.FindObjectOfType<ShipColorPickerPanel>();
+				Assert.False(panel.paintDisablePanel.activeSelf);
+				var hue = panel.hueSettings.GetComponent<EventTrigger>();
+				hue.Execute(EventTriggerType.BeginDrag, new PointerEventData(EventSystem.current) { position = new Vector2(0, 0) });
+				hue.Execute(EventTriggerType.Drag, new PointerEventData(EventSystem.current) { position = new Vector2(0, 100) });
+				hue.Execute(EventTriggerType.EndDrag, new PointerEventData(EventSystem.current) { position = new Vector2(0, 100) });
+				Assert.Equal(0.5f, run.MainScene.playerShipEntity.shipExterior.GetComponent<Image>().material.GetFloat("_Hue"));
+				run.Do("call ShipColorPickerPanel.ConfirmColorChanges", "frames 60");
+				Assert.Null(Object.FindObjectOfType<ShipColorPickerPanel>());
+				Assert.Contains("Hue: 0.5", run.Log.ToString());
+				Assert.Equal(0.5f, SingletonManager<ShipManager>.Instance.playerShip.sharedMaterial.GetFloat("_Hue"));
+			}
+		}
+	}
+}
