@@ -198,12 +198,13 @@ namespace Player
 
 		public static void Register()
 		{
+			// Each scene's root components, in the order they wake (the UI managers before the controllers that use them).
 			Add("LoadingScene", "DownloadSceneController");
 			Add("IntroScene", "IntroSceneController");
-			Add("MainScene", "MainSceneController", "MainSceneUIManager");
-			Add("BattleScene", "BattleSceneController", "BattleSceneUIManager");
-			Add("AdventureScene", "AdventureSceneController", "AdventureSceneUIManager");
-			Add("InspectScene", "InspectSceneController", "InspectSceneUIManager");
+			Add("MainScene", "MainSceneUIManager", "MainSceneController");
+			Add("BattleScene", "BattleSceneUIManager", "BattleSceneController");
+			Add("AdventureScene", "AdventureSceneUIManager", "AdventureSceneController");
+			Add("InspectScene", "InspectSceneUIManager", "InspectSceneController");
 			Add("LotteryScene", "LotterySceneController");
 			Add("RewardCollectionScene", "RewardCollectionSceneController");
 			Add("CrewDisplayScene", "CrewDisplaySceneController");
@@ -236,12 +237,14 @@ namespace Player
 				Engine.RegisterAsset("MenuPrefabs/" + panel.Name, panel);
 			// The chat menu's tab panels carry their tabs.
 			foreach (string tab in new[] { "Public", "Alliance", "Market", "Friends", "Inbox" })
-				Engine.SetFieldComponent(GameType("ChatMenuPanel"), tab.ToLower() + "ChatPanel", GameType(tab + "ChatTab"));
-			Engine.SetFieldComponent(GameType("PublicChatTab"), "publicChatCellControlPanel", GameType("PublicChatCellControlPanel"));
+				Engine.DescribeField(GameType("ChatMenuPanel"), tab.ToLower() + "ChatPanel", carries: GameType(tab + "ChatTab"));
+			Engine.DescribeField(GameType("PublicChatTab"), "publicChatCellControlPanel", carries: GameType("PublicChatCellControlPanel"));
 			// Named "...Prefab", the chat tabs' list, text field and send button are parts of the menu all the same.
 			foreach (string field in new[] { "chatListPrefab", "chatTextFieldPrefab", "chatSendButtonPrefab" })
-				Engine.SetSceneField(GameType("ChatTab"), field);
-			Engine.SetSceneField(GameType("FriendsChatTab"), "chatFriendListPrefab");
+				Engine.DescribeField(GameType("ChatTab"), field, part: true);
+			Engine.DescribeField(GameType("FriendsChatTab"), "chatFriendListPrefab", part: true);
+			// The main scene's tutorial canvas: an inactive root that carries its singleton, kept across scene loads once shown.
+			Engine.DescribeField(GameType("MainSceneController"), "tutorialCanvas", "TutorialCanvas", root: true, active: false, carries: GameType("TutorialCanvasSingleton"));
 			Engine.RegisterAsset("BackgroundScroller", typeof(Material));
 			Engine.RegisterAsset("HSBMaterial", typeof(Material));
 			foreach (string field in new[] { "missionsMenuSingleplayerButtons", "missionsMenuSingleplayerButtonAttemptsPanels", "missionsMenuSingleplayerButtonText" })

@@ -38,8 +38,7 @@ namespace UnityEngine
 
 		static readonly Dictionary<string, Type[]> sceneTable = new Dictionary<string, Type[]>();
 		static readonly Dictionary<string, int> arrayLengths = new Dictionary<string, int>();
-		static readonly Dictionary<string, Type> fieldComponents = new Dictionary<string, Type>();
-		static readonly HashSet<string> sceneFields = new HashSet<string>();
+		static readonly Dictionary<string, FieldObject> fieldObjects = new Dictionary<string, FieldObject>();
 		static readonly List<Type> leftUnset = new List<Type>();
 		static readonly List<GameObject> objects = new List<GameObject>();
 		static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
@@ -77,8 +76,7 @@ namespace UnityEngine
 			sceneRoots.Clear();
 			sceneTable.Clear();
 			arrayLengths.Clear();
-			fieldComponents.Clear();
-			sceneFields.Clear();
+			fieldObjects.Clear();
 			leftUnset.Clear();
 			loadedScenes.Clear();
 			ActiveSceneData = new SceneData("Untitled");
@@ -96,12 +94,22 @@ namespace UnityEngine
 		/// <summary>The length a serialized array field of placeholder components starts with (empty otherwise).</summary>
 		public static void SetArrayLength(Type type, string field, int length) { arrayLengths[type.Name + "." + field] = length; }
 
-		/// <summary>The component that the object of a serialized GameObject field of placeholder components carries, as the
-		/// prefab's object would (a tab panel with its script, say).</summary>
-		public static void SetFieldComponent(Type type, string field, Type component) { fieldComponents[type.Name + "." + field] = component; }
+		sealed class FieldObject
+		{
+			internal string name;
+			internal bool root;
+			internal bool active;
+			internal Type carries;
+			internal bool part;
+		}
 
-		/// <summary>A serialized field named like a prefab whose object is part of the scene all the same (a list's content, say).</summary>
-		public static void SetSceneField(Type type, string field) { sceneFields.Add(type.Name + "." + field); }
+		/// <summary>How the scene or prefab holds the object of a serialized GameObject field of placeholder components: its
+		/// name, whether it is a root of the scene (else a part of its owner), whether it starts active, the component it
+		/// carries (a tab panel with its script, say), and whether it is a part of its owner though named like a prefab.</summary>
+		public static void DescribeField(Type type, string field, string name = null, bool root = false, bool active = true, Type carries = null, bool part = false)
+		{
+			fieldObjects[type.Name + "." + field] = new FieldObject { name = name, root = root, active = active, carries = carries, part = part };
+		}
 
 		/// <summary>Reference fields of this component type (or a kind of it) are left empty on placeholders, as the
 		/// scenes and prefabs leave them: the game sets them itself at run time.</summary>
@@ -729,17 +737,26 @@ namespace UnityEngine
 						field.SetValue(component, "");
 					else if (typeof(Object).IsAssignableFrom(type))
 					{
-						bool sceneField = false;
-						for (Type t = component.GetType(); t != null && !sceneField; t = t.BaseType)
-							sceneField = sceneFields.Contains(t.Name + "." + field.Name);
-						object placeholder = PlaceholderFor(type, field.Name, component.gameObject, sceneField);
+						FieldObject described = null;
+						for (Type t = component.GetType(); t != null && described == null; t = t.BaseType)
+							fieldObjects.TryGetValue(t.Name + "." + field.Name, out described);
+						object placeholder;
+						if (described != null && described.root && type == typeof(GameObject))
+						{
+							var root = new GameObject(described.name ?? field.Name, null, true);
+							if (component.gameObject.scene != null)
+								MoveToScene(root, component.gameObject.scene);
+							placeholder = root;
+						}
+						else
+							placeholder = PlaceholderFor(type, described?.name ?? field.Name, component.gameObject, described != null && described.part);
+						if (placeholder is GameObject go && described != null)
+						{
+							go.activeSelfFlag = described.active;
+							if (described.carries != null)
+								go.GetComponent(described.carries);
+						}
 						field.SetValue(component, placeholder);
-						for (Type t = component.GetType(); t != null; t = t.BaseType)
-							if (placeholder is GameObject go && fieldComponents.TryGetValue(t.Name + "." + field.Name, out Type carried))
-							{
-								go.GetComponent(carried);
-								break;
-							}
 					}
 					else if (type.IsArray && type.GetArrayRank() == 1)
 						field.SetValue(component, PlaceholderArray(type.GetElementType(), component.GetType(), field.Name, component.gameObject));

@@ -60,6 +60,8 @@ namespace PixelStarships.Tests
 				run.Do("frames 60", "call BattleSceneController.GoToScene MainScene");
 				Assert.True(run.FramesUntil(() => Engine.ActiveSceneName == "MainScene" && run.MainScene.playerShipEntity != null), run.Screen());
 				Assert.Null(Battles.currentBattle);
+				run.Do("frames 300");
+				Assert.Contains("1010", run.Screen());
 			}
 		}
 
