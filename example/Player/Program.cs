@@ -5,6 +5,10 @@
 //   frames N                  run N frames
 //   call Type.Method [args]   call a public method of the active component of that type (Type#n: the n-th of them)
 //   tap Type                  tap the object of that component (a list cell, a room, a crew member): its (or its part's) EventTrigger's click
+//   press Type | press x y    put the finger down on that component's object (its EventTrigger gets the pointer's events), at the
+//                             object's screen position through the scene's camera; or at a screen point, on no object
+//   drag Type | drag x y      move the held finger to that object's screen position, or to a screen point
+//   release                   lift the finger (each press, drag, release takes effect at the next frame, one a frame)
 //   set Type.field value      set an InputField's text (the field's or its object's) or a Slider's value (or a plain field)
 //   screen                    print the active texts, with the scene's name
 // At the end of its input it prints the screen once and exits.
@@ -59,7 +63,14 @@ namespace Player
 					Set(words[1], words.Count > 2 ? words[2] : "", output);
 					break;
 				case "tap":
-					Find(words[1], output)?.GetComponentsInChildren<UnityEngine.EventSystems.EventTrigger>().FirstOrDefault(t => t.triggers.Count > 0)?.Execute(UnityEngine.EventSystems.EventTriggerType.PointerClick, new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+					Trigger(Find(words[1], output))?.Execute(UnityEngine.EventSystems.EventTriggerType.PointerClick, new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+					break;
+				case "press":
+				case "drag":
+					Pointer(words, output);
+					break;
+				case "release":
+					Input.Release();
 					break;
 				default:
 					output.WriteLine("unknown command: " + words[0]);
@@ -85,6 +96,36 @@ namespace Player
 			if (component == null)
 				output.WriteLine("no active " + typeName);
 			return component;
+		}
+
+		// The object's (or its part's) EventTrigger that has entries: what a finger on the object reaches.
+		static UnityEngine.EventSystems.EventTrigger Trigger(Component component)
+		{
+			return component?.GetComponentsInChildren<UnityEngine.EventSystems.EventTrigger>().FirstOrDefault(t => t.triggers.Count > 0);
+		}
+
+		static void Pointer(List<string> words, TextWriter output)
+		{
+			Component component = null;
+			Vector2 at;
+			if (words.Count > 2)
+				at = new Vector2(float.Parse(words[1], CultureInfo.InvariantCulture), float.Parse(words[2], CultureInfo.InvariantCulture));
+			else if ((component = Find(words[1], output)) != null)
+				at = ScreenPoint(component.transform);
+			else
+				return;
+			if (words[0] == "press")
+				Input.Press(at, Trigger(component)?.gameObject);
+			else
+				Input.MoveTo(at);
+		}
+
+		// An object's screen position (its rect's centre) through the scene's camera (none: its world position).
+		static Vector2 ScreenPoint(Transform transform)
+		{
+			Vector3 world = transform is RectTransform rect ? transform.TransformPoint(rect.rect.center) : transform.position;
+			Camera camera = UnityEngine.Object.FindObjectOfType<Camera>();
+			return camera == null ? (Vector2)world : (Vector2)camera.WorldToScreenPoint(world);
 		}
 
 		static void Call(string target, string[] args, TextWriter output)
@@ -216,6 +257,8 @@ namespace Player
 			// A ship's grid cell (GridBoxPrefab, with its Grid) holds no room until the game puts one on it.
 			Engine.RegisterAsset("GridBoxPrefab", GameType("Grid"));
 			GameType("Grid").GetField("room").SetValue(((GameObject)Resources.Load("GridBoxPrefab")).GetComponent(GameType("Grid")), null);
+			// Its size is a cell of the grid (Grid.GRID_WIDTH): dragged rooms snap to the cell within half its diagonal.
+			((GameObject)Resources.Load("GridBoxPrefab")).GetComponent<RectTransform>().sizeDelta = new Vector2(25f, 25f);
 			Engine.SetArrayLength(typeof(UnityEngine.UI.Extensions.UILineRenderer), "Points", 2);
 			foreach (string controller in new[] { "MainSceneController", "BattleSceneController", "InspectSceneController", "AdventureSceneController" })
 				Engine.SetArrayLength(GameType(controller), "canvas", 1);
@@ -245,6 +288,8 @@ namespace Player
 			Engine.DescribeField(GameType("FriendsChatTab"), "chatFriendListPrefab", part: true);
 			// The main scene's tutorial canvas: an inactive root that carries its singleton, kept across scene loads once shown.
 			Engine.DescribeField(GameType("MainSceneController"), "tutorialCanvas", "TutorialCanvas", root: true, active: false, carries: GameType("TutorialCanvasSingleton"));
+			// The main scene's ship canvas is the zoomed canvas the game finds by its tag (dragged objects start on it).
+			Engine.DescribeField(GameType("MainSceneController"), "mainCanvas", tag: "ZoomCanvas");
 			Engine.RegisterAsset("BackgroundScroller", typeof(Material));
 			Engine.RegisterAsset("HSBMaterial", typeof(Material));
 			foreach (string field in new[] { "missionsMenuSingleplayerButtons", "missionsMenuSingleplayerButtonAttemptsPanels", "missionsMenuSingleplayerButtonText" })

@@ -1,7 +1,7 @@
 // Stand-in for the game's server (not the server): it listens on 127.0.0.1 only and answers each service path the
 // game calls, /{Service}/{Method}, with the file data/{Service}/{Method}.xml, whatever the query; where it has no
 // file it answers an `errorMessage`, as the game's server does on a failure. Any other path is a file download
-// (sprites, sounds): it gets a blank placeholder.
+// (sprites, sounds): it gets a blank placeholder. Each service request is written to standard error.
 // usage: GameServer <port> [data folder]
 using System;
 using System.IO;
@@ -58,6 +58,7 @@ namespace GameServer
 			string type;
 			if (parts.Length == 2 && parts[1].IndexOf('.') < 0)
 			{
+				Console.Error.WriteLine("GameServer: " + context.Request.Url.PathAndQuery);
 				string file = Path.Combine(dataFolder, parts[0], parts[1] + ".xml");
 				body = File.Exists(file)
 					? File.ReadAllBytes(file)

@@ -1,6 +1,8 @@
 // Stand-in for Unity (Application, Time, Debug, Screen, Input, SystemInfo, attributes): a plain working replacement.
+// Input is one finger on a phone's screen, moved by the start's commands.
 // This is not a genuine Unity build, and it says so: isEditor false, genuineCheckAvailable true, genuine false.
 using System;
+using System.Collections.Generic;
 using System.IO;
 
 namespace UnityEngine
@@ -91,17 +93,70 @@ namespace UnityEngine
 		public static string operatingSystem { get { return Environment.OSVersion.ToString(); } }
 	}
 
-	/// <summary>No device: no touches, no mouse, no axes.</summary>
+	/// <summary>
+	/// One pointer, as a phone's touch with Unity's mouse simulation (no mouse: mousePresent stays false; no axes).
+	/// The start moves it (Press, MoveTo, Release); each change takes effect from the next frame, one a frame, so a
+	/// run repeats. Each frame the event system then sends the pointer's events (EventSystem.ProcessPointer).
+	/// </summary>
 	public static class Input
 	{
+		struct Change
+		{
+			public bool held, move;
+			public Vector2 position;
+			public GameObject target;
+		}
+
+		static readonly Queue<Change> changes = new Queue<Change>();
+		static bool held, wasHeld;
+		static Vector2 position, lastPosition;
+
 		public static bool mousePresent { get { return false; } }
-		public static Vector3 mousePosition { get { return Vector3.zero; } }
-		public static int touchCount { get { return 0; } }
-		public static bool GetMouseButton(int button) { return false; }
-		public static bool GetMouseButtonDown(int button) { return false; }
-		public static bool GetMouseButtonUp(int button) { return false; }
+		public static Vector3 mousePosition { get { return position; } }
+		public static int touchCount { get { return held || wasHeld ? 1 : 0; } }
+		public static bool GetMouseButton(int button) { return button == 0 && held; }
+		public static bool GetMouseButtonDown(int button) { return button == 0 && held && !wasHeld; }
+		public static bool GetMouseButtonUp(int button) { return button == 0 && !held && wasHeld; }
 		public static float GetAxis(string axisName) { return 0f; }
-		public static Touch GetTouch(int index) { throw new ArgumentException("Index out of bounds."); }
+
+		public static Touch GetTouch(int index)
+		{
+			if (index >= touchCount)
+				throw new ArgumentException("Index out of bounds.");
+			TouchPhase phase = !wasHeld ? TouchPhase.Began : !held ? TouchPhase.Ended : position != lastPosition ? TouchPhase.Moved : TouchPhase.Stationary;
+			return new Touch { position = position, deltaPosition = phase == TouchPhase.Began ? Vector2.zero : position - lastPosition, phase = phase };
+		}
+
+		/// <summary>Stand-in only: the finger goes down at a screen point, on an object (its EventTrigger gets the events; null: none).</summary>
+		public static void Press(Vector2 at, GameObject target) { changes.Enqueue(new Change { held = true, position = at, target = target }); }
+
+		/// <summary>Stand-in only: the held finger moves to a screen point.</summary>
+		public static void MoveTo(Vector2 at) { changes.Enqueue(new Change { held = true, move = true, position = at }); }
+
+		/// <summary>Stand-in only: the finger goes up where it is.</summary>
+		public static void Release() { changes.Enqueue(new Change { held = false }); }
+
+		internal static void NextFrame()
+		{
+			wasHeld = held;
+			lastPosition = position;
+			if (changes.Count == 0)
+				return;
+			Change change = changes.Dequeue();
+			if (change.held && !change.move ? held : !held)
+				return; // a press while down, a move or a release while up: nothing happens
+			if (change.held)
+				position = change.position;
+			held = change.held;
+			EventSystems.EventSystem.ProcessPointer(change.target);
+		}
+
+		internal static void Reset()
+		{
+			changes.Clear();
+			held = wasHeld = false;
+			position = lastPosition = Vector2.zero;
+		}
 	}
 
 	public enum TouchPhase

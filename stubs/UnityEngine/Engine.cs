@@ -84,6 +84,7 @@ namespace UnityEngine
 			frameCount = 0;
 			time = 0f;
 			Resources.Clear();
+			Input.Reset();
 			PlayerPrefs.Reload();
 			Random.InitState(0);
 		}
@@ -101,14 +102,15 @@ namespace UnityEngine
 			internal bool active;
 			internal Type carries;
 			internal bool part;
+			internal string tag;
 		}
 
 		/// <summary>How the scene or prefab holds the object of a serialized GameObject field of placeholder components: its
 		/// name, whether it is a root of the scene (else a part of its owner), whether it starts active, the component it
-		/// carries (a tab panel with its script, say), and whether it is a part of its owner though named like a prefab.</summary>
-		public static void DescribeField(Type type, string field, string name = null, bool root = false, bool active = true, Type carries = null, bool part = false)
+		/// carries (a tab panel with its script, say), whether it is a part of its owner though named like a prefab, and its tag.</summary>
+		public static void DescribeField(Type type, string field, string name = null, bool root = false, bool active = true, Type carries = null, bool part = false, string tag = null)
 		{
-			fieldObjects[type.Name + "." + field] = new FieldObject { name = name, root = root, active = active, carries = carries, part = part };
+			fieldObjects[type.Name + "." + field] = new FieldObject { name = name, root = root, active = active, carries = carries, part = part, tag = tag };
 		}
 
 		/// <summary>Reference fields of this component type (or a kind of it) are left empty on placeholders, as the
@@ -131,6 +133,7 @@ namespace UnityEngine
 			frameCount++;
 			time += DeltaTime;
 			ProcessSceneLoads();
+			Input.NextFrame();
 			foreach (MonoBehaviour mb in behaviours.ToArray())
 			{
 				if (!mb.destroyed && !mb.started && mb.isActiveAndEnabled)
@@ -753,6 +756,7 @@ namespace UnityEngine
 						if (placeholder is GameObject go && described != null)
 						{
 							go.activeSelfFlag = described.active;
+							go.tag = described.tag ?? go.tag;
 							if (described.carries != null)
 								go.GetComponent(described.carries);
 						}

@@ -1,5 +1,5 @@
-// Stand-in for Unity (UnityEngine.EventSystems): event triggers keep their entries; a pointer event reaches a
-// component only through a call made on the game's behalf (there is no pointer here).
+// Stand-in for Unity (UnityEngine.EventSystems): event triggers keep their entries; the one pointer (Input) sends its
+// events to the EventTrigger of the object it was pressed on (no raycasting here: the press names that object).
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -46,6 +46,45 @@ namespace UnityEngine.EventSystems
 	public class EventSystem : UIBehaviour
 	{
 		public static EventSystem current { get; set; }
+
+		static EventTrigger pressed;
+		static PointerEventData pointer;
+
+		/// <summary>
+		/// After the pointer changed (Input): a press runs PointerDown on the pressed object's trigger; a move of the held
+		/// pointer BeginDrag once, then Drag; the release PointerUp, then PointerClick if it wasn't dragged, or EndDrag.
+		/// </summary>
+		internal static void ProcessPointer(GameObject pressedObject)
+		{
+			if (Input.GetMouseButtonDown(0))
+			{
+				pressed = pressedObject == null ? null : pressedObject.GetComponent<EventTrigger>();
+				pointer = new PointerEventData(current) { position = Input.mousePosition };
+				Send(EventTriggerType.PointerDown);
+				return;
+			}
+			pointer.position = Input.mousePosition;
+			if (Input.GetMouseButton(0))
+			{
+				if (!pointer.dragging)
+				{
+					Send(EventTriggerType.BeginDrag);
+					pointer.dragging = true;
+				}
+				Send(EventTriggerType.Drag);
+				return;
+			}
+			Send(EventTriggerType.PointerUp);
+			Send(pointer.dragging ? EventTriggerType.EndDrag : EventTriggerType.PointerClick);
+			pointer.dragging = false;
+			pressed = null;
+		}
+
+		static void Send(EventTriggerType id)
+		{
+			if (pressed != null)
+				pressed.Execute(id, pointer);
+		}
 	}
 
 	public class EventTrigger : MonoBehaviour

@@ -25,7 +25,9 @@ namespace UnityEngine
 
 	public class Camera : Behaviour
 	{
-		public float orthographicSize = 5f;
+		// Stands for the scenes' setting: a pixel-art scene's camera is pixel-perfect, one world unit a screen pixel
+		// (Unity's own default, 5, would make the screen 18 units wide while the ship's grid cells are 25 apart).
+		public float orthographicSize = Screen.height / 2f;
 
 		/// <summary>An orthographic camera at its transform's position: the screen's centre is the camera's position.</summary>
 		public Vector3 ScreenToWorldPoint(Vector3 position)

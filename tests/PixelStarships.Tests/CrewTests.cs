@@ -60,6 +60,44 @@ namespace PixelStarships.Tests
 			}
 		}
 
+		// Selected by a tap, a crew member is dragged by a second press (the camera: one world unit a pixel, the ship's
+		// centre at the screen's (568, 320)).
+		[Fact]
+		public void ACrewMemberDraggedIntoAnotherRoomMovesThere()
+		{
+			using (var run = new GameRun())
+			{
+				run.ToMainScene();
+				run.Do("press CharacterEntity#1", "release", "frames 30", "press CharacterEntity#1", "drag 555 307", "frames 10", "release", "frames 60");
+				CharacterEntity ada = Crew(run, "Ensign Ada");
+				Assert.Equal(8, ada.Character.RoomId);
+				Assert.Equal("Bedroom", ada.CurrentRoom.room.RoomName);
+				Assert.Contains("GameServer: /CharacterService/MoveCharacterToRoom?characterId=1&roomId=8", run.Log.ToString());
+			}
+		}
+
+		[Fact]
+		public void ACrewMemberDraggedOffTheShipIsFired()
+		{
+			// Crew of designs above 6 can be fired: Cmdr. Cy's design gets the number 7.
+			using (var run = new GameRun(data =>
+			{
+				string designs = Path.Combine(data, "CharacterService/ListAllCharacterDesigns2.xml");
+				string hero = System.Text.RegularExpressions.Regex.Match(System.IO.File.ReadAllText(designs), "<CharacterDesign CharacterDesignId=\"3\".*?</CharacterDesign>").Value;
+				Edit(data, "</CharacterDesigns>", hero.Replace("CharacterDesignId=\"3\"", "CharacterDesignId=\"7\"") + "</CharacterDesigns>", "CharacterService/ListAllCharacterDesigns2.xml");
+				Edit(data, "\"Cmdr. Cy\" CharacterDesignId=\"3\"", "\"Cmdr. Cy\" CharacterDesignId=\"7\"", CrewFiles);
+			}))
+			{
+				run.ToMainScene();
+				run.Do("press CharacterEntity#3", "release", "frames 30", "press CharacterEntity#3", "drag 568 560", "frames 10", "release", "frames 150");
+				Assert.Contains("Would you like to fire \"Cmdr. Cy\" and get 25 Starbux back?", run.Screen());
+				run.Do("call OptionPanelControoler.ButtonClicked true", "frames 30");
+				Assert.DoesNotContain(run.MainScene.playerShipEntity.characterEntities, c => c.Character.CharacterName == "Cmdr. Cy");
+				Assert.Contains("2/3", run.Screen());
+				Assert.Contains("GameServer: /CharacterService/DeleteCharacter?characterId=3", run.Log.ToString());
+			}
+		}
+
 		[Fact]
 		public void AnUpgradeTheServerRefusesShowsWhyAndCostsNothing()
 		{

@@ -41,6 +41,13 @@ namespace PixelStarships.Tests
 			return run.MainScene.playerShipEntity.roomEntities.Single(r => r.room.RoomName == name);
 		}
 
+		// Row 1's columns 6 and 7 free: the laboratory and the missile launcher left out of the ship.
+		static void FreeCells(string data)
+		{
+			foreach (string file in new[] { "ShipService/GetShipByUserId.xml", "RoomService/ListRoomsViaAccessToken.xml" })
+				System.IO.File.WriteAllText(Path.Combine(data, file), System.Text.RegularExpressions.Regex.Replace(System.IO.File.ReadAllText(Path.Combine(data, file)), "<Room RoomId=\"1[01]\" [^>]*/>", ""));
+		}
+
 		[Fact]
 		public void TheShipShowsItsBackgroundCrewInTheirRoomsModulesAndItems()
 		{
@@ -123,6 +130,62 @@ namespace PixelStarships.Tests
 				Assert.Equal(RoomStatus.Inventory, ship.ship.Rooms.Single(r => r.RoomId == 4).RoomStatus);
 				Assert.Equal("Shield", run.MainScene.uiManager.inventoryRoomList.GetComponentInChildren<RoomEntity>().inventoryRoomDesign.RoomName);
 				Assert.Null(ship.gridMap.grid[6, 0].room);
+			}
+		}
+
+		// The camera shows one world unit a pixel, the ship's centre at the screen's (568, 320): row 1's columns 6-7 centre at (618, 307).
+		[Fact]
+		public void AShopRoomDraggedOntoFreeCellsIsBuiltThere()
+		{
+			using (var run = Run(FreeCells))
+			{
+				run.ToMainScene();
+				ShipEntity ship = run.MainScene.playerShipEntity;
+				// A tap on the shop's shield: its button buys the room when the finger lifts.
+				run.Do("press 100 100", "frames 1");
+				run.MainScene.uiManager.BuyRoom(SingletonManager<RoomManager>.Instance.GetRoomDesignByID(4));
+				// The new room waits on the highlight in the middle; a press on it (wired to SelectionHighlightClicked) picks it up.
+				run.Do("release", "frames 5", "press 568 320", "frames 1", "call MainSceneUIManager.SelectionHighlightClicked",
+					"drag 618 307", "frames 10", "release", "frames 60");
+				RoomEntity built = ship.roomEntities.Single(r => r.room.RoomId == 20);
+				Assert.Equal((1, 6, "Shield"), (built.room.Row, built.room.Column, built.room.RoomName));
+				Assert.Same(built.gameObject, ship.gridMap.grid[7, 1].room);
+				Assert.Equal(100, ship.ship.TotalMinerals);
+			}
+		}
+
+		[Fact]
+		public void ASelectedRoomDraggedOntoFreeCellsMovesThere()
+		{
+			using (var run = Run(FreeCells))
+			{
+				run.ToMainScene();
+				ShipEntity ship = run.MainScene.playerShipEntity;
+				run.Do("press ShieldRoomEntity", "release", "frames 30", "press ShieldRoomEntity", "drag 618 307", "frames 10", "release", "frames 60");
+				RoomEntity shield = Room(run, "Shield");
+				Assert.Equal((1, 6), (shield.room.Row, shield.room.Column));
+				Assert.Same(shield.gameObject, ship.gridMap.grid[6, 1].room);
+				Assert.Null(ship.gridMap.grid[6, 0].room);
+				Assert.Contains("GameServer: /RoomService/MoveRoom?roomId=4&row=1&column=6", run.Log.ToString());
+			}
+		}
+
+		[Fact]
+		public void AModuleDraggedFromTheInventoryIntoARoomIsFittedThere()
+		{
+			using (var run = Run(data =>
+			{
+				Edit(data, "ResearchService/ListAllResearchDesigns2.xml", "</ResearchDesigns>", "<ResearchDesign ResearchDesignId=\"97\" ResearchName=\"Modules\" ResearchDescription=\"Modules.\" ResearchDesignType=\"ModuleCapacity\" Argument=\"1\" SpriteId=\"1503\" ResearchTime=\"60\" GasCost=\"100\" StarbuxCost=\"0\" RequiredLabLevel=\"1\" RequiredResearchDesignId=\"0\" /></ResearchDesigns>");
+				Edit(data, "ResearchService/ListAllResearches.xml", "<Researches />", "<Researches><Research ResearchId=\"97\" ResearchDesignId=\"97\" ShipId=\"1\" ResearchStartDate=\"2016-01-01T00:00:00\" ResearchState=\"Completed\" /></Researches>");
+			}))
+			{
+				run.ToMainScene();
+				// The trap item, dragged up out of the list; the point the game places it by (half its size below and left of
+				// the finger) lands in the laser.
+				run.Do("press EquipmentInventoryItem#3", "drag 568 330", "drag 618 382", "frames 10", "release", "frames 60");
+				RoomEntity laser = Room(run, "Laser");
+				Assert.Equal("Trap", Assert.IsType<TrapModuleEntity>(laser.modules.Single()).item.ItemDesign.ItemDesignName);
+				Assert.Contains("GameServer: /RoomService/UpdateItemsForRoom?roomId=3&itemIds=6", run.Log.ToString());
 			}
 		}
 

@@ -54,69 +54,9 @@ namespace PixelStarships
             roomPrefab = Resources.Load("RoomPrefab") as GameObject;
         }
 
-        static ServerMessage ReadErrorMessage(string xmlText)
-        {
-            return xmlText.Contains("errorMessage") ? new ServerMessage(xmlText.Split(new string[] { "errorMessage=\"" }, StringSplitOptions.None)[1].Split(new string[] { "\"" }, StringSplitOptions.None)[0].Trim()) : null;
-        }
-
-        static List<string> ReadElements(string xmlText, string name)
-        {
-            List<string> elements = new List<string>();
-            XmlTextReader reader = new XmlTextReader(new StringReader(xmlText));
-            while (!reader.EOF)
-            {
-                if (reader.NodeType == XmlNodeType.Element && reader.Name == name)
-                {
-                    elements.Add(reader.ReadOuterXml());
-                }
-                else
-                {
-                    reader.Read();
-                }
-            }
-            return elements;
-        }
-
         string ServiceUrl(string method)
         {
             return SingletonManager<Configuration>.Instance.ServerUrl + "/RoomService/" + method;
-        }
-
-        /// <summary>
-        /// Posts to the server (the fields go in the query and the form, the access token last) and answers the
-        /// server's error, or null; readAction gets the answer's text first when there is no error.
-        /// </summary>
-        IEnumerator Post(string url, Action<ServerMessage> endAction, Action<string> readAction, params object[] fields)
-        {
-            string accessToken = SingletonManager<UserManager>.Instance.userLogin.accessToken;
-            WWWForm form = new WWWForm();
-            string query = string.Empty;
-            for (int i = 0; i < fields.Length; i += 2)
-            {
-                form.AddField((string)fields[i], fields[i + 1].ToString());
-                query += (query == string.Empty ? "?" : "&") + fields[i] + "=" + WWW.EscapeURL(fields[i + 1].ToString());
-            }
-            form.AddField("accessToken", accessToken);
-            query += (query == string.Empty ? "?" : "&") + "accessToken=" + accessToken;
-
-            WWW w = new WWW(url + query, form);
-            yield return w;
-
-            if (!string.IsNullOrEmpty(w.error))
-            {
-                Debug.Log("Error .. " + w.error + "12345");
-                if (endAction != null)
-                    endAction(new ServerMessage(SingletonManager<LocalizationManager>.Instance.GetLocalizedText("Connection Failure.")));
-            }
-            else
-            {
-                string xmlText = w.text;
-                ServerMessage errorMessage = ReadErrorMessage(xmlText);
-                if (errorMessage == null && readAction != null)
-                    readAction(xmlText);
-                if (endAction != null)
-                    endAction(errorMessage);
-            }
         }
 
         /// <summary>Posts to the server without waiting on the answer (a failure is logged).</summary>
@@ -761,10 +701,12 @@ namespace PixelStarships
             if (del != null)
             {
                 newRoom.GetComponent<ButtonData>().buttonType = ButtonType.Room;
+                // The events RoomInputEvent takes: it deselects a selected room on any other (a press's PointerDown would
+                // deselect it before its drag began).
                 EventTriggerType[] triggerTypes = new EventTriggerType[]
                 {
                     EventTriggerType.PointerEnter, EventTriggerType.PointerExit, EventTriggerType.PointerClick, EventTriggerType.BeginDrag,
-                    EventTriggerType.Drag, EventTriggerType.EndDrag, EventTriggerType.PointerDown, EventTriggerType.PointerUp
+                    EventTriggerType.Drag, EventTriggerType.EndDrag
                 };
                 foreach (EventTriggerType triggerType in triggerTypes)
                 {

@@ -40,69 +40,9 @@ namespace PixelStarships
             gridBoxPrefab = Resources.Load("GridBoxPrefab") as GameObject;
         }
 
-        static ServerMessage ReadErrorMessage(string xmlText)
-        {
-            return xmlText.Contains("errorMessage") ? new ServerMessage(xmlText.Split(new string[] { "errorMessage=\"" }, StringSplitOptions.None)[1].Split(new string[] { "\"" }, StringSplitOptions.None)[0].Trim()) : null;
-        }
-
-        static List<string> ReadElements(string xmlText, string name)
-        {
-            List<string> elements = new List<string>();
-            XmlTextReader reader = new XmlTextReader(new StringReader(xmlText));
-            while (!reader.EOF)
-            {
-                if (reader.NodeType == XmlNodeType.Element && reader.Name == name)
-                {
-                    elements.Add(reader.ReadOuterXml());
-                }
-                else
-                {
-                    reader.Read();
-                }
-            }
-            return elements;
-        }
-
         string ServiceUrl(string method)
         {
             return SingletonManager<Configuration>.Instance.ServerUrl + "/ShipService/" + method;
-        }
-
-        /// <summary>
-        /// Posts to the server (the fields go in the query and the form, the access token last) and answers the
-        /// server's error, or null; readAction gets the answer's text first when there is no error.
-        /// </summary>
-        IEnumerator Post(string url, Action<ServerMessage> endAction, Action<string> readAction, params object[] fields)
-        {
-            string accessToken = SingletonManager<UserManager>.Instance.userLogin.accessToken;
-            WWWForm form = new WWWForm();
-            string query = string.Empty;
-            for (int i = 0; i < fields.Length; i += 2)
-            {
-                form.AddField((string)fields[i], fields[i + 1].ToString());
-                query += (query == string.Empty ? "?" : "&") + fields[i] + "=" + WWW.EscapeURL(fields[i + 1].ToString());
-            }
-            form.AddField("accessToken", accessToken);
-            query += (query == string.Empty ? "?" : "&") + "accessToken=" + accessToken;
-
-            WWW w = new WWW(url + query, form);
-            yield return w;
-
-            if (!string.IsNullOrEmpty(w.error))
-            {
-                Debug.Log("Error .. " + w.error + "12345");
-                if (endAction != null)
-                    endAction(new ServerMessage(SingletonManager<LocalizationManager>.Instance.GetLocalizedText("Connection Failure.")));
-            }
-            else
-            {
-                string xmlText = w.text;
-                ServerMessage errorMessage = ReadErrorMessage(xmlText);
-                if (errorMessage == null && readAction != null)
-                    readAction(xmlText);
-                if (endAction != null)
-                    endAction(errorMessage);
-            }
         }
 
         #region Ship Designs

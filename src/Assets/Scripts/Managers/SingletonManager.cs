@@ -1,5 +1,8 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml;
 using UnityEngine;
@@ -9,7 +12,7 @@ namespace PixelStarships
 	/// <summary>
 	/// A manager that lives for the whole game: as a Singleton, Instance finds the live one or makes a GameObject
 	/// that holds it, and it outlives scene loads. It keeps the server's XML answers in a cache on the device
-	/// (SaveXml/LoadXML) and reads them (ReadXML).
+	/// (SaveXml/LoadXML) and reads them (ReadXML), and posts the game's requests to the server (Post).
 	/// </summary>
 	public class SingletonManager<T> : Singleton<T> where T : MonoBehaviour
 	{
@@ -84,13 +87,71 @@ namespace PixelStarships
 		/// <summary>The first element named nodeName, as XML text, or null.</summary>
 		static string FindNode(string xml, string nodeName)
 		{
-			XmlTextReader reader = new XmlTextReader(new StringReader(xml));
-			while (reader.Read())
+			return ReadElements(xml, nodeName).FirstOrDefault();
+		}
+
+		/// <summary>The server's error in an answer, or null.</summary>
+		protected static ServerMessage ReadErrorMessage(string xmlText)
+		{
+			string error = string.IsNullOrEmpty(xmlText) ? null : ServerError(xmlText);
+			return error == null ? null : new ServerMessage(error);
+		}
+
+		/// <summary>Every element of that name in an answer, as XML text.</summary>
+		protected static List<string> ReadElements(string xmlText, string name)
+		{
+			List<string> elements = new List<string>();
+			XmlTextReader reader = new XmlTextReader(new StringReader(xmlText));
+			while (!reader.EOF)
 			{
-				if (reader.NodeType == XmlNodeType.Element && reader.Name == nodeName)
-					return reader.ReadOuterXml();
+				if (reader.NodeType == XmlNodeType.Element && reader.Name == name)
+					elements.Add(reader.ReadOuterXml());
+				else
+					reader.Read();
 			}
-			return null;
+			return elements;
+		}
+
+		/// <summary>Posts to the server with the player's access token.</summary>
+		protected IEnumerator Post(string url, Action<ServerMessage> endAction, Action<string> readAction, params object[] fields)
+		{
+			return Post(url, SingletonManager<UserManager>.Instance.userLogin.accessToken, endAction, readAction, fields);
+		}
+
+		/// <summary>
+		/// Posts to the server (the fields go in the query and the form, the access token last) and answers the
+		/// server's error, or null; readAction gets the answer's text first when there is no error.
+		/// </summary>
+		protected IEnumerator Post(string url, string accessToken, Action<ServerMessage> endAction, Action<string> readAction, params object[] fields)
+		{
+			WWWForm form = new WWWForm();
+			string query = string.Empty;
+			for (int i = 0; i < fields.Length; i += 2)
+			{
+				form.AddField((string)fields[i], fields[i + 1].ToString());
+				query += (query == string.Empty ? "?" : "&") + fields[i] + "=" + WWW.EscapeURL(fields[i + 1].ToString());
+			}
+			form.AddField("accessToken", accessToken);
+			query += (query == string.Empty ? "?" : "&") + "accessToken=" + accessToken;
+
+			WWW w = new WWW(url + query, form);
+			yield return w;
+
+			if (!string.IsNullOrEmpty(w.error))
+			{
+				Debug.Log("Error .. " + w.error + "12345");
+				if (endAction != null)
+					endAction(new ServerMessage(SingletonManager<LocalizationManager>.Instance.GetLocalizedText("Connection Failure.")));
+			}
+			else
+			{
+				string xmlText = w.text;
+				ServerMessage errorMessage = ReadErrorMessage(xmlText);
+				if (errorMessage == null && readAction != null)
+					readAction(xmlText);
+				if (endAction != null)
+					endAction(errorMessage);
+			}
 		}
 
 		public virtual void OnDestroy()

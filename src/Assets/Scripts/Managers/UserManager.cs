@@ -50,68 +50,9 @@ namespace PixelStarships
             }
         }
 
-        static ServerMessage ReadErrorMessage(string xmlText)
-        {
-            return xmlText.Contains("errorMessage") ? new ServerMessage(xmlText.Split(new string[] { "errorMessage=\"" }, StringSplitOptions.None)[1].Split(new string[] { "\"" }, StringSplitOptions.None)[0].Trim()) : null;
-        }
-
-        static List<string> ReadElements(string xmlText, string name)
-        {
-            List<string> elements = new List<string>();
-            XmlTextReader reader = new XmlTextReader(new StringReader(xmlText));
-            while (!reader.EOF)
-            {
-                if (reader.NodeType == XmlNodeType.Element && reader.Name == name)
-                {
-                    elements.Add(reader.ReadOuterXml());
-                }
-                else
-                {
-                    reader.Read();
-                }
-            }
-            return elements;
-        }
-
         string ServiceUrl(string method)
         {
             return SingletonManager<Configuration>.Instance.ServerUrl + "/UserService/" + method;
-        }
-
-        /// <summary>
-        /// Posts to the server (the fields go in the query and the form, the access token last) and answers the
-        /// server's error, or null; readAction gets the answer's text first when there is no error.
-        /// </summary>
-        IEnumerator Post(string url, string accessToken, Action<ServerMessage> endAction, Action<string> readAction, params object[] fields)
-        {
-            WWWForm form = new WWWForm();
-            string query = string.Empty;
-            for (int i = 0; i < fields.Length; i += 2)
-            {
-                form.AddField((string)fields[i], fields[i + 1].ToString());
-                query += (query == string.Empty ? "?" : "&") + fields[i] + "=" + WWW.EscapeURL(fields[i + 1].ToString());
-            }
-            form.AddField("accessToken", accessToken);
-            query += (query == string.Empty ? "?" : "&") + "accessToken=" + accessToken;
-
-            WWW w = new WWW(url + query, form);
-            yield return w;
-
-            if (!string.IsNullOrEmpty(w.error))
-            {
-                Debug.Log("Error .. " + w.error + "12345");
-                if (endAction != null)
-                    endAction(new ServerMessage(SingletonManager<LocalizationManager>.Instance.GetLocalizedText("Connection Failure.")));
-            }
-            else
-            {
-                string xmlText = w.text;
-                ServerMessage errorMessage = ReadErrorMessage(xmlText);
-                if (errorMessage == null && readAction != null)
-                    readAction(xmlText);
-                if (endAction != null)
-                    endAction(errorMessage);
-            }
         }
 
         static Action<ServerMessage> ToEndAction(SimpleManager.DownloadDelegate del, string url)
@@ -230,13 +171,13 @@ namespace PixelStarships
         public void UpdateUserLanguageKey(string languageKey)
         {
             user.LanguageKey = languageKey;
-            StartCoroutine(Post(ServiceUrl("UpdateUserLanguage"), userLogin.accessToken, LogError("UpdateUserLanguage"), null, "languageKey", languageKey));
+            StartCoroutine(Post(ServiceUrl("UpdateUserLanguage"), LogError("UpdateUserLanguage"), null, "languageKey", languageKey));
         }
 
         public void updateTutorialStep(TutorialStep step)
         {
             user.TutorialStatus = (int)step;
-            StartCoroutine(Post(ServiceUrl("UpdateTutorialStatus"), userLogin.accessToken, LogError("UpdateTutorialStatus"), null, "tutorialStatus", (int)step));
+            StartCoroutine(Post(ServiceUrl("UpdateTutorialStatus"), LogError("UpdateTutorialStatus"), null, "tutorialStatus", (int)step));
         }
 
         #endregion
@@ -355,7 +296,7 @@ namespace PixelStarships
 
         public void ReportUser(int userId)
         {
-            StartCoroutine(Post(ServiceUrl("ReportUser"), userLogin.accessToken, LogError("ReportUser"), null, "reportedUserId", userId));
+            StartCoroutine(Post(ServiceUrl("ReportUser"), LogError("ReportUser"), null, "reportedUserId", userId));
         }
 
         #endregion
@@ -365,7 +306,7 @@ namespace PixelStarships
         public void GetFriends(SimpleManager.DownloadDelegate del = null)
         {
             string url = ServiceUrl("ListFriends");
-            StartCoroutine(Post(url, userLogin.accessToken, ToEndAction(del, url), (xmlText) =>
+            StartCoroutine(Post(url, ToEndAction(del, url), (xmlText) =>
             {
                 userFriends.Clear();
                 foreach (string xml in ReadElements(xmlText, "Friend"))
@@ -383,7 +324,7 @@ namespace PixelStarships
         /// <summary>Sends a friend request; the friend the server answers joins the list.</summary>
         public void AddFriend(int friendUserId)
         {
-            StartCoroutine(Post(ServiceUrl("AddFriend"), userLogin.accessToken, LogError("AddFriend"), (xmlText) =>
+            StartCoroutine(Post(ServiceUrl("AddFriend"), LogError("AddFriend"), (xmlText) =>
             {
                 foreach (string xml in ReadElements(xmlText, "Friend"))
                 {
@@ -398,12 +339,12 @@ namespace PixelStarships
 
         public void AcceptFriend(int friendUserId)
         {
-            StartCoroutine(Post(ServiceUrl("AcceptFriend"), userLogin.accessToken, LogError("AcceptFriend"), null, "friendUserId", friendUserId));
+            StartCoroutine(Post(ServiceUrl("AcceptFriend"), LogError("AcceptFriend"), null, "friendUserId", friendUserId));
         }
 
         public void RemoveFriend(int friendUserId)
         {
-            StartCoroutine(Post(ServiceUrl("RemoveFriend"), userLogin.accessToken, LogError("RemoveFriend"), (xmlText) =>
+            StartCoroutine(Post(ServiceUrl("RemoveFriend"), LogError("RemoveFriend"), (xmlText) =>
             {
                 if (MessageManager.removeFriendDelegate != null)
                     MessageManager.removeFriendDelegate(friendUserId);
@@ -417,18 +358,18 @@ namespace PixelStarships
 
         public void CollectDailyReward(DailyRewardStatus status, int argument, Action<ServerMessage> endAction)
         {
-            StartCoroutine(Post(ServiceUrl("CollectDailyReward"), userLogin.accessToken, endAction, null, "dailyRewardStatus", status, "argument", argument));
+            StartCoroutine(Post(ServiceUrl("CollectDailyReward"), endAction, null, "dailyRewardStatus", status, "argument", argument));
         }
 
         public void BuyItemWithStarbux(int itemDesignId, int quantity, Action<ServerMessage> endAction, Action finalAction = null)
         {
-            StartCoroutine(Post(ServiceUrl("BuyItemWithStarbux"), userLogin.accessToken, (error) => EndPurchase(error, endAction, finalAction), ReadPurchase,
+            StartCoroutine(Post(ServiceUrl("BuyItemWithStarbux"), (error) => EndPurchase(error, endAction, finalAction), ReadPurchase,
                 "itemDesignId", itemDesignId, "quantity", quantity));
         }
 
         public void BuyItemsWithStarbux(int itemDesignId1, int quantity1, int itemDesignId2, int quantity2, Action<ServerMessage> endAction, Action finalAction = null)
         {
-            StartCoroutine(Post(ServiceUrl("BuyItemsWithStarbux"), userLogin.accessToken, (error) => EndPurchase(error, endAction, finalAction), ReadPurchase,
+            StartCoroutine(Post(ServiceUrl("BuyItemsWithStarbux"), (error) => EndPurchase(error, endAction, finalAction), ReadPurchase,
                 "itemDesignId1", itemDesignId1, "quantity1", quantity1, "itemDesignId2", itemDesignId2, "quantity2", quantity2));
         }
 

@@ -206,7 +206,7 @@ namespace PixelStarships
 
         public void CrewInputEvent(GameObject crew, EventTriggerType type, PointerEventData data)
         {
-            if (type == EventTriggerType.PointerEnter || type == EventTriggerType.PointerExit || type == EventTriggerType.Select || type == EventTriggerType.Deselect)
+            if (type == EventTriggerType.PointerEnter || type == EventTriggerType.PointerExit || type == EventTriggerType.Select || type == EventTriggerType.Deselect || type == EventTriggerType.PointerDown || type == EventTriggerType.PointerUp)
             {
             }
             else if (MainSceneController.subMenuOpened)
