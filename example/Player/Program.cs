@@ -288,6 +288,7 @@ namespace Player
 			Engine.DescribeField(GameType("FriendsChatTab"), "chatFriendListPrefab", part: true);
 			// The main scene's tutorial canvas: an inactive root that carries its singleton, kept across scene loads once shown.
 			Engine.DescribeField(GameType("MainSceneController"), "tutorialCanvas", "TutorialCanvas", root: true, active: false, carries: GameType("TutorialCanvasSingleton"));
+			Engine.DescribeField(GameType("MainSceneController"), "tutorialManager", "TutorialManager", root: true, active: false, carries: GameType("TutorialManager"));
 			// The main scene's ship canvas is the zoomed canvas the game finds by its tag (dragged objects start on it).
 			Engine.DescribeField(GameType("MainSceneController"), "mainCanvas", tag: "ZoomCanvas");
 			Engine.RegisterAsset("BackgroundScroller", typeof(Material));

@@ -178,6 +178,12 @@ public class iTween : MonoBehaviour
 
 	void Update()
 	{
+		if (args == null)
+		{
+			// A copy made by Instantiate of an object while it was tweened: the tween stays with the original.
+			Destroy(this);
+			return;
+		}
 		if (stopped)
 			return;
 		if (!isRunning)

@@ -42,6 +42,11 @@ namespace PixelStarships.Tests
 				Assert.Equal(101, battles.currentBattle.BattleId);
 				Assert.Equal(11, battles.currentBattle.MissionEventId);
 				Assert.Equal("Answer the call", battles.missionEvent.MissionEventName);
+
+				run.Do("frames 100", "call BattleSceneUIManager.AttackEnemyShip");
+				Assert.True(run.FramesUntil(() => battles.currentBattle.OutcomeType == OutcomeType.AttackerWon, 2000), run.Screen());
+				run.Do("frames 100");
+				Assert.Contains("+50", run.Screen());
 			}
 		}
 
