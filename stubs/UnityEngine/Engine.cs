@@ -31,7 +31,6 @@ namespace UnityEngine
 			internal MonoBehaviour target;
 			internal string method;
 			internal float time;
-			internal float repeat;
 		}
 
 		public const float DeltaTime = 1f / 30f;
@@ -364,13 +363,12 @@ namespace UnityEngine
 				Debug.LogError("SendMessage " + name + " has no receiver!");
 		}
 
-		internal static void ScheduleInvoke(MonoBehaviour mb, string name, float delay, float repeat)
+		internal static void ScheduleInvoke(MonoBehaviour mb, string name, float delay)
 		{
-			invokes.Add(new PendingInvoke { target = mb, method = name, time = time + delay, repeat = repeat });
+			invokes.Add(new PendingInvoke { target = mb, method = name, time = time + delay });
 		}
 
 		internal static void CancelInvoke(MonoBehaviour mb, string name) { invokes.RemoveAll(i => i.target == (object)mb && (name == null || i.method == name)); }
-		internal static bool IsInvoking(MonoBehaviour mb, string name) { return invokes.Any(i => i.target == (object)mb && i.method == name); }
 
 		static void ProcessInvokes()
 		{
@@ -378,10 +376,7 @@ namespace UnityEngine
 			{
 				if (invoke.time > time + DeltaTime / 2f || !invokes.Contains(invoke))
 					continue;
-				if (invoke.repeat > 0f)
-					invoke.time += invoke.repeat;
-				else
-					invokes.Remove(invoke);
+				invokes.Remove(invoke);
 				if (!invoke.target.destroyed)
 					Invoke(invoke.target, invoke.method, null, true);
 			}

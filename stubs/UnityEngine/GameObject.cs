@@ -150,7 +150,6 @@ namespace UnityEngine
 			return Engine.SceneObjects().Where(go => go.activeInHierarchy && go.tag == tag).ToArray();
 		}
 
-		public static GameObject FindWithTag(string tag) { return FindGameObjectsWithTag(tag).FirstOrDefault(); }
 	}
 
 	public enum SendMessageOptions
