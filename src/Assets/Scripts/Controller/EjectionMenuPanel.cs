@@ -56,12 +56,6 @@ namespace PixelStarships
             confirmButton.interactable = ejectQuantity > 0;
         }
 
-        public void UpdateEjectQuantity()
-        {
-            ejectQuantity = (int)quantitySlider.value;
-            UpdateEjectionMenu();
-        }
-
         public void ConfirmEjection()
         {
             uiManager.ShowWaitPanel(SingletonManager<LocalizationManager>.Instance.GetLocalizedText("Please wait..."));

@@ -1,11 +1,10 @@
 using UnityEngine;
 using UnityEngine.UI;
-using System;
 
 namespace PixelStarships
 {
     /// <summary>
-    /// Menu that donates a chosen quantity of an inventory item to the player's alliance.
+    /// Menu that shows an inventory item chosen for donation to the player's alliance, with its quantity.
     /// </summary>
     public class DonationMenuPanel : MenuPanel
     {
@@ -58,40 +57,6 @@ namespace PixelStarships
             quantityText.text = SingletonManager<LocalizationManager>.Instance.GetLocalizedText("Quantity") + ":" + donationQuantity + "/" + item.QuantityAvailable;
 
             confirmButton.interactable = donationQuantity > 0;
-        }
-
-        public void UpdateDonationQuantity()
-        {
-            donationQuantity = (int)quantitySlider.value;
-            UpdateDonationMenu();
-        }
-
-        public void ConfirmDonation()
-        {
-            uiManager.ShowWaitPanel(SingletonManager<LocalizationManager>.Instance.GetLocalizedText("Please wait..."));
-            Action<ServerMessage> callback = (error) => DonationComplete(error);
-            SingletonManager<AllianceManager>.Instance.DonateItemsToAlliance(selectedEquipmentItem.item.ItemId, donationQuantity, callback);
-        }
-
-        public void DonationComplete(ServerMessage error)
-        {
-            uiManager.CloseWaitPanel();
-
-            if (error == null)
-            {
-                selectedEquipmentItem.item.Quantity -= donationQuantity;
-                uiManager.RefreshEquipmentInInventory(selectedEquipmentItem);
-
-                Action OKCallback = () =>
-                {
-                    uiManager.ShowPopupPanel(SingletonManager<LocalizationManager>.Instance.GetLocalizedText("Alliance"), SingletonManager<LocalizationManager>.Instance.GetLocalizedText("Items donated to your alliance!"), false, null, null);
-                };
-                CloseMenu(OKCallback, true);
-            }
-            else
-            {
-                uiManager.ShowPopupPanel(SingletonManager<LocalizationManager>.Instance.GetLocalizedText("Oops"), error.Message, true, null, null);
-            }
         }
     }
 }
