@@ -1,9 +1,6 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.IO;
-using System.Xml;
-using UnityEngine;
+using System.Linq;
 
 namespace PixelStarships
 {
@@ -15,23 +12,7 @@ namespace PixelStarships
 
 		public void DownloadFiles(SimpleManager.DownloadDelegate del, Action failAction = null)
 		{
-			StartCoroutine(DownloadFiles(SingletonManager<Configuration>.Instance.ServerUrl + "/FileService/ListFiles", del, failAction));
-		}
-
-		IEnumerator DownloadFiles(string url, SimpleManager.DownloadDelegate del, Action failAction)
-		{
-			WWW w = new WWW(url);
-			yield return w;
-			if (!string.IsNullOrEmpty(w.error))
-			{
-				Debug.Log("Error .. " + w.error);
-				del(w.url, w.error, false, failAction);
-			}
-			else
-			{
-				SaveXml("Files.txt", w.text);
-				ReadXML(url, del, w.text, "Files", ParseFiles, failAction);
-			}
+			StartCoroutine(DownloadXml(SingletonManager<Configuration>.Instance.ServerUrl + "/FileService/ListFiles", "Files.txt", "Files", null, ParseFiles, del, failAction));
 		}
 
 		public void LoadFiles(SimpleManager.DownloadDelegate del)
@@ -41,22 +22,9 @@ namespace PixelStarships
 
 		void ParseFiles(string xml)
 		{
-			List<File> files = new List<File>();
-			XmlTextReader reader = new XmlTextReader(new StringReader(xml));
-			while (!reader.EOF)
-			{
-				if (reader.NodeType == XmlNodeType.Element && reader.Name == "File")
-					files.Add(PSObject.Deserialize<File>(reader.ReadOuterXml()));
-				else
-					reader.Read();
-			}
-			fileList = files;
+			fileList = ReadElements(xml, "File").Select(PSObject.Deserialize<File>).ToList();
 			fileXML = xml;
-
-			SharedManager.Instance.SendTaskToMainThread(() =>
-			{
-				PlayerPrefs.SetFloat("FileVersion", SingletonManager<SystemManager>.Instance.settings.FileVersion);
-			});
+			SaveVersion("FileVersion", () => SingletonManager<SystemManager>.Instance.settings.FileVersion);
 		}
 	}
 }

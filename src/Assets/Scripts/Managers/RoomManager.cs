@@ -1,9 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Xml;
 
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -69,35 +67,6 @@ namespace PixelStarships
             }, null, fields));
         }
 
-        /// <summary>Downloads a design table, keeps it in its cache file and reads it (ReadXML) with parseAction.</summary>
-        IEnumerator DownloadDesigns(string url, string fileName, string nodeName, Action clearAction, Action<string> parseAction, SimpleManager.DownloadDelegate del, Action failAction)
-        {
-            WWW w = new WWW(url);
-            yield return w;
-
-            if (!string.IsNullOrEmpty(w.error))
-            {
-                Debug.Log("Error .. " + w.error + "12345");
-                if (del != null)
-                    del(w.url, w.error, false, failAction);
-            }
-            else
-            {
-                SaveXml(fileName, w.text);
-                clearAction();
-                ReadXML(url, del, w.text, nodeName, (xml) => parseAction(xml), failAction);
-            }
-        }
-
-        /// <summary>Keeps the version of a table just read, as the settings give it (on the main thread).</summary>
-        static void SaveVersion(string key, Func<float> version)
-        {
-            Singleton<SharedManager>.Instance.SendTaskToMainThread(() =>
-            {
-                PlayerPrefs.SetFloat(key, version());
-            });
-        }
-
         #region Room Designs
 
         string RoomDesignsUrl
@@ -107,7 +76,7 @@ namespace PixelStarships
 
         public void DownloadRoomDesigns(SimpleManager.DownloadDelegate del, Action failAction = null)
         {
-            StartCoroutine(DownloadDesigns(RoomDesignsUrl, "RoomDesigns.txt", "RoomDesigns", roomDesignStack.Clear, ParseRoomDesigns, del, failAction));
+            StartCoroutine(DownloadXml(RoomDesignsUrl, "RoomDesigns.txt", "RoomDesigns", roomDesignStack.Clear, ParseRoomDesigns, del, failAction));
         }
 
         void ParseRoomDesigns(string xml)
@@ -127,7 +96,7 @@ namespace PixelStarships
 
         public void DownloadRoomDesignSprites(SimpleManager.DownloadDelegate del, Action failAction = null)
         {
-            StartCoroutine(DownloadDesigns(ServiceUrl("ListRoomDesignSprites"), "RoomDesignSprites.txt", "RoomDesignSprites", roomDesignSpriteList.Clear, ParseRoomDesignSprites, del, failAction));
+            StartCoroutine(DownloadXml(ServiceUrl("ListRoomDesignSprites"), "RoomDesignSprites.txt", "RoomDesignSprites", roomDesignSpriteList.Clear, ParseRoomDesignSprites, del, failAction));
         }
 
         void ParseRoomDesignSprites(string xml)
@@ -147,7 +116,7 @@ namespace PixelStarships
 
         public void DownloadRoomDesignPurchases(SimpleManager.DownloadDelegate del, Action failAction = null)
         {
-            StartCoroutine(DownloadDesigns(ServiceUrl("ListRoomDesignPurchases"), "RoomDesignPurchases.txt", "RoomDesignPurchases", roomDesignPurchaseList.Clear, ParseRoomDesignPurchases, del, failAction));
+            StartCoroutine(DownloadXml(ServiceUrl("ListRoomDesignPurchases"), "RoomDesignPurchases.txt", "RoomDesignPurchases", roomDesignPurchaseList.Clear, ParseRoomDesignPurchases, del, failAction));
         }
 
         void ParseRoomDesignPurchases(string xml)
@@ -246,7 +215,7 @@ namespace PixelStarships
 
         public void DownloadMissileDesigns(SimpleManager.DownloadDelegate del, Action failAction = null)
         {
-            StartCoroutine(DownloadDesigns(ServiceUrl("ListMissileDesigns"), "MissileDesigns.txt", "MissileDesigns", missileDesignStack.Clear, ParseMissileDesigns, del, failAction));
+            StartCoroutine(DownloadXml(ServiceUrl("ListMissileDesigns"), "MissileDesigns.txt", "MissileDesigns", missileDesignStack.Clear, ParseMissileDesigns, del, failAction));
         }
 
         void ParseMissileDesigns(string xml)
@@ -276,7 +245,7 @@ namespace PixelStarships
 
         public void DownloadCraftDesigns(SimpleManager.DownloadDelegate del, Action failAction = null)
         {
-            StartCoroutine(DownloadDesigns(ServiceUrl("ListCraftDesigns"), "CraftDesigns.txt", "CraftDesigns", craftDesignList.Clear, ParseCraftDesigns, del, failAction));
+            StartCoroutine(DownloadXml(ServiceUrl("ListCraftDesigns"), "CraftDesigns.txt", "CraftDesigns", craftDesignList.Clear, ParseCraftDesigns, del, failAction));
         }
 
         void ParseCraftDesigns(string xml)

@@ -1,8 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.IO;
-using System.Xml;
 
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -49,26 +47,7 @@ namespace PixelStarships
 
         public void DownloadShipDesigns(SimpleManager.DownloadDelegate del, Action failAction = null)
         {
-            StartCoroutine(DownloadShipDesigns(ServiceUrl("ListAllShipDesigns2") + "?languageKey=" + SingletonManager<LocalizationManager>.Instance.CurrentServerLanguage, del, failAction));
-        }
-
-        IEnumerator DownloadShipDesigns(string url, SimpleManager.DownloadDelegate del, Action failAction = null)
-        {
-            WWW w = new WWW(url);
-            yield return w;
-
-            if (!string.IsNullOrEmpty(w.error))
-            {
-                Debug.Log("Error .. " + w.error + "12345");
-                if (del != null)
-                    del(w.url, w.error, false, failAction);
-            }
-            else
-            {
-                SaveXml("ShipDesigns.txt", w.text);
-                shipDesignList.Clear();
-                ReadXML(url, del, w.text, "ShipDesigns", ParseShipDesigns, failAction);
-            }
+            StartCoroutine(DownloadXml(ServiceUrl("ListAllShipDesigns2") + "?languageKey=" + SingletonManager<LocalizationManager>.Instance.CurrentServerLanguage, "ShipDesigns.txt", "ShipDesigns", shipDesignList.Clear, ParseShipDesigns, del, failAction));
         }
 
         void ParseShipDesigns(string xml)
@@ -77,11 +56,7 @@ namespace PixelStarships
             {
                 shipDesignList.Add(PSObject.Deserialize<ShipDesign>(designXml));
             }
-
-            Singleton<SharedManager>.Instance.SendTaskToMainThread(() =>
-            {
-                PlayerPrefs.SetFloat("ShipDesignVersion", SingletonManager<SystemManager>.Instance.settings.ShipDesignVersion);
-            });
+            SaveVersion("ShipDesignVersion", () => SingletonManager<SystemManager>.Instance.settings.ShipDesignVersion);
         }
 
         public void LoadShipDesigns(SimpleManager.DownloadDelegate del)

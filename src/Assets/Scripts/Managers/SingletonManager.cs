@@ -84,6 +84,37 @@ namespace PixelStarships
 			return System.Net.WebUtility.HtmlDecode(match.Groups[1].Success ? match.Groups[1].Value : match.Groups[2].Value).Trim();
 		}
 
+		/// <summary>Downloads a table, keeps it in its cache file and reads it (ReadXML) with parseAction; clearAction
+		/// empties the manager's list first.</summary>
+		protected IEnumerator DownloadXml(string url, string fileName, string nodeName, Action clearAction, Action<string> parseAction, SimpleManager.DownloadDelegate del, Action failAction)
+		{
+			WWW w = new WWW(url);
+			yield return w;
+
+			if (!string.IsNullOrEmpty(w.error))
+			{
+				Debug.Log("Error .. " + w.error + "12345");
+				if (del != null)
+					del(w.url, w.error, false, failAction);
+			}
+			else
+			{
+				SaveXml(fileName, w.text);
+				if (clearAction != null)
+					clearAction();
+				ReadXML(url, del, w.text, nodeName, parseAction, failAction);
+			}
+		}
+
+		/// <summary>Keeps the version of a table just read, as the settings give it (on the main thread).</summary>
+		protected static void SaveVersion(string key, Func<float> version)
+		{
+			Singleton<SharedManager>.Instance.SendTaskToMainThread(() =>
+			{
+				PlayerPrefs.SetFloat(key, version());
+			});
+		}
+
 		/// <summary>The first element named nodeName, as XML text, or null.</summary>
 		static string FindNode(string xml, string nodeName)
 		{

@@ -1,8 +1,5 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.IO;
-using System.Xml;
 using UnityEngine;
 
 namespace PixelStarships
@@ -20,23 +17,7 @@ namespace PixelStarships
 
         public void DownloadSprites(SimpleManager.DownloadDelegate del, Action failAction = null)
         {
-            StartCoroutine(DownloadSprites(SingletonManager<Configuration>.Instance.ServerUrl + "/FileService/ListSprites", del, failAction));
-        }
-
-        IEnumerator DownloadSprites(string url, SimpleManager.DownloadDelegate del, Action failAction)
-        {
-            WWW w = new WWW(url);
-            yield return w;
-            if (!string.IsNullOrEmpty(w.error))
-            {
-                Debug.Log("Error .. " + w.error);
-                del(w.url, w.error, false, failAction);
-            }
-            else
-            {
-                SaveXml("Sprites.txt", w.text);
-                ReadXML(url, del, w.text, "Sprites", ParseSprites, failAction);
-            }
+            StartCoroutine(DownloadXml(SingletonManager<Configuration>.Instance.ServerUrl + "/FileService/ListSprites", "Sprites.txt", "Sprites", null, ParseSprites, del, failAction));
         }
 
         public void LoadSprites(SimpleManager.DownloadDelegate del)
@@ -48,20 +29,12 @@ namespace PixelStarships
         {
             var byId = new Dictionary<int, Sprite>();
             var byKey = new Dictionary<string, Sprite>();
-            XmlTextReader reader = new XmlTextReader(new StringReader(xml));
-            while (!reader.EOF)
+            foreach (string spriteXml in ReadElements(xml, "Sprite"))
             {
-                if (reader.NodeType == XmlNodeType.Element && reader.Name == "Sprite")
-                {
-                    Sprite sprite = PSObject.Deserialize<Sprite>(reader.ReadOuterXml());
-                    byId[sprite.SpriteId] = sprite;
-                    if (!string.IsNullOrEmpty(sprite.SpriteKey))
-                        byKey[sprite.SpriteKey] = sprite;
-                }
-                else
-                {
-                    reader.Read();
-                }
+                Sprite sprite = PSObject.Deserialize<Sprite>(spriteXml);
+                byId[sprite.SpriteId] = sprite;
+                if (!string.IsNullOrEmpty(sprite.SpriteKey))
+                    byKey[sprite.SpriteKey] = sprite;
             }
             lock (blankSprites)
             {
@@ -69,10 +42,7 @@ namespace PixelStarships
                 spritesByKey = byKey;
             }
 
-            SharedManager.Instance.SendTaskToMainThread(() =>
-            {
-                PlayerPrefs.SetFloat("SpriteVersion", SingletonManager<SystemManager>.Instance.settings.SpriteVersion);
-            });
+            SaveVersion("SpriteVersion", () => SingletonManager<SystemManager>.Instance.settings.SpriteVersion);
         }
 
         public Sprite GetSpriteById(int spriteId)
