@@ -10,7 +10,8 @@ namespace PixelStarships
     /// <summary>
     /// The story scene of a mission: creates the mission on the server, offers the story's choices
     /// (the child events of the current event) as StorySelection buttons, sends the chosen one,
-    /// and when the story reaches an event without choices starts the mission's battle.
+    /// and when the story reaches an event without choices starts the mission's battle (an adventure where
+    /// the battle has no defending ship).
     /// </summary>
     public class StorySceneController : TempSingleton<StorySceneController>
     {
@@ -117,6 +118,14 @@ namespace PixelStarships
 
         public void StartMissionBattle()
         {
+            if (missionBattle.DefendingShipId == 0)
+            {
+                // No ship to fight: the event is an adventure, fought by the crew on the ground.
+                AdventureSceneController.missionBattle = missionBattle;
+                AdventureSceneController.missionEvent = currentEvent;
+                GoToScene("AdventureScene");
+                return;
+            }
             SingletonManager<BattleManager>.Instance.currentBattle = missionBattle;
             SingletonManager<BattleManager>.Instance.missionEvent = currentEvent;
             GoToScene("BattleScene");
