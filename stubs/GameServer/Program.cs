@@ -1,12 +1,20 @@
 // Stand-in for the game's server (not the server): it listens on 127.0.0.1 only and answers each service path the
-// game calls, /{Service}/{Method}, with the file data/{Service}/{Method}.xml, whatever the query; where it has no
-// file it answers an `errorMessage`, as the game's server does on a failure. Any other path is a file download
-// (sprites, sounds): it gets a blank placeholder. Each service request is written to standard error.
-// usage: GameServer <port> [data folder]
+// game calls, /{Service}/{Method}, from its data folder, computing nothing: the file {Service}/{Method}.{value}.xml
+// where the request sends that value (in its query or form), else {Service}/{Method}.xml; in the answer, each `{name}`
+// becomes the request's value of `name`. Where it has no file it answers an `errorMessage`, as the game's server does
+// on a failure. Folders given after the port overlay the sample data (data/): their files answer first. An empty
+// part of a path is left out (and logged). /Pusher/{channel} answers the realtime channel's messages (the Pusher
+// stand-in asks for them): Pusher/{channel}.xml, or none. Any other path is a file download (sprites, sounds): it
+// gets a blank placeholder. Each service request is written to standard error.
+// usage: GameServer <port> [overlay folder]...
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Security;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace GameServer
@@ -17,14 +25,15 @@ namespace GameServer
 		static readonly byte[] BlankPng = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==");
 
 		readonly HttpListener listener = new HttpListener();
-		readonly string dataFolder;
+		// The folders answering, the first that holds a file answering first: the overlays, then the data folder.
+		readonly string[] folders;
 
 		public int Port { get; }
 
-		public Server(int port, string dataFolder = null)
+		public Server(int port, string dataFolder = null, params string[] overlays)
 		{
 			Port = port;
-			this.dataFolder = dataFolder ?? Path.Combine(AppContext.BaseDirectory, "data");
+			folders = overlays.Append(dataFolder ?? Path.Combine(AppContext.BaseDirectory, "data")).ToArray();
 			listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
 			listener.Start();
 			new Thread(Serve) { IsBackground = true, Name = "GameServer" }.Start();
@@ -53,21 +62,32 @@ namespace GameServer
 
 		void Answer(HttpListenerContext context)
 		{
-			string[] parts = context.Request.Url.AbsolutePath.Trim('/').Split('/');
+			string path = context.Request.Url.AbsolutePath;
+			string[] parts = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
 			byte[] body;
 			string type;
 			if (parts.Length == 2 && parts[1].IndexOf('.') < 0)
 			{
-				Console.Error.WriteLine("GameServer: " + context.Request.Url.PathAndQuery);
-				string file = Path.Combine(dataFolder, parts[0], parts[1] + ".xml");
-				body = File.Exists(file)
-					? File.ReadAllBytes(file)
-					: Encoding.UTF8.GetBytes("<" + parts[1] + " errorMessage=\"" + parts[0] + "/" + parts[1] + " is not answered by this server.\" />");
+				List<KeyValuePair<string, string>> values = Values(context.Request);
+				bool realtime = parts[0] == "Pusher";
+				if (!realtime)
+					Console.Error.WriteLine("GameServer: " + context.Request.Url.PathAndQuery);
+				if (path.Trim('/').Contains("//"))
+					Console.Error.WriteLine("GameServer: an empty part of " + path + " left out: answered as /" + parts[0] + "/" + parts[1]);
+				string file = values.Select(v => parts[1] + "." + v.Value).Append(parts[1])
+					.Where(name => name.IndexOfAny(Path.GetInvalidFileNameChars()) < 0)
+					.SelectMany(name => folders.Select(folder => Path.Combine(folder, parts[0], name + ".xml")))
+					.FirstOrDefault(File.Exists);
+				string answer = file != null ? File.ReadAllText(file)
+					: realtime ? "<Channel />"
+					: "<" + parts[1] + " errorMessage=\"" + parts[0] + "/" + parts[1] + " is not answered by this server.\" />";
+				answer = Regex.Replace(answer, @"\{(\w+)\}", m => values.Where(v => v.Key == m.Groups[1].Value).Select(v => SecurityElement.Escape(v.Value)).DefaultIfEmpty(m.Value).First());
+				body = Encoding.UTF8.GetBytes(answer);
 				type = "text/xml; charset=utf-8";
 			}
 			else
 			{
-				bool image = context.Request.Url.AbsolutePath.EndsWith(".png", StringComparison.OrdinalIgnoreCase);
+				bool image = path.EndsWith(".png", StringComparison.OrdinalIgnoreCase);
 				body = image ? BlankPng : new byte[0];
 				type = image ? "image/png" : "application/octet-stream";
 			}
@@ -83,6 +103,19 @@ namespace GameServer
 			}
 		}
 
+		// The request's values: its query's, then its form's (the game posts url-encoded forms).
+		static List<KeyValuePair<string, string>> Values(HttpListenerRequest request)
+		{
+			string form = "";
+			if (request.HasEntityBody)
+				using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
+					form = reader.ReadToEnd();
+			return (request.Url.Query.TrimStart('?') + "&" + form).Split('&', StringSplitOptions.RemoveEmptyEntries)
+				.Select(pair => pair.Split('=', 2))
+				.Select(pair => new KeyValuePair<string, string>(Uri.UnescapeDataString(pair[0].Replace('+', ' ')), pair.Length > 1 ? Uri.UnescapeDataString(pair[1].Replace('+', ' ')) : ""))
+				.ToList();
+		}
+
 		public void Dispose()
 		{
 			listener.Close();
@@ -92,11 +125,11 @@ namespace GameServer
 		{
 			if (args.Length < 1 || !int.TryParse(args[0], out int port))
 			{
-				Console.Error.WriteLine("usage: GameServer <port> [data folder]");
+				Console.Error.WriteLine("usage: GameServer <port> [overlay folder]...");
 				Environment.ExitCode = 2;
 				return;
 			}
-			using (new Server(port, args.Length > 1 ? Path.GetFullPath(args[1]) : null))
+			using (new Server(port, null, args.Skip(1).Select(Path.GetFullPath).ToArray()))
 			{
 				Console.Error.WriteLine("Game server stand-in listening on http://127.0.0.1:" + port + "/");
 				Thread.Sleep(Timeout.Infinite);
