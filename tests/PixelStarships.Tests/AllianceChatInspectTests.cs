@@ -29,9 +29,9 @@ namespace PixelStarships.Tests
 				run.ToMainScene();
 				run.Do("call MainSceneUIManager.ShowAllianceMenu", "frames 5",
 					"call AllianceCouncilMenuPanel.OpenCreateAlliancePanel", "call AllianceCouncilMenuPanel.ChangeAllianceBadge", "call BadgeItem.BadgeClicked",
-					"set AllianceCouncilMenuPanel.allianceCouncilCreatePanelNameTextField \"Sample Alliance\"",
+					"set AllianceCouncilMenuPanel.allianceCouncilCreatePanelNameTextField \"Nova Wing\"",
 					"call AllianceCouncilMenuPanel.ConfirmAllianceCreation", "frames 60");
-				Assert.Contains("You are now the founder of \"Sample Alliance\". Congratulations!", run.Screen());
+				Assert.Contains("You are now the founder of \"Nova Wing\". Congratulations!", run.Screen());
 				Assert.Equal(AllianceMembership.Founder, SingletonManager<UserManager>.Instance.user.AllianceMembership);
 				Assert.Equal(500, run.MainScene.playerShipEntity.ship.TotalMinerals);
 

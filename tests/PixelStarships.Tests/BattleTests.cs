@@ -156,6 +156,12 @@ namespace PixelStarships.Tests
 				RoomAction action = laser.RoomActions[1];
 				Assert.Equal(new[] { "Always", "Target Any Room" }, new[] { action.ConditionType.ConditionTypeName, action.ActionType.ActionTypeName });
 				Assert.Contains("2. Always", run.Screen());
+
+				// A third line is answered at its own index.
+				run.Do("call AIMenuPanel.NewAICommandClicked", "frames 30", "call AIMenuPanel.AIMenuSetupSelectionClicked 0", "frames 30",
+					"call AIMenuPanel.AIMenuSetupSelectionClicked 0", "frames 30", "call AIMenuPanel.ConfirmAICommand", "frames 60");
+				Assert.Equal(new[] { 0, 1, 2 }, laser.RoomActions.Select(a => a.RoomActionIndex));
+				Assert.Contains("3. Always", run.Screen());
 			}
 		}
 	}

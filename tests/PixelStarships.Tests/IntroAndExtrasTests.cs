@@ -75,7 +75,7 @@ namespace PixelStarships.Tests
 				Edit(DataFile(data, "ItemService", "ListItemDesigns2"), "</ItemDesigns>", "<ItemDesign ItemDesignId=\"2101\" ItemDesignKey=\"Scratchy\" ItemDesignName=\"Scratchy\" ItemType=\"Equipment\" ItemSubType=\"Scratchy\" Rarity=\"Common\" Rank=\"1\" Level=\"1\" RootItemDesignId=\"2101\" ItemSpace=\"1\" ImageSpriteId=\"1303\" LogoSpriteId=\"1353\" IngredientsString=\"\" /></ItemDesigns>");
 				foreach (string items in new[] { DataFile(data, "ItemService", "ListItemsOfAShip"), DataFile(data, "ShipService", "GetShipByUserId") })
 					Edit(items, "</Items>", "<Item ItemId=\"2101\" ItemDesignId=\"2101\" ShipId=\"1\" Quantity=\"1\" /></Items>");
-				System.IO.File.WriteAllText(DataFile(data, "ItemService", "ActivateItem"), "<ItemService><ActivateItem result=\"item:3x1\" /></ItemService>");
+				System.IO.File.WriteAllText(DataFile(data, "ItemService", "ActivateItem.2101"), "<ItemService><ActivateItem result=\"item:3x1\" /></ItemService>");
 			}))
 			{
 				run.ToMainScene();

@@ -97,6 +97,11 @@ namespace PixelStarships.Tests
 
 				run.Do("call MissionsMenuPanel.TournamentInfoButtonClicked", "frames 90");
 				Assert.Contains("Members of top 25 alliances shared in a pool of Starbux!", run.Screen());
+
+				// The match: both loaded (the server's BattleLoadProgress on the battle's Pusher channel), on into the battle.
+				run.Do("call ChallengeMenuPanel.MatchButtonClicked");
+				Assert.True(run.FramesUntil(() => Engine.ActiveSceneName == "BattleScene", 900), run.Screen() + run.Log);
+				Assert.Contains("GameServer: /ChallengeService/UpdateLoadingPercentage?battleId=3&loadingPercentage=100", run.Log.ToString());
 			}
 		}
 
