@@ -266,6 +266,8 @@ namespace Player
 			Engine.SetArrayLength(GameType("IntroSceneController"), "storyObjects", 8);
 			foreach (string field in new[] { "characterOptions", "characterImages", "characterImageFrames", "shipObjects", "shipImages", "shipThrusters", "shipNames", "shipDescriptions", "raceNames", "shipSpriteIds" })
 				Engine.SetArrayLength(GameType("IntroSceneController"), field, 3);
+			// The intro's three starter ships: the exterior sprites of the level-1 designs Scout, Runner and Starter (the default choice, the third).
+			Engine.SetArrayValues(GameType("IntroSceneController"), "shipSpriteIds", new[] { 1011, 1012, 1001 });
 			Engine.SetArrayLength(GameType("LotterySceneController"), "scratchBoxes", 6);
 			Engine.SetArrayLength(GameType("RewardCollectionSceneController"), "rewardBoxes", 3);
 			Engine.SetArrayLength(GameType("CharacterEntity"), "parts", 3);

@@ -37,6 +37,7 @@ namespace UnityEngine
 
 		static readonly Dictionary<string, Type[]> sceneTable = new Dictionary<string, Type[]>();
 		static readonly Dictionary<string, int> arrayLengths = new Dictionary<string, int>();
+		static readonly Dictionary<string, Array> arrayValues = new Dictionary<string, Array>();
 		static readonly Dictionary<string, FieldObject> fieldObjects = new Dictionary<string, FieldObject>();
 		static readonly List<Type> leftUnset = new List<Type>();
 		static readonly List<GameObject> objects = new List<GameObject>();
@@ -75,6 +76,7 @@ namespace UnityEngine
 			sceneRoots.Clear();
 			sceneTable.Clear();
 			arrayLengths.Clear();
+			arrayValues.Clear();
 			fieldObjects.Clear();
 			leftUnset.Clear();
 			loadedScenes.Clear();
@@ -93,6 +95,9 @@ namespace UnityEngine
 
 		/// <summary>The length a serialized array field of placeholder components starts with (empty otherwise).</summary>
 		public static void SetArrayLength(Type type, string field, int length) { arrayLengths[type.Name + "." + field] = length; }
+
+		/// <summary>The values a serialized array field of plain values (ints, say) of placeholder components starts with.</summary>
+		public static void SetArrayValues(Type type, string field, Array values) { arrayValues[type.Name + "." + field] = values; }
 
 		sealed class FieldObject
 		{
@@ -771,6 +776,8 @@ namespace UnityEngine
 
 		static Array PlaceholderArray(Type element, Type owner, string field, GameObject go)
 		{
+			if (arrayValues.TryGetValue(owner.Name + "." + field, out Array values))
+				return (Array)values.Clone();
 			int length = 0;
 			for (Type t = owner; t != null && length == 0; t = t.BaseType)
 				arrayLengths.TryGetValue(t.Name + "." + field, out length);

@@ -11,25 +11,27 @@ namespace PixelStarships.Tests
 {
 	/// <summary>
 	/// A run of the game from its start: the game-server stand-in in-process on a free port of 127.0.0.1 with a copy of
-	/// the sample data, a fresh engine and device folder, and the start (example/Player) loading LoadingScene.
+	/// the sample data (and of an overlaying data folder, if named), a fresh engine and device folder, and the start (example/Player) loading LoadingScene.
 	/// </summary>
 	public sealed class GameRun : IDisposable
 	{
 		readonly GameServer.Server server;
-		public readonly string DataFolder;
+		public readonly string DataFolder, OverlayFolder;
 		public readonly StringWriter Log = new StringWriter();
 
-		public GameRun(Action<string> editData = null)
+		public GameRun(Action<string> editData = null, string overlay = null)
 		{
 			string root = Path.Combine(Path.GetTempPath(), "pss-test-" + Guid.NewGuid().ToString("N"));
 			DataFolder = Path.Combine(root, "data");
 			CopyFolder(Path.Combine(AppContext.BaseDirectory, "data"), DataFolder);
 			editData?.Invoke(DataFolder);
+			if (overlay != null)
+				CopyFolder(Path.Combine(AppContext.BaseDirectory, overlay), OverlayFolder = Path.Combine(root, overlay));
 			var probe = new TcpListener(IPAddress.Loopback, 0);
 			probe.Start();
 			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
 			probe.Stop();
-			server = new GameServer.Server(port, DataFolder);
+			server = new GameServer.Server(port, DataFolder, OverlayFolder == null ? new string[0] : new[] { OverlayFolder });
 			Environment.SetEnvironmentVariable("PIXELSTARSHIPS_SERVER", "http://127.0.0.1:" + port);
 			Console.SetError(Log);
 			ResetGameStatics();

@@ -22,9 +22,8 @@ namespace PixelStarships.Tests
 		[Fact]
 		public void NewPlayerPicksGenderCrewNameAndShipAndGoesOnToTheMainScene()
 		{
-			string sampleShip = System.IO.File.ReadAllText(DataFile(Path.Combine(AppContext.BaseDirectory, "data"), "ShipService", "GetShipByUserId"));
-			using (var run = new GameRun(data => System.IO.File.WriteAllText(DataFile(data, "ShipService", "GetShipByUserId"),
-				"<ShipService><GetShipByUserId /></ShipService>")))
+			// The new player's data folder overlays the sample data: a login with no ship.
+			using (var run = new GameRun(overlay: "newplayer"))
 			{
 				run.Do("call DownloadSceneController.DownloadSettings");
 				run.FramesUntil(() => DownloadSceneController.assetDownloadComplete);
@@ -41,25 +40,24 @@ namespace PixelStarships.Tests
 				run.Do("set IntroSceneController.playerNameInputField \"\"", "call IntroSceneController.InputName", "frames 30");
 				Assert.True(intro.nameInputError.activeSelf);
 				Assert.Equal("Invalid username.", intro.nameInputErrorMessageText.text);
-				string validate = DataFile(run.DataFolder, "UserService", "ValidateUser");
-				string accepted = System.IO.File.ReadAllText(validate);
-				System.IO.File.WriteAllText(validate, "<UserService><ValidateUser errorMessage=\"This name is already taken.\" /></UserService>");
-				run.Do("call IntroSceneController.CloseNameInputError", "set IntroSceneController.playerNameInputField Nova", "call IntroSceneController.InputName", "frames 30");
+				run.Do("call IntroSceneController.CloseNameInputError", "set IntroSceneController.playerNameInputField Drifter", "call IntroSceneController.InputName", "frames 30");
 				Assert.Equal("This name is already taken.", intro.nameInputErrorMessageText.text);
 				Assert.True(intro.nameInputError.activeSelf && intro.storyObjects[4].activeSelf);
-				Assert.NotEqual("Nova", users.user.Name);
+				Assert.NotEqual("Drifter", users.user.Name);
 
-				System.IO.File.WriteAllText(validate, accepted);
-				run.Do("call IntroSceneController.CloseNameInputError", "call IntroSceneController.InputName", "frames 60");
+				run.Do("call IntroSceneController.CloseNameInputError", "set IntroSceneController.playerNameInputField Nova", "call IntroSceneController.InputName", "frames 60");
 				Assert.Equal("Nova", users.user.Name);
 				Assert.Contains("Captain Nova, time to look for your first Job!", run.Screen());
 
-				run.Do("call IntroSceneController.ContinueClicked", "frames 60", "call IntroSceneController.SelectShip", "frames 200");
-				Assert.Equal(1, SingletonManager<ShipManager>.Instance.playerShip.ShipId);
+				// The first of the three starter ships, the Scout (design 3): its design is the one sent.
+				run.Do("call IntroSceneController.ContinueClicked", "frames 60", "call IntroSceneController.ChangeShipSelection 1", "frames 60",
+					"call IntroSceneController.SelectShip", "frames 200");
+				Assert.Contains("GameServer: /ShipService/ChooseShip?shipDesignId=3&", run.Log.ToString());
+				Assert.Equal(3, SingletonManager<ShipManager>.Instance.playerShip.ShipDesignId);
 				Assert.True(intro.storyObjects[7].activeSelf, run.Log.ToString());
 
 				// The server now has the ship: the intro's end goes back through LoadingScene to the main scene.
-				System.IO.File.WriteAllText(DataFile(run.DataFolder, "ShipService", "GetShipByUserId"), sampleShip);
+				System.IO.File.Delete(DataFile(run.OverlayFolder, "ShipService", "GetShipByUserId"));
 				run.Do("call IntroSceneController.EndStory", "frames 60");
 				Assert.Equal("LoadingScene", Engine.ActiveSceneName);
 				run.ToMainScene();
