@@ -2,7 +2,9 @@
 // game-server stand-in holds each channel's messages (its Pusher/{channel}.xml, asked for at /Pusher/{channel} of the
 // server named by PIXELSTARSHIPS_SERVER). A connection is made on the frame loop the frame after Connect; from then on
 // it asks, once a second, for the messages of each subscribed channel, and hands each message it has not handed yet
-// to the listeners bound to its event (the element's name), as the event's data: its attributes, by name.
+// to the listeners bound to its event (the element's name), as the event's data: its attributes, by name. A message
+// whose `After` attribute gives a number of seconds comes that long after the channel's first answer (a message that
+// a player sends later on), and those behind it wait for it.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -111,6 +113,7 @@ namespace PusherClient
 	{
 		readonly List<KeyValuePair<string, Action<object>>> listeners = new List<KeyValuePair<string, Action<object>>>();
 		int delivered;
+		float subscribedAt;
 
 		public bool IsSubscribed { get; private set; }
 
@@ -119,6 +122,8 @@ namespace PusherClient
 		/// <summary>Hands the listeners the channel's messages (the server's answer) that were not handed yet.</summary>
 		internal void Deliver(string xml)
 		{
+			if (!IsSubscribed)
+				subscribedAt = Time.time;
 			IsSubscribed = true;
 			XElement[] messages;
 			try
@@ -132,6 +137,9 @@ namespace PusherClient
 			for (; delivered < messages.Length; delivered++)
 			{
 				XElement message = messages[delivered];
+				if (float.TryParse((string)message.Attribute("After"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float after)
+					&& Time.time < subscribedAt + after)
+					break;
 				Dictionary<string, object> data = message.Attributes().ToDictionary(a => a.Name.LocalName, a => (object)a.Value);
 				foreach (KeyValuePair<string, Action<object>> listener in listeners.ToArray())
 					if (listener.Key == message.Name.LocalName)
