@@ -68,6 +68,10 @@ namespace PixelStarships.Tests
 				var trap = Assert.IsType<TrapModuleEntity>(shield.modules.Single());
 				Assert.Equal("Trap", trap.item.ItemDesign.ItemDesignName);
 				Assert.Same(shield.moduleContainer.transform, trap.transform.parent);
+				// Tapped, its info shown, the module goes back into its room.
+				run.Do("tap TrapModuleEntity", "frames 10", "call MainSceneUIManager.ShowModuleInfo", "frames 10");
+				Assert.Contains("Trap.", run.Screen());
+				Assert.True(trap != null && trap.transform.parent == shield.moduleContainer.transform);
 				string[] equipment = run.MainScene.uiManager.inventoryEquipmentList.GetComponentsInChildren<EquipmentInventoryItem>()
 					.Select(e => e.item.ItemDesign.ItemDesignName + " " + e.equipmentText.text).ToArray();
 				Assert.Contains("Helmet 1(1)", equipment);
@@ -167,6 +171,10 @@ namespace PixelStarships.Tests
 				Assert.Same(shield.gameObject, ship.gridMap.grid[6, 1].room);
 				Assert.Null(ship.gridMap.grid[6, 0].room);
 				Assert.Contains("GameServer: /RoomService/MoveRoom?roomId=4&row=1&column=6", run.Log.ToString());
+				// Moved, it is picked up and moved again: back to row 0.
+				run.Do("press ShieldRoomEntity", "release", "frames 30", "press ShieldRoomEntity", "drag 618 332", "frames 10", "release", "frames 60");
+				Assert.Equal((0, 6), (shield.room.Row, shield.room.Column));
+				Assert.Contains("GameServer: /RoomService/MoveRoom?roomId=4&row=0&column=6", run.Log.ToString());
 			}
 		}
 

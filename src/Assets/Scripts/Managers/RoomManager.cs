@@ -746,6 +746,10 @@ namespace PixelStarships
             room.transform.localScale = Vector3.one;
             room.transform.localPosition = gridObject.transform.localPosition;
             roomEntity.Position = new Vector2Double(room.transform.localPosition);
+            // Back on the grid, the room takes taps and drags again (a drag turns its trigger off)
+            EventTrigger trigger = room.GetComponent<EventTrigger>();
+            if (trigger != null)
+                trigger.enabled = true;
 
             RoomDesign roomDesign = roomEntity.room != null ? roomEntity.room.RoomDesign : roomEntity.inventoryRoomDesign;
             for (int column = grid.column; column < grid.column + roomDesign.Columns && column < shipEntity.ship.columns; column++)

@@ -627,6 +627,8 @@ namespace PixelStarships
 				string moduleKind = item.ItemDesign.ModuleType.ToString();
 				Type moduleType = moduleKind == "Trap" ? typeof(TrapModuleEntity) : moduleKind == "Sandbag" ? typeof(SandbagModuleEntity) : typeof(ModuleEntity);
 				ModuleEntity module = (ModuleEntity)moduleObject.AddComponent(moduleType);
+				//Marked as a module, so that a selection of it is let go of as one
+				moduleObject.AddComponent<ButtonData>().buttonType = ButtonType.Module;
 				module.InitializeModule(item, this);
 				modules.Add(module);
 			}
