@@ -36,6 +36,7 @@ namespace PixelStarships.Tests
 				run.Do("call ItemEntity.CollectResources", "frames 3");
 				Assert.Equal(600, ship.TotalMinerals);
 				Assert.Contains("+100", run.Screen());
+				Assert.Equal("600", run.MainScene.uiManager.mineralText.text);
 
 				run.Do("call MainSceneUIManager.OpenBankMenu", "frames 60", "call IAPButtonExtended.PurchaseProduct", "frames 30");
 				Assert.Contains("Vault of Starbux", run.Screen());

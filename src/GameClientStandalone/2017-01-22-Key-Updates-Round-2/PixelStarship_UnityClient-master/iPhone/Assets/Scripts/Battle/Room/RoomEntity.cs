@@ -856,6 +856,12 @@ namespace PixelStarships
 				textObject.GetComponent<Text>().text = "+" + amount;
 				Singleton<SharedManager>.Instance.FadeText(textObject, 0f, 1f, false);
 			}
+			//The resource panel shows the new totals, as after the game's other resource changes
+			MainSceneUIManager uiManager = FindObjectOfType<MainSceneUIManager>();
+			if (uiManager != null)
+			{
+				uiManager.UpdateResourcePanel();
+			}
 			if (keepGenerating)
 			{
 				CheckNotifications();
