@@ -301,7 +301,7 @@ namespace Player
 				PrefabHoldsItsParts("MenuPrefabs/" + menu);
 			foreach (string menu in new[] { "CharacterMenuPanel", "GymMenuPanel", "TrainingResultsMenuPanel" })
 				PrefabHoldsItsParts("MenuPrefabs/" + menu);
-			foreach (string menu in new[] { "RoomMenuPanel", "ShipColorPickerPanel" })
+			foreach (string menu in new[] { "RoomMenuPanel", "ShipColorPickerPanel", "ShopMenuPanel" })
 				PrefabHoldsItsParts("MenuPrefabs/" + menu);
 			PrefabHoldsItsParts("MenuPrefabs/AIMenuPanel");
 			// The bank's five starbux packs; their buttons are the store's IAP buttons.

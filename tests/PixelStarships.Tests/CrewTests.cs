@@ -123,16 +123,16 @@ namespace PixelStarships.Tests
 			using (var run = new GameRun())
 			{
 				run.ToMainScene();
-				// The shop panel's script is not in src: its recruit button would hand the purchase to the scene's UI manager so.
-				var ui = Object.FindObjectOfType<MainSceneUIManager>();
-				SingletonManager<CharacterManager>.Instance.PurchaseStandardCharacter((character, url, message, success) => ui.CrewDownloaded(character));
+				run.Do("call MainSceneUIManager.ShowResourceSubMenu 1", "call MainSceneUIManager.ResourceSubMenuButtonClicked", "frames 60", "call ShopMenuPanel.RecruitCrew");
 				Assert.True(run.FramesUntil(() => run.Screen().Contains("Recruit Dee")), run.Screen() + run.Log);
 				Assert.Equal("CrewDisplayScene", Engine.ActiveSceneName);
 				Assert.Contains("5.0/20.0", run.Screen());
 				Assert.Contains(SingletonManager<ShipManager>.Instance.playerShip.Characters, c => c.CharacterName == "Recruit Dee" && c.RoomId == 0);
 
 				run.Do("call CrewDisplaySceneController.ReturnToMainScene");
-				Assert.True(run.FramesUntil(() => Engine.ActiveSceneName == "MainScene"));
+				Assert.True(run.FramesUntil(() => Engine.ActiveSceneName == "MainScene" && run.MainScene != null && run.MainScene.playerShipEntity != null));
+				run.Do("frames 150");
+				Assert.Contains(run.MainScene.uiManager.inventoryCharacterList.GetComponentsInChildren<CharacterEntity>(), c => c.Character.CharacterName == "Recruit Dee");
 			}
 		}
 

@@ -145,9 +145,10 @@ namespace PixelStarships.Tests
 			{
 				run.ToMainScene();
 				ShipEntity ship = run.MainScene.playerShipEntity;
-				// A tap on the shop's shield: its button buys the room when the finger lifts.
-				run.Do("press 100 100", "frames 1");
-				run.MainScene.uiManager.BuyRoom(SingletonManager<RoomManager>.Instance.GetRoomDesignByID(4));
+				// The shop (the RECRUIT button) lists the rooms the ship can buy; a tap on its shield buys it when the finger lifts.
+				run.Do("call MainSceneUIManager.ShowResourceSubMenu 1", "call MainSceneUIManager.ResourceSubMenuButtonClicked", "frames 60");
+				Assert.Contains("Shield 400", run.Screen());
+				run.Do("press 100 100", "frames 1", "call ShopMenuPanel.BuyRoom 3");
 				// The new room waits on the highlight in the middle; a press on it (wired to SelectionHighlightClicked) picks it up.
 				run.Do("release", "frames 5", "press 568 320", "frames 1", "call MainSceneUIManager.SelectionHighlightClicked",
 					"drag 618 307", "frames 10", "release", "frames 60");

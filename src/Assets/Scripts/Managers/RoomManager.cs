@@ -160,32 +160,39 @@ namespace PixelStarships
             return roomDesign.UpgradedRoomDesign == null;
         }
 
-        /// <summary>
-        /// How many more rooms of the category the ship may buy: for each room line (root design) its ship level
-        /// allows, the number its purchase table allows at that level less the rooms of that line the ship has.
-        /// </summary>
+        /// <summary>How many more rooms of the category the ship may buy: the sum of GetNumberOfRoomsAvailableToPurchase over its designs.</summary>
         public int GetNumberOfRoomsAvailableToPurchase(CategoryType category, Ship ship)
         {
-            int shipLevel = ship.ShipDesign.ShipLevel;
             int count = 0;
             foreach (RoomDesign roomDesign in roomDesignStack.ToArray())
             {
-                if (roomDesign.CategoryType != category || roomDesign.RoomDesignId != roomDesign.RootRoomDesignId || roomDesign.MinShipLevel > shipLevel)
-                    continue;
-
-                RoomDesignPurchase purchase = null;
-                foreach (RoomDesignPurchase roomDesignPurchase in roomDesignPurchaseList.ToArray())
-                {
-                    if (roomDesignPurchase.RoomDesignId == roomDesign.RoomDesignId && roomDesignPurchase.Level <= shipLevel && (purchase == null || roomDesignPurchase.Level > purchase.Level))
-                        purchase = roomDesignPurchase;
-                }
-                if (purchase == null)
-                    continue;
-
-                int owned = ship.Rooms.Count(room => room.RoomDesign.RootRoomDesignId == roomDesign.RoomDesignId);
-                count += Math.Max(0, purchase.Quantity - owned);
+                if (roomDesign.CategoryType == category)
+                    count += GetNumberOfRoomsAvailableToPurchase(roomDesign, ship);
             }
             return count;
+        }
+
+        /// <summary>
+        /// How many more rooms of a room line (its root design) the ship may buy, if its ship level allows the line: the
+        /// number its purchase table allows at that level less the rooms of that line the ship has.
+        /// </summary>
+        public int GetNumberOfRoomsAvailableToPurchase(RoomDesign roomDesign, Ship ship)
+        {
+            int shipLevel = ship.ShipDesign.ShipLevel;
+            if (roomDesign.RoomDesignId != roomDesign.RootRoomDesignId || roomDesign.MinShipLevel > shipLevel)
+                return 0;
+
+            RoomDesignPurchase purchase = null;
+            foreach (RoomDesignPurchase roomDesignPurchase in roomDesignPurchaseList.ToArray())
+            {
+                if (roomDesignPurchase.RoomDesignId == roomDesign.RoomDesignId && roomDesignPurchase.Level <= shipLevel && (purchase == null || roomDesignPurchase.Level > purchase.Level))
+                    purchase = roomDesignPurchase;
+            }
+            if (purchase == null)
+                return 0;
+
+            int owned = ship.Rooms.Count(room => room.RoomDesign.RootRoomDesignId == roomDesign.RoomDesignId);
+            return Math.Max(0, purchase.Quantity - owned);
         }
 
         /// <summary>The asset file ids of the sprites a room design shows.</summary>
