@@ -81,6 +81,10 @@ namespace GameServer
 			catch (HttpListenerException)
 			{
 			}
+			catch (ObjectDisposedException)
+			{
+				// Stopped (a test's run over) while the answer was on its way.
+			}
 		}
 
 		public void Dispose()

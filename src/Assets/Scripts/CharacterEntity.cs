@@ -1414,11 +1414,11 @@ namespace PixelStarships
 					float newPos = 0;
 					if (flipped)
 					{
-						newPos = room.transform.localPosition.x + SharedManager.Instance.GetRectPositionX(UnityEngine.Random.Range(50, (float)wanderMaxX), roomRect) - GetComponent<RectTransform>().rect.center.x;
+						newPos = room.transform.localPosition.x + SharedManager.Instance.GetRectPositionX(UnityEngine.Random.Range(50, (float)wanderMaxX) - 50, roomRect) - GetComponent<RectTransform>().rect.center.x;
 					}
 					else
 					{
-						newPos = room.transform.localPosition.x + SharedManager.Instance.GetRectPositionX(UnityEngine.Random.Range((float)wanderMinX, 50), roomRect) - GetComponent<RectTransform>().rect.center.x;
+						newPos = room.transform.localPosition.x + SharedManager.Instance.GetRectPositionX(UnityEngine.Random.Range((float)wanderMinX, 50) - 50, roomRect) - GetComponent<RectTransform>().rect.center.x;
 					}
 					SwitchFacing(!flipped);
 					time = Mathf.Abs(transform.localPosition.x - newPos) / speed;
