@@ -74,7 +74,7 @@ namespace PixelStarships.Tests
 
 				run.Do("call ChatMenuPanel.TabClicked 4", "frames 30", "call InboxChatCell.ClaimButtonPressed", "frames 30");
 				Assert.Contains("Collected!", run.Screen());
-				Assert.Equal(110, SingletonManager<UserManager>.Instance.user.Credits);
+				Assert.Equal(5010, SingletonManager<UserManager>.Instance.user.Credits);
 				Assert.Equal(ActivityType.RewardCollected, SingletonManager<MessageManager>.Instance.inboxMessageList.Single().ActivityType);
 			}
 		}
@@ -95,7 +95,7 @@ namespace PixelStarships.Tests
 				Assert.Contains("Rival Cutter", run.Screen());
 
 				run.Do("call InspectSceneUIManager.ScanEnemyShip", "frames 30");
-				Assert.Equal(98, SingletonManager<UserManager>.Instance.user.Credits);
+				Assert.Equal(4998, SingletonManager<UserManager>.Instance.user.Credits);
 				Assert.Equal(1f, inspect.targetShipEntity.shipInterior.GetComponent<CanvasGroup>().alpha);
 			}
 		}

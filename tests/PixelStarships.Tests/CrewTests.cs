@@ -56,7 +56,7 @@ namespace PixelStarships.Tests
 				Tap(ada);
 				run.Do("frames 10", "call MainSceneUIManager.StoreCharacterToInventory", "frames 60");
 				Assert.Equal(0, ada.Character.RoomId);
-				Assert.Contains("2/3", run.Screen());
+				Assert.Contains("4/5", run.Screen());
 			}
 		}
 
@@ -79,22 +79,17 @@ namespace PixelStarships.Tests
 		[Fact]
 		public void ACrewMemberDraggedOffTheShipIsFired()
 		{
-			// Crew of designs above 6 can be fired: Cmdr. Cy's design gets the number 7.
-			using (var run = new GameRun(data =>
-			{
-				string designs = Path.Combine(data, "CharacterService/ListAllCharacterDesigns2.xml");
-				string hero = System.Text.RegularExpressions.Regex.Match(System.IO.File.ReadAllText(designs), "<CharacterDesign CharacterDesignId=\"3\".*?</CharacterDesign>").Value;
-				Edit(data, "</CharacterDesigns>", hero.Replace("CharacterDesignId=\"3\"", "CharacterDesignId=\"7\"") + "</CharacterDesigns>", "CharacterService/ListAllCharacterDesigns2.xml");
-				Edit(data, "\"Cmdr. Cy\" CharacterDesignId=\"3\"", "\"Cmdr. Cy\" CharacterDesignId=\"7\"", CrewFiles);
-			}))
+			// Crew of designs above 6 can be fired: Vet Eve (CharacterEntity#4) is a Veteran, design 7.
+			using (var run = new GameRun())
 			{
 				run.ToMainScene();
-				run.Do("press CharacterEntity#3", "release", "frames 30", "press CharacterEntity#3", "drag 568 560", "frames 10", "release", "frames 150");
-				Assert.Contains("Would you like to fire \"Cmdr. Cy\" and get 25 Starbux back?", run.Screen());
+				run.Do("press CharacterEntity#4", "release", "frames 30", "press CharacterEntity#4", "drag 568 560", "frames 10", "release", "frames 150");
+				Assert.Contains("Would you like to fire \"Vet Eve\" and get 100 Mineral back?", run.Screen());
 				run.Do("call OptionPanelControoler.ButtonClicked true", "frames 30");
-				Assert.DoesNotContain(run.MainScene.playerShipEntity.characterEntities, c => c.Character.CharacterName == "Cmdr. Cy");
-				Assert.Contains("2/3", run.Screen());
-				Assert.Contains("GameServer: /CharacterService/DeleteCharacter?characterId=3", run.Log.ToString());
+				Assert.DoesNotContain(run.MainScene.playerShipEntity.characterEntities, c => c.Character.CharacterName == "Vet Eve");
+				Assert.Contains("4/5", run.Screen());
+				Assert.Equal(600, run.MainScene.playerShipEntity.ship.TotalMinerals);
+				Assert.Contains("GameServer: /CharacterService/DeleteCharacter?characterId=5", run.Log.ToString());
 			}
 		}
 
@@ -139,25 +134,21 @@ namespace PixelStarships.Tests
 		[Fact]
 		public void TwoTopLevelCrewInABedroomMergeIntoOneThroughTheCrewMergeScene()
 		{
-			using (var run = new GameRun(data =>
-			{
-				Edit(data, "RoomId=\"2\" Level=\"1\"", "RoomId=\"8\" Level=\"40\"", CrewFiles);
-				Edit(data, "CharacterDesignId=\"2\" ShipId=\"1\" OwnerShipId=\"1\" OwnerUsername=\"Captain Sample\" RoomId=\"7\" Level=\"1\"",
-					"CharacterDesignId=\"1\" ShipId=\"1\" OwnerShipId=\"1\" OwnerUsername=\"Captain Sample\" RoomId=\"8\" Level=\"40\"", CrewFiles);
-				Edit(data, "ItemDesignId=\"1\" ShipId=\"1\" Quantity=\"500\"", "ItemDesignId=\"1\" ShipId=\"1\" Quantity=\"700000\"", "ItemService/ListItemsOfAShip.xml", "ShipService/GetShipByUserId.xml");
-			}))
+			// The bedroom's two Veterans are level 40; the minerals the merge costs are bought with starbux.
+			using (var run = new GameRun())
 			{
 				run.ToMainScene();
-				Tap(run.MainScene.playerShipEntity.roomEntities.First(r => r.room.RoomDesign.RoomType == RoomType.Bedroom));
-				run.Do("frames 10", "call MainSceneUIManager.RequestPrestigeMerge", "frames 100");
+				run.Do("tap RoomEntity#8", "frames 10", "call MainSceneUIManager.RequestPrestigeMerge", "frames 100");
 				Assert.Contains("Do you want to spend 418.6K Minerals", run.Screen());
+				run.Do("call OptionPanelControoler.ButtonClicked true", "frames 10");
+				Assert.Contains("Acquire 418180 Minerals using 4182 Starbux?", run.Screen());
 
 				run.Do("call OptionPanelControoler.ButtonClicked true");
 				Assert.True(run.FramesUntil(() => Engine.ActiveSceneName == "CrewMergeScene"), run.Screen() + run.Log);
 				run.Do("frames 5");
 				Ship ship = SingletonManager<ShipManager>.Instance.playerShip;
-				Assert.Equal(new[] { 3, 4 }, ship.Characters.Select(c => c.CharacterId).OrderBy(id => id).ToArray());
-				Assert.Equal(700000 - 418680, ship.TotalMinerals);
+				Assert.Equal(new[] { 1, 2, 3, 7 }, ship.Characters.Select(c => c.CharacterId).OrderBy(id => id).ToArray());
+				Assert.Contains("GameServer: /CharacterService/MergeCharacters?characterId1=5&characterId2=6", run.Log.ToString());
 				Assert.True(run.FramesUntil(() => Engine.ActiveSceneName == "MainScene"));
 			}
 		}
@@ -184,7 +175,7 @@ namespace PixelStarships.Tests
 				run.Do("call OptionPanelControoler.ButtonClicked true", "frames 60");
 				Assert.Contains("LVL: 1/40", run.Screen());
 				Assert.Contains("+5%", run.Screen());
-				Assert.Equal(new[] { 5, 40, 0, 99 }, new[] { ada.Character.HpImprovement, ada.Character.Xp, ada.Character.TrainingDesignId, SingletonManager<UserManager>.Instance.user.Credits });
+				Assert.Equal(new[] { 5, 40, 0, 4999 }, new[] { ada.Character.HpImprovement, ada.Character.Xp, ada.Character.TrainingDesignId, SingletonManager<UserManager>.Instance.user.Credits });
 			}
 		}
 	}

@@ -59,13 +59,13 @@ namespace PixelStarships.Tests
 				run.Do("call MainSceneUIManager.GoToScene AdventureScene");
 				var game = (AdventureSceneController)null;
 				Assert.True(run.FramesUntil(() => (game = Object.FindObjectOfType<AdventureSceneController>()) != null && game.enemyCharacterEntities.Count == 1), run.Screen() + run.Log);
-				Assert.Equal(3, game.playerCharacterEntities.Count);
+				Assert.Equal(5, game.playerCharacterEntities.Count);
 				Assert.Contains("LV:??", run.Screen());
 
 				Tap(game.playerCharacterEntities[0]);
 				Assert.Contains("START (1/3) CREW)", run.Do("frames 5", "screen"));
 				run.Do("call AdventureSceneUIManager.ScanEnemies", "frames 30");
-				Assert.Equal(98, SingletonManager<UserManager>.Instance.user.Credits);
+				Assert.Equal(4998, SingletonManager<UserManager>.Instance.user.Credits);
 				Assert.DoesNotContain("LV:??", run.Screen());
 
 				run.Do("call AdventureSceneUIManager.StartAdventure");
