@@ -101,6 +101,10 @@ namespace GameServer
 			catch (HttpListenerException)
 			{
 			}
+			catch (ObjectDisposedException)
+			{
+				// Stopped (a test's run over) while the answer was on its way.
+			}
 		}
 
 		// The request's values: its query's, then its form's (the game posts url-encoded forms).

@@ -68,6 +68,10 @@ namespace PixelStarships.Tests
 				var trap = Assert.IsType<TrapModuleEntity>(shield.modules.Single());
 				Assert.Equal("Trap", trap.item.ItemDesign.ItemDesignName);
 				Assert.Same(shield.moduleContainer.transform, trap.transform.parent);
+				// Tapped, its info shown, the module goes back into its room.
+				run.Do("tap TrapModuleEntity", "frames 10", "call MainSceneUIManager.ShowModuleInfo", "frames 10");
+				Assert.Contains("Trap.", run.Screen());
+				Assert.True(trap != null && trap.transform.parent == shield.moduleContainer.transform);
 				string[] equipment = run.MainScene.uiManager.inventoryEquipmentList.GetComponentsInChildren<EquipmentInventoryItem>()
 					.Select(e => e.item.ItemDesign.ItemDesignName + " " + e.equipmentText.text).ToArray();
 				Assert.Contains("Helmet 1(1)", equipment);
@@ -141,9 +145,10 @@ namespace PixelStarships.Tests
 			{
 				run.ToMainScene();
 				ShipEntity ship = run.MainScene.playerShipEntity;
-				// A tap on the shop's shield: its button buys the room when the finger lifts.
-				run.Do("press 100 100", "frames 1");
-				run.MainScene.uiManager.BuyRoom(SingletonManager<RoomManager>.Instance.GetRoomDesignByID(4));
+				// The shop (the RECRUIT button) lists the rooms the ship can buy; a tap on its shield buys it when the finger lifts.
+				run.Do("call MainSceneUIManager.ShowResourceSubMenu 1", "call MainSceneUIManager.ResourceSubMenuButtonClicked", "frames 60");
+				Assert.Contains("Shield 400", run.Screen());
+				run.Do("press 100 100", "frames 1", "call ShopMenuPanel.BuyRoom 3");
 				// The new room waits on the highlight in the middle; a press on it (wired to SelectionHighlightClicked) picks it up.
 				run.Do("release", "frames 5", "press 568 320", "frames 1", "call MainSceneUIManager.SelectionHighlightClicked",
 					"drag 618 307", "frames 10", "release", "frames 60");
@@ -167,6 +172,10 @@ namespace PixelStarships.Tests
 				Assert.Same(shield.gameObject, ship.gridMap.grid[6, 1].room);
 				Assert.Null(ship.gridMap.grid[6, 0].room);
 				Assert.Contains("GameServer: /RoomService/MoveRoom?roomId=4&row=1&column=6", run.Log.ToString());
+				// Moved, it is picked up and moved again: back to row 0.
+				run.Do("press ShieldRoomEntity", "release", "frames 30", "press ShieldRoomEntity", "drag 618 332", "frames 10", "release", "frames 60");
+				Assert.Equal((0, 6), (shield.room.Row, shield.room.Column));
+				Assert.Contains("GameServer: /RoomService/MoveRoom?roomId=4&row=0&column=6", run.Log.ToString());
 			}
 		}
 

@@ -627,6 +627,8 @@ namespace PixelStarships
 				string moduleKind = item.ItemDesign.ModuleType.ToString();
 				Type moduleType = moduleKind == "Trap" ? typeof(TrapModuleEntity) : moduleKind == "Sandbag" ? typeof(SandbagModuleEntity) : typeof(ModuleEntity);
 				ModuleEntity module = (ModuleEntity)moduleObject.AddComponent(moduleType);
+				//Marked as a module, so that a selection of it is let go of as one
+				moduleObject.AddComponent<ButtonData>().buttonType = ButtonType.Module;
 				module.InitializeModule(item, this);
 				modules.Add(module);
 			}
@@ -853,6 +855,12 @@ namespace PixelStarships
 				textObject.transform.localPosition = transform.localPosition;
 				textObject.GetComponent<Text>().text = "+" + amount;
 				Singleton<SharedManager>.Instance.FadeText(textObject, 0f, 1f, false);
+			}
+			//The resource panel shows the new totals, as after the game's other resource changes
+			MainSceneUIManager uiManager = FindObjectOfType<MainSceneUIManager>();
+			if (uiManager != null)
+			{
+				uiManager.UpdateResourcePanel();
 			}
 			if (keepGenerating)
 			{
