@@ -48,6 +48,18 @@ namespace Player
 			List<string> words = Split(line);
 			if (words.Count == 0 || words[0].StartsWith("#"))
 				return;
+			try
+			{
+				Run(words, output);
+			}
+			catch (Exception e)
+			{
+				output.WriteLine("can't do \"" + line + "\": " + e.Message);
+			}
+		}
+
+		static void Run(List<string> words, TextWriter output)
+		{
 			switch (words[0])
 			{
 				case "frames":
@@ -93,6 +105,10 @@ namespace Player
 			Component component = type == null ? null : parts.Length == 1 ? UnityEngine.Object.FindObjectOfType(type) as Component
 				: ((Array)typeof(UnityEngine.Object).GetMethod("FindObjectsOfType", Type.EmptyTypes).MakeGenericMethod(type).Invoke(null, null))
 					.Cast<Component>().Skip(int.Parse(parts[1], CultureInfo.InvariantCulture) - 1).FirstOrDefault();
+			// A game-wide manager (SingletonManager<T>) not yet alive comes up through its Instance, as a button's script reaches it.
+			if (component == null && type != null && parts.Length == 1 && type.GetProperty("Instance", BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy) is PropertyInfo instance
+				&& type.BaseType.IsGenericType && type.BaseType.GetGenericTypeDefinition() == typeof(PixelStarships.SingletonManager<>))
+				component = instance.GetValue(null) as Component;
 			if (component == null)
 				output.WriteLine("no active " + typeName);
 			return component;
@@ -143,8 +159,30 @@ namespace Player
 				return;
 			}
 			ParameterInfo[] parameters = method.GetParameters();
-			object[] values = parameters.Select((p, i) => i < args.Length ? Convert(args[i], p.ParameterType) : p.DefaultValue).ToArray();
-			object result = method.Invoke(component, values);
+			var values = new object[parameters.Length];
+			for (int i = 0; i < parameters.Length; i++)
+			{
+				try
+				{
+					values[i] = i < args.Length ? Convert(args[i], parameters[i].ParameterType) : parameters[i].DefaultValue;
+				}
+				catch (Exception e) when (e is FormatException || e is InvalidCastException || e is ArgumentException || e is OverflowException)
+				{
+					output.WriteLine("can't convert \"" + args[i] + "\" to " + parameters[i].ParameterType.Name + " for " + target);
+					return;
+				}
+			}
+			// As a button's click does: an exception in the method is logged, and the game goes on.
+			object result;
+			try
+			{
+				result = method.Invoke(component, values);
+			}
+			catch (TargetInvocationException e)
+			{
+				Debug.LogException(e.InnerException);
+				return;
+			}
 			if (result is IEnumerator routine && component is MonoBehaviour behaviour)
 				behaviour.StartCoroutine(routine);
 		}

@@ -76,7 +76,8 @@ namespace UnityEngine
 		public static void Log(object message) { Write("", message); }
 		public static void LogWarning(object message) { Write("Warning: ", message); }
 		public static void LogError(object message) { Write("Error: ", message); }
-		public static void LogException(Exception exception) { Write("Exception: ", exception); }
+		/// <summary>As Unity writes an exception: its type and message, then its stack trace.</summary>
+		public static void LogException(Exception exception) { Write("", exception.GetType().Name + ": " + exception.Message + "\n" + exception.StackTrace); }
 
 		static void Write(string level, object message) { Console.Error.WriteLine(level + message); }
 	}

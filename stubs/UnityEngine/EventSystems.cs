@@ -103,14 +103,21 @@ namespace UnityEngine.EventSystems
 
 		public List<Entry> triggers = new List<Entry>();
 
-		/// <summary>Runs the entries for an event, as the event system would when the pointer does it.</summary>
+		/// <summary>Runs the entries for an event, as the event system would when the pointer does it (an exception is logged).</summary>
 		public void Execute(EventTriggerType id, BaseEventData eventData)
 		{
 			if (!isActiveAndEnabled)
 				return;
-			foreach (Entry entry in triggers.ToArray())
-				if (entry.eventID == id)
-					entry.callback.Invoke(eventData);
+			try
+			{
+				foreach (Entry entry in triggers.ToArray())
+					if (entry.eventID == id)
+						entry.callback.Invoke(eventData);
+			}
+			catch (Exception e)
+			{
+				Debug.LogException(e);
+			}
 		}
 	}
 }
