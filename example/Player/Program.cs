@@ -311,7 +311,9 @@ namespace Player
 			Engine.SetArrayLength(GameType("TabLineAnimator"), "lineArrows", 2);
 			foreach (string field in new[] { "aiMenuSetupSelectionsButton", "aiMenuSetupSelectionsText" })
 				Engine.SetArrayLength(GameType("AIMenuPanel"), field, 9);
-			Engine.SetArrayLength(GameType("AdventureSceneController"), "battleLines", 1);
+			Engine.SetArrayLength(GameType("AdventureSceneController"), "battleLines", 3);
+			// The battle scene's weapon panels (the code pages through the ship's powered rooms six at a time), each with its WeaponUI.
+			Engine.SetArrayLength(GameType("BattleSceneUIManager"), "weaponPanel", 6);
 			Engine.SetArrayLength(GameType("RewardItemBox"), "layers", 1);
 			// Each menu prefab (Resources/MenuPrefabs) carries the panel script it is named after.
 			foreach (Type panel in Game.GetTypes().Where(t => typeof(MonoBehaviour).IsAssignableFrom(t) && t.Name.EndsWith("Panel")))
@@ -329,6 +331,55 @@ namespace Player
 			Engine.DescribeField(GameType("MainSceneController"), "tutorialManager", "TutorialManager", root: true, active: false, carries: GameType("TutorialManager"));
 			// The main scene's ship canvas is the zoomed canvas the game finds by its tag (dragged objects start on it).
 			Engine.DescribeField(GameType("MainSceneController"), "mainCanvas", tag: "ZoomCanvas");
+			// What the scenes and prefabs leave empty: the game sets it at run time (a selection, the room under the finger, the view's target).
+			Engine.LeaveUnset(GameType("MainSceneUIManager"), "selectedObject", "mouseObject");
+			foreach (string ui in new[] { "AIMenuPanel", "BattleSceneUIManager", "InspectSceneUIManager" })
+				Engine.LeaveUnset(GameType(ui), "selectedObject", "enteredRoom");
+			foreach (string menu in new[] { "GymMenuPanel", "CharacterMenuPanel" })
+				Engine.LeaveUnset(GameType(menu), "selectedCrew");
+			foreach (string menu in new[] { "RoomMenuPanel", "MissionsMenuPanel", "ResearchMenuPanel", "AmmoCraftingMenuPanel" })
+				Engine.LeaveUnset(GameType(menu), "selectedRoom");
+			foreach (string controller in new[] { "MainSceneController", "BattleSceneController", "InspectSceneController" })
+				Engine.LeaveUnset(GameType(controller), "focusTarget");
+			// The game's scripts that the scenes' and prefabs' objects carry (owner.field: script; each object of an array).
+			var stats = new[] { "HP", "Attack", "Repair", "Ability", "Stamina", "Pilot", "Shield", "Engine", "Science", "Weapon" };
+			var carried = new List<string> {
+				"MainSceneController.background:BackgroundScroller", "MainSceneController.warpBackground:BackgroundScroller", "IntroSceneController.warpBackground:BackgroundScroller",
+				"IntroSceneController.shipThrusters:ThrusterAnimator", "TutorialManager.blocker:TutorialBlocker",
+				"BattleSceneUIManager.weaponPanel:WeaponUI", "BattleSceneUIManager.weaponsAmmoSelectionPanel:WeaponsAmmoSelectionPanel",
+				"MainSceneUIManager.selectionHighlight:FadeAnimator", "MainSceneUIManager.inventoryButtonsFrame:InventoryButtons", "MainSceneUIManager.selectionMenu:SelectionMenu",
+				"MainSceneUIManager.missionIcon:PunchAnimator", "MainSceneUIManager.starbuxIcon:PunchAnimator", "MainSceneUIManager.trophyIcon:PunchAnimator",
+				"RewardCollectionSceneController.rewardBoxes:PunchAnimator", "ShipEntity.gridLayer:GridLayerCheckActive", "DownloadSceneController.dialogOptionsPanel:OptionPanelControoler",
+				"CharacterMenuPanel.characterMenuEquipItemSelector:FollowObject", "ResearchMenuPanel.researchMenuItemSelector:FollowObject",
+				"AIMenuPanel.aiMenuSetupConditionTabLine:TabLineAnimator", "AIMenuPanel.aiMenuSetupActionTabLine:TabLineAnimator",
+				"AmmoCraftingMenuPanel.ammoCraftingMenuBuildItems:AmmoCraftingQueue",
+				"MarketChatCell.marketBuyButtonIcon:StableSpriteRenderScript", "FriendCell.cellTrophyIcon:StableSpriteRenderScript",
+				"PublicChatTab.chatCellPrefab:PublicChatCell", "AllianceChatTab.chatCellPrefab:AllianceChatCell", "MarketChatTab.chatCellPrefab:MarketChatCell",
+				"InboxChatTab.chatCellPrefab:InboxChatCell", "FriendsChatTab.chatCellPrefab:FriendChatCell", "BattleChatPanel.chatCellPrefab:BattleChatCell",
+				"FriendsChatTab.chatFriendCellPrefab:FriendCell", "FriendsChatTab.chatFriendSearchCellPrefab:FriendSearchCell",
+				"AnnouncementsMenuPanel.starlogPrefab:StarlogMenuItem", "StorySceneController.storySelectionPrefab:StorySelection", "AllianceCouncilMenuPanel.badgePrefab:BadgeItem",
+				"CharacterMenuPanel.equipSelectionItemPrefab:CharacterMenuEquipSelectionItem", "AllianceRequestMenuPanel.characterButtonPrefab:AllianceRequestMenuCharacterButton",
+				"LadderMenuPanel.topAllianceItemPrefab:TopAlliancesMenuItem", "LadderMenuPanel.topCaptainItemPrefab:TopCaptainsMenuItem",
+				"AllianceMenuPanel.allianceMemberPrefab:AllianceMenuMembersSelection", "AllianceMenuPanel.allianceSearchResultPrefab:AllianceMenuSearchResultsSelection",
+				"LotterySceneController.scratchBoxes:ScratchBoxGenerator", "GymMenuPanel.itemsSelector:FollowObject" };
+			foreach (string ui in new[] { "MainSceneUIManager", "BattleSceneUIManager", "AdventureSceneUIManager", "InspectSceneUIManager", "AllianceRequestMenuPanel" })
+				carried.Add(ui + ".optionsPanel:OptionPanelControoler");
+			foreach (string stat in new[] { "MinLevel", "Defence", "UnitPrice", "Capacity", "ManCapacity", "ManRate", "PowerOutput", "MaxPower", "ReloadRate", "ManType" })
+				carried.Add("RoomMenuPanel.roomMenu" + stat + ":AttributeMenuItem");
+			foreach (string stat in new[] { "SystemDamage", "HullDamage", "CrewDamage", "EMP", "Speed", "Flame", "HP", "Mineral", "Gas", "Reload", "Volley", "Weapon" })
+				carried.Add("ResearchMenuPanel.researchMenuInfo" + stat + ":AttributeMenuItem");
+			foreach (string stat in stats)
+				carried.Add("CharacterMenuPanel.characterMenuStats" + stat + ":AttributeMenuItem");
+			foreach (string stat in stats)
+				carried.Add("AmmoCraftingMenuPanel.ammoCraftingMenuAndroidStats" + stat + ":AttributeMenuItem");
+			foreach (string[] held in carried.Select(c => c.Split('.', ':')))
+				Engine.DescribeField(GameType(held[0]), held[1], carries: GameType(held[2]));
+			// The prefabs the game loads by path, with the script each carries.
+			foreach (string[] prefab in new[] { "ShipPrefab:ShipEntity", "RoomPrefab:ButtonData", "CraftPrefab:CraftEntity", "CharacterPrefab:CharacterEntity:ButtonData", "AnimationObject:AnimationObject", "BackgroundShip:BackgroundShip",
+				"EquipmentPrefab:EquipmentInventoryItem", "AIMenuSelectionContainer:AIMenuSelection", "UpgradeIngredientItemPrefab:UpgradeIngredientItem",
+				"VictoryRewardsGenericItemPanelPrefab:VictoryRewardsGenericItem", "CharacterTeleportAnimation:AnimationObject",
+				"DailyRewardBox:DailyRewardBoxBehavior:StableSpriteRenderScript" }.Select(p => p.Split(':')))
+				Engine.RegisterAsset(prefab[0], prefab.Skip(1).Select(GameType).ToArray());
 			Engine.RegisterAsset("BackgroundScroller", typeof(Material));
 			Engine.RegisterAsset("HSBMaterial", typeof(Material));
 			foreach (string field in new[] { "missionsMenuSingleplayerButtons", "missionsMenuSingleplayerButtonAttemptsPanels", "missionsMenuSingleplayerButtonText" })

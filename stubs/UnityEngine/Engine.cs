@@ -102,11 +102,13 @@ namespace UnityEngine
 			internal Type carries;
 			internal bool part;
 			internal string tag;
+			internal bool empty;
 		}
 
 		/// <summary>How the scene or prefab holds the object of a serialized GameObject field of placeholder components: its
 		/// name, whether it is a root of the scene (else a part of its owner), whether it starts active, the component it
-		/// carries (a tab panel with its script, say), whether it is a part of its owner though named like a prefab, and its tag.</summary>
+		/// carries (a tab panel with its script, say), whether it is a part of its owner though named like a prefab, and its tag.
+		/// For an array field, each of its objects is so.</summary>
 		public static void DescribeField(Type type, string field, string name = null, bool root = false, bool active = true, Type carries = null, bool part = false, string tag = null)
 		{
 			fieldObjects[type.Name + "." + field] = new FieldObject { name = name, root = root, active = active, carries = carries, part = part, tag = tag };
@@ -116,8 +118,15 @@ namespace UnityEngine
 		/// scenes and prefabs leave them: the game sets them itself at run time.</summary>
 		public static void LeaveUnset(Type type) { leftUnset.Add(type); }
 
-		/// <summary>Names the type of an asset that the game loads by path alone (a material, say); prefabs need no entry.</summary>
-		public static void RegisterAsset(string path, Type type) { Resources.RegisterAsset(path, type); }
+		/// <summary>These fields of placeholder components stay empty, as the scene or prefab leaves them (the game sets them).</summary>
+		public static void LeaveUnset(Type type, params string[] fields)
+		{
+			foreach (string field in fields)
+				fieldObjects[type.Name + "." + field] = new FieldObject { empty = true };
+		}
+
+		/// <summary>Names the type of an asset that the game loads by path alone (a material, say), or the scripts a prefab carries.</summary>
+		public static void RegisterAsset(string path, params Type[] types) { Resources.RegisterAsset(path, types); }
 
 		public static string ActiveSceneName { get { return ActiveSceneData.name; } }
 
@@ -720,6 +729,8 @@ namespace UnityEngine
 			{
 				foreach (FieldInfo field in SerializedFields(component.GetType()))
 				{
+					if (Described(component.GetType(), field.Name)?.empty == true)
+						continue;
 					Type type = field.FieldType;
 					object current = field.GetValue(component);
 					if (current is Array initialized && typeof(Object).IsAssignableFrom(type.GetElementType()))
@@ -735,9 +746,7 @@ namespace UnityEngine
 						field.SetValue(component, "");
 					else if (typeof(Object).IsAssignableFrom(type))
 					{
-						FieldObject described = null;
-						for (Type t = component.GetType(); t != null && described == null; t = t.BaseType)
-							fieldObjects.TryGetValue(t.Name + "." + field.Name, out described);
+						FieldObject described = Described(component.GetType(), field.Name);
 						object placeholder;
 						if (described != null && described.root && type == typeof(GameObject))
 						{
@@ -748,13 +757,7 @@ namespace UnityEngine
 						}
 						else
 							placeholder = PlaceholderFor(type, described?.name ?? field.Name, component.gameObject, described != null && described.part);
-						if (placeholder is GameObject go && described != null)
-						{
-							go.activeSelfFlag = described.active;
-							go.tag = described.tag ?? go.tag;
-							if (described.carries != null)
-								go.GetComponent(described.carries);
-						}
+						DescribeObject(placeholder as GameObject, described);
 						field.SetValue(component, placeholder);
 					}
 					else if (type.IsArray && type.GetArrayRank() == 1)
@@ -769,6 +772,24 @@ namespace UnityEngine
 			}
 		}
 
+		static FieldObject Described(Type owner, string field)
+		{
+			FieldObject described = null;
+			for (Type t = owner; t != null && described == null; t = t.BaseType)
+				fieldObjects.TryGetValue(t.Name + "." + field, out described);
+			return described;
+		}
+
+		static void DescribeObject(GameObject go, FieldObject described)
+		{
+			if (go == null || described == null)
+				return;
+			go.activeSelfFlag = described.active;
+			go.tag = described.tag ?? go.tag;
+			if (described.carries != null && !go.components.Any(c => described.carries.IsInstanceOfType(c)))
+				go.AddComponent(described.carries);
+		}
+
 		static Array PlaceholderArray(Type element, Type owner, string field, GameObject go)
 		{
 			int length = 0;
@@ -777,7 +798,10 @@ namespace UnityEngine
 			Array array = Array.CreateInstance(element, length);
 			if (typeof(Object).IsAssignableFrom(element))
 				for (int i = 0; i < length; i++)
+				{
 					array.SetValue(PlaceholderFor(element, field + i, go), i);
+					DescribeObject((array.GetValue(i) as Component)?.gameObject ?? array.GetValue(i) as GameObject, Described(owner, field));
+				}
 			else if (element == typeof(string))
 				for (int i = 0; i < length; i++)
 					array.SetValue("", i);
@@ -802,7 +826,7 @@ namespace UnityEngine
 					return inChain;
 				if (IsSceneRootType(type))
 					return sceneRoots.SelectMany(r => r.components).FirstOrDefault(c => c.GetType() == type && !c.destroyed);
-				return CreatePlaceholder(name, owner, asset).GetComponent(type);
+				return CreatePlaceholder(name, owner, asset).AddComponent(type);
 			}
 			if (type.IsAbstract || type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) == null)
 				return null;

@@ -1,6 +1,7 @@
 // Stand-in for Unity (UnityEngine.GameObject): a plain working replacement so that the game's code runs.
 // A placeholder GameObject stands for an asset or scene object that this build doesn't have: it answers the
-// components and named children that the code looks up on it with blank ones.
+// engine's components and the children that the code looks up on it with blank ones; it carries a game script only
+// where the game adds it or the start's table says the scene or prefab carries it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -75,7 +76,8 @@ namespace UnityEngine
 			foreach (Component c in components)
 				if (type.IsInstanceOfType(c) && !c.destroyed)
 					return c;
-			if (placeholder && typeof(Component).IsAssignableFrom(type) && !type.IsAbstract)
+			// The engine's own parts (Image, Text, Button...) that a scene object has; a game script only where it was put.
+			if (placeholder && typeof(Component).IsAssignableFrom(type) && !type.IsAbstract && type.Assembly == typeof(GameObject).Assembly)
 				return AddComponent(type);
 			return null;
 		}

@@ -1,7 +1,7 @@
 // Stand-in for Unity (Resources): the game's assets are not in this build, so every load answers a blank placeholder
 // of the asked type, the same one for the same path. A load without a type answers a prefab (a placeholder
 // GameObject in no scene) unless the start named the path's type with Engine.RegisterAsset; a component type named so
-// is the prefab's root component (the script the prefab carries).
+// is a component the prefab's root carries (its scripts).
 using System;
 using System.Collections.Generic;
 
@@ -10,7 +10,7 @@ namespace UnityEngine
 	public static class Resources
 	{
 		static readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>();
-		static readonly Dictionary<string, Type> assetTypes = new Dictionary<string, Type>();
+		static readonly Dictionary<string, Type[]> assetTypes = new Dictionary<string, Type[]>();
 
 		internal static void Clear()
 		{
@@ -18,11 +18,11 @@ namespace UnityEngine
 			assetTypes.Clear();
 		}
 
-		internal static void RegisterAsset(string path, Type type) { assetTypes[path] = type; }
+		internal static void RegisterAsset(string path, Type[] types) { assetTypes[path] = types; }
 
 		public static Object Load(string path)
 		{
-			return Load(path, assetTypes.TryGetValue(path, out Type type) && !typeof(Component).IsAssignableFrom(type) ? type : typeof(GameObject));
+			return Load(path, assetTypes.TryGetValue(path, out Type[] types) && !typeof(Component).IsAssignableFrom(types[0]) ? types[0] : typeof(GameObject));
 		}
 
 		public static T Load<T>(string path) where T : Object { return Load(path, typeof(T)) as T; }
@@ -36,11 +36,13 @@ namespace UnityEngine
 			if (systemTypeInstance == typeof(GameObject) || systemTypeInstance == typeof(Object))
 			{
 				asset = Engine.CreatePlaceholder(name, null, true);
-				if (assetTypes.TryGetValue(path, out Type root) && typeof(Component).IsAssignableFrom(root))
-					((GameObject)asset).GetComponent(root);
+				if (assetTypes.TryGetValue(path, out Type[] scripts))
+					foreach (Type script in scripts)
+						if (typeof(Component).IsAssignableFrom(script))
+							((GameObject)asset).AddComponent(script);
 			}
 			else if (typeof(Component).IsAssignableFrom(systemTypeInstance))
-				asset = Engine.CreatePlaceholder(name, null, true).GetComponent(systemTypeInstance);
+				asset = Engine.CreatePlaceholder(name, null, true).AddComponent(systemTypeInstance);
 			else
 			{
 				asset = (Object)Activator.CreateInstance(systemTypeInstance, true);

@@ -58,7 +58,7 @@ namespace PixelStarships.Tests
 				run.ToMainScene();
 				run.Do("call MainSceneUIManager.GoToScene AdventureScene");
 				var game = (AdventureSceneController)null;
-				Assert.True(run.FramesUntil(() => (game = Object.FindObjectOfType<AdventureSceneController>()) != null && game.enemyCharacterEntities.Count == 1), run.Screen() + run.Log);
+				Assert.True(run.FramesUntil(() => (game = Object.FindObjectOfType<AdventureSceneController>()) != null && game.enemyCharacterEntities.Count == 3), run.Screen() + run.Log);
 				Assert.Equal(3, game.playerCharacterEntities.Count);
 				Assert.Contains("LV:??", run.Screen());
 
