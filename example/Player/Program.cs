@@ -348,7 +348,7 @@ namespace Player
 			var carried = new List<string> {
 				"MainSceneController.background:BackgroundScroller", "MainSceneController.warpBackground:BackgroundScroller", "IntroSceneController.warpBackground:BackgroundScroller",
 				"IntroSceneController.shipThrusters:ThrusterAnimator", "TutorialManager.blocker:TutorialBlocker",
-				"BattleSceneUIManager.weaponPanel:WeaponUI", "BattleSceneUIManager.weaponsAmmoSelectionPanel:WeaponsAmmoSelectionPanel",
+				"BattleSceneUIManager.weaponPanel:WeaponUI", "BattleSceneUIManager.chatUILayer:BattleChatPanel", "BattleSceneUIManager.weaponsAmmoSelectionPanel:WeaponsAmmoSelectionPanel",
 				"MainSceneUIManager.selectionHighlight:FadeAnimator", "MainSceneUIManager.inventoryButtonsFrame:InventoryButtons", "MainSceneUIManager.selectionMenu:SelectionMenu",
 				"MainSceneUIManager.missionIcon:PunchAnimator", "MainSceneUIManager.starbuxIcon:PunchAnimator", "MainSceneUIManager.trophyIcon:PunchAnimator",
 				"RewardCollectionSceneController.rewardBoxes:PunchAnimator", "ShipEntity.gridLayer:GridLayerCheckActive", "DownloadSceneController.dialogOptionsPanel:OptionPanelControoler",

@@ -51,37 +51,49 @@ namespace PixelStarships.Tests
 		}
 
 		[Fact]
-		public void AnAdventurePicksCrewScansTheEnemyAndFightsOnTheCommandsGiven()
+		public void AMissionsAdventurePicksThreeCrewScansTheEnemyAndIsWonOnTheCommandsGivenForItsRewards()
 		{
 			using (var run = new GameRun())
 			{
 				run.ToMainScene();
-				run.Do("call MainSceneUIManager.GoToScene AdventureScene");
+				run.Do("call MainSceneUIManager.MissionButtonClicked", "frames 60", "call MissionsMenuPanel.StartSinglePlayerMission 0");
+				Assert.True(run.FramesUntil(() => Engine.ActiveSceneName == "StoryScene" && run.Screen().Contains("Board the wreck")), run.Screen() + run.Log);
+				run.Do("call StorySelection#3.SelectStory");
 				var game = (AdventureSceneController)null;
 				Assert.True(run.FramesUntil(() => (game = Object.FindObjectOfType<AdventureSceneController>()) != null && game.enemyCharacterEntities.Count == 3), run.Screen() + run.Log);
+				Assert.Equal(102, AdventureSceneController.missionBattle.BattleId);
 				Assert.Equal(5, game.playerCharacterEntities.Count);
 				Assert.Contains("LV:??", run.Screen());
 
-				Tap(game.playerCharacterEntities[0]);
-				Assert.Contains("START (1/3) CREW)", run.Do("frames 5", "screen"));
+				foreach (CharacterEntity crew in game.playerCharacterEntities.Where(c => c.Character.CharacterDesignId == 7).Concat(game.playerCharacterEntities.Take(2)).ToArray())
+					Tap(crew);
+				Assert.Contains("START (3/3) CREW)", run.Do("frames 5", "screen"));
 				run.Do("call AdventureSceneUIManager.ScanEnemies", "frames 30");
 				Assert.Equal(4998, SingletonManager<UserManager>.Instance.user.Credits);
 				Assert.DoesNotContain("LV:??", run.Screen());
 
+				// Each turn of the player's crew: attack a standing enemy, until none stands.
 				run.Do("call AdventureSceneUIManager.StartAdventure");
 				var ui = Object.FindObjectOfType<AdventureSceneUIManager>();
-				CharacterEntity enemy = game.enemyCharacterEntities[0];
-				Assert.True(run.FramesUntil(() => ui.currentTurnCharacter == game.playerCharacterEntities[0], 1500), run.Log.ToString());
-				run.Do("call AdventureSceneUIManager.CommandClicked 0", "frames 5");
-				Assert.Contains("Select Attack Target", run.Screen());
-				double before = enemy.Hp;
-				Tap(enemy);
-				Assert.True(run.FramesUntil(() => enemy.Hp < before, 300), run.Log.ToString());
+				for (int turn = 0; turn < 60 && game.enemyCharacterEntities.Any(e => e.IsAlive); turn++)
+				{
+					Assert.True(run.FramesUntil(() => (ui.currentTurnCharacter != null && ui.currentTurnCharacter.Character.ShipId != 0) || !game.enemyCharacterEntities.Any(e => e.IsAlive), 1500), run.Log.ToString());
+					if (!game.enemyCharacterEntities.Any(e => e.IsAlive))
+						break;
+					run.Do("call AdventureSceneUIManager.CommandClicked 0", "frames 5");
+					Assert.Contains("Select Attack Target", run.Screen());
+					Tap(game.enemyCharacterEntities.First(e => e.IsAlive));
+					run.Do("frames 5");
+				}
+				Assert.True(run.FramesUntil(() => run.Log.ToString().Contains("GameServer: /BattleService/FinaliseBattle7"), 600), run.Log.ToString());
+				Assert.Equal(OutcomeType.AttackerWon, AdventureSceneController.missionBattle.OutcomeType);
+				run.Do("frames 150");
+				Assert.Contains("+30", run.Screen());
 			}
 		}
 
 		[Fact]
-		public void TheChallengeIsJoinedFreeAtFirstAndTheTournamentInfoOpens()
+		public void TheChallengeIsJoinedFreeAtFirstFoughtWithItsChatAndWonForItsRewards()
 		{
 			using (var run = new GameRun())
 			{
@@ -102,6 +114,24 @@ namespace PixelStarships.Tests
 				run.Do("call ChallengeMenuPanel.MatchButtonClicked");
 				Assert.True(run.FramesUntil(() => Engine.ActiveSceneName == "BattleScene", 900), run.Screen() + run.Log);
 				Assert.Contains("GameServer: /ChallengeService/UpdateLoadingPercentage?battleId=3&loadingPercentage=100", run.Log.ToString());
+
+				// A realtime challenge: the battle chat shows what comes on the battle's channel and posts what is sent.
+				Assert.True(run.FramesUntil(() => run.Screen().Contains("Good luck, Captain!")), run.Screen() + run.Log);
+				run.Do("set BattleChatPanel.chatTextFieldPrefab \"gl hf\"", "call BattleChatPanel.SendChatMessage", "frames 10");
+				Assert.Contains("GameServer: /MessageService/SendMessage?channelKey=battle-3&message=gl%20hf", run.Log.ToString());
+
+				// Won and finalised, the win counts; the tournament's one win asked for offers its rewards.
+				User user = SingletonManager<UserManager>.Instance.user;
+				Assert.True(run.FramesUntil(() => user.ChallengeWins == 1, 3000), run.Screen() + run.Log);
+				Assert.Contains("GameServer: /BattleService/FinaliseBattle7", run.Log.ToString());
+				run.Do("call BattleSceneController.GoToScene MainScene");
+				Assert.True(run.FramesUntil(() => Engine.ActiveSceneName == "MainScene"));
+				run.Do("frames 150", "call MainSceneUIManager.MissionButtonClicked", "frames 60", "call MissionsMenuPanel.ShowChallengeMenu", "frames 30");
+				challenge = Object.FindObjectOfType<ChallengeMenuPanel>();
+				Assert.True(challenge.collectButton.activeSelf && !challenge.matchButton.activeSelf);
+				run.Do("call ChallengeMenuPanel.CollectButtonClicked");
+				Assert.True(run.FramesUntil(() => Engine.ActiveSceneName == "RewardCollectionScene"), run.Screen() + run.Log);
+				Assert.True(run.FramesUntil(() => run.Screen().Contains("100")), run.Screen());
 			}
 		}
 

@@ -118,6 +118,8 @@ namespace PixelStarships
 
         public void StartMissionBattle()
         {
+            SingletonManager<BattleManager>.Instance.currentBattle = missionBattle;
+            SingletonManager<BattleManager>.Instance.missionEvent = currentEvent;
             if (missionBattle.DefendingShipId == 0)
             {
                 // No ship to fight: the event is an adventure, fought by the crew on the ground.
@@ -126,8 +128,6 @@ namespace PixelStarships
                 GoToScene("AdventureScene");
                 return;
             }
-            SingletonManager<BattleManager>.Instance.currentBattle = missionBattle;
-            SingletonManager<BattleManager>.Instance.missionEvent = currentEvent;
             GoToScene("BattleScene");
         }
 
