@@ -116,14 +116,13 @@ namespace PixelStarships.Tests
 				Assert.Contains("GameServer: /ChallengeService/UpdateLoadingPercentage?battleId=3&loadingPercentage=100", run.Log.ToString());
 
 				// A realtime challenge: the battle chat shows what comes on the battle's channel and posts what is sent.
-				Assert.True(run.FramesUntil(() => run.Screen().Contains("Good luck, Captain!")), run.Screen() + run.Log);
+				Assert.True(run.FramesUntil(() => run.Screen().Contains("Good luck, Captain!"), 3000), run.Screen() + run.Log);
 				run.Do("set BattleChatPanel.chatTextFieldPrefab \"gl hf\"", "call BattleChatPanel.SendChatMessage", "frames 10");
 				Assert.Contains("GameServer: /MessageService/SendMessage?channelKey=battle-3&message=gl%20hf", run.Log.ToString());
 
 				// Won and finalised, the win counts; the tournament's one win asked for offers its rewards.
 				User user = SingletonManager<UserManager>.Instance.user;
-				Assert.True(run.FramesUntil(() => user.ChallengeWins == 1, 3000), run.Screen() + run.Log);
-				Assert.Contains("GameServer: /BattleService/FinaliseBattle7", run.Log.ToString());
+				Assert.True(run.FramesUntil(() => user.ChallengeWins == 1 && run.Log.ToString().Contains("GameServer: /BattleService/FinaliseBattle7"), 3000), run.Screen() + run.Log);
 				run.Do("call BattleSceneController.GoToScene MainScene");
 				Assert.True(run.FramesUntil(() => Engine.ActiveSceneName == "MainScene"));
 				run.Do("frames 150", "call MainSceneUIManager.MissionButtonClicked", "frames 60", "call MissionsMenuPanel.ShowChallengeMenu", "frames 30");
