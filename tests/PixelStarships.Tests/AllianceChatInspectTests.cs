@@ -7,59 +7,68 @@ namespace PixelStarships.Tests
 {
 	public class AllianceChatInspectTests
 	{
-		/// <summary>The sample ship with an Alliance Council built (on a third deck), and the minerals an alliance costs.</summary>
-		static void CouncilAndMinerals(string data)
-		{
-			const string council = "<Room RoomId=\"20\" ShipId=\"1\" RoomDesignId=\"30\" Row=\"2\" Column=\"0\" RoomStatus=\"Normal\" CapacityUsed=\"0\" ConstructionStartDate=\"2016-01-01T00:00:00\" ManufactureStartDate=\"2016-01-01T00:00:00\" SystemPower=\"0\" AssignedPower=\"0\" />";
-			foreach (string file in new[] { "ShipService/GetShipByUserId.xml", "RoomService/ListRoomsViaAccessToken.xml", "ItemService/ListItemsOfAShip.xml", "ShipService/ListAllShipDesigns2.xml", "FileService/ListSprites.xml" })
-			{
-				string path = Path.Combine(data, file);
-				System.IO.File.WriteAllText(path, System.IO.File.ReadAllText(path).Replace("</Rooms>", council + "</Rooms>")
-					.Replace("ItemDesignId=\"1\" ShipId=\"1\" Quantity=\"500\"", "ItemDesignId=\"1\" ShipId=\"1\" Quantity=\"100500\"")
-					.Replace("ShipDesignName=\"Starter\" ShipLevel=\"1\" Rows=\"2\"", "ShipDesignName=\"Starter\" ShipLevel=\"1\" Rows=\"3\"")
-					.Replace("Width=\"250\" Height=\"50\"", "Width=\"250\" Height=\"75\""));
-			}
-		}
+		/// <summary>The start's commands of the alliance job: at the council, an alliance founded (its minerals bought with starbux).</summary>
+		static readonly string[] FoundAnAlliance = { "call MainSceneUIManager.ShowAllianceMenu", "frames 5",
+			"call AllianceCouncilMenuPanel.OpenCreateAlliancePanel", "call AllianceCouncilMenuPanel.ChangeAllianceBadge", "call BadgeItem.BadgeClicked",
+			"set AllianceCouncilMenuPanel.allianceCouncilCreatePanelNameTextField \"Sample Alliance\"",
+			"call AllianceCouncilMenuPanel.ConfirmAllianceCreation", "call OptionPanelControoler.ButtonClicked true", "frames 60" };
 
 		[Fact]
-		public void AnAllianceFoundedAtTheCouncilMakesThePlayerFounderAndListsItsMembers()
+		public void AnAllianceFoundedAtTheCouncilListsItsMembersLendsCrewBuysAStationAndIsLeftForAnother()
 		{
-			using (var run = new GameRun(CouncilAndMinerals))
+			using (var run = new GameRun())
 			{
 				run.ToMainScene();
-				run.Do("call MainSceneUIManager.ShowAllianceMenu", "frames 5",
-					"call AllianceCouncilMenuPanel.OpenCreateAlliancePanel", "call AllianceCouncilMenuPanel.ChangeAllianceBadge", "call BadgeItem.BadgeClicked",
-					"set AllianceCouncilMenuPanel.allianceCouncilCreatePanelNameTextField \"Sample Alliance\"",
-					"call AllianceCouncilMenuPanel.ConfirmAllianceCreation", "frames 60");
+				User user = SingletonManager<UserManager>.Instance.user;
+				run.Do(FoundAnAlliance);
 				Assert.Contains("You are now the founder of \"Sample Alliance\". Congratulations!", run.Screen());
-				Assert.Equal(AllianceMembership.Founder, SingletonManager<UserManager>.Instance.user.AllianceMembership);
-				Assert.Equal(500, run.MainScene.playerShipEntity.ship.TotalMinerals);
+				Assert.Equal((AllianceMembership.Founder, 8, 45), (user.AllianceMembership, user.AllianceId, user.Credits));
+				Assert.Equal(0, run.MainScene.playerShipEntity.ship.TotalMinerals);
 
-				run.Do("call MainSceneUIManager.HidePopupPanel", "call MainSceneUIManager.ShowAllianceMenu", "frames 60");
+				// The alliance's chat channel is the new alliance's.
+				run.Do("call MainSceneUIManager.HidePopupPanel", "call MainSceneUIManager.OpenMenuPanel ChatMenuPanel", "frames 30", "call ChatMenuPanel.CloseMenu", "frames 30");
+				Assert.Contains("ListMessagesForChannelKey?channelKey=alliance-8&", run.Log.ToString());
+
+				// The council's requests: an alliance member's crew borrowed onto the ship.
+				run.Do("tap RoomEntity#12", "call MainSceneUIManager.OpenAllianceRequestMenu", "frames 30",
+					"call AllianceRequestMenuCharacterButton.ButtonClicked", "call AllianceRequestMenuPanel.BorrowCharacter", "frames 30");
+				Assert.Contains("BorrowCharacter?characterId=50&", run.Log.ToString());
+				Assert.Contains(run.MainScene.playerShipEntity.characterEntities, c => c.Character.CharacterName == "Sgt. Dee");
+
+				run.Do("call MainSceneUIManager.ShowAllianceMenu", "frames 30");
 				AllianceMenuMembersSelection[] members = Object.FindObjectsOfType<AllianceMenuMembersSelection>();
 				Assert.Equal(new[] { "Captain Sample Founder", "Captain Rival Applicant" }, members.Select(m => m.playerNameText.text + " " + m.playerRoleText.text));
 				Assert.Contains("Members: 1", run.Screen());
+
+				run.Do("call AllianceMenuPanel.OpenEditStation", "frames 30", "set AllianceStationMenuPanel.nameTextField \"Sample Station\"",
+					"call AllianceStationMenuPanel.BuyStation", "call OptionPanelControoler.ButtonClicked true", "frames 30");
+				Assert.Contains("You have successfully purchased a station for your Alliance!", run.Screen());
+				Assert.Contains("CreateStarbase?shipDesignId=77&shipName=Sample%20Station&", run.Log.ToString());
+
+				run.Do("call MainSceneUIManager.HidePopupPanel", "call AllianceMenuPanel.LeaveAlliance", "call OptionPanelControoler.ButtonClicked true", "frames 30");
+				Assert.Equal((AllianceMembership.Founder, 0), (user.AllianceMembership, user.AllianceId));
+				Assert.Null(SingletonManager<AllianceManager>.Instance.playerAlliance);
+
+				run.Do("call MainSceneUIManager.ShowAllianceMenu", "frames 5", "call AllianceCouncilMenuPanel.OpenJoinAlliancePanel", "frames 60",
+					"call AllianceMenuSearchResultsSelection.JoinAlliance", "frames 30");
+				Assert.Contains("You sent the application to \"Star Fleet\"!", run.Screen());
+				Assert.Equal((AllianceMembership.Applicant, 7), (user.AllianceMembership, user.AllianceId));
 			}
 		}
 
 		[Fact]
 		public void AnAllianceTheServerRefusesShowsItsErrorAndChangesNothing()
 		{
-			using (var run = new GameRun(data =>
-			{
-				CouncilAndMinerals(data);
-				System.IO.File.WriteAllText(Path.Combine(data, "AllianceService", "CreateAlliance.xml"), "<CreateAlliance errorMessage=\"Alliance name already taken.\" />");
-			}))
+			using (var run = new GameRun(data => System.IO.File.WriteAllText(Path.Combine(data, "AllianceService", "CreateAlliance.xml"),
+				"<CreateAlliance errorMessage=\"Alliance name already taken.\" />")))
 			{
 				run.ToMainScene();
-				run.Do("call MainSceneUIManager.ShowAllianceMenu", "frames 5",
-					"call AllianceCouncilMenuPanel.OpenCreateAlliancePanel", "call AllianceCouncilMenuPanel.ChangeAllianceBadge", "call BadgeItem.BadgeClicked",
-					"set AllianceCouncilMenuPanel.allianceCouncilCreatePanelNameTextField \"Sample Alliance\"",
-					"call AllianceCouncilMenuPanel.ConfirmAllianceCreation", "frames 60");
+				run.Do(FoundAnAlliance);
 				Assert.Contains("Alliance name already taken.", run.Screen());
 				Assert.Null(SingletonManager<AllianceManager>.Instance.playerAlliance);
-				Assert.Equal(AllianceMembership.None, SingletonManager<UserManager>.Instance.user.AllianceMembership);
-				Assert.Equal(100500, run.MainScene.playerShipEntity.ship.TotalMinerals);
+				Assert.Equal((AllianceMembership.None, 0), (SingletonManager<UserManager>.Instance.user.AllianceMembership, SingletonManager<UserManager>.Instance.user.AllianceId));
+				// The minerals bought for it stay.
+				Assert.Equal(6000, run.MainScene.playerShipEntity.ship.TotalMinerals);
 			}
 		}
 
@@ -95,7 +104,7 @@ namespace PixelStarships.Tests
 				Assert.Contains("Rival Cutter", run.Screen());
 
 				run.Do("call InspectSceneUIManager.ScanEnemyShip", "frames 30");
-				Assert.Equal(98, SingletonManager<UserManager>.Instance.user.Credits);
+				Assert.Equal(998, SingletonManager<UserManager>.Instance.user.Credits);
 				Assert.Equal(1f, inspect.targetShipEntity.shipInterior.GetComponent<CanvasGroup>().alpha);
 			}
 		}

@@ -68,7 +68,7 @@ namespace PixelStarships.Tests
 			using (var run = new GameRun())
 			{
 				run.ToMainScene();
-				run.Do("press CharacterEntity#1", "release", "frames 30", "press CharacterEntity#1", "drag 555 307", "frames 10", "release", "frames 60");
+				run.Do("press CharacterEntity#1", "release", "frames 30", "press CharacterEntity#1", "drag 555 320", "frames 10", "release", "frames 60");
 				CharacterEntity ada = Crew(run, "Ensign Ada");
 				Assert.Equal(8, ada.Character.RoomId);
 				Assert.Equal("Bedroom", ada.CurrentRoom.room.RoomName);
@@ -184,7 +184,7 @@ namespace PixelStarships.Tests
 				run.Do("call OptionPanelControoler.ButtonClicked true", "frames 60");
 				Assert.Contains("LVL: 1/40", run.Screen());
 				Assert.Contains("+5%", run.Screen());
-				Assert.Equal(new[] { 5, 40, 0, 99 }, new[] { ada.Character.HpImprovement, ada.Character.Xp, ada.Character.TrainingDesignId, SingletonManager<UserManager>.Instance.user.Credits });
+				Assert.Equal(new[] { 5, 40, 0, 999 }, new[] { ada.Character.HpImprovement, ada.Character.Xp, ada.Character.TrainingDesignId, SingletonManager<UserManager>.Instance.user.Credits });
 			}
 		}
 	}

@@ -117,9 +117,9 @@ namespace PixelStarships.Tests
 				// The daily reward box rides in the drop ship: the scene holds it there, no code of the game makes it.
 				((GameObject)UnityEngine.Object.Instantiate(Resources.Load("DailyRewardBox"), run.MainScene.dropShip.transform)).GetComponent<DailyRewardBoxBehavior>();
 				run.Do("call DailyRewardBoxBehavior.BoxClicked", "frames 60");
-				Assert.Equal(200, user.Credits);
+				Assert.Equal(1100, user.Credits);
 				Assert.Equal(1, user.DailyRewardStatus);
-				Assert.Contains("200", run.Screen());
+				Assert.Contains("1.1K", run.Screen());
 
 				Item helmet = SingletonManager<ShipManager>.Instance.playerShip.itemList.First(i => i.ItemDesignId == 3);
 				run.Do("call MainSceneUIManager.MissionButtonClicked", "frames 10", "call MissionsMenuPanel.ShowChallengeMenu", "frames 10", "call ChallengeMenuPanel.CollectButtonClicked");

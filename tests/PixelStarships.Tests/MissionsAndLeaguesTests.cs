@@ -65,7 +65,7 @@ namespace PixelStarships.Tests
 				Tap(game.playerCharacterEntities[0]);
 				Assert.Contains("START (1/3) CREW)", run.Do("frames 5", "screen"));
 				run.Do("call AdventureSceneUIManager.ScanEnemies", "frames 30");
-				Assert.Equal(98, SingletonManager<UserManager>.Instance.user.Credits);
+				Assert.Equal(998, SingletonManager<UserManager>.Instance.user.Credits);
 				Assert.DoesNotContain("LV:??", run.Screen());
 
 				run.Do("call AdventureSceneUIManager.StartAdventure");

@@ -39,7 +39,7 @@ namespace PixelStarships.Tests
 
 				run.Do("call MainSceneUIManager.OpenBankMenu", "frames 60", "call IAPButtonExtended.PurchaseProduct", "frames 30");
 				Assert.Contains("Vault of Starbux", run.Screen());
-				Assert.Equal(100, user.Credits);
+				Assert.Equal(1000, user.Credits);
 
 				run.Do("call BankMenuPanel.CloseMenu", "frames 30", "call MainSceneUIManager.ShowResourceSubMenu 2", "call MainSceneUIManager.ResourceSubMenuButtonClicked", "frames 5");
 				Assert.Contains("Acquire 5400 Minerals using 54 Starbux?", run.Screen());
@@ -60,7 +60,7 @@ namespace PixelStarships.Tests
 				Assert.Contains("Oops", run.Screen());
 				Assert.Contains("UserService/BuyItemWithStarbux is not answered by this server.", run.Screen());
 				Assert.Equal(500, run.MainScene.playerShipEntity.ship.TotalMinerals);
-				Assert.Equal(100, SingletonManager<UserManager>.Instance.user.Credits);
+				Assert.Equal(1000, SingletonManager<UserManager>.Instance.user.Credits);
 			}
 		}
 

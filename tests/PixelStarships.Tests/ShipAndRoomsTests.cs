@@ -133,7 +133,7 @@ namespace PixelStarships.Tests
 			}
 		}
 
-		// The camera shows one world unit a pixel, the ship's centre at the screen's (568, 320): row 1's columns 6-7 centre at (618, 307).
+		// The camera shows one world unit a pixel, the ship's centre at the screen's (568, 320): row 1's columns 6-7 centre at (618, 320).
 		[Fact]
 		public void AShopRoomDraggedOntoFreeCellsIsBuiltThere()
 		{
@@ -146,7 +146,7 @@ namespace PixelStarships.Tests
 				run.MainScene.uiManager.BuyRoom(SingletonManager<RoomManager>.Instance.GetRoomDesignByID(4));
 				// The new room waits on the highlight in the middle; a press on it (wired to SelectionHighlightClicked) picks it up.
 				run.Do("release", "frames 5", "press 568 320", "frames 1", "call MainSceneUIManager.SelectionHighlightClicked",
-					"drag 618 307", "frames 10", "release", "frames 60");
+					"drag 618 320", "frames 10", "release", "frames 60");
 				RoomEntity built = ship.roomEntities.Single(r => r.room.RoomId == 20);
 				Assert.Equal((1, 6, "Shield"), (built.room.Row, built.room.Column, built.room.RoomName));
 				Assert.Same(built.gameObject, ship.gridMap.grid[7, 1].room);
@@ -161,7 +161,7 @@ namespace PixelStarships.Tests
 			{
 				run.ToMainScene();
 				ShipEntity ship = run.MainScene.playerShipEntity;
-				run.Do("press ShieldRoomEntity", "release", "frames 30", "press ShieldRoomEntity", "drag 618 307", "frames 10", "release", "frames 60");
+				run.Do("press ShieldRoomEntity", "release", "frames 30", "press ShieldRoomEntity", "drag 618 320", "frames 10", "release", "frames 60");
 				RoomEntity shield = Room(run, "Shield");
 				Assert.Equal((1, 6), (shield.room.Row, shield.room.Column));
 				Assert.Same(shield.gameObject, ship.gridMap.grid[6, 1].room);
@@ -182,7 +182,7 @@ namespace PixelStarships.Tests
 				run.ToMainScene();
 				// The trap item, dragged up out of the list; the point the game places it by (half its size below and left of
 				// the finger) lands in the laser.
-				run.Do("press EquipmentInventoryItem#3", "drag 568 330", "drag 618 382", "frames 10", "release", "frames 60");
+				run.Do("press EquipmentInventoryItem#3", "drag 568 330", "drag 618 395", "frames 10", "release", "frames 60");
 				RoomEntity laser = Room(run, "Laser");
 				Assert.Equal("Trap", Assert.IsType<TrapModuleEntity>(laser.modules.Single()).item.ItemDesign.ItemDesignName);
 				Assert.Contains("GameServer: /RoomService/UpdateItemsForRoom?roomId=3&itemIds=6", run.Log.ToString());

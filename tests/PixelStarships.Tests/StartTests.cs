@@ -22,7 +22,7 @@ namespace PixelStarships.Tests
 				Assert.Equal("Captain Sample", SingletonManager<UserManager>.Instance.user.Name);
 				ShipEntity ship = run.MainScene.playerShipEntity;
 				Assert.Equal("Sample Starship", ship.ship.ShipName);
-				Assert.Equal(new[] { "Bedroom", "Bridge", "Gym", "Laboratory", "Laser", "Lift", "Lift", "Mineral Storage", "Missile Launcher", "Reactor", "Shield" },
+				Assert.Equal(new[] { "Alliance Council", "Bedroom", "Bridge", "Gym", "Laboratory", "Laser", "Lift", "Lift", "Mineral Storage", "Missile Launcher", "Reactor", "Shield" },
 					ship.roomEntities.Select(r => r.room.RoomDesign.RoomName).OrderBy(n => n).ToArray());
 				Assert.Equal(3, SingletonManager<CharacterManager>.Instance.allCharacters.Count);
 				Assert.True(run.Screen().Contains("Lv.1 Captain Sample"), run.Screen() + run.Log);

@@ -325,6 +325,7 @@ namespace PixelStarships
               }
               SingletonManager<UserManager>.Instance.user.AllianceMembership = AllianceMembership.Founder;
               SingletonManager<AllianceManager>.Instance.playerAlliance = ParseAlliance(alliancereader.ReadOuterXml());
+              SingletonManager<UserManager>.Instance.user.AllianceId = playerAlliance.AllianceId;
               break; 
             }
 
