@@ -70,13 +70,7 @@ namespace PixelStarships.Tests
 		[Fact]
 		public void UsingAScratchyTicketOpensTheLotteryWhoseScratchedBoxesRevealTheWonItem()
 		{
-			using (var run = new GameRun(data =>
-			{
-				Edit(DataFile(data, "ItemService", "ListItemDesigns2"), "</ItemDesigns>", "<ItemDesign ItemDesignId=\"2101\" ItemDesignKey=\"Scratchy\" ItemDesignName=\"Scratchy\" ItemType=\"Equipment\" ItemSubType=\"Scratchy\" Rarity=\"Common\" Rank=\"1\" Level=\"1\" RootItemDesignId=\"2101\" ItemSpace=\"1\" ImageSpriteId=\"1303\" LogoSpriteId=\"1353\" IngredientsString=\"\" /></ItemDesigns>");
-				foreach (string items in new[] { DataFile(data, "ItemService", "ListItemsOfAShip"), DataFile(data, "ShipService", "GetShipByUserId") })
-					Edit(items, "</Items>", "<Item ItemId=\"2101\" ItemDesignId=\"2101\" ShipId=\"1\" Quantity=\"1\" /></Items>");
-				System.IO.File.WriteAllText(DataFile(data, "ItemService", "ActivateItem"), "<ItemService><ActivateItem result=\"item:3x1\" /></ItemService>");
-			}))
+			using (var run = new GameRun())
 			{
 				run.ToMainScene();
 				Item helmet = SingletonManager<ShipManager>.Instance.playerShip.itemList.First(i => i.ItemDesignId == 3);
