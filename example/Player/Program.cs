@@ -289,6 +289,9 @@ namespace Player
 			// The main scene's tutorial canvas: an inactive root that carries its singleton, kept across scene loads once shown.
 			Engine.DescribeField(GameType("MainSceneController"), "tutorialCanvas", "TutorialCanvas", root: true, active: false, carries: GameType("TutorialCanvasSingleton"));
 			Engine.DescribeField(GameType("MainSceneController"), "tutorialManager", "TutorialManager", root: true, active: false, carries: GameType("TutorialManager"));
+			// The main scene's drop ship (shown by the game once the ship is up) carries its script and holds the daily reward box.
+			Engine.DescribeField(GameType("MainSceneController"), "dropShip", active: false, carries: GameType("DropShipBehavior"));
+			Engine.DescribeHeldPart(GameType("MainSceneController"), "dropShip", GameType("DailyRewardBoxBehavior"));
 			// The main scene's ship canvas is the zoomed canvas the game finds by its tag (dragged objects start on it).
 			Engine.DescribeField(GameType("MainSceneController"), "mainCanvas", tag: "ZoomCanvas");
 			Engine.RegisterAsset("BackgroundScroller", typeof(Material));

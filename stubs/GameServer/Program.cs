@@ -78,8 +78,9 @@ namespace GameServer
 				context.Response.OutputStream.Write(body, 0, body.Length);
 				context.Response.Close();
 			}
-			catch (HttpListenerException)
+			catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException || e is InvalidOperationException)
 			{
+				// The listener closed (the run ended) under an answer still being written.
 			}
 		}
 

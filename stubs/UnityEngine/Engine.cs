@@ -38,6 +38,7 @@ namespace UnityEngine
 		static readonly Dictionary<string, Type[]> sceneTable = new Dictionary<string, Type[]>();
 		static readonly Dictionary<string, int> arrayLengths = new Dictionary<string, int>();
 		static readonly Dictionary<string, FieldObject> fieldObjects = new Dictionary<string, FieldObject>();
+		static readonly Dictionary<string, Type> heldParts = new Dictionary<string, Type>();
 		static readonly List<Type> leftUnset = new List<Type>();
 		static readonly List<GameObject> objects = new List<GameObject>();
 		static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
@@ -76,6 +77,7 @@ namespace UnityEngine
 			sceneTable.Clear();
 			arrayLengths.Clear();
 			fieldObjects.Clear();
+			heldParts.Clear();
 			leftUnset.Clear();
 			loadedScenes.Clear();
 			ActiveSceneData = new SceneData("Untitled");
@@ -111,6 +113,10 @@ namespace UnityEngine
 		{
 			fieldObjects[type.Name + "." + field] = new FieldObject { name = name, root = root, active = active, carries = carries, part = part, tag = tag };
 		}
+
+		/// <summary>A part that the object of such a field holds, carrying that component (a drop ship's reward box, say): a
+		/// child named after the component.</summary>
+		public static void DescribeHeldPart(Type type, string field, Type carries) { heldParts[type.Name + "." + field] = carries; }
 
 		/// <summary>Reference fields of this component type (or a kind of it) are left empty on placeholders, as the
 		/// scenes and prefabs leave them: the game sets them itself at run time.</summary>
@@ -755,6 +761,8 @@ namespace UnityEngine
 							if (described.carries != null)
 								go.GetComponent(described.carries);
 						}
+						if (placeholder is GameObject holder && heldParts.TryGetValue(component.GetType().Name + "." + field.Name, out Type held))
+							CreatePlaceholder(held.Name, holder, false).GetComponent(held);
 						field.SetValue(component, placeholder);
 					}
 					else if (type.IsArray && type.GetArrayRank() == 1)

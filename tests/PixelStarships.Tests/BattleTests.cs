@@ -119,7 +119,7 @@ namespace PixelStarships.Tests
 		{
 			using (var run = Run(pastTutorial: true))
 			{
-				run.ToMainScene(); // the captain's log opens: the Drifter attacked since the last login
+				run.ToMainScene(readTheCaptainsLog: true); // the captain's log opens: the Drifter attacked since the last login
 				Assert.Contains("Defense against <color=white>Drifter</color>", run.Screen());
 				run.Do("call StarlogMenuItem.ViewReplay");
 				Assert.True(run.FramesUntil(() => Engine.ActiveSceneName == "BattleScene" && run.Screen().Contains("Sample Starship")), run.Screen() + run.Log);

@@ -83,8 +83,9 @@ namespace PixelStarships.Tests
 			return condition();
 		}
 
-		/// <summary>The start job: past the integrity check, log in, download, and on into MainScene.</summary>
-		public void ToMainScene()
+		/// <summary>The start job: past the integrity check, log in, download, and on into MainScene, where the captain's log
+		/// that a returning player first sees is closed (unless it is to be read).</summary>
+		public void ToMainScene(bool readTheCaptainsLog = false)
 		{
 			Do("call DownloadSceneController.DownloadSettings");
 			FramesUntil(() => DownloadSceneController.assetDownloadComplete);
@@ -93,6 +94,8 @@ namespace PixelStarships.Tests
 				&& MainScene.playerShipEntity.roomEntities.Count == MainScene.playerShipEntity.ship.Rooms.Count))
 				throw new InvalidOperationException("MainScene didn't come up: " + Screen());
 			Engine.RunFrames(150);
+			if (!readTheCaptainsLog)
+				Do("call AnnouncementsMenuPanel.CloseMenu", "frames 30");
 		}
 
 		public MainSceneController MainScene { get { return UnityEngine.Object.FindObjectOfType<MainSceneController>(); } }

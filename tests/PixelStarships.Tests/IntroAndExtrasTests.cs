@@ -108,8 +108,9 @@ namespace PixelStarships.Tests
 			{
 				run.ToMainScene();
 				User user = SingletonManager<UserManager>.Instance.user;
-				// The daily reward box rides in the drop ship: the scene holds it there, no code of the game makes it.
-				((GameObject)UnityEngine.Object.Instantiate(Resources.Load("DailyRewardBox"), run.MainScene.dropShip.transform)).GetComponent<DailyRewardBoxBehavior>();
+				// Past the tutorial, the drop ship comes by with the day's reward box.
+				Assert.Same(run.MainScene.dropShip, UnityEngine.Object.FindObjectOfType<DropShipBehavior>()?.gameObject);
+				Assert.Same(run.MainScene.dropShip.transform, UnityEngine.Object.FindObjectOfType<DailyRewardBoxBehavior>().transform.parent);
 				run.Do("call DailyRewardBoxBehavior.BoxClicked", "frames 60");
 				Assert.Equal(1100, user.Credits);
 				Assert.Equal(1, user.DailyRewardStatus);
@@ -187,9 +188,9 @@ namespace PixelStarships.Tests
 		[Fact]
 		public void TheCaptainsLogOpensWithTheNewsAndTheBattlesSinceTheLastLoginAndInspectsTheAttacker()
 		{
-			using (var run = new GameRun(data => Edit(DataFile(data, "UserService", "DeviceLogin"), "TutorialStatus=\"0\"", "TutorialStatus=\"59\"")))
+			using (var run = new GameRun())
 			{
-				run.ToMainScene();
+				run.ToMainScene(readTheCaptainsLog: true);
 				Assert.True(run.FramesUntil(() => UnityEngine.Object.FindObjectOfType<StarlogMenuItem>() != null), run.Log.ToString());
 				string screen = run.Screen();
 				Assert.Contains("CAP LOG", screen);

@@ -211,7 +211,7 @@ namespace PixelStarships.Tests
 		[Fact]
 		public void ANewPlayersTutorialResumesPastThePhasesTheShipHasDone()
 		{
-			using (var run = Run())
+			using (var run = Run(data => Edit(data, "UserService/DeviceLogin.xml", "TutorialStatus=\"59\"", "TutorialStatus=\"0\"")))
 			{
 				run.ToMainScene();
 				Assert.Equal(0, SingletonManager<UserManager>.Instance.user.TutorialStatus);
