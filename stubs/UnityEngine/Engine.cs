@@ -39,6 +39,7 @@ namespace UnityEngine
 		static readonly Dictionary<string, int> arrayLengths = new Dictionary<string, int>();
 		static readonly Dictionary<string, Array> arrayValues = new Dictionary<string, Array>();
 		static readonly Dictionary<string, FieldObject> fieldObjects = new Dictionary<string, FieldObject>();
+		static readonly Dictionary<string, Type[]> heldParts = new Dictionary<string, Type[]>();
 		static readonly List<Type> leftUnset = new List<Type>();
 		static readonly List<GameObject> objects = new List<GameObject>();
 		static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
@@ -78,6 +79,7 @@ namespace UnityEngine
 			arrayLengths.Clear();
 			arrayValues.Clear();
 			fieldObjects.Clear();
+			heldParts.Clear();
 			leftUnset.Clear();
 			loadedScenes.Clear();
 			ActiveSceneData = new SceneData("Untitled");
@@ -118,6 +120,10 @@ namespace UnityEngine
 		{
 			fieldObjects[type.Name + "." + field] = new FieldObject { name = name, root = root, active = active, carries = carries, part = part, tag = tag };
 		}
+
+		/// <summary>A part that the object of such a field holds, carrying those components (a drop ship's reward box, say): a
+		/// child named after the first.</summary>
+		public static void DescribeHeldPart(Type type, string field, params Type[] carries) { heldParts[type.Name + "." + field] = carries; }
 
 		/// <summary>Reference fields of this component type (or a kind of it) are left empty on placeholders, as the
 		/// scenes and prefabs leave them: the game sets them itself at run time.</summary>
@@ -763,6 +769,12 @@ namespace UnityEngine
 						else
 							placeholder = PlaceholderFor(type, described?.name ?? field.Name, component.gameObject, described != null && described.part);
 						DescribeObject(placeholder as GameObject, described);
+						if (placeholder is GameObject holder && heldParts.TryGetValue(component.GetType().Name + "." + field.Name, out Type[] held))
+						{
+							GameObject part = CreatePlaceholder(held[0].Name, holder, false);
+							foreach (Type carried in held)
+								part.AddComponent(carried);
+						}
 						field.SetValue(component, placeholder);
 					}
 					else if (type.IsArray && type.GetArrayRank() == 1)

@@ -68,7 +68,7 @@ namespace PixelStarships.Tests
 			using (var run = new GameRun())
 			{
 				run.ToMainScene();
-				run.Do("press CharacterEntity#1", "release", "frames 30", "press CharacterEntity#1", "drag 555 307", "frames 10", "release", "frames 60");
+				run.Do("press CharacterEntity#1", "release", "frames 30", "press CharacterEntity#1", "drag 555 320", "frames 10", "release", "frames 60");
 				CharacterEntity ada = Crew(run, "Ensign Ada");
 				Assert.Equal(8, ada.Character.RoomId);
 				Assert.Equal("Bedroom", ada.CurrentRoom.room.RoomName);

@@ -68,13 +68,7 @@ namespace PixelStarships.Tests
 		[Fact]
 		public void UsingAScratchyTicketOpensTheLotteryWhoseScratchedBoxesRevealTheWonItem()
 		{
-			using (var run = new GameRun(data =>
-			{
-				Edit(DataFile(data, "ItemService", "ListItemDesigns2"), "</ItemDesigns>", "<ItemDesign ItemDesignId=\"2101\" ItemDesignKey=\"Scratchy\" ItemDesignName=\"Scratchy\" ItemType=\"Equipment\" ItemSubType=\"Scratchy\" Rarity=\"Common\" Rank=\"1\" Level=\"1\" RootItemDesignId=\"2101\" ItemSpace=\"1\" ImageSpriteId=\"1303\" LogoSpriteId=\"1353\" IngredientsString=\"\" /></ItemDesigns>");
-				foreach (string items in new[] { DataFile(data, "ItemService", "ListItemsOfAShip"), DataFile(data, "ShipService", "GetShipByUserId") })
-					Edit(items, "</Items>", "<Item ItemId=\"2101\" ItemDesignId=\"2101\" ShipId=\"1\" Quantity=\"1\" /></Items>");
-				System.IO.File.WriteAllText(DataFile(data, "ItemService", "ActivateItem.2101"), "<ItemService><ActivateItem result=\"item:3x1\" /></ItemService>");
-			}))
+			using (var run = new GameRun())
 			{
 				run.ToMainScene();
 				Item helmet = SingletonManager<ShipManager>.Instance.playerShip.itemList.First(i => i.ItemDesignId == 3);
@@ -112,8 +106,9 @@ namespace PixelStarships.Tests
 			{
 				run.ToMainScene();
 				User user = SingletonManager<UserManager>.Instance.user;
-				// The daily reward box rides in the drop ship: the scene holds it there, no code of the game makes it.
-				((GameObject)UnityEngine.Object.Instantiate(Resources.Load("DailyRewardBox"), run.MainScene.dropShip.transform)).GetComponent<DailyRewardBoxBehavior>();
+				// Past the tutorial, the drop ship comes by with the day's reward box.
+				Assert.Same(run.MainScene.dropShip, UnityEngine.Object.FindObjectOfType<DropShipBehavior>()?.gameObject);
+				Assert.Same(run.MainScene.dropShip.transform, UnityEngine.Object.FindObjectOfType<DailyRewardBoxBehavior>().transform.parent);
 				run.Do("call DailyRewardBoxBehavior.BoxClicked", "frames 60");
 				Assert.Equal(5100, user.Credits);
 				Assert.Equal(1, user.DailyRewardStatus);
@@ -191,9 +186,9 @@ namespace PixelStarships.Tests
 		[Fact]
 		public void TheCaptainsLogOpensWithTheNewsAndTheBattlesSinceTheLastLoginAndInspectsTheAttacker()
 		{
-			using (var run = new GameRun(data => Edit(DataFile(data, "UserService", "DeviceLogin"), "TutorialStatus=\"0\"", "TutorialStatus=\"59\"")))
+			using (var run = new GameRun())
 			{
-				run.ToMainScene();
+				run.ToMainScene(readTheCaptainsLog: true);
 				Assert.True(run.FramesUntil(() => UnityEngine.Object.FindObjectOfType<StarlogMenuItem>() != null), run.Log.ToString());
 				string screen = run.Screen();
 				Assert.Contains("CAP LOG", screen);

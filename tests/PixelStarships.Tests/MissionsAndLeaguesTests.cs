@@ -125,7 +125,7 @@ namespace PixelStarships.Tests
 				Assert.True(run.FramesUntil(() => user.ChallengeWins == 1 && run.Log.ToString().Contains("GameServer: /BattleService/FinaliseBattle7"), 3000), run.Screen() + run.Log);
 				run.Do("call BattleSceneController.GoToScene MainScene");
 				Assert.True(run.FramesUntil(() => Engine.ActiveSceneName == "MainScene"));
-				run.Do("frames 150", "call MainSceneUIManager.MissionButtonClicked", "frames 60", "call MissionsMenuPanel.ShowChallengeMenu", "frames 30");
+				run.Do("frames 150", "call AnnouncementsMenuPanel.CloseMenu", "frames 30", "call MainSceneUIManager.MissionButtonClicked", "frames 60", "call MissionsMenuPanel.ShowChallengeMenu", "frames 30");
 				challenge = Object.FindObjectOfType<ChallengeMenuPanel>();
 				Assert.True(challenge.collectButton.activeSelf && !challenge.matchButton.activeSelf);
 				run.Do("call ChallengeMenuPanel.CollectButtonClicked");
