@@ -7,7 +7,7 @@
 //   tap Type                  tap the object of that component (a list cell, a room, a crew member): its (or its part's) EventTrigger's click
 //   press Type | press x y    put the finger down on that component's object (its EventTrigger gets the pointer's events), at the
 //                             object's screen position through the scene's camera; or at a screen point, on no object
-//   drag Type | drag x y      move the held finger to that object's screen position, or to a screen point
+//   drag Type | drag x y      move the held finger onto that object (it enters it, leaving the one it was over), or to a screen point
 //   release                   lift the finger (each press, drag, release takes effect at the next frame, one a frame)
 //   set Type.field value      set an InputField's text (the field's or its object's) or a Slider's value (or a plain field)
 //   screen                    print the active texts, with the scene's name
@@ -133,7 +133,7 @@ namespace Player
 			if (words[0] == "press")
 				Input.Press(at, Trigger(component)?.gameObject);
 			else
-				Input.MoveTo(at);
+				Input.MoveTo(at, Trigger(component)?.gameObject);
 		}
 
 		// An object's screen position (its rect's centre) through the scene's camera (none: its world position).
@@ -320,15 +320,15 @@ namespace Player
 				Engine.RegisterAsset("MenuPrefabs/" + panel.Name, panel);
 			// The chat menu's tab panels carry their tabs.
 			foreach (string tab in new[] { "Public", "Alliance", "Market", "Friends", "Inbox" })
-				Engine.DescribeField(GameType("ChatMenuPanel"), tab.ToLower() + "ChatPanel", carries: GameType(tab + "ChatTab"));
-			Engine.DescribeField(GameType("PublicChatTab"), "publicChatCellControlPanel", carries: GameType("PublicChatCellControlPanel"));
+				Engine.DescribeField(GameType("ChatMenuPanel"), tab.ToLower() + "ChatPanel", carries: new[] { GameType(tab + "ChatTab") });
+			Engine.DescribeField(GameType("PublicChatTab"), "publicChatCellControlPanel", carries: new[] { GameType("PublicChatCellControlPanel") });
 			// Named "...Prefab", the chat tabs' list, text field and send button are parts of the menu all the same.
 			foreach (string field in new[] { "chatListPrefab", "chatTextFieldPrefab", "chatSendButtonPrefab" })
 				Engine.DescribeField(GameType("ChatTab"), field, part: true);
 			Engine.DescribeField(GameType("FriendsChatTab"), "chatFriendListPrefab", part: true);
 			// The main scene's tutorial canvas: an inactive root that carries its singleton, kept across scene loads once shown.
-			Engine.DescribeField(GameType("MainSceneController"), "tutorialCanvas", "TutorialCanvas", root: true, active: false, carries: GameType("TutorialCanvasSingleton"));
-			Engine.DescribeField(GameType("MainSceneController"), "tutorialManager", "TutorialManager", root: true, active: false, carries: GameType("TutorialManager"));
+			Engine.DescribeField(GameType("MainSceneController"), "tutorialCanvas", "TutorialCanvas", root: true, active: false, carries: new[] { GameType("TutorialCanvasSingleton") });
+			Engine.DescribeField(GameType("MainSceneController"), "tutorialManager", "TutorialManager", root: true, active: false, carries: new[] { GameType("TutorialManager") });
 			// The main scene's ship canvas is the zoomed canvas the game finds by its tag (dragged objects start on it).
 			Engine.DescribeField(GameType("MainSceneController"), "mainCanvas", tag: "ZoomCanvas");
 			// What the scenes and prefabs leave empty: the game sets it at run time (a selection, the room under the finger, the view's target).
@@ -341,7 +341,7 @@ namespace Player
 				Engine.LeaveUnset(GameType(menu), "selectedRoom");
 			foreach (string controller in new[] { "MainSceneController", "BattleSceneController", "InspectSceneController" })
 				Engine.LeaveUnset(GameType(controller), "focusTarget");
-			// The game's scripts that the scenes' and prefabs' objects carry (owner.field: script; each object of an array).
+			// The game's scripts that the scenes' and prefabs' objects carry (owner.field: scripts; each object of an array).
 			var stats = new[] { "HP", "Attack", "Repair", "Ability", "Stamina", "Pilot", "Shield", "Engine", "Science", "Weapon" };
 			var carried = new List<string> {
 				"MainSceneController.background:BackgroundScroller", "MainSceneController.warpBackground:BackgroundScroller", "IntroSceneController.warpBackground:BackgroundScroller",
@@ -356,7 +356,7 @@ namespace Player
 				"MarketChatCell.marketBuyButtonIcon:StableSpriteRenderScript", "FriendCell.cellTrophyIcon:StableSpriteRenderScript",
 				"PublicChatTab.chatCellPrefab:PublicChatCell", "AllianceChatTab.chatCellPrefab:AllianceChatCell", "MarketChatTab.chatCellPrefab:MarketChatCell",
 				"InboxChatTab.chatCellPrefab:InboxChatCell", "FriendsChatTab.chatCellPrefab:FriendChatCell", "BattleChatPanel.chatCellPrefab:BattleChatCell",
-				"FriendsChatTab.chatFriendCellPrefab:FriendCell", "FriendsChatTab.chatFriendSearchCellPrefab:FriendSearchCell",
+				"FriendsChatTab.chatFriendCellPrefab:FriendCell:StableSpriteRenderScript", "FriendsChatTab.chatFriendSearchCellPrefab:FriendSearchCell",
 				"AnnouncementsMenuPanel.starlogPrefab:StarlogMenuItem", "StorySceneController.storySelectionPrefab:StorySelection", "AllianceCouncilMenuPanel.badgePrefab:BadgeItem",
 				"CharacterMenuPanel.equipSelectionItemPrefab:CharacterMenuEquipSelectionItem", "AllianceRequestMenuPanel.characterButtonPrefab:AllianceRequestMenuCharacterButton",
 				"LadderMenuPanel.topAllianceItemPrefab:TopAlliancesMenuItem", "LadderMenuPanel.topCaptainItemPrefab:TopCaptainsMenuItem",
@@ -373,7 +373,15 @@ namespace Player
 			foreach (string stat in stats)
 				carried.Add("AmmoCraftingMenuPanel.ammoCraftingMenuAndroidStats" + stat + ":AttributeMenuItem");
 			foreach (string[] held in carried.Select(c => c.Split('.', ':')))
-				Engine.DescribeField(GameType(held[0]), held[1], carries: GameType(held[2]));
+				Engine.DescribeField(GameType(held[0]), held[1], carries: held.Skip(2).Select(GameType).ToArray());
+			// A panel's texts are its parts, and hide with it: the wait panel's message, the research timer, the selection menu's buttons' icons and texts.
+			Engine.DescribeField(GameType("MainSceneUIManager"), "waitMessageText", parent: "waitPanel");
+			foreach (string part in new[] { "researchMenuProgressText", "researchMenuProgressBar" })
+				Engine.DescribeField(GameType("ResearchMenuPanel"), part, parent: "researchMenuProgressBarFrame");
+			Type selectionMenu = GameType("SelectionMenu");
+			foreach (FieldInfo button in selectionMenu.GetFields().Where(f => f.Name.EndsWith("Button")))
+				foreach (FieldInfo part in selectionMenu.GetFields().Where(f => f != button && f.Name.StartsWith(button.Name.Substring(0, button.Name.Length - 6)) && !f.Name.EndsWith("Button")))
+					Engine.DescribeField(selectionMenu, part.Name, parent: button.Name);
 			// The prefabs the game loads by path, with the script each carries.
 			foreach (string[] prefab in new[] { "ShipPrefab:ShipEntity", "RoomPrefab:ButtonData", "CraftPrefab:CraftEntity", "CharacterPrefab:CharacterEntity:ButtonData", "AnimationObject:AnimationObject", "BackgroundShip:BackgroundShip",
 				"EquipmentPrefab:EquipmentInventoryItem", "AIMenuSelectionContainer:AIMenuSelection", "UpgradeIngredientItemPrefab:UpgradeIngredientItem",

@@ -131,8 +131,8 @@ namespace UnityEngine
 		/// <summary>Stand-in only: the finger goes down at a screen point, on an object (its EventTrigger gets the events; null: none).</summary>
 		public static void Press(Vector2 at, GameObject target) { changes.Enqueue(new Change { held = true, position = at, target = target }); }
 
-		/// <summary>Stand-in only: the held finger moves to a screen point.</summary>
-		public static void MoveTo(Vector2 at) { changes.Enqueue(new Change { held = true, move = true, position = at }); }
+		/// <summary>Stand-in only: the held finger moves to a screen point, onto an object (it enters its EventTrigger; null: a bare point).</summary>
+		public static void MoveTo(Vector2 at, GameObject target = null) { changes.Enqueue(new Change { held = true, move = true, position = at, target = target }); }
 
 		/// <summary>Stand-in only: the finger goes up where it is.</summary>
 		public static void Release() { changes.Enqueue(new Change { held = false }); }
@@ -155,6 +155,7 @@ namespace UnityEngine
 		internal static void Reset()
 		{
 			changes.Clear();
+			EventSystems.EventSystem.Reset();
 			held = wasHeld = false;
 			position = lastPosition = Vector2.zero;
 		}

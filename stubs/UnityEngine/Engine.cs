@@ -99,19 +99,20 @@ namespace UnityEngine
 			internal string name;
 			internal bool root;
 			internal bool active;
-			internal Type carries;
+			internal Type[] carries;
 			internal bool part;
 			internal string tag;
 			internal bool empty;
+			internal string parent;
 		}
 
 		/// <summary>How the scene or prefab holds the object of a serialized GameObject field of placeholder components: its
 		/// name, whether it is a root of the scene (else a part of its owner), whether it starts active, the component it
-		/// carries (a tab panel with its script, say), whether it is a part of its owner though named like a prefab, and its tag.
-		/// For an array field, each of its objects is so.</summary>
-		public static void DescribeField(Type type, string field, string name = null, bool root = false, bool active = true, Type carries = null, bool part = false, string tag = null)
+		/// carries (a tab panel with its script, say; or the scripts), whether it is a part of its owner though named like a prefab, and its tag.
+		/// For an array field, each of its objects is so. parent names the owner's field whose object holds it (a panel's text).</summary>
+		public static void DescribeField(Type type, string field, string name = null, bool root = false, bool active = true, Type[] carries = null, bool part = false, string tag = null, string parent = null)
 		{
-			fieldObjects[type.Name + "." + field] = new FieldObject { name = name, root = root, active = active, carries = carries, part = part, tag = tag };
+			fieldObjects[type.Name + "." + field] = new FieldObject { name = name, root = root, active = active, carries = carries, part = part, tag = tag, parent = parent };
 		}
 
 		/// <summary>Reference fields of this component type (or a kind of it) are left empty on placeholders, as the
@@ -198,7 +199,9 @@ namespace UnityEngine
 			}
 		}
 
-		internal static Component AddComponent(GameObject go, Type type, bool fill)
+		/// <summary>Adds a component; on a placeholder (fill) its reference fields start filled; one the scene or prefab
+		/// carries (carried) also has its [Serializable] class fields hold blank instances, as Unity's serialization gives them.</summary>
+		internal static Component AddComponent(GameObject go, Type type, bool fill, bool carried = false)
 		{
 			if (type == typeof(Transform))
 				return go.transform;
@@ -212,7 +215,7 @@ namespace UnityEngine
 			component.go = go;
 			go.components.Add(component);
 			if (fill && go.placeholder)
-				FillPlaceholderFields(component);
+				FillPlaceholderFields(component, carried);
 			if (component is MonoBehaviour mb)
 			{
 				if (go.scene != null)
@@ -722,7 +725,7 @@ namespace UnityEngine
 			return go;
 		}
 
-		static void FillPlaceholderFields(Component component)
+		static void FillPlaceholderFields(Component component, bool carried)
 		{
 			fillChain.Add(component);
 			try
@@ -764,6 +767,18 @@ namespace UnityEngine
 						field.SetValue(component, PlaceholderArray(type.GetElementType(), component.GetType(), field.Name, component.gameObject));
 					else if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
 						field.SetValue(component, Activator.CreateInstance(type));
+					else if (carried && IsSerializableClass(type))
+						field.SetValue(component, Blank(type, 1));
+				}
+				// A part held by another part of the owner (a panel's text) goes under it, so that it hides with it.
+				foreach (FieldInfo field in SerializedFields(component.GetType()))
+				{
+					string parent = Described(component.GetType(), field.Name)?.parent;
+					Transform part = parent == null ? null : (field.GetValue(component) as GameObject)?.transform ?? (field.GetValue(component) as Component)?.transform;
+					object holder = parent == null ? null : SerializedFields(component.GetType()).FirstOrDefault(f => f.Name == parent)?.GetValue(component);
+					Transform holderTransform = (holder as GameObject)?.transform ?? (holder as Component)?.transform;
+					if (part != null && holderTransform != null && part.parent == component.transform)
+						part.SetParent(holderTransform, false);
 				}
 			}
 			finally
@@ -786,8 +801,31 @@ namespace UnityEngine
 				return;
 			go.activeSelfFlag = described.active;
 			go.tag = described.tag ?? go.tag;
-			if (described.carries != null && !go.components.Any(c => described.carries.IsInstanceOfType(c)))
-				go.AddComponent(described.carries);
+			foreach (Type script in described.carries ?? Type.EmptyTypes)
+				if (!go.components.Any(c => script.IsInstanceOfType(c)))
+					AddComponent(go, script, true, true);
+		}
+
+		/// <summary>A blank instance of a [Serializable] class, as Unity's serialization makes it: texts empty, lists and
+		/// arrays empty, nested serializable classes blank (to Unity's depth limit), object references empty.</summary>
+		static object Blank(Type type, int depth)
+		{
+			object blank = Activator.CreateInstance(type, true);
+			foreach (FieldInfo field in SerializedFields(type))
+			{
+				Type t = field.FieldType;
+				if (field.GetValue(blank) != null)
+					continue;
+				if (t == typeof(string))
+					field.SetValue(blank, "");
+				else if (t.IsArray && t.GetArrayRank() == 1)
+					field.SetValue(blank, Array.CreateInstance(t.GetElementType(), 0));
+				else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>))
+					field.SetValue(blank, Activator.CreateInstance(t));
+				else if (depth < 7 && !typeof(Object).IsAssignableFrom(t) && IsSerializableClass(t))
+					field.SetValue(blank, Blank(t, depth + 1));
+			}
+			return blank;
 		}
 
 		static Array PlaceholderArray(Type element, Type owner, string field, GameObject go)
@@ -826,7 +864,7 @@ namespace UnityEngine
 					return inChain;
 				if (IsSceneRootType(type))
 					return sceneRoots.SelectMany(r => r.components).FirstOrDefault(c => c.GetType() == type && !c.destroyed);
-				return CreatePlaceholder(name, owner, asset).AddComponent(type);
+				return AddComponent(CreatePlaceholder(name, owner, asset), type, true, true);
 			}
 			if (type.IsAbstract || type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) == null)
 				return null;
@@ -915,7 +953,7 @@ namespace UnityEngine
 				roots.Add(go);
 			}
 			foreach (GameObject go in roots)
-				FillPlaceholderFields(go.components[1]);
+				FillPlaceholderFields(go.components[1], true);
 			foreach (GameObject go in roots)
 				if (!go.destroyed)
 					go.SetActive(true);

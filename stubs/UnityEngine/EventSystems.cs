@@ -1,5 +1,6 @@
 // Stand-in for Unity (UnityEngine.EventSystems): event triggers keep their entries; the one pointer (Input) sends its
-// events to the EventTrigger of the object it was pressed on (no raycasting here: the press names that object).
+// events to the EventTrigger of the object it was pressed on, and enters and leaves the objects it is put or moved onto
+// (no raycasting here: the press or move names that object).
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -47,44 +48,62 @@ namespace UnityEngine.EventSystems
 	{
 		public static EventSystem current { get; set; }
 
-		static EventTrigger pressed;
+		static EventTrigger pressed, entered;
 		static PointerEventData pointer;
 
 		/// <summary>
-		/// After the pointer changed (Input): a press runs PointerDown on the pressed object's trigger; a move of the held
-		/// pointer BeginDrag once, then Drag; the release PointerUp, then PointerClick if it wasn't dragged, or EndDrag.
+		/// After the pointer changed (Input): a press enters the pressed object (leaving the one it was over), then runs
+		/// PointerDown on its trigger; a move of the held pointer onto an object leaves the one it was over and enters that
+		/// one (a move to a bare point leaves that as it was), then runs BeginDrag once, then Drag on the pressed trigger;
+		/// the release PointerUp, then PointerClick if it wasn't dragged, or EndDrag; then the lifted finger leaves the object.
 		/// </summary>
-		internal static void ProcessPointer(GameObject pressedObject)
+		internal static void ProcessPointer(GameObject target)
 		{
+			EventTrigger targetTrigger = target == null ? null : target.GetComponent<EventTrigger>();
 			if (Input.GetMouseButtonDown(0))
 			{
-				pressed = pressedObject == null ? null : pressedObject.GetComponent<EventTrigger>();
 				pointer = new PointerEventData(current) { position = Input.mousePosition };
-				Send(EventTriggerType.PointerDown);
+				Enter(targetTrigger);
+				pressed = targetTrigger;
+				Send(pressed, EventTriggerType.PointerDown);
 				return;
 			}
 			pointer.position = Input.mousePosition;
 			if (Input.GetMouseButton(0))
 			{
+				if (target != null)
+					Enter(targetTrigger);
 				if (!pointer.dragging)
 				{
-					Send(EventTriggerType.BeginDrag);
+					Send(pressed, EventTriggerType.BeginDrag);
 					pointer.dragging = true;
 				}
-				Send(EventTriggerType.Drag);
+				Send(pressed, EventTriggerType.Drag);
 				return;
 			}
-			Send(EventTriggerType.PointerUp);
-			Send(pointer.dragging ? EventTriggerType.EndDrag : EventTriggerType.PointerClick);
+			Send(pressed, EventTriggerType.PointerUp);
+			Send(pressed, pointer.dragging ? EventTriggerType.EndDrag : EventTriggerType.PointerClick);
 			pointer.dragging = false;
 			pressed = null;
+			Enter(null);
 		}
 
-		static void Send(EventTriggerType id)
+		static void Enter(EventTrigger trigger)
 		{
-			if (pressed != null)
-				pressed.Execute(id, pointer);
+			if (trigger == entered)
+				return;
+			Send(entered, EventTriggerType.PointerExit);
+			entered = trigger;
+			Send(entered, EventTriggerType.PointerEnter);
 		}
+
+		static void Send(EventTrigger trigger, EventTriggerType id)
+		{
+			if (trigger != null)
+				trigger.Execute(id, pointer);
+		}
+
+		internal static void Reset() { pressed = entered = null; }
 	}
 
 	public class EventTrigger : MonoBehaviour

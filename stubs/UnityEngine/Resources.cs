@@ -39,10 +39,10 @@ namespace UnityEngine
 				if (assetTypes.TryGetValue(path, out Type[] scripts))
 					foreach (Type script in scripts)
 						if (typeof(Component).IsAssignableFrom(script))
-							((GameObject)asset).AddComponent(script);
+							Engine.AddComponent((GameObject)asset, script, true, true);
 			}
 			else if (typeof(Component).IsAssignableFrom(systemTypeInstance))
-				asset = Engine.CreatePlaceholder(name, null, true).AddComponent(systemTypeInstance);
+				asset = Engine.AddComponent(Engine.CreatePlaceholder(name, null, true), systemTypeInstance, true, true);
 			else
 			{
 				asset = (Object)Activator.CreateInstance(systemTypeInstance, true);

@@ -107,7 +107,26 @@ namespace UnityEngine.UI
 	public class ScrollRect : UIBehaviour
 	{
 		float vertical = 1f;
+		float dragStartPosition;
+		Vector2 dragStart;
 		public float verticalNormalizedPosition { get { return vertical; } set { vertical = Mathf.Clamp01(value); } }
+
+		// The finger's drag scrolls the content: a drag up by the view's height goes from its top to its bottom.
+		public void OnBeginDrag(PointerEventData eventData)
+		{
+			dragStart = eventData.position;
+			dragStartPosition = vertical;
+		}
+
+		public void OnDrag(PointerEventData eventData)
+		{
+			float height = transform is RectTransform rect ? rect.rect.height : 0f;
+			if (height > 0f)
+				verticalNormalizedPosition = dragStartPosition - (eventData.position.y - dragStart.y) / height;
+		}
+
+		public void OnEndDrag(PointerEventData eventData) { }
+		public void OnScroll(PointerEventData eventData) { }
 	}
 
 	public class LayoutElement : UIBehaviour

@@ -48,6 +48,13 @@ namespace PixelStarships.Tests
 			using (var run = Run())
 			{
 				Attack(run);
+				// The laser's aim button dragged onto a room of the Drifter: the finger enters the room, the laser targets it.
+				int laser = Scene.attackingShipEntity.battleRooms.FindIndex(r => r is WeaponRoomEntity);
+				RoomEntity aimed = Scene.defendingShipEntity.roomEntities.Last();
+				int aimedIndex = System.Array.IndexOf(Object.FindObjectsOfType<RoomEntity>(), aimed) + 1;
+				run.Do("press 300 40", "frames 1", "call BattleSceneUIManager.BeginAimDrag " + laser, "drag RoomEntity#" + aimedIndex, "frames 1",
+					"call BattleSceneUIManager.StopAimDrag " + laser, "release", "frames 5");
+				Assert.Same(aimed, Scene.attackingShipEntity.battleRooms[laser].TargetRoom);
 				Assert.True(run.FramesUntil(() => Ended, 6000), run.Log.ToString());
 
 				ShipEntity drifter = Scene.defendingShipEntity;
