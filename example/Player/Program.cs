@@ -3,7 +3,8 @@
 // that the game's code indexes on them), loads LoadingScene, runs frames, and reads commands on standard input,
 // as a person's taps would reach the game through the scenes' buttons:
 //   frames N                  run N frames
-//   call Type.Method [args]   call a public method of the active component of that type (Type#n: the n-th of them)
+//   call Type.Method [args]   call a public method of the active component of that type (Type#n: the n-th of them; a manager not
+//                             yet alive: through its Instance); an exception in it is logged, an argument it can't convert answered
 //   tap Type                  tap the object of that component (a list cell, a room, a crew member): its (or its part's) EventTrigger's click
 //   press Type | press x y    put the finger down on that component's object (its EventTrigger gets the pointer's events), at the
 //                             object's screen position through the scene's camera; or at a screen point, on no object
