@@ -313,7 +313,7 @@ namespace Player
 			foreach (string field in new[] { "aiMenuSetupSelectionsButton", "aiMenuSetupSelectionsText" })
 				Engine.SetArrayLength(GameType("AIMenuPanel"), field, 9);
 			Engine.SetArrayLength(GameType("AdventureSceneController"), "battleLines", 3);
-			// The battle scene's weapon panels (the code pages through the ship's powered rooms six at a time), each with its WeaponUI.
+			// The battle scene's row of six weapon panels (the code pages the ship's powered rooms through them), each with its WeaponUI.
 			Engine.SetArrayLength(GameType("BattleSceneUIManager"), "weaponPanel", 6);
 			Engine.SetArrayLength(GameType("RewardItemBox"), "layers", 1);
 			// Each menu prefab (Resources/MenuPrefabs) carries the panel script it is named after.
