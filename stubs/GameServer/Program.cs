@@ -56,7 +56,17 @@ namespace GameServer
 				{
 					return;
 				}
-				ThreadPool.QueueUserWorkItem(_ => Answer(context));
+				ThreadPool.QueueUserWorkItem(_ =>
+				{
+					try
+					{
+						Answer(context);
+					}
+					catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException || e is InvalidOperationException)
+					{
+						// The listener closed (the run ended) under a request still being read or answered.
+					}
+				});
 			}
 		}
 
@@ -91,21 +101,10 @@ namespace GameServer
 				body = image ? BlankPng : new byte[0];
 				type = image ? "image/png" : "application/octet-stream";
 			}
-			try
-			{
-				context.Response.ContentType = type;
-				context.Response.ContentLength64 = body.Length;
-				context.Response.OutputStream.Write(body, 0, body.Length);
-				context.Response.Close();
-			}
-			catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException || e is InvalidOperationException)
-			{
-				// The listener closed (the run ended) under an answer still being written.
-			}
-			catch (ObjectDisposedException)
-			{
-				// Stopped (a test's run over) while the answer was on its way.
-			}
+			context.Response.ContentType = type;
+			context.Response.ContentLength64 = body.Length;
+			context.Response.OutputStream.Write(body, 0, body.Length);
+			context.Response.Close();
 		}
 
 		// The request's values: its query's, then its form's (the game posts url-encoded forms).
