@@ -55,6 +55,22 @@ namespace PixelStarships.Tests
 				run.Do("press 300 40", "frames 1", "call BattleSceneUIManager.BeginAimDrag " + laser, "drag RoomEntity#" + aimedIndex, "frames 1",
 					"call BattleSceneUIManager.StopAimDrag " + laser, "release", "frames 5");
 				Assert.Same(aimed, Scene.attackingShipEntity.battleRooms[laser].TargetRoom);
+				// Its power bar dragged down a step: less power for the laser.
+				int power = Scene.attackingShipEntity.battleRooms[laser].AssignedPower;
+				run.Do("press 300 200", "frames 1", "call BattleSceneUIManager.PowerControlBeginDrag " + laser, "drag 300 100", "frames 2",
+					"call BattleSceneUIManager.PowerControlDrag " + laser, "call BattleSceneUIManager.PowerControlEndDrag " + laser, "release", "frames 5");
+				// A crew member dragged into another room of the ship.
+				CharacterEntity ada = Scene.attackingShipEntity.characterEntities.First(c => c.Character.CharacterId == 1);
+				RoomEntity shield = Scene.attackingShipEntity.roomEntities.First(r => r is ShieldRoomEntity);
+				run.Do("press CharacterEntity#" + (System.Array.IndexOf(Object.FindObjectsOfType<CharacterEntity>(), ada) + 1), "frames 1",
+					"drag RoomEntity#" + (System.Array.IndexOf(Object.FindObjectsOfType<RoomEntity>(), shield) + 1), "frames 2", "release", "frames 5");
+				// The battle's commands carry them, as the server is sent them.
+				string commands = Battles.ManualCommandsString;
+				int laserId = Scene.attackingShipEntity.battleRooms[laser].room.RoomId;
+				Assert.Matches("CommandType=\"SetTarget\" Frame=\"\\d+\" ActorId=\"" + laserId + "\" TargetId=\"" + aimed.room.RoomId + "\"", commands);
+				Assert.Matches("CommandType=\"SetRoomPower\" Frame=\"\\d+\" ActorId=\"" + laserId + "\" TargetId=\"0\" Parameter=\"" + (power - 1) + "\"", commands);
+				Assert.Matches("CommandType=\"SetTarget\" Frame=\"\\d+\" ActorId=\"1\" TargetId=\"" + shield.room.RoomId + "\"", commands);
+				Assert.True(run.FramesUntil(() => run.Log.ToString().Contains("GameServer: /BattleService/UpdateManualCommands"), 900), run.Log.ToString());
 				Assert.True(run.FramesUntil(() => Ended, 6000), run.Log.ToString());
 
 				ShipEntity drifter = Scene.defendingShipEntity;
