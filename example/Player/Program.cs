@@ -212,6 +212,15 @@ namespace Player
 		{
 			if (type.IsEnum)
 				return Enum.Parse(type, value);
+			if (type.IsArray)
+			{
+				// A list of values, separated by commas.
+				string[] items = value.Split(',');
+				Array array = Array.CreateInstance(type.GetElementType(), items.Length);
+				for (int i = 0; i < items.Length; i++)
+					array.SetValue(Convert(items[i], type.GetElementType()), i);
+				return array;
+			}
 			return System.Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
 		}
 

@@ -178,6 +178,28 @@ namespace PixelStarships.Tests
 				var ui = Object.FindObjectOfType<MainSceneUIManager>();
 				Assert.True(ui.availableAchievementsIcon.activeSelf);
 				Assert.Equal("1", ui.availableAchievementsText.text);
+
+				// The one ready is collected: the server is asked and its answer read to the end, with no error.
+				run.Do("call AchievementManager.CollectAchievements 2", "frames 30");
+				Assert.Contains("GameServer: /AchievementService/CollectAchievement?achievementKey=2&", run.Log.ToString());
+				Assert.Contains("<CollectAchievement />", run.Log.ToString());
+				Assert.DoesNotContain("Error .. ", run.Log.ToString());
+			}
+		}
+
+		[Fact]
+		public void AVideoAdAskedForIsNotAvailableAndFailsToPlay()
+		{
+			using (var run = new GameRun())
+			{
+				run.ToMainScene();
+				string failed = null;
+				AdManager.onRewardedVideoFailedToPlayEvent += message => failed = message;
+				run.Do("call AdManager.InitializeVideoAds rewarded1,rewarded2", "call AdManager.RequestVideoAd rewarded1", "frames 30");
+				Assert.True(AdManager.initialized);
+				Assert.False(SingletonManager<AdManager>.Instance.adReady);
+				run.Do("call AdManager.ShowVideoAd rewarded1", "frames 5");
+				Assert.Equal("No ad available for rewarded1.", failed);
 			}
 		}
 	}
