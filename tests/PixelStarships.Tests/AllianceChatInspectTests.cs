@@ -73,13 +73,19 @@ namespace PixelStarships.Tests
 		}
 
 		[Fact]
-		public void ChatListsTheDownloadedMessagesAndAnInboxRewardIsCollected()
+		public void ChatListsTheDownloadedMessagesAddsAFriendAndAnInboxRewardIsCollected()
 		{
 			using (var run = new GameRun())
 			{
 				run.ToMainScene();
 				run.Do("call MainSceneUIManager.OpenMenuPanel ChatMenuPanel", "frames 60");
-				Assert.Contains("Hello, sample sector!", run.Screen());
+				Assert.Single(Engine.ScreenTexts(), "Hello, sample sector!");
+
+				// A friend found by name and added.
+				run.Do("call ChatMenuPanel.TabClicked 3", "frames 30", "call FriendsChatTab.reloadChatForFriendSearch", "set FriendsChatTab.chatTextFieldPrefab Third",
+					"call FriendsChatTab.UserDidInputText Third", "frames 30", "call FriendSearchCell.AddButtonPressed", "frames 30");
+				Assert.Contains("GameServer: /UserService/AddFriend?friendUserId=3&", run.Log.ToString());
+				Assert.Contains("Added", run.Screen());
 
 				run.Do("call ChatMenuPanel.TabClicked 4", "frames 30", "call InboxChatCell.ClaimButtonPressed", "frames 30");
 				Assert.Contains("Collected!", run.Screen());
