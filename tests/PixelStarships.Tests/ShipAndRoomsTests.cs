@@ -41,13 +41,6 @@ namespace PixelStarships.Tests
 			return run.MainScene.playerShipEntity.roomEntities.Single(r => r.room.RoomName == name);
 		}
 
-		// Row 1's columns 6 and 7 free: the laboratory and the missile launcher left out of the ship.
-		static void FreeCells(string data)
-		{
-			foreach (string file in new[] { "ShipService/GetShipByUserId.xml", "RoomService/ListRoomsViaAccessToken.xml" })
-				System.IO.File.WriteAllText(Path.Combine(data, file), System.Text.RegularExpressions.Regex.Replace(System.IO.File.ReadAllText(Path.Combine(data, file)), "<Room RoomId=\"1[01]\" [^>]*/>", ""));
-		}
-
 		[Fact]
 		public void TheShipShowsItsBackgroundCrewInTheirRoomsModulesAndItems()
 		{
@@ -137,11 +130,12 @@ namespace PixelStarships.Tests
 			}
 		}
 
-		// The camera shows one world unit a pixel, the ship's centre at the screen's (568, 320): row 1's columns 6-7 centre at (618, 320).
+		// The camera shows one world unit a pixel, the ship's centre at the screen's (568, 320): the columns 6-7 of rows 2, 1
+		// and 0 centre at (618, 295), (618, 320) and (618, 345). The third deck's cells right of the council are free.
 		[Fact]
 		public void AShopRoomDraggedOntoFreeCellsIsBuiltThere()
 		{
-			using (var run = Run(FreeCells))
+			using (var run = Run())
 			{
 				run.ToMainScene();
 				ShipEntity ship = run.MainScene.playerShipEntity;
@@ -151,10 +145,10 @@ namespace PixelStarships.Tests
 				run.Do("press 100 100", "frames 1", "call ShopMenuPanel.BuyRoom 3");
 				// The new room waits on the highlight in the middle; a press on it (wired to SelectionHighlightClicked) picks it up.
 				run.Do("release", "frames 5", "press 568 320", "frames 1", "call MainSceneUIManager.SelectionHighlightClicked",
-					"drag 618 320", "frames 10", "release", "frames 60");
+					"drag 618 295", "frames 10", "release", "frames 60");
 				RoomEntity built = ship.roomEntities.Single(r => r.room.RoomId == 20);
-				Assert.Equal((1, 6, "Shield"), (built.room.Row, built.room.Column, built.room.RoomName));
-				Assert.Same(built.gameObject, ship.gridMap.grid[7, 1].room);
+				Assert.Equal((2, 6, "Shield"), (built.room.Row, built.room.Column, built.room.RoomName));
+				Assert.Same(built.gameObject, ship.gridMap.grid[7, 2].room);
 				Assert.Equal(100, ship.ship.TotalMinerals);
 			}
 		}
@@ -162,18 +156,18 @@ namespace PixelStarships.Tests
 		[Fact]
 		public void ASelectedRoomDraggedOntoFreeCellsMovesThere()
 		{
-			using (var run = Run(FreeCells))
+			using (var run = Run())
 			{
 				run.ToMainScene();
 				ShipEntity ship = run.MainScene.playerShipEntity;
-				run.Do("press ShieldRoomEntity", "release", "frames 30", "press ShieldRoomEntity", "drag 618 320", "frames 10", "release", "frames 60");
+				run.Do("press ShieldRoomEntity", "release", "frames 30", "press ShieldRoomEntity", "drag 618 295", "frames 10", "release", "frames 60");
 				RoomEntity shield = Room(run, "Shield");
-				Assert.Equal((1, 6), (shield.room.Row, shield.room.Column));
-				Assert.Same(shield.gameObject, ship.gridMap.grid[6, 1].room);
+				Assert.Equal((2, 6), (shield.room.Row, shield.room.Column));
+				Assert.Same(shield.gameObject, ship.gridMap.grid[6, 2].room);
 				Assert.Null(ship.gridMap.grid[6, 0].room);
-				Assert.Contains("GameServer: /RoomService/MoveRoom?roomId=4&row=1&column=6", run.Log.ToString());
+				Assert.Contains("GameServer: /RoomService/MoveRoom?roomId=4&row=2&column=6", run.Log.ToString());
 				// Moved, it is picked up and moved again: back to row 0.
-				run.Do("press ShieldRoomEntity", "release", "frames 30", "press ShieldRoomEntity", "drag 618 332", "frames 10", "release", "frames 60");
+				run.Do("press ShieldRoomEntity", "release", "frames 30", "press ShieldRoomEntity", "drag 618 345", "frames 10", "release", "frames 60");
 				Assert.Equal((0, 6), (shield.room.Row, shield.room.Column));
 				Assert.Contains("GameServer: /RoomService/MoveRoom?roomId=4&row=0&column=6", run.Log.ToString());
 			}
