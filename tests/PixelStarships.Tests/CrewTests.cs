@@ -156,10 +156,13 @@ namespace PixelStarships.Tests
 		[Fact]
 		public void CrewTrainsInTheGymAndARushShowsTheTrainingResults()
 		{
-			using (var run = new GameRun(data => Edit(data, "RoomId=\"2\" Level=\"1\"", "RoomId=\"9\" Level=\"1\"", CrewFiles)))
+			using (var run = new GameRun())
 			{
 				run.ToMainScene();
+				// Ada dragged into the gym (row 1's columns 8-9).
+				run.Do("press CharacterEntity#1", "release", "frames 30", "press CharacterEntity#1", "drag 668 320", "frames 10", "release", "frames 150");
 				CharacterEntity ada = Crew(run, "Ensign Ada");
+				Assert.Equal(9, ada.Character.RoomId);
 				Tap(ada);
 				run.Do("frames 10", "call MainSceneUIManager.OpenGymMenu", "frames 30");
 				Assert.Contains("Treadmill", run.Screen());
