@@ -376,7 +376,7 @@ namespace Player
 				"CharacterMenuPanel.equipSelectionItemPrefab:CharacterMenuEquipSelectionItem", "AllianceRequestMenuPanel.characterButtonPrefab:AllianceRequestMenuCharacterButton",
 				"LadderMenuPanel.topAllianceItemPrefab:TopAlliancesMenuItem", "LadderMenuPanel.topCaptainItemPrefab:TopCaptainsMenuItem",
 				"AllianceMenuPanel.allianceMemberPrefab:AllianceMenuMembersSelection", "AllianceMenuPanel.allianceSearchResultPrefab:AllianceMenuSearchResultsSelection",
-				"LotterySceneController.scratchBoxes:ScratchBoxGenerator", "GymMenuPanel.itemsSelector:FollowObject" };
+				"LotterySceneController.scratchBoxes:ScratchBoxGenerator", "ScratchBoxGenerator.container:ShineEffector", "GymMenuPanel.itemsSelector:FollowObject" };
 			foreach (string ui in new[] { "MainSceneUIManager", "BattleSceneUIManager", "AdventureSceneUIManager", "InspectSceneUIManager", "AllianceRequestMenuPanel" })
 				carried.Add(ui + ".optionsPanel:OptionPanelControoler");
 			foreach (string stat in new[] { "MinLevel", "Defence", "UnitPrice", "Capacity", "ManCapacity", "ManRate", "PowerOutput", "MaxPower", "ReloadRate", "ManType" })
