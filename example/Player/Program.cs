@@ -389,12 +389,17 @@ namespace Player
 				carried.Add("AmmoCraftingMenuPanel.ammoCraftingMenuAndroidStats" + stat + ":AttributeMenuItem");
 			foreach (string[] held in carried.Select(c => c.Split('.', ':')))
 				Engine.DescribeField(GameType(held[0]), held[1], carries: held.Skip(2).Select(GameType).ToArray());
-			// A panel's texts are its parts, and hide with it: the wait panel's message, the research timer, the intro's name error, the selection menu's buttons' icons and texts.
+			// A panel's texts are its parts, and hide with it: the wait panel's message, the research timer, the intro's name error, the adventure's commands and target, the challenge's join, the selection menu's buttons' icons and texts.
 			Engine.DescribeField(GameType("MainSceneUIManager"), "waitMessageText", parent: "waitPanel");
 			foreach (string part in new[] { "researchMenuProgressText", "researchMenuProgressBar" })
 				Engine.DescribeField(GameType("ResearchMenuPanel"), part, parent: "researchMenuProgressBarFrame");
 			foreach (string part in new[] { "nameInputErrorTitleText", "nameInputErrorNameText", "nameInputErrorMessageText", "nameInputErrorConfirmText" })
 				Engine.DescribeField(GameType("IntroSceneController"), part, parent: "nameInputError");
+			foreach (string command in new[] { "attack", "defend", "charge", "item", "wait" })
+				Engine.DescribeField(GameType("AdventureSceneUIManager"), command + "CommandText", parent: "commandsPanel");
+			Engine.DescribeField(GameType("AdventureSceneUIManager"), "selectTargetInstructionText", parent: "selectTargetPanel");
+			foreach (string part in new[] { "joinButtonText", "joinInfoText" })
+				Engine.DescribeField(GameType("ChallengeMenuPanel"), part, parent: "joinButton");
 			Type selectionMenu = GameType("SelectionMenu");
 			foreach (FieldInfo button in selectionMenu.GetFields().Where(f => f.Name.EndsWith("Button")))
 				foreach (FieldInfo part in selectionMenu.GetFields().Where(f => f != button && f.Name.StartsWith(button.Name.Substring(0, button.Name.Length - 6)) && !f.Name.EndsWith("Button")))

@@ -21,7 +21,11 @@ public static class MoPubManager
 #pragma warning restore CS0067
 	public static event Action<string> onRewardedVideoFailedToPlayEvent;
 
-	internal static void RewardedVideoFailedToPlay(string errorMessage) { onRewardedVideoFailedToPlayEvent?.Invoke(errorMessage); }
+	internal static void RewardedVideoFailedToPlay(string errorMessage)
+	{
+		UnityEngine.Debug.Log("MoPub: rewarded video failed to play: " + errorMessage);
+		onRewardedVideoFailedToPlayEvent?.Invoke(errorMessage);
+	}
 }
 
 public class MoPubMediationSetting

@@ -24,6 +24,7 @@ namespace PixelStarships.Tests
 				Assert.Contains("You are now the founder of \"Nova Wing\". Congratulations!", run.Screen());
 				Assert.Equal((AllianceMembership.Founder, 8), (user.AllianceMembership, user.AllianceId));
 				Assert.Equal(0, run.MainScene.playerShipEntity.ship.TotalMinerals);
+				Assert.Equal("0", run.MainScene.uiManager.mineralText.text);
 
 				// The alliance's chat channel is the new alliance's.
 				run.Do("call MainSceneUIManager.HidePopupPanel", "call MainSceneUIManager.OpenMenuPanel ChatMenuPanel", "frames 30", "call ChatMenuPanel.CloseMenu", "frames 30");

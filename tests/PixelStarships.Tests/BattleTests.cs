@@ -187,5 +187,21 @@ namespace PixelStarships.Tests
 				Assert.Contains("3. Always", run.Screen());
 			}
 		}
+
+		[Fact]
+		public void ACrewMembersAICommandsCopiedArePastedOntoAnother()
+		{
+			using (var run = Run())
+			{
+				run.ToMainScene();
+				run.Do("tap CharacterEntity#2", "frames 10", "call MainSceneUIManager.ShowAIMenu true", "frames 60", "call AIMenuPanel.CopyAICommands",
+					"call AIMenuPanel.CloseMenu", "frames 50", "tap CharacterEntity#3", "frames 10", "call MainSceneUIManager.ShowAIMenu true", "frames 60",
+					"call AIMenuPanel.PasteAICommands", "frames 60");
+				Assert.Contains("GameServer: /CharacterService/CopyCharacterActions?characterId=2&toCharacterId=3", run.Log.ToString());
+				Character cy = run.MainScene.playerShipEntity.ship.Characters.Single(c => c.CharacterId == 3);
+				Assert.Equal(3, cy.CharacterActions.Single().CharacterId);
+				Assert.Contains("1. Always", run.Screen());
+			}
+		}
 	}
 }

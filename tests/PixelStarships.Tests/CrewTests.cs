@@ -8,17 +8,6 @@ namespace PixelStarships.Tests
 {
 	public class CrewTests
 	{
-		static readonly string[] CrewFiles = { "CharacterService/ListAllCharactersOfUser.xml", "ShipService/GetShipByUserId.xml" };
-
-		static void Edit(string data, string from, string to, params string[] files)
-		{
-			foreach (string file in files)
-			{
-				string path = Path.Combine(data, file);
-				System.IO.File.WriteAllText(path, System.IO.File.ReadAllText(path).Replace(from, to));
-			}
-		}
-
 		static CharacterEntity Crew(GameRun run, string name)
 		{
 			return run.MainScene.playerShipEntity.characterEntities.First(c => c.Character.CharacterName == name);
@@ -34,7 +23,7 @@ namespace PixelStarships.Tests
 		[Fact]
 		public void CrewMemberIsSelectedEquippedLevelledUpAndStoredInTheInventory()
 		{
-			using (var run = new GameRun(data => Edit(data, "RoomId=\"2\" Level=\"1\" Xp=\"0\"", "RoomId=\"2\" Level=\"1\" Xp=\"90\"", CrewFiles)))
+			using (var run = new GameRun())
 			{
 				run.ToMainScene();
 				CharacterEntity ada = Crew(run, "Ensign Ada");
@@ -96,11 +85,7 @@ namespace PixelStarships.Tests
 		[Fact]
 		public void AnUpgradeTheServerRefusesShowsWhyAndCostsNothing()
 		{
-			using (var run = new GameRun(data =>
-			{
-				Edit(data, "RoomId=\"2\" Level=\"1\" Xp=\"0\"", "RoomId=\"2\" Level=\"1\" Xp=\"90\"", CrewFiles);
-				System.IO.File.WriteAllText(Path.Combine(data, "CharacterService/UpgradeCharacter.xml"), "<UpgradeCharacter errorMessage=\"Crew is busy.\" />");
-			}))
+			using (var run = new GameRun(data => System.IO.File.WriteAllText(Path.Combine(data, "CharacterService/UpgradeCharacter.xml"), "<UpgradeCharacter errorMessage=\"Crew is busy.\" />")))
 			{
 				run.ToMainScene();
 				CharacterEntity ada = Crew(run, "Ensign Ada");
@@ -171,6 +156,7 @@ namespace PixelStarships.Tests
 				run.Do("call GymMenuPanel.ConfirmTraining", "frames 30");
 				Assert.Equal(1, ada.Character.TrainingDesignId);
 				Assert.Equal(400, run.MainScene.playerShipEntity.ship.TotalGas);
+				Assert.Equal("400", run.MainScene.uiManager.gasText.text);
 
 				Tap(ada);
 				run.Do("frames 10", "call MainSceneUIManager.RushCharacterClicked", "frames 5");

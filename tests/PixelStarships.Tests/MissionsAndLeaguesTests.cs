@@ -73,6 +73,8 @@ namespace PixelStarships.Tests
 				Assert.DoesNotContain("LV:??", run.Screen());
 
 				// Each turn of the player's crew: attack a standing enemy, until none stands.
+				Item minerals = SingletonManager<ShipManager>.Instance.playerShip.GetItemByKey("Mineral");
+				int mineralsBefore = minerals.Quantity;
 				run.Do("call AdventureSceneUIManager.StartAdventure");
 				var ui = Object.FindObjectOfType<AdventureSceneUIManager>();
 				for (int turn = 0; turn < 60 && game.enemyCharacterEntities.Any(e => e.IsAlive); turn++)
@@ -89,6 +91,9 @@ namespace PixelStarships.Tests
 				Assert.Equal(OutcomeType.AttackerWon, AdventureSceneController.missionBattle.OutcomeType);
 				run.Do("frames 150");
 				Assert.Contains("+30", run.Screen());
+				// The event's rewards, not the battle's: its 30 minerals and 2 starbux.
+				Assert.Equal(mineralsBefore + 30, minerals.Quantity);
+				Assert.Equal(5000, SingletonManager<UserManager>.Instance.user.Credits);
 			}
 		}
 

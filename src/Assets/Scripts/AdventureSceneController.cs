@@ -82,6 +82,7 @@ namespace PixelStarships
         
         private void Awake()
 		{
+            Event = missionEvent;
             fileManager = SingletonManager<FileManager>.Instance;
             soundManager = SingletonManager<SoundManager>.Instance;
 			spriteManager = SingletonManager<SpriteManager>.Instance;

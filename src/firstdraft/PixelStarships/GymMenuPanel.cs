@@ -626,6 +626,7 @@ namespace PixelStarships
             {
                 gameManager.playerShipEntity.ship.TotalMinerals -= mineralCost;
                 gameManager.playerShipEntity.ship.TotalGas -= gasCost;
+                uiManager.UpdateResourcePanel();
 
                 DateTime currentTime = Singleton<SharedManager>.Instance.CurrentTime();
 

@@ -206,6 +206,7 @@ namespace PixelStarships
             if (success)
             {
                 gameManager.playerShipEntity.ship.TotalMinerals -= createCost;
+                uiManager.UpdateResourcePanel();
                 uiManager.ShowPopupPanel(SingletonManager<LocalizationManager>.Instance.GetLocalizedText("Alliance"), string.Format(SingletonManager<LocalizationManager>.Instance.GetLocalizedText("You are now the founder of \"{0}\". Congratulations!"), SingletonManager<AllianceManager>.Instance.playerAlliance.AllianceName), false, null, null);
                 uiManager.UpdateInfoPanel();
                 allianceRoomEntity.CheckNotifications();
