@@ -195,6 +195,7 @@ namespace PixelStarships
 			startNode.g = 1;
 			startNode.h = Mathf.Abs(start.column - des.column) + Mathf.Abs(start.row - des.row);
 			openSet.Add(startNode);
+			var closedSet = new HashSet<int>();
 
 
 			while (true)
@@ -209,6 +210,14 @@ namespace PixelStarships
 				}
 
 				var endPoint = currentNode.path.FindLast(_ => true);
+
+				if (!closedSet.Add(endPoint.ID))
+				{
+					openSet.Remove(currentNode);
+					if (openSet.Count == 0)
+						break;
+					continue;
+				}
 
 				startNode = currentNode.HardCopy();
 
