@@ -33,6 +33,9 @@ namespace PixelStarships
 
         public void PopulateSprites()
         {
+            farSprites.Clear();
+            mediumSprites.Clear();
+            closeSprites.Clear();
             foreach (var i in currentBackground._farObjectSpriteIDs)
             {
                 farSprites.Add(SpriteManager.Instance.GetSpriteById(i));
