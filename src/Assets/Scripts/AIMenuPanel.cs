@@ -148,6 +148,11 @@ namespace PixelStarships
 				aiMenuMainPanel.SetActive(true);
 				aiMenuSetupPanel.SetActive(false);
 				Singleton<SharedManager>.Instance.DestroyAllChildObjects(aiMenuInfoPanelContainer.transform);
+				selectedCharacter = null;
+				selectedRoom = null;
+				targetActionAvaliable = false;
+				powerActionAvaliable = false;
+				itemActionAvaliable = false;
 				if (characterAI)
 				{
 					aiMenuSelectionType = 1;
@@ -799,7 +804,7 @@ namespace PixelStarships
                     }
             }
 
-            ShowAISetupMenu(index - topSelection);
+            ShowAISetupMenu(index);
             SingletonManager<SoundManager>.Instance.PlaySound("Click.wav");
         }
 
@@ -823,7 +828,7 @@ namespace PixelStarships
 
             aiMenuSetupCurrentConditionSelectionInt = index;
 
-            ShowAISetupMenu(index - topSelection, true);
+            ShowAISetupMenu(index, true);
             SingletonManager<SoundManager>.Instance.PlaySound("Click.wav");
         }
 
@@ -1313,6 +1318,8 @@ namespace PixelStarships
                 selectedCharacter.Character.CharacterActions[aiMenuSetupCommandIndex].ConditionTypeId = aiMenuSetupCurrentConditionSelection.ConditionTypeId;
                 selectedCharacter.Character.CharacterActions[aiMenuSetupCommandIndex].ActionType = aiMenuSetupCurrentActionSelection;
                 selectedCharacter.Character.CharacterActions[aiMenuSetupCommandIndex].ActionTypeId = aiMenuSetupCurrentActionSelection.ActionTypeId;
+                aiMenuSelections[aiMenuSetupCommandIndex].conditionText.text = (aiMenuSelections[aiMenuSetupCommandIndex].index + 1) + ". " + aiMenuSetupCurrentConditionSelection.ConditionTypeName;
+                aiMenuSelections[aiMenuSetupCommandIndex].actionText.text = aiMenuSetupCurrentActionSelection.ActionTypeName;
 
                 ShowAIMainMenu();
             }
@@ -1331,6 +1338,8 @@ namespace PixelStarships
                 selectedRoom.room.RoomActions[aiMenuSetupCommandIndex].ConditionTypeId = aiMenuSetupCurrentConditionSelection.ConditionTypeId;
                 selectedRoom.room.RoomActions[aiMenuSetupCommandIndex].ActionType = aiMenuSetupCurrentActionSelection;
                 selectedRoom.room.RoomActions[aiMenuSetupCommandIndex].ActionTypeId = aiMenuSetupCurrentActionSelection.ActionTypeId;
+                aiMenuSelections[aiMenuSetupCommandIndex].conditionText.text = (aiMenuSelections[aiMenuSetupCommandIndex].index + 1) + ". " + aiMenuSetupCurrentConditionSelection.ConditionTypeName;
+                aiMenuSelections[aiMenuSetupCommandIndex].actionText.text = aiMenuSetupCurrentActionSelection.ActionTypeName;
 
                 ShowAIMainMenu();
             }
