@@ -557,10 +557,17 @@ namespace PixelStarships
         {
             int timeLimit = (missionEvent != null) ? missionEvent.TimeLimit : 0;
             if (timeLimit != 0 && currentFrame > timeLimit)
+            {
+                battleStarted = false;
                 PlayerDefeated();
+                yield break;
+            }
             //Escape
             if (currentFrame >= escapeFrame && escapeFrame > 0)
+            {
                 AttemptEscape();
+                yield break;
+            }
             //Update Entities
             foreach (var battleEntity in battleEntities.ToArray())
             { //Handle status effects that don't remove time
