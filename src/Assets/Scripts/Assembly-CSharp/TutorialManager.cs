@@ -131,7 +131,7 @@ namespace PixelStarships
 
 		Debug.LogWarning ("CompletedMissionDesignIds = " + SingletonManager<UserManager>.Instance.user.CompletedMissionDesignIds.Count);
 
-		if (SingletonManager<UserManager>.Instance.user.CompletedMissionDesignIds.Count > 0)
+		if (currentStep < 18 && SingletonManager<UserManager>.Instance.user.CompletedMissionDesignIds.Count > 0)
 		{
 			currentStep = 18;
 		}
