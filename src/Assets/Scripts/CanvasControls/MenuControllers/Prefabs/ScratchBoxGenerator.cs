@@ -98,7 +98,7 @@ public class ScratchBoxGenerator : MonoBehaviour
 		int currentColumn = randMin;
 		bool wait = false;
 		while (currentRange <= endRange) {
-			ScratchBlock (blocks [Mathf.Max(minRange, Mathf.Min(maxRange, currentColumn)),Mathf.Max(minRange, Mathf.Min(maxRange, currentRow))]);
+			ScratchBlock (blocks [Mathf.Min(blocksX - 1, Mathf.Max(minRange, Mathf.Min(maxRange, currentColumn))),Mathf.Max(minRange, Mathf.Min(maxRange, currentRow))]);
 			if (returning == false) {
 				if (currentRow > randMin && currentColumn < randMax) {
 					currentColumn++;
@@ -142,7 +142,7 @@ public class ScratchBoxGenerator : MonoBehaviour
 			currentColumn = currentRange;
 		}
 		while (currentRange >= startRange) {
-			ScratchBlock (blocks [Mathf.Max(minRange, Mathf.Min(maxRange, currentColumn)),Mathf.Max(minRange, Mathf.Min(maxRange, currentRow))]);
+			ScratchBlock (blocks [Mathf.Min(blocksX - 1, Mathf.Max(minRange, Mathf.Min(maxRange, currentColumn))),Mathf.Max(minRange, Mathf.Min(maxRange, currentRow))]);
 			if (returning == false) {
 				if (currentRow > randMin && currentColumn < randMax) {
 					currentColumn++;
