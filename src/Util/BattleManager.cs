@@ -2509,8 +2509,7 @@ namespace PixelStarships
                             {
                                 SaveXml("EnemyShip.txt", currentBattle.DefendingShipXml);
                             }
-                            do { } while (currentBattle.AttackingShip == null || currentBattle.DefendingShip == null);
-                            if (del != null && battleSceneController != null)
+                            if (del != null && battleSceneController != null && currentBattle.AttackingShip != null && currentBattle.DefendingShip != null)
                             {
                                 del(url, "Success", true);
                             }
@@ -2586,8 +2585,7 @@ namespace PixelStarships
                             {
                                 SaveXml("EnemyShip.txt", currentBattle.DefendingShipXml);
                             }
-                            do { } while (currentBattle.AttackingShip == null || currentBattle.DefendingShip == null);
-                            if (del != null && battleSceneController != null)
+                            if (del != null && battleSceneController != null && currentBattle.AttackingShip != null && currentBattle.DefendingShip != null)
                             {
                                 del(url, "Success", true);
                             }
@@ -2918,8 +2916,7 @@ namespace PixelStarships
                         });
                     currentBattle.AttackingShip = shipManager.ReadShip(String.Empty, currentBattle.AttackingShipXml, "Ship");
                     currentBattle.DefendingShip = shipManager.ReadShip(String.Empty, currentBattle.DefendingShipXml, "Ship");
-                    do { } while (currentBattle.AttackingShip == null || currentBattle.DefendingShip == null);
-                    if (del != null)
+                    if (del != null && currentBattle.AttackingShip != null && currentBattle.DefendingShip != null)
                     {
                         sharedManager.SendTaskToMainThread(() =>
                         {

@@ -262,11 +262,10 @@ namespace PixelStarships
 
                         challengeBattle.DefendingShip = shipManager.ReadShip(string.Empty, challengeBattle.DefendingShipXml, "Ship");
 
-                        while (challengeBattle.AttackingShip == null || challengeBattle.DefendingShip == null)
+                        if (challengeBattle.AttackingShip != null && challengeBattle.DefendingShip != null)
                         {
+                            battleManager.currentBattle = challengeBattle;
                         }
-
-                        battleManager.currentBattle = challengeBattle;
                     }
 
                     if (endAction != null)
