@@ -190,8 +190,8 @@ namespace PixelStarships
 		{
 			get 
 			{
-				int i = CurrentRoom.GetCharacterPositionFromRoom (this);
-				if (Character.CharacterId == 6566756) {
+				int i = CurrentRoom != null ? CurrentRoom.GetCharacterPositionFromRoom (this) : 0;
+				if (CurrentRoom != null && Character.CharacterId == 6566756) {
 					Debug.LogWarning (CurrentRoom.name + " : " + i);
 				}
 				double value = CurrentRoom != null ? (i - 1) * Grid.GRID_WIDTH + Grid.GRID_WIDTH / 2d : Grid.GRID_WIDTH / 2d;
@@ -1126,7 +1126,7 @@ namespace PixelStarships
 			}
 			
 			// remove the first element since it will just involve backtracking
-			if (CheckIfNeedToDropFirstGrid())
+			if (CheckIfNeedToDropFirstGrid(path))
 				path.RemoveAt(0);
 			
 			return path;
@@ -1229,11 +1229,16 @@ namespace PixelStarships
 
 		public bool CheckIfNeedToDropFirstGrid()
 		{
-			if (path.Count < 2)
+			return CheckIfNeedToDropFirstGrid(path);
+		}
+
+		private bool CheckIfNeedToDropFirstGrid(List<Grid> gridPath)
+		{
+			if (gridPath.Count < 2)
 				return false;
 			
-			Grid firstGrid = path[0];
-			Grid secondGrid = path[1];
+			Grid firstGrid = gridPath[0];
+			Grid secondGrid = gridPath[1];
 			Vector2 distanceGridFromTarget0 = new Vector2((float)firstGrid.Position.x, (float)firstGrid.Position.y);
 			Vector2 distanceGridFromTarget1 = new Vector2((float)secondGrid.Position.x, (float)secondGrid.Position.y);
 
