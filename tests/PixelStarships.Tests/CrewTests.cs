@@ -139,6 +139,26 @@ namespace PixelStarships.Tests
 		}
 
 		[Fact]
+		public void AMergeWhoseMineralsThePlayerCannotPayForOffersTheBankAndKeepsTheShip()
+		{
+			using (var run = new GameRun(data =>
+			{
+				string login = Path.Combine(data, "UserService", "DeviceLogin.xml");
+				System.IO.File.WriteAllText(login, System.IO.File.ReadAllText(login).Replace("Credits=\"5000\"", "Credits=\"1\""));
+			}))
+			{
+				run.ToMainScene();
+				run.Do("tap RoomEntity#8", "frames 10", "call MainSceneUIManager.RequestPrestigeMerge", "frames 100",
+					"call OptionPanelControoler.ButtonClicked true", "frames 10", "call OptionPanelControoler.ButtonClicked true", "frames 30");
+				Assert.Contains("You require 4181 more Starbux for this purchase.", run.Screen());
+				Assert.DoesNotContain("Oops", run.Screen());
+				run.Do("call MainSceneUIManager.HidePopupPanel", "frames 100");
+				Assert.Equal("MainScene", Engine.ActiveSceneName);
+				Assert.Equal(5, SingletonManager<ShipManager>.Instance.playerShip.Characters.Count);
+			}
+		}
+
+		[Fact]
 		public void CrewTrainsInTheGymAndARushShowsTheTrainingResults()
 		{
 			using (var run = new GameRun())

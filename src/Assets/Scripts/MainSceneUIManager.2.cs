@@ -99,6 +99,7 @@ namespace PixelStarships
 
 				Action<ServerMessage> successAction = (ServerMessage error) =>
 				{
+					if (error != null && starbuxCost > SingletonManager<UserManager>.Instance.user.Credits) return; // insufficient Starbux dialogue already shown
 					RefillRoomCharges(refillRoom, gameManager.playerShipEntity.ship.TotalGas, error);
 				};
 
@@ -227,7 +228,7 @@ namespace PixelStarships
 			var maxHp = (int)(gameManager.playerShipEntity.MaxHp / 100d);
 			if (ShipCurrentHP < maxHp)
 			{
-				var requiredRepairTime = gameManager.playerShipEntity.ship.ShipDesign.RepairTime * maxHp;
+				var requiredRepairTime = gameManager.playerShipEntity.ship.ShipDesign.RepairTime * (maxHp - ShipCurrentHP);
 				var starbuxCost = sharedManager.GetSpeedUpCostWithConstructionTime(requiredRepairTime);
 
 				var confirmMessage = string.Format(localizationManager.GetLocalizedText("Do you wish to spend {0} {1} to fully restore the {2} of your ship?"), starbuxCost, localizationManager.GetLocalizedText("Starbux"), localizationManager.GetLocalizedText("HP"));
@@ -655,7 +656,7 @@ namespace PixelStarships
 
 				Action<ServerMessage> successAction = (ServerMessage error) =>
 				{
-
+					if (error != null && starbuxCost > SingletonManager<UserManager>.Instance.user.Credits) return; // insufficient Starbux dialogue already shown
 					StartPrestigeMerge(SingletonManager<ShipManager>.Instance.playerShip.TotalMinerals, error);
 				};
 

@@ -544,7 +544,9 @@ namespace PixelStarships
                         int starbuxCost = sharedManager.GetStarbuxRequiredToPurchaseResources(leftoverCost);
 
 
-                        System.Action<ServerMessage> successAction = (error) => { BuildNewRoom(gameManager.playerShipEntity, 
+                        System.Action<ServerMessage> successAction = (error) => {
+                            if (error != null && starbuxCost > SingletonManager<UserManager>.Instance.user.Credits) return; // insufficient Starbux dialogue already shown
+                            BuildNewRoom(gameManager.playerShipEntity, 
                             roomDesign.RoomDesignId, grid.row, grid.column, buttonDel, (int)
                             gameManager.playerShipEntity.ship.TotalMinerals,
                             0, 0, error); };
@@ -561,6 +563,7 @@ namespace PixelStarships
                         int starbuxCost = sharedManager.GetStarbuxRequiredToPurchaseResources(leftoverCost);
 
                         System.Action<ServerMessage> successAction = (error) => {
+                            if (error != null && starbuxCost > SingletonManager<UserManager>.Instance.user.Credits) return; // insufficient Starbux dialogue already shown
                             BuildNewRoom(gameManager.playerShipEntity,
                             roomDesign.RoomDesignId, grid.row, grid.column, buttonDel, 0,
                             (int)gameManager.playerShipEntity.ship.TotalGas, 0, error);
