@@ -537,10 +537,13 @@ namespace PixelStarships
                 Character targetCharacter = (Character) characterStack.Pop ();
                 foreach (Character character in characterStack.ToArray())
                 {
-                    if (character.CharacterId < targetCharacter.CharacterId)
+                    if (character.CharacterId > targetCharacter.CharacterId)
                     {
-                        characterStack.Push (targetCharacter);
-                        targetCharacter = (Character) characterStack.Pop ();
+                        object[] remaining = characterStack.ToArray ();
+                        remaining [Array.IndexOf (remaining , character)] = targetCharacter;
+                        Array.Reverse (remaining);
+                        characterStack = new Stack (remaining);
+                        targetCharacter = character;
                     }
                 }
                 characterList.Add (targetCharacter);
@@ -588,7 +591,7 @@ namespace PixelStarships
 
         public void LoadCharacters (SimpleManager.DownloadStackDelegate del)
         {
-            ReadCharacters (SingletonManager<Configuration>.Instance.ServerUrl + "/CharacterService/ListAllCharactersOfUser?accessToken=" + SingletonManager<UserManager>.Instance.userLogin.accessToken , del , LoadXML ("Characters.txt") , "Character");
+            ReadCharacters (SingletonManager<Configuration>.Instance.ServerUrl + "/CharacterService/ListAllCharactersOfUser?accessToken=" + SingletonManager<UserManager>.Instance.userLogin.accessToken , del , LoadXML ("Characters.txt") , "Characters");
         }
 
         public void DownloadCharacterActions (SimpleManager.DownloadDelegate del, int shipId, Action failAction = null)
@@ -959,7 +962,10 @@ namespace PixelStarships
                             if (endAction != null)
                             {
 
-                                endAction (errorMessage , newCharacterActions);
+                                sharedManager.SendTaskToMainThread (() =>
+                                {
+                                    endAction (errorMessage , newCharacterActions);
+                                } , false);
                             }
                         }
                         else
@@ -1188,6 +1194,18 @@ namespace PixelStarships
                 sharedManager.RunActionAsync ("MergeCharacters" , () =>
                     {
                         Character newCharacter = new Character ();
+                        ServerMessage errorMessage = xmlText.Contains ("errorMessage") ? new ServerMessage (xmlText.Split (new string[1] { "errorMessage=\"" } , StringSplitOptions.None) [1].Split (new string[1] { "\"" } , StringSplitOptions.None) [0].Trim ()) : null;
+                        if (errorMessage != null)
+                        {
+                            if (del != null)
+                            {
+                                sharedManager.SendTaskToMainThread (() =>
+                                {
+                                    del (null , url , errorMessage.Message , false);
+                                } , false);
+                            }
+                            return;
+                        }
 
                         XmlTextReader reader = new XmlTextReader (new StringReader (xmlText));
                         while (!reader.EOF)
