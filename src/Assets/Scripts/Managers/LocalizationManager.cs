@@ -121,6 +121,7 @@ namespace PixelStarships
 		    { "sl", "sl" }, 
 		    { "es", "es" }, 
 		    { "es-ES", "es" }, 
+		    { "sv", "sv" }, 
 		    { "sv-SE", "sv" }, 
 		    { "th", "th" }, 
 		    { "tr", "tr" }, 
