@@ -3,6 +3,7 @@ namespace PixelStarships
     /// <summary>The stat an equipment item raises (ItemDesign.EnhancementType); 0 is no enhancement.</summary>
     public enum EnhancementType
     {
+        None = 0,
         Hp = 1,
         Attack = 2,
         Repair = 3,
