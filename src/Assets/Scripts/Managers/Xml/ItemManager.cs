@@ -316,6 +316,7 @@ namespace PixelStarships
                                         itemGroup.itemDesignId = itemStrings[0];
                                         itemGroup.quantity = itemStrings[1];
 
+                                        sharedManager.SendTaskToMainThread(()=>{
                                         bool add = false;
 
                                         foreach (Item resultItem in shipManager.playerShip.itemList.ToArray())
@@ -338,6 +339,7 @@ namespace PixelStarships
 
                                             shipManager.playerShip.itemList.Add(dummyItem);
                                         }
+                                        });
 
                                     } else if (item.Contains("mineral:")){
                                         string[] itemStrings = item.Split(':');
@@ -345,21 +347,21 @@ namespace PixelStarships
                                         itemGroup.itemDesignId = 0;
                                         itemGroup.quantity = int.Parse(itemStrings[1]);
 
-                                        shipManager.playerShip.TotalMinerals = Mathf.Min(shipManager.playerShip.MineralCapacity, shipManager.playerShip.TotalMinerals + itemGroup.quantity);
+                                        sharedManager.SendTaskToMainThread(()=>{ shipManager.playerShip.TotalMinerals = Mathf.Min(shipManager.playerShip.MineralCapacity, shipManager.playerShip.TotalMinerals + itemGroup.quantity); });
                                     } else if (item.Contains("gas:")){
                                         string[] itemStrings = item.Split(':');
                                         itemGroup.itemType = ItemType.Gas;
                                         itemGroup.itemDesignId = 0;
                                         itemGroup.quantity = int.Parse(itemStrings[1]);
 
-                                        shipManager.playerShip.TotalGas = Mathf.Min(shipManager.playerShip.GasCapacity, shipManager.playerShip.TotalGas + itemGroup.quantity);
+                                        sharedManager.SendTaskToMainThread(()=>{ shipManager.playerShip.TotalGas = Mathf.Min(shipManager.playerShip.GasCapacity, shipManager.playerShip.TotalGas + itemGroup.quantity); });
                                     } else if (item.Contains("starbux:")){
                                         string[] itemStrings = item.Split(':');
                                         itemGroup.itemType = ItemType.None;
                                         itemGroup.itemDesignId = 0;
                                         itemGroup.quantity = int.Parse(itemStrings[1]);
 
-                                        SingletonManager<UserManager>.Instance.user.Credits += itemGroup.quantity;
+                                        sharedManager.SendTaskToMainThread(()=>{ SingletonManager<UserManager>.Instance.user.Credits += itemGroup.quantity; });
                                     }
 
                                     returnedItems.Add(itemGroup);
@@ -432,6 +434,7 @@ namespace PixelStarships
 
                     foreach(Item item in itemList.ToArray()) 
                     {
+                        sharedManager.SendTaskToMainThread(()=>{
                         bool add = false;
 
                         foreach (Item shipItem in shipManager.playerShip.itemList.ToArray())
@@ -451,6 +454,7 @@ namespace PixelStarships
                             shipManager.playerShip.itemList.Add(item);
 
                         }
+                        });
                     }
                     
                     if (endAction != null){        
