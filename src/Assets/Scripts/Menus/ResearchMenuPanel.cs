@@ -766,7 +766,7 @@ namespace PixelStarships
                 bool stationLogin = UserManager.stationLogin;
                 if (stationLogin)
                 {
-                    int supplyCost = (currentResearchDesignSelection.StarbuxCost > 0) ? currentResearchDesignSelection.StarbuxCost : currentResearchDesignSelection.GasCost;
+                    int supplyCost = (currentResearchDesignSelection.StarbuxCost > 0) ? Singleton<SharedManager>.Instance.ConvertStarbuxToSupplyCost(currentResearchDesignSelection.StarbuxCost) : ((currentResearchDesignSelection.GasCost > 0) ? Singleton<SharedManager>.Instance.ConvertResourceToSupplyCost(currentResearchDesignSelection.GasCost) : 0);
                     bool notEnoughSupplies = supplyCost > SingletonManager<UserManager>.Instance.user.Credits;
                     if (notEnoughSupplies)
                     {
@@ -846,7 +846,7 @@ namespace PixelStarships
         public void UpdateAffectedItems(Research research)
         {
             ItemDesign itemDesign = SingletonManager<ItemManager>.Instance.GetItemDesignByResearchDesignId(research.ResearchDesignId);
-            bool hasItemDesign = itemDesign != null;
+            bool hasItemDesign = itemDesign != null && itemDesign.ParentDesign != null;
             if (hasItemDesign)
             {
                 ItemDesign parentDesign = itemDesign.ParentDesign;
@@ -867,7 +867,10 @@ namespace PixelStarships
                     }
                     room.ManufactureItemDesignIdQueue = manufactureItemDesignIdQueue;
                 }
-                item.ItemDesignId = upgradedDesign.ItemDesignId;
+                if (item != null)
+                {
+                    item.ItemDesignId = upgradedDesign.ItemDesignId;
+                }
             }
         }
 
