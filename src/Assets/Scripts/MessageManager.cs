@@ -359,7 +359,7 @@ namespace PixelStarships
                     break;
             }
 
-            if (playSound)
+            if (playSound && newMessageDelegate != null)
             {
                 newMessageDelegate(message);
             }
