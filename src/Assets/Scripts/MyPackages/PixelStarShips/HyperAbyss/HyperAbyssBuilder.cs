@@ -303,7 +303,8 @@ namespace PixelStarships
 						rootAchievementDesigns.Remove(newRootAchievementDesign);
 						rootAchievementDesigns.Add(nextAchievementDesign);
 						newRootAchievementDesign = nextAchievementDesign;
-						nextAchievementDesign = GetNextAchievementDesign(newRootAchievementDesign.AchievementDesignId);
+						Achievement nextAchievement = GetAchievementWithAchievementDesignId(newRootAchievementDesign.AchievementDesignId);
+						nextAchievementDesign = (nextAchievement != null && nextAchievement.Collected) ? GetNextAchievementDesign(newRootAchievementDesign.AchievementDesignId) : null;
 					}
 				}
 			}
