@@ -285,7 +285,7 @@ namespace PixelStarships {
                 }
 
                 // Add all other private messages to the group chat or individual chat tab
-                if (thisChatTab.currentSelectedFriendUserId == thisMessage.UserId || thisChatTab.currentSelectedFriendUserId == thisMessage.ToUserId) {
+                if (thisMessage.ToUserId != 0 && (thisChatTab.currentSelectedFriendUserId == thisMessage.UserId || thisChatTab.currentSelectedFriendUserId == thisMessage.ToUserId)) {
                     thisChatTab.CreateFriendChatCell(thisMessage);   
                 } else if (thisChatTab.currentSelectedFriendUserId == 0 && thisMessage.ToUserId == 0) {
                     thisChatTab.CreateFriendChatCell(thisMessage);
