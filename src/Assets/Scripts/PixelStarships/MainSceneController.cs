@@ -1187,7 +1187,7 @@ namespace PixelStarships
             GameObject ship = Instantiate(Resources.Load("BackgroundShip"), backgroundLayers[layer].transform) as GameObject;
             var rect = ship.GetComponent<RectTransform>();
             rect.anchorMin = new Vector2(0.5f, Random.Range(0.15f, 0.85f));
-            rect.anchorMax = new Vector2(0.5f, Random.Range(0.15f, 0.85f));
+            rect.anchorMax = rect.anchorMin;
             var randX = Random.Range(-1, 1);
             randX = randX != 0 ? -1 : 1;
             rect.anchoredPosition = new Vector3(randX * -xMax, 0f);
