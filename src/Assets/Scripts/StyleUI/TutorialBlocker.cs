@@ -28,6 +28,7 @@ namespace PixelStarships
         public bool characterIsUp = false;
         bool textIsAnimating;
         bool skipAnimatingText;
+        Coroutine animateTextRoutine;
 
         public delegate void BlackTouched();
         public BlackTouched blackTouched;
@@ -64,12 +65,18 @@ namespace PixelStarships
         {
             guidingSymbol.SetActive(false);
             iTween.Stop(guidingSymbol);
+            bool panelPut = false;
             if (description != null)
             {
 
                 tutorialDialogText.SetActive(true);
                 if (!characterIsUp || tutorialStoryPanel.GetComponent<RectTransform>().anchoredPosition.x < -999f || tutorialStoryPanel.GetComponent<RectTransform>().anchoredPosition.y < -999f)
+                {
                     PutPanelLeft(description);
+                    panelPut = true;
+                }
+                else if (obj == null)
+                    ShowAndAnimateText(description);
             }
             currentObject = obj;
 
@@ -256,7 +263,7 @@ namespace PixelStarships
                     SharedManager.Instance.RunActionSequence(actionQueue);
                     #endregion
                 }
-                else
+                else if (!panelPut)
                 {
                     ShowAndAnimateText(description);
                 }
@@ -331,8 +338,10 @@ namespace PixelStarships
             tutorialDialogPanel.SetActive(true);
             tutorialDialogArrow.SetActive(true);
             string text = SingletonManager<LocalizationManager>.Instance.GetLocalizedText(description);
-            StopCoroutine("AnimateText");
-            StartCoroutine(AnimateText(text));
+            if (animateTextRoutine != null)
+                StopCoroutine(animateTextRoutine);
+            skipAnimatingText = false;
+            animateTextRoutine = StartCoroutine(AnimateText(text));
         }
 
         public IEnumerator AnimateText(string text)
