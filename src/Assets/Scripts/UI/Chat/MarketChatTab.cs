@@ -105,7 +105,7 @@ namespace PixelStarships
 		IEnumerator ResetToBottom()
 		{
 			yield return null;
-			GetComponent<ScrollRect>().verticalNormalizedPosition = 1;
+			GetComponent<ScrollRect>().verticalNormalizedPosition = 0;
 		}
 	}
 }
