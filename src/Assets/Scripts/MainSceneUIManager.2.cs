@@ -562,7 +562,7 @@ namespace PixelStarships
 			if (requiredDownload > 0)
 			{
 				loadingPanel.SetActive(true);
-				StartCoroutine(AnimateLoadingText(endAction));
+				loadingCoroutine = StartCoroutine(AnimateLoadingText(endAction));
 				var assetDownloaded = new AssetFileManager.DownloadAssetsDelegate(AssetFilesDownloaded);
 				SingletonManager<AssetFileManager>.Instance.downloadAssets(toBeDownloadedFiles, assetDownloaded, 10);
 			}
@@ -574,6 +574,12 @@ namespace PixelStarships
 
 		public void AssetFilesDownloaded(string filename, int fileProgress, string message, bool success, System.Action failAction = null)
 		{
+			if (!success)
+			{
+				StopCoroutine(loadingCoroutine);
+				loadingPanel.SetActive(false);
+				return;
+			}
 			if (fileProgressDictionary.ContainsKey(filename))
 			{
 				fileProgressDictionary[filename] = fileProgress;

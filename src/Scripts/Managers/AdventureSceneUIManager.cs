@@ -35,6 +35,7 @@ namespace PixelStarships
 		public GameObject loadingPanel;
 		public Text loadingText;
 		private Dictionary<string, int> fileProgressDictionary = new Dictionary<string, int>();
+		private Coroutine loadingCoroutine;
 		private int requiredDownload;
 
 		//Options Panel
@@ -501,7 +502,7 @@ namespace PixelStarships
 			if (requiredDownload > 0) //has stuff to download
 			{
 				loadingPanel.SetActive(true);
-				StartCoroutine(AnimateLoadingText(finishDel));
+				loadingCoroutine = StartCoroutine(AnimateLoadingText(finishDel));
           
 				AssetFileManager.DownloadAssetsDelegate del = AssetFilesDownloaded;
 				SingletonManager<AssetFileManager>.Instance.downloadAssets(requiredStack, del, 10);
@@ -514,6 +515,12 @@ namespace PixelStarships
 
 		public void AssetFilesDownloaded(string filename, int fileProgress, string message, bool success, Action failAction = null)
 		{
+			if (!success)
+			{
+				StopCoroutine(loadingCoroutine);
+				loadingPanel.SetActive(false);
+				return;
+			}
 			if (fileProgressDictionary.ContainsKey(filename))
 			{
 				fileProgressDictionary[filename] = fileProgress;

@@ -135,6 +135,7 @@ namespace PixelStarships
         private int selectedWeapon = -1;
         private int requiredDownload;
         private Dictionary<string, int> fileProgressDictionary = new Dictionary<string, int>();
+        private Coroutine loadingCoroutine;
         private bool searchTimerStarted;
         public bool mouseDragging = false;
         public bool mouseAttached = false;
@@ -613,7 +614,7 @@ namespace PixelStarships
                 loadingPanel.SetActive(true);
                 matchmakingCancelButton.GetComponent<Button>().interactable = false;
 
-                StartCoroutine(AnimateLoadingText(finishDel));
+                loadingCoroutine = StartCoroutine(AnimateLoadingText(finishDel));
 
                 AssetFileManager.DownloadAssetsDelegate assetEvent = new AssetFileManager.DownloadAssetsDelegate(AssetFilesDownloaded);
                 SingletonManager<AssetFileManager>.Instance.downloadAssets(requiredStack, assetEvent, 10);
@@ -626,6 +627,13 @@ namespace PixelStarships
 
         public void AssetFilesDownloaded(string filename, int fileProgress, string message, bool success, Action failAction = null)
         {
+            if (!success)
+            {
+                StopCoroutine(loadingCoroutine);
+                loadingPanel.SetActive(false);
+                matchmakingCancelButton.GetComponent<Button>().interactable = true;
+                return;
+            }
             if (fileProgressDictionary.ContainsKey(filename))
             {
                 fileProgressDictionary[filename] = fileProgress;

@@ -191,6 +191,7 @@ namespace PixelStarships
         }
 
         Dictionary<string, int> fileProgressDictionary = new Dictionary<string, int>();
+        Coroutine loadingCoroutine;
 
         System.Action optionsPanelYesAction;
 

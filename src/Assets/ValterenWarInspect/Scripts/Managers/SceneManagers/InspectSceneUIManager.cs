@@ -63,6 +63,7 @@ namespace PixelStarships
         float mouseDragTimer = 0;
 
         Dictionary<string, int> fileProgressDictionary = new Dictionary<string, int>();
+        Coroutine loadingCoroutine;
 
         bool changingScenes;
         SharedManager sharedManager;
@@ -228,7 +229,7 @@ namespace PixelStarships
             {
                 loadingPanel.SetActive(true);
                 backButton.GetComponent<Button>().interactable = false;
-                StartCoroutine(AnimateLoadingText(finishDel));
+                loadingCoroutine = StartCoroutine(AnimateLoadingText(finishDel));
 
                 AssetFileManager.DownloadAssetsDelegate assetsDelegate = new AssetFileManager.DownloadAssetsDelegate(AssetFilesDownloaded);
                 SingletonManager<AssetFileManager>.Instance.downloadAssets(requiredStack, assetsDelegate, 10);
@@ -241,6 +242,17 @@ namespace PixelStarships
 
         public void AssetFilesDownloaded(string filename, int fileProgress, string message, bool success, System.Action failAction = null)
         {
+            if (!success)
+            {
+                if (loadingCoroutine != null)
+                    StopCoroutine(loadingCoroutine);
+                loadingCoroutine = null;
+                loadingPanel.SetActive(false);
+                backButton.GetComponent<Button>().interactable = true;
+                if (failAction != null)
+                    failAction();
+                return;
+            }
             if (fileProgressDictionary.ContainsKey(filename))
             {
                 fileProgressDictionary[filename] = fileProgress;
