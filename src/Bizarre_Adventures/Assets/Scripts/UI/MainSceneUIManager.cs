@@ -502,7 +502,10 @@ namespace PixelStarships
         {
             if (error == null)
             {
-                gameManager.playerShipEntity.ship.TotalGas -= gasCost;
+                if (UserManager.stationLogin)
+                    SingletonManager<UserManager>.Instance.user.Credits -= gasCost;
+                else
+                    gameManager.playerShipEntity.ship.TotalGas -= gasCost;
                 selectedCharacter.SetLevelUpIconState(false);
                 PlayCharacterLevelUpAnimation(selectedCharacter);
                 UpdateResourcePanel();
