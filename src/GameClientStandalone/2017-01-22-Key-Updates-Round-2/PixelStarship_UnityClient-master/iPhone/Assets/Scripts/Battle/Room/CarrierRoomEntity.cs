@@ -49,7 +49,7 @@ namespace PixelStarships
 
 		public virtual void SetTargetRoom(RoomEntity target)
 		{
-			if(volley <= 0 && volley >= room.MissileDesign.Volley)
+			if(volley <= 0 || volley >= room.MissileDesign.Volley)
 			{
 				TargetRoom = target;
 			}
