@@ -380,6 +380,10 @@ namespace PixelStarships
                         CancelRoomUpgradeComplete(error, roomEntity);
                     };
                     break;
+                default:
+                    CloseWaitPanel();
+                    selectionBlocker.SetActive(false);
+                    return;
             }
             SingletonManager<RoomManager>.Instance.CancelRoomConstruction(room.RoomId, del);
             selectionBlocker.SetActive(false);
