@@ -42,6 +42,10 @@ namespace PixelStarships
                     base.ShowMenu();
 
                     saleQuantity = Mathf.Min(1, itemForSale.item.QuantityAvailable);
+                    saleType = CurrencyType.Mineral;
+                    mineralPriceButton.interactable = false;
+                    gasPriceButton.interactable = true;
+                    starbuxPriceButton.interactable = true;
                     salePrice = SharedManager.Instance.ConvertStarbuxCostToResourceCost(Mathf.Max(1, itemForSale.item.ItemDesign.MarketPrice));
 
                     quantitySlider.minValue = 0;
