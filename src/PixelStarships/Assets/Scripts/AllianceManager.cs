@@ -220,7 +220,9 @@ namespace PixelStarships
           string[] div2 = div1 [1].Split (new string[] {"\""}, StringSplitOptions.None);
           errorMessage = new ServerMessage (div2 [0].Trim ());
         }
-        playerAlliance = joinedAlliance;
+        if (errorMessage == null) {
+          playerAlliance = joinedAlliance;
+        }
         if (del != null) {
           if (errorMessage == null) {
             del (joinedAlliance);
