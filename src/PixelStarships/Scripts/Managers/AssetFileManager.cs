@@ -51,6 +51,7 @@ namespace PixelStarships
         private Stack requiredArray;
 
         private int downloadFails;
+        private Dictionary<string, int> fileFails = new Dictionary<string, int>();
         private SimpleManager.DownloadDelegate Del;
         private DownloadAssetsDelegate AssetsDel;
         public void downloadAssets(Stack fileStacks, DownloadAssetsDelegate del, int threadLimit = 10)
@@ -121,26 +122,29 @@ namespace PixelStarships
 
                 }
             }
-            if (w.bytes != null)
+            if (w.bytes != null && string.IsNullOrEmpty(w.error))
             {
                 System.IO.File.WriteAllBytes(fullPath, w.bytes);
             }
             if (!string.IsNullOrEmpty(w.error))
             {
                 Debug.LogWarning("Fail file: " + fileName);
-                if (downloadFails < 3)
+                int fails;
+                fileFails.TryGetValue(fileName, out fails);
+                if (fails < 3)
                 {
+                    fileFails[fileName] = fails + 1;
                     this.StartCoroutine(downloadAsset(fileName));
                 }
                 else
                 {
+                    fileFails.Remove(fileName);
                     if (Del != null)
                         Del(w.url, "Failed to download " + fileName, false);
 
                     if (AssetsDel != null)
                         AssetsDel(w.url, Mathf.CeilToInt(w.progress * 100), fileName, false);
                 }
-                downloadFails++;
             }
             else
             {
@@ -150,6 +154,7 @@ namespace PixelStarships
                 if (AssetsDel != null)
                     AssetsDel(w.url, 100, fileName, true);
                 Debug.Log("Download file: " + fileName);
+                fileFails.Remove(fileName);
                 downloadNext();
             }
         }
