@@ -2,6 +2,7 @@ namespace PixelStarships
 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using UnityEngine;
     using UnityEngine.UI;
     using UnityEngine.EventSystems;
@@ -514,7 +515,7 @@ namespace PixelStarships
 				foreach (Sticker sticker in newUsedStickers.ToArray ())
 				{
 					stickersString += (stickersString != string.Empty ? "|" : string.Empty) + 
-						string.Format ("{0}@{1}-{2}", sticker.itemDesignId, sticker.xPos, sticker.yPos);
+						string.Format (CultureInfo.InvariantCulture, "{0}@{1}-{2}", sticker.itemDesignId, sticker.xPos, sticker.yPos);
 				}
 
 				Action<ServerMessage> action = (serverError) => SaveStickersComplete(serverError, newUsedStickers);
