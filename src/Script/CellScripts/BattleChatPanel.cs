@@ -22,6 +22,7 @@ namespace PixelStarships {
             if (currentBattle != null && currentBattle.ChallengeDesign != null && currentBattle.ChallengeDesign.IsRealtime) {
                 currentConnectedBattleId = currentBattle.BattleId;
                 currentPusherBattleChannel = "battle-" + currentConnectedBattleId;
+                MessageManager.newMessageDelegate -= NewPusherMessage;
                 MessageManager.newMessageDelegate += NewPusherMessage;
             }
         }
