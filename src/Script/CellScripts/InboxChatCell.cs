@@ -69,6 +69,12 @@ namespace PixelStarships {
 
         // Call this back when the user tries to claim an inbox reward
         public void ClaimButtonPressed() {
+            string originalButtonText = inboxCollectButtonText.text;
+            Action restoreButton = delegate () {
+                inboxCollectButton.enabled = true;
+                inboxCollectButton.GetComponent<Image>().enabled = true;
+                inboxCollectButtonText.text = originalButtonText;
+            };
             inboxCollectButton.enabled = false;
             inboxCollectButton.GetComponent<Image>().enabled = false;
             inboxCollectButtonText.text = SingletonManager<LocalizationManager>.Instance.GetLocalizedText("Collecting") + "...";
@@ -99,12 +105,15 @@ namespace PixelStarships {
                         MainSceneUIManager.Instance.ShowOptionsPanel2(LocalizationManager.Instance.GetLocalizedText("Not enough storage"), message, delegate (bool obj) {
                             if (obj) {
                                 ProcessClaim();
+                            } else {
+                                restoreButton();
                             }
                         }, LocalizationManager.Instance.GetLocalizedText("Continue"), LocalizationManager.Instance.GetLocalizedText("Cancel"));
                     } else {
                         ProcessClaim();
                     }
                 } else {
+                    restoreButton();
                     MainSceneUIManager.Instance.ShowPopupPanel(LocalizationManager.Instance.GetLocalizedText("Oops"), string.Format("Your {0} storage is full", resourceType));
                 }
             } else if (resourceType == "gas") {
@@ -115,12 +124,15 @@ namespace PixelStarships {
                         MainSceneUIManager.Instance.ShowOptionsPanel2(LocalizationManager.Instance.GetLocalizedText("Not enough storage"), message, delegate (bool obj) {
                             if (obj) {
                                 ProcessClaim();
+                            } else {
+                                restoreButton();
                             }
                         }, LocalizationManager.Instance.GetLocalizedText("Continue"), LocalizationManager.Instance.GetLocalizedText("Cancel"));
                     } else {
                         ProcessClaim();
                     }
                 } else {
+                    restoreButton();
                     MainSceneUIManager.Instance.ShowPopupPanel(LocalizationManager.Instance.GetLocalizedText("Oops"), string.Format("Your {0} storage is full", resourceType));
                 }
             } else if (resourceType == "starbux") {
@@ -140,12 +152,15 @@ namespace PixelStarships {
                         MainSceneUIManager.Instance.ShowOptionsPanel2(LocalizationManager.Instance.GetLocalizedText("Not enough storage"), message, delegate (bool obj) {
                             if (obj) {
                                 ProcessClaim();
+                            } else {
+                                restoreButton();
                             }
                         }, LocalizationManager.Instance.GetLocalizedText("Continue"), LocalizationManager.Instance.GetLocalizedText("Cancel"));
                     } else {
                         ProcessClaim();
                     }
                 } else {
+                    restoreButton();
                     MainSceneUIManager.Instance.ShowPopupPanel(LocalizationManager.Instance.GetLocalizedText("Oops"), string.Format(LocalizationManager.Instance.GetLocalizedText("Your {0} storage is full"), resourceType));
                 }
             }
