@@ -654,6 +654,7 @@ namespace PixelStarships
 			matchLoadingDialog.SetActive(false);
 			mainMenuFrame.SetActive(true);
 
+			MessageManager.newMessageDelegate -= BattleMatched;
 			cancelButton.GetComponent<Button>().interactable = true;
 		}
 	}
