@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -25,6 +26,31 @@ namespace PixelStarships.Tests
 				Assert.Equal(new[] { "Alliance Council", "Bedroom", "Bridge", "Gym", "Laboratory", "Laser", "Lift", "Lift", "Mineral Storage", "Missile Launcher", "Reactor", "Shield" },
 					ship.roomEntities.Select(r => r.room.RoomDesign.RoomName).OrderBy(n => n).ToArray());
 				Assert.Equal(5, SingletonManager<CharacterManager>.Instance.allCharacters.Count);
+				Assert.True(run.Screen().Contains("Lv.1 Captain Sample"), run.Screen() + run.Log);
+			}
+		}
+
+		[Fact]
+		public void ADeviceWithACommaDecimalMarkAndAnItemWithNoEnhancementStillReachTheShip()
+		{
+			// An item design that raises nothing says so by name; the device writes "1,0" for the version 1.0.
+			using (var run = new GameRun(data =>
+			{
+				string items = Path.Combine(data, "ItemService", "ListItemDesigns2.xml");
+				System.IO.File.WriteAllText(items, System.IO.File.ReadAllText(items).Replace("ItemDesignKey=\"Mineral\"", "ItemDesignKey=\"Mineral\" EnhancementType=\"None\""));
+			}))
+			{
+				CultureInfo culture = CultureInfo.CurrentCulture;
+				CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+				try
+				{
+					run.ToMainScene();
+				}
+				finally
+				{
+					CultureInfo.CurrentCulture = culture;
+				}
+				Assert.Equal(EnhancementType.None, SingletonManager<ItemManager>.Instance.GetItemDesignByID(1).EnhancementType);
 				Assert.True(run.Screen().Contains("Lv.1 Captain Sample"), run.Screen() + run.Log);
 			}
 		}

@@ -4,6 +4,7 @@ namespace PixelStarships
 	using System.Collections;
 	using System.Collections.Generic;
 	using System;
+	using System.Globalization;
 	using Fabric.Crashlytics;
 	using UnityEngine.UI;
 	using UnityEngine.SceneManagement;
@@ -264,7 +265,7 @@ namespace PixelStarships
 				decimal clientVersion = 0;
 				decimal minVersion = this.systemManager.settings.MinimumClientVersion;
 				Debug.LogWarning("Minimum Version: " + minVersion);
-				if (decimal.TryParse(Application.version, out clientVersion))
+				if (decimal.TryParse(Application.version, NumberStyles.Number, CultureInfo.InvariantCulture, out clientVersion))
 					Debug.LogWarning("Client Version: " + clientVersion);
 				else
 					Debug.LogWarning("Failed to obtain client version.");
@@ -291,7 +292,7 @@ namespace PixelStarships
 				{
 					this.loadingBar.SetFillerSizeAsPercentage(5f);
 					int internalVersion = 0;
-					int.TryParse(clientVersion.ToString().Remove(0, minVersion.ToString().Length), out internalVersion);
+					int.TryParse(clientVersion.ToString().Remove(0, Math.Min(minVersion.ToString().Length, clientVersion.ToString().Length)), out internalVersion);
 					Debug.LogWarning("Internal Version: " + internalVersion);
 					Debug.LogWarning("Android Latest Version: " + this.systemManager.settings.AndroidBuild);
 					if (this.systemManager.settings.AndroidBuild > internalVersion)
