@@ -2484,6 +2484,7 @@ namespace PixelStarships
                 var battleSceneController = TempSingleton<BattleSceneController>.Instance;
                 sharedManager.RunActionAsync("CreatedBattle", delegate ()
                 {
+                    currentBattle = null;
                     ServerMessage errorMessage = xmlText.Contains("errorMessage") ? new ServerMessage(xmlText.Split(new string[] { "errorMessage=\"" }, StringSplitOptions.None)[1].Split(new string[] { "\"" }, StringSplitOptions.None)[0].Trim()) : null;
                     var xmlReader = new XmlTextReader(new StringReader(xmlText));
                     while (!xmlReader.EOF)
