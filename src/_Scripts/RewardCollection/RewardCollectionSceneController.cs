@@ -187,6 +187,23 @@ namespace PixelStarships
 
         public void AssetFilesDownloaded(string filename, int fileProgress, string message, bool success, System.Action failAction = null)
         {
+            if (!success)
+            {
+                ShowPopupPanel(SingletonManager<LocalizationManager>.Instance.GetLocalizedText("Oops"), message, true, () =>
+                {
+                    if (failAction != null)
+                    {
+                        failAction();
+                    }
+                    else
+                    {
+                        //Load Main Scene
+                        GoToScene("MainScene");
+                    }
+                });
+                return;
+            }
+
             if (this.fileProgressDictionary.ContainsKey(filename))
             {
                 this.fileProgressDictionary[filename] = fileProgress;
