@@ -96,6 +96,22 @@ namespace PixelStarships.Tests
 		}
 
 		[Fact]
+		public void AfterABattleTheRealtimeServiceKeepsOneConnectionAndThePlayersMessagesStillArrive()
+		{
+			// A friend's message on the player's channel comes 20 seconds after the channel's first answer.
+			using (var run = new GameRun(data => System.IO.File.WriteAllText(Path.Combine(data, "Pusher", "user-1.xml"),
+				"<Channel><message After=\"20\" MessageId=\"901\" MessageType=\"Private\" ActivityType=\"None\" MessageString=\"Back yet?\" " +
+				"MessageDate=\"2017-01-22T10:01:00\" UserId=\"3\" ToUserId=\"1\" UserName=\"Third\" /></Channel>")))
+			{
+				run.ToMainScene();
+				run.Do("call MainSceneUIManager.GoToScene BattleScene", "frames 100", "call BattleSceneController.GoToScene MainScene");
+				Assert.True(run.FramesUntil(() => Engine.ActiveSceneName == "MainScene"));
+				Assert.True(run.FramesUntil(() => SingletonManager<MessageManager>.Instance.privateMessageList.Exists(m => m.MessageId == 901), 1500), run.Log.ToString());
+				Assert.Single(Object.FindObjectsOfType<PusherClient.PusherConnection>());
+			}
+		}
+
+		[Fact]
 		public void ATopCaptainsShipIsInspectedFromTheLadder()
 		{
 			using (var run = new GameRun())

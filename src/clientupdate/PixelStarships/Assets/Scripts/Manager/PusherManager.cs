@@ -103,6 +103,13 @@ namespace PixelStarships
         public void SetupPusher ()
         {
             bool pusherReconnect = pusherClient != null;
+            if (pusherReconnect)
+            {
+                pusherClient.Connected -= HandleConnected;
+                pusherClient.ConnectionStateChanged -= HandleConnectionStateChanged;
+                UnSubscribeFromAllChannels ();
+                pusherClient.Disconnect ();
+            }
             PusherSettings.Verbose = true;
             PusherSettings.AppKey = SingletonManager<Configuration>.Instance.PusherAPIKey;
             PusherOptions options = new PusherOptions ();
