@@ -534,6 +534,14 @@ namespace PixelStarships
         public void UpdateEquipPanel()
         {
             Singleton<SharedManager>.Instance.DestroyAllChildObjects(characterContainer.transform);
+            if (validCharacters.Count == 0)
+            {
+                characterNameText.text = string.Empty;
+                wearButton.GetComponent<Button>().interactable = false;
+                nextCharacterButton.GetComponent<CanvasGroup>().alpha = 0f;
+                nextCharacterButton.GetComponent<CanvasGroup>().interactable = false;
+                return;
+            }
             selectedCharacterEntity = SingletonManager<CharacterManager>.Instance.CreateNonStandardCrew(null, characterContainer, validCharacters[CurrentCharacterIndex], null, true);
             selectedCharacterEntity.Status = CharacterStatus.Stand;
             selectedCharacterEntity.barFrame.SetActive(false);
