@@ -143,7 +143,10 @@ namespace PixelStarships
 
             Singleton<SharedManager>.Instance.DelayAction(() =>
             {
-                FireSpotAnimation();
+                if (this != null && _emped)
+                {
+                    FireSpotAnimation();
+                }
             }, (UnityEngine.Random.Range(0, 20) + 5) / 10.0f);
         }
 
