@@ -640,7 +640,7 @@ namespace PixelStarships
 					}
 				}
 				CheckSuperPowerEnable();
-				CheckUsePoser();
+				CheckUsePower();
 				
 
 				if (Status == CharacterStatus.Action && currentGrid == targetGrid)
@@ -1065,7 +1065,7 @@ namespace PixelStarships
 			}
 		}
 
-		public void CheckUsePoser()
+		public void CheckUsePower()
 		{
 			if (CurrentRoom.room.RoomId == TargetRoom.room.RoomId || Character.CharacterDesign.SpecialAbilityType == SpecialAbilityType.Teleport)
 			{

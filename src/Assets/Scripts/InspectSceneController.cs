@@ -163,24 +163,24 @@ namespace PixelStarships {
                     } else {
                         var maxX = maxDragDistanceX * currentScale;
                         var maxY = maxDragDistanceY * currentScale;
-                        var drgMd = Mathf.Max(1f / currentScale, currentScale);
-                        var viewTopLeft = new Vector3(focusTarget.transform.localPosition.x + Singleton<SharedManager>.Instance.GetRectPositionX(-50f - maxX, focusTarget.GetComponent<RectTransform>().rect), focusTarget.transform.localPosition.y + Singleton<SharedManager>.Instance.GetRectPositionY(-50f - maxY, focusTarget.GetComponent<RectTransform>().rect), 0f);
-                        var viewBtmRight = new Vector3(focusTarget.transform.localPosition.x + Singleton<SharedManager>.Instance.GetRectPositionX(50f + maxX, focusTarget.GetComponent<RectTransform>().rect), focusTarget.transform.localPosition.y + Singleton<SharedManager>.Instance.GetRectPositionY(50f + maxY, focusTarget.GetComponent<RectTransform>().rect), 0f);
+                        var cameraSpeed = Mathf.Max(1f / currentScale, currentScale);
+                        var bottomLeftBound = new Vector3(focusTarget.transform.localPosition.x + Singleton<SharedManager>.Instance.GetRectPositionX(-50f - maxX, focusTarget.GetComponent<RectTransform>().rect), focusTarget.transform.localPosition.y + Singleton<SharedManager>.Instance.GetRectPositionY(-50f - maxY, focusTarget.GetComponent<RectTransform>().rect), 0f);
+                        var topRightBound = new Vector3(focusTarget.transform.localPosition.x + Singleton<SharedManager>.Instance.GetRectPositionX(50f + maxX, focusTarget.GetComponent<RectTransform>().rect), focusTarget.transform.localPosition.y + Singleton<SharedManager>.Instance.GetRectPositionY(50f + maxY, focusTarget.GetComponent<RectTransform>().rect), 0f);
                         if (Input.GetMouseButton(0) || Input.touchCount == 1 && currentTouch.phase == TouchPhase.Moved) {
                             if (!ignoreMouse) {
                                 if (mouseDragging) {
                                     maxX = maxX + (maxDragDistanceX * (distanceReturnMultiplierX / currentScale));
                                     maxY = maxY + (maxDragDistanceY * (distanceReturnMultiplierY / currentScale));
-                                    var mouseSpeed = (mouseTracker.transform.localPosition - initialMousePos);
-                                    var targetPos = initialViewPortPos - mouseSpeed;
-                                    maxViewPortPos = new Vector3(Mathf.Min(Mathf.Max(targetPos.x, viewTopLeft.x), viewBtmRight.x), Mathf.Min(Mathf.Max(targetPos.y, viewTopLeft.y), viewBtmRight.y), focusCamera.transform.localPosition.z);
-                                    drag = Vector3.Distance(focusCamera.transform.localPosition, maxViewPortPos) * drgMd;
+                                    var mouseDelta = (mouseTracker.transform.localPosition - initialMousePos);
+                                    var targetPos = initialViewPortPos - mouseDelta;
+                                    maxViewPortPos = new Vector3(Mathf.Min(Mathf.Max(targetPos.x, bottomLeftBound.x), topRightBound.x), Mathf.Min(Mathf.Max(targetPos.y, bottomLeftBound.y), topRightBound.y), focusCamera.transform.localPosition.z);
+                                    drag = Vector3.Distance(focusCamera.transform.localPosition, maxViewPortPos) * cameraSpeed;
                                     var preMove = focusCamera.transform.localPosition;
                                     focusCamera.transform.localPosition = Vector3.MoveTowards(focusCamera.transform.localPosition, maxViewPortPos, Mathf.Max(drag, minDrag) * Time.deltaTime);
                                     var camDiff = (focusCamera.transform.localPosition - preMove);
                                     targetPos = (initialMousePos + camDiff);
                                     initialMousePos = Vector3.MoveTowards(initialMousePos, targetPos, Mathf.Max(drag, minDrag) * Time.deltaTime);
-                                    minDrag = minDragSpeed * drgMd;
+                                    minDrag = minDragSpeed * cameraSpeed;
                                 } else {
                                     mouseDragging = true;
                                     initialMousePos = mouseTracker.transform.localPosition;
@@ -192,8 +192,8 @@ namespace PixelStarships {
                             if (!ignoreMouse) {
                                 mouseDragging = false;
                                 var targetPos = initialViewPortPos - (mouseTracker.transform.localPosition - initialMousePos);
-                                maxViewPortPos = new Vector3(Mathf.Min(Mathf.Max(targetPos.x, viewTopLeft.x), viewBtmRight.x), Mathf.Min(Mathf.Max(targetPos.y, viewTopLeft.y), viewBtmRight.y), focusCamera.transform.localPosition.z);
-                                drag = Vector3.Distance(focusCamera.transform.localPosition, maxViewPortPos) * drgMd;
+                                maxViewPortPos = new Vector3(Mathf.Min(Mathf.Max(targetPos.x, bottomLeftBound.x), topRightBound.x), Mathf.Min(Mathf.Max(targetPos.y, bottomLeftBound.y), topRightBound.y), focusCamera.transform.localPosition.z);
+                                drag = Vector3.Distance(focusCamera.transform.localPosition, maxViewPortPos) * cameraSpeed;
                                 dragSlowing = true;
                             }
                         }
@@ -201,19 +201,19 @@ namespace PixelStarships {
                             if (maxViewPortPos != focusCamera.transform.localPosition) {
                                 focusCamera.transform.localPosition = Vector3.MoveTowards(focusCamera.transform.localPosition, maxViewPortPos, Mathf.Max(drag, minDrag) * Time.deltaTime);
                                 if (dragSlowing) {
-                                    drag = drag - (Vector3.Distance(focusCamera.transform.localPosition, maxViewPortPos) * dragSlowdownMultiplier * drgMd);
-                                    minDrag = minDragSpeed * drgMd * dragSlowdownMultiplier;
+                                    drag = drag - (Vector3.Distance(focusCamera.transform.localPosition, maxViewPortPos) * dragSlowdownMultiplier * cameraSpeed);
+                                    minDrag = minDragSpeed * cameraSpeed * dragSlowdownMultiplier;
                                 }
                             }
                             else {
                                 if (dragSlowing) {
-                                    maxViewPortPos = new Vector3(Mathf.Min(Mathf.Max(focusCamera.transform.localPosition.x, viewTopLeft.x), viewBtmRight.x), Mathf.Min(Mathf.Max(focusCamera.transform.localPosition.y, viewTopLeft.y), viewBtmRight.y), focusCamera.transform.localPosition.z);
-                                    drag = Vector3.Distance(focusCamera.transform.localPosition, maxViewPortPos) * drgMd;
-                                    minDrag = minDragSpeed * drgMd;
+                                    maxViewPortPos = new Vector3(Mathf.Min(Mathf.Max(focusCamera.transform.localPosition.x, bottomLeftBound.x), topRightBound.x), Mathf.Min(Mathf.Max(focusCamera.transform.localPosition.y, bottomLeftBound.y), topRightBound.y), focusCamera.transform.localPosition.z);
+                                    drag = Vector3.Distance(focusCamera.transform.localPosition, maxViewPortPos) * cameraSpeed;
+                                    minDrag = minDragSpeed * cameraSpeed;
                                     dragSlowing = false;
                                 }
                                 else {
-                                    focusCamera.transform.localPosition = new Vector3(Mathf.Min(Mathf.Max(focusCamera.transform.localPosition.x, viewTopLeft.x), viewBtmRight.x), Mathf.Min(Mathf.Max(focusCamera.transform.localPosition.y, viewTopLeft.y), viewBtmRight.y), focusCamera.transform.localPosition.z);
+                                    focusCamera.transform.localPosition = new Vector3(Mathf.Min(Mathf.Max(focusCamera.transform.localPosition.x, bottomLeftBound.x), topRightBound.x), Mathf.Min(Mathf.Max(focusCamera.transform.localPosition.y, bottomLeftBound.y), topRightBound.y), focusCamera.transform.localPosition.z);
                                     maxViewPortPos = focusCamera.transform.localPosition;
                                 }
                             }

@@ -219,13 +219,13 @@ namespace PixelStarships
 			
 			currentStep = 59;
 			SingletonManager<UserManager>.Instance.updateTutorialStep(TutorialStep.EndPhase);
-			switchOfffTutorial();
+			switchOffTutorial();
 		}
     }
 
     private void rewindIncompleteTutorials()
     {
-      switchOnfTutorial();
+      switchOnTutorial();
 
 		if (currentStep >= 57)
 		{
@@ -424,7 +424,7 @@ namespace PixelStarships
       {
         if (currentStep == totalStep)
         {
-          this.fadeOoutTut();
+          this.fadeOutTut();
           SingletonManager<UserManager>.Instance.updateTutorialStep((TutorialStep) currentStep);
         }
         else
@@ -553,7 +553,7 @@ namespace PixelStarships
       broadcastDoTutorial();
     }
 
-    public void fadeOoutTut()
+    public void fadeOutTut()
     {
 
       if (tutorialing)
@@ -583,14 +583,14 @@ namespace PixelStarships
       }
     }
 
-    public void switchOfffTutorial()
+    public void switchOffTutorial()
     {
 
       visibleTutorial(false);
       tutorialing = false;
     }
 
-    public void switchOnfTutorial()
+    public void switchOnTutorial()
     {
       visibleTutorial(true);
       tutorialing = true;

@@ -330,7 +330,7 @@ namespace PixelStarships
 
             if (TutorialManager.tutorialing)
             {
-                SingletonManager<TutorialManager>.Instance.fadeOoutTut();
+                SingletonManager<TutorialManager>.Instance.fadeOutTut();
                 Singleton<SharedManager>.Instance.DelayAction(delegate ()
                 {
                     uiManager.StartDownloadAssets(requiredFileIDs, StorySceneAssetsDownloadComplete);
