@@ -1285,11 +1285,11 @@ namespace PixelStarships
             MissileEntity missileEntity;
             if (missileDesign.FlightType == FlightType.Straight)
             {
-                missileEntity = newMissile.AddComponent<LaserMissile>() as MissileEntity;
+                missileEntity = newMissile.AddComponent<LaserMissile>();
             }
             else
             {
-                missileEntity = newMissile.AddComponent<RocketMissile>() as MissileEntity;
+                missileEntity = newMissile.AddComponent<RocketMissile>();
             }
 
             missileEntity.name = newMissile.name;
@@ -1359,11 +1359,11 @@ namespace PixelStarships
             MissileEntity missileEntity;
             if (missileDesign.FlightType == FlightType.Straight)
             {
-                missileEntity = newMissile.AddComponent<LaserMissile>() as MissileEntity;
+                missileEntity = newMissile.AddComponent<LaserMissile>();
             }
             else
             {
-                missileEntity = newMissile.AddComponent<RocketMissile>() as MissileEntity;
+                missileEntity = newMissile.AddComponent<RocketMissile>();
             }
 
             missileEntity.name = newMissile.name;

@@ -245,7 +245,7 @@ namespace PixelStarships
 		public void AllianceJoined (Alliance joinedAlliance, string error = "")
 		{
 			GetComponent<CanvasGroup> ().interactable = true;
-			MainSceneUIManager mainSceneUIManager = (MainSceneUIManager)TempSingleton<MainSceneUIManager>.Instance;
+			MainSceneUIManager mainSceneUIManager = TempSingleton<MainSceneUIManager>.Instance;
 			mainSceneUIManager.loadingPanel.SetActive (false);
 			if (joinedAlliance != null) {
 				allianceManager.playerAlliance = joinedAlliance;

@@ -20,7 +20,7 @@ namespace PixelStarships
             SingletonManager<SoundManager>.Instance.PlaySound("Click.wav");
             GameObject menu = AllianceMenuPanel.GetGameObject();
             menu.GetComponent<CanvasGroup>().interactable = false;
-            ((MainSceneUIManager)TempSingleton<MainSceneUIManager>.Instance).loadingPanel.SetActive(true);
+            TempSingleton<MainSceneUIManager>.Instance.loadingPanel.SetActive(true);
             SingletonManager<AllianceManager>.Instance.JoinAlliance(menu.GetComponent<AllianceMenuPanel>().AllianceJoined, alliance);
         }
     }

@@ -2127,7 +2127,7 @@ namespace PixelStarships
 			
 			Animation anim = SingletonManager<AnimationManager>.Instance.GetAnimationByKey("CharacterShootsLaser");
 			anim.CreatePrefab(anim.prefab == null ? Resources.Load ("AnimationObject") as GameObject : null);
-			GameObject animObject = GameObject.Instantiate(anim.prefab, transform.parent) as GameObject;
+			GameObject animObject = GameObject.Instantiate(anim.prefab, transform.parent);
 			animObject.transform.SetAsFirstSibling();
 			animObject.name = name + "LaserFire";
 			
@@ -2157,7 +2157,7 @@ namespace PixelStarships
 
 			Animation anim = SingletonManager<AnimationManager>.Instance.GetAnimationByKey("CharacterShootsLaser");
 			anim.CreatePrefab(anim.prefab == null ? Resources.Load ("AnimationObject") as GameObject : null);
-			GameObject animObject = GameObject.Instantiate(anim.prefab, transform.parent) as GameObject;
+			GameObject animObject = GameObject.Instantiate(anim.prefab, transform.parent);
 			animObject.name = name + "LaserFire";
 			animObject.transform.localScale = Vector3.one;
 			animObject.transform.SetAsFirstSibling();
@@ -2188,7 +2188,7 @@ namespace PixelStarships
 			for (int i = 1; i <= 3; ++i)
 			{
 				UnityEngine.Sprite sprite = Resources.Load ("Props/charactersUpgradeEffect" + i, typeof(UnityEngine.Sprite)) as UnityEngine.Sprite;
-				GameObject p = Instantiate (particlePrefab, gameObject.transform) as GameObject;
+				GameObject p = Instantiate (particlePrefab, gameObject.transform);
 				var ps = p.GetComponent<ParticleSystem>();
 				var mainModule = ps.main;
 				mainModule.maxParticles = i * 5;
@@ -2210,7 +2210,7 @@ namespace PixelStarships
 			for (int i = 1; i <= 5; ++i)
 			{
 				UnityEngine.Sprite sprite = Resources.Load ("Props/charactersUpgradeEffect" + i, typeof(UnityEngine.Sprite)) as UnityEngine.Sprite;
-				GameObject p = Instantiate (particlePrefab, gameObject.transform) as GameObject;
+				GameObject p = Instantiate (particlePrefab, gameObject.transform);
 				var ps = p.GetComponent<ParticleSystem>();
 				var mainModule = ps.main;
 				mainModule.maxParticles = i * 5;

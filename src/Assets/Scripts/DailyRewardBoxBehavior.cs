@@ -58,7 +58,7 @@ namespace PixelStarships
 			{
 				RectTransform rctf = this.GetComponent<RectTransform>();
 				GameObject textPrefab = Resources.Load("GenericTextPrefab") as GameObject;
-				GameObject counterLabel = Instantiate(textPrefab, this.transform.parent) as GameObject;
+				GameObject counterLabel = Instantiate(textPrefab, this.transform.parent);
 				counterLabel.name = "StarbuxLabel";
 				counterLabel.transform.localPosition = this.transform.localPosition + new Vector3(0, -rctf.rect.size.y / 3, 0);
 				Text counterText = counterLabel.GetComponent<Text>();
@@ -70,7 +70,7 @@ namespace PixelStarships
 
 				for (int i = 0; i < SingletonManager<SystemManager>.Instance.settings.DailyRewardArgument; i++)
 				{
-					GameObject starbux = Instantiate(prefab, this.transform.parent) as GameObject;
+					GameObject starbux = Instantiate(prefab, this.transform.parent);
 					starbux.name = "Starbux" + i;
 					starbux.transform.localPosition = rctf.localPosition;
 					starbux.transform.localScale = Vector3.one;
@@ -113,7 +113,7 @@ namespace PixelStarships
 				
 				String[] thisReward = rewardArrat[i].Split('x');
 				int itemDesignId = int.Parse(thisReward[0]);
-				GameObject itemReward = Instantiate(prefab, this.transform.parent) as GameObject;
+				GameObject itemReward = Instantiate(prefab, this.transform.parent);
 				itemReward.name = "Item" + i;
 				itemReward.transform.localPosition = rctf.localPosition;
 				itemReward.transform.localScale = Vector3.one;
@@ -152,7 +152,7 @@ namespace PixelStarships
 				{
 					Debug.LogWarning("Starbux Collect Success");
 					this.GetComponent<StableSpriteRenderScript>().SetSpriteKey("DropshipBoxOpen");
-					GameObject lid = Instantiate(new GameObject(), this.transform.parent) as GameObject;
+					GameObject lid = Instantiate(new GameObject(), this.transform.parent);
 					lid.AddComponent<RectTransform>();
 					lid.transform.localPosition = new Vector3(this.transform.localPosition.x, this.transform.localPosition.y + this.GetComponent<RectTransform>().rect.size.y/2,
 						this.transform.localPosition.z);

@@ -25,7 +25,7 @@ namespace PixelStarships
         {
             if (thrustLine == null && anim != null && anim.prefab != null)
             {
-                thrustLine = Instantiate(anim.prefab, transform) as GameObject;
+                thrustLine = Instantiate(anim.prefab, transform);
                 thrustLine.transform.localPosition = Vector3.zero;
                 AnimationObject animationObject = thrustLine.GetComponent<AnimationObject>();
                 animationObject.anim = anim.prefab.GetComponent<AnimationObject>().anim;

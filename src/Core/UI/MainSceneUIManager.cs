@@ -256,7 +256,7 @@ namespace PixelStarships
             UnityEngine.Object.Destroy(devDialogMenu);
 
             sharedManager = Singleton<SharedManager>.Instance;
-            localizationManager = (LocalizationManager)SingletonManager<LocalizationManager>.Instance;
+            localizationManager = SingletonManager<LocalizationManager>.Instance;
 
             if (Application.isPlaying)
             {
@@ -275,7 +275,7 @@ namespace PixelStarships
         {
             if (!Application.isPlaying)
             {
-                spriteManager = (SpriteManager)SingletonManager<SpriteManager>.Instance;
+                spriteManager = SingletonManager<SpriteManager>.Instance;
 
                 InitializeUI();
             }
@@ -305,11 +305,11 @@ namespace PixelStarships
         {
             if (Application.isPlaying)
             {
-                spriteManager = (SpriteManager)SingletonManager<SpriteManager>.Instance;
+                spriteManager = SingletonManager<SpriteManager>.Instance;
             }
 
             UserManager userManager = SingletonManager<UserManager>.Instance;
-            AssetFileManager assetFileManager = (AssetFileManager)SingletonManager<AssetFileManager>.Instance;
+            AssetFileManager assetFileManager = SingletonManager<AssetFileManager>.Instance;
 #region -- Commander Panel--
             sharedManager.SetImageWithUnitySprite(raceIcon.GetComponent<Image>(), userManager.user.IconSprite);
             Sprite sprite = this.spriteManager.GetSpriteByKey("newMenuLeftSideButton");

@@ -142,7 +142,7 @@ namespace PixelStarships
 
             ShowAllianceNotice(false);
 
-            GameObject newChatCell = Instantiate(chatCellPrefab, chatListPrefab.transform) as GameObject;
+            GameObject newChatCell = Instantiate(chatCellPrefab, chatListPrefab.transform);
             newChatCell.transform.localScale = Vector3.one;
             newChatCell.transform.localPosition = Vector3.zero;
 

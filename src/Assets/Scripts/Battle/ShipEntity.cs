@@ -238,7 +238,7 @@ namespace PixelStarships
             {
                 for (int column = 0; column < columns; column++)
                 {
-                    GameObject cell = Instantiate(SingletonManager<ShipManager>.Instance.gridBoxPrefab, gridLayer.transform) as GameObject;
+                    GameObject cell = Instantiate(SingletonManager<ShipManager>.Instance.gridBoxPrefab, gridLayer.transform);
                     cell.name = "Grid" + column + "-" + row;
                     cell.transform.localScale = Vector3.one;
                     cell.transform.localPosition = new Vector3((float)((column - columns / 2d) * Grid.GRID_WIDTH), (float)((rows / 2d - row) * Grid.GRID_WIDTH), 0);

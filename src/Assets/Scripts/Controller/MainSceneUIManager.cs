@@ -449,7 +449,7 @@ namespace PixelStarships
                         selectionHighlight.transform.localScale = Vector3.one;
                         highlight.transform.position = module.transform.position;
 
-                        mouseAttachment = (GameObject)Instantiate(mouseAttachPrefab, highlight.transform);
+                        mouseAttachment = Instantiate(mouseAttachPrefab, highlight.transform);
                         mouseAttachment.transform.localScale = Vector3.one;
                         mouseAttachment.transform.localPosition = Vector3.zero;
                         mouseAttachment.transform.SetAsLastSibling();
@@ -527,7 +527,7 @@ namespace PixelStarships
                         highlight.GetComponent<RectTransform>().sizeDelta = new Vector2(equipment.GetComponent<RectTransform>().sizeDelta.x, equipment.GetComponent<RectTransform>().sizeDelta.y);
                         highlight.transform.position = sharedManager.ConvertScreenToCanvasPosition(vec, gameManager.zoomCanvas[0]);
 
-                        mouseAttachment = (GameObject)Instantiate(mouseAttachPrefab, selectionHighlight.transform);
+                        mouseAttachment = Instantiate(mouseAttachPrefab, selectionHighlight.transform);
                         mouseAttachment.transform.localScale = Vector3.one;
                         mouseAttachment.transform.localPosition = Vector3.zero;
                         mouseAttachment.transform.SetAsLastSibling();

@@ -252,11 +252,11 @@ namespace PixelStarships
             if (shipEntity != null)
             {
                 character.ship = shipEntity.ship;
-                newCharacter = Instantiate (characterPrefab , shipEntity.characterLayer.transform) as GameObject;
+                newCharacter = Instantiate (characterPrefab , shipEntity.characterLayer.transform);
             }
             else
             {
-                newCharacter = Instantiate (characterPrefab) as GameObject;
+                newCharacter = Instantiate (characterPrefab);
             }
 
             newCharacter.name = character.CharacterName + "-" + character.CharacterId;
@@ -301,7 +301,7 @@ namespace PixelStarships
 
         public GameObject CreateCrewPrefab (GameObject container , Character character)
         {
-            GameObject newCharacter = Instantiate (characterPrefab , container.transform) as GameObject;
+            GameObject newCharacter = Instantiate (characterPrefab , container.transform);
 
             newCharacter.name = character.CharacterName + character.CharacterId;
             newCharacter.transform.localScale = Vector3.one;

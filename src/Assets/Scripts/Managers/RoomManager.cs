@@ -643,7 +643,7 @@ namespace PixelStarships
         RoomEntity CreateRoomEntity(Type entityType, RoomDesign roomDesign, Ship ship, Transform parent, RoomButtonClickDelegate del)
         {
             SharedManager sharedManager = Singleton<SharedManager>.Instance;
-            GameObject newRoom = Instantiate(roomPrefab, parent) as GameObject;
+            GameObject newRoom = Instantiate(roomPrefab, parent);
             newRoom.transform.localScale = Vector3.one;
 
             RectTransform rectTransform = newRoom.GetComponent<RectTransform>();

@@ -272,7 +272,7 @@ namespace PixelStarships
         /// </summary>
         public void CreateShip(Ship ship, GameObject layer, SimpleManager.GenericDelegate clickDel, ShipCreationDelegate del)
         {
-            GameObject newShip = Instantiate(shipPrefab, layer.transform) as GameObject;
+            GameObject newShip = Instantiate(shipPrefab, layer.transform);
             newShip.name = ship.ShipName + "-" + ship.ShipId;
             newShip.transform.localScale = Vector3.one;
             newShip.transform.localPosition = Vector3.zero;

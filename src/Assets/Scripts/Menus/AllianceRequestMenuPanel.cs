@@ -167,7 +167,7 @@ namespace PixelStarships
                 foreach (var character in allianceCharacters.ToArray())
                 {
                     //Characters
-                    GameObject characterButton = Instantiate(characterButtonPrefab, charactersList.transform) as GameObject;
+                    GameObject characterButton = Instantiate(characterButtonPrefab, charactersList.transform);
                     characterButton.transform.localScale = Vector3.one;
                     characterButton.transform.localPosition = Vector3.zero;
                     CharacterEntity characterEntity = SingletonManager<CharacterManager>.Instance.CreateNonStandardCrew(null, characterButton, character, null, true);

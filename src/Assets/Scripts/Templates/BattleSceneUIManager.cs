@@ -531,7 +531,7 @@ namespace PixelStarships
                         enteredCrew = null;
                         break;
                     case EventTriggerType.BeginDrag:
-                        GameObject line = Instantiate(SingletonManager<BattleManager>.Instance.linePrefab, selectionLayer.transform) as GameObject;
+                        GameObject line = Instantiate(SingletonManager<BattleManager>.Instance.linePrefab, selectionLayer.transform);
                         line.name = crew.name + "TargetingLine";
                         line.transform.localScale = Vector3.one;
                         line.transform.localPosition = Vector3.zero;
@@ -931,7 +931,7 @@ namespace PixelStarships
                     barWidth = (shieldFrameRect.width - 2 - (numBars - 1)) / numBars;
                     for (int i = 0; i < numBars; i++)
                     {
-                        GameObject bar = Instantiate(prefab, playerShieldBarContainer.transform) as GameObject;
+                        GameObject bar = Instantiate(prefab, playerShieldBarContainer.transform);
                         bar.transform.localScale = Vector3.one;
                         bar.transform.localPosition = Vector3.zero;
                         bar.name = "ShieldBar" + i;
@@ -952,7 +952,7 @@ namespace PixelStarships
                     barWidth = (hpFrameRect.width - 2 - (numBars - 1)) / numBars;
                     for (int i = 0; i < numBars; i++)
                     {
-                        GameObject bar = Instantiate(prefab, playerHPBarContainer.transform) as GameObject;
+                        GameObject bar = Instantiate(prefab, playerHPBarContainer.transform);
                         bar.transform.localScale = Vector3.one;
                         bar.transform.localPosition = Vector3.zero;
                         bar.name = "HPBar" + i;
@@ -966,7 +966,7 @@ namespace PixelStarships
                         float barHeight = (energyBarFrame.GetComponent<RectTransform>().rect.height - 15 - (power - 1)) / power;
                         for (int i = 0; i < power; i++)
                         {
-                            GameObject bar = Instantiate(prefab, energyBarFrame.transform) as GameObject;
+                            GameObject bar = Instantiate(prefab, energyBarFrame.transform);
                             bar.transform.localScale = Vector3.one;
                             bar.transform.localPosition = Vector3.zero;
                             bar.name = "EnergyBar" + i;
@@ -1010,7 +1010,7 @@ namespace PixelStarships
                     barWidth = (shieldFrameRect.width - 2 - (numBars - 1)) / numBars;
                     for (int i = 0; i < numBars; i++)
                     {
-                        GameObject bar = Instantiate(prefab, enemyShieldBarContainer.transform) as GameObject;
+                        GameObject bar = Instantiate(prefab, enemyShieldBarContainer.transform);
                         bar.transform.localScale = Vector3.one;
                         bar.transform.localPosition = Vector3.zero;
                         bar.name = "ShieldBar" + i;
@@ -1030,7 +1030,7 @@ namespace PixelStarships
                     barWidth = (enemyHPBarFrame.GetComponent<RectTransform>().rect.width - 2 - (numBars - 1)) / numBars;
                     for (int i = 0; i < numBars; i++)
                     {
-                        GameObject bar = Instantiate(prefab, enemyHPBarContainer.transform) as GameObject;
+                        GameObject bar = Instantiate(prefab, enemyHPBarContainer.transform);
                         bar.transform.localScale = Vector3.one;
                         bar.transform.localPosition = Vector3.zero;
                         bar.name = "HPBar" + i;
@@ -1242,7 +1242,7 @@ namespace PixelStarships
                         float barHeight = (battery.GetComponent<RectTransform>().rect.height - 2 - (numBars - 1) * 2) / numBars;
                         for (int j = 0; j < numBars; j++)
                         {
-                            GameObject bar = Instantiate(prefab, battery.transform) as GameObject;
+                            GameObject bar = Instantiate(prefab, battery.transform);
                             bar.transform.localScale = Vector3.one;
                             bar.transform.localPosition = Vector3.zero;
                             bar.name = "PowerBar" + j;
@@ -1429,7 +1429,7 @@ namespace PixelStarships
         {
             selectedWeapon = index;
             GameObject icon = weaponPanel[index].GetComponent<WeaponUI>().aimIcon;
-            GameObject clone = GameObject.Instantiate(icon, selectionLayer.transform) as GameObject;
+            GameObject clone = GameObject.Instantiate(icon, selectionLayer.transform);
             clone.GetComponent<RectTransform>().sizeDelta = icon.GetComponent<RectTransform>().sizeDelta;
             clone.GetComponent<RectTransform>().pivot = new Vector2(0.5f, 0.5f);
             clone.GetComponent<RectTransform>().anchorMin = new Vector2(0.5f, 0.5f);

@@ -677,7 +677,7 @@ namespace PixelStarships
 			GameObject particlePrefab = Resources.Load("ParticleObject") as GameObject;
 			for (int i = 0; i < RoomDesign.Columns; i++)
 			{
-				GameObject particles = Instantiate(particlePrefab, transform) as GameObject;
+				GameObject particles = Instantiate(particlePrefab, transform);
 				particles.transform.localScale = Vector3.one;
 				particles.transform.localPosition = new Vector3((float)((i + 0.5) * Grid.GRID_WIDTH), -Height / 2, 0);
 				particles.AddComponent<TimedLife>().lifetime = 2;
@@ -851,7 +851,7 @@ namespace PixelStarships
 			room.ManufactureStartDate = Singleton<SharedManager>.Instance.CurrentTime();
 			if (showCollection && amount > 0)
 			{
-				GameObject textObject = Instantiate(SingletonManager<BattleManager>.Instance.textPrefab, transform.parent) as GameObject;
+				GameObject textObject = Instantiate(SingletonManager<BattleManager>.Instance.textPrefab, transform.parent);
 				textObject.transform.localPosition = transform.localPosition;
 				textObject.GetComponent<Text>().text = "+" + amount;
 				Singleton<SharedManager>.Instance.FadeText(textObject, 0f, 1f, false);

@@ -86,7 +86,7 @@ namespace PixelStarships
 				return;
 			}
 
-			GameObject newCell = (GameObject)GameObject.Instantiate(chatCellPrefab, chatListPrefab.transform);
+			GameObject newCell = GameObject.Instantiate(chatCellPrefab, chatListPrefab.transform);
 			newCell.transform.localScale = Vector3.one; // set the correct scale
 			newCell.transform.localPosition = Vector3.zero; // set the correct position
 

@@ -281,7 +281,7 @@ namespace PixelStarships
 
             for (int x = 0; x < max; x++)
             {
-                GameObject attemptBox = Instantiate(attemptsBoxPrefab, parent.transform) as GameObject;
+                GameObject attemptBox = Instantiate(attemptsBoxPrefab, parent.transform);
                 attemptBox.transform.localScale = Vector3.one;
                 attemptBox.transform.localPosition = Vector3.zero;
 

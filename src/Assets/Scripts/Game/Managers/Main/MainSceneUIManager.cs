@@ -60,7 +60,7 @@ namespace PixelStarships
 
                                 selectionHighlight.transform.position = sharedManager.ConvertScreenToCanvasPosition(currentPos, gameManager.zoomCanvas[0]);
 
-                                mouseAttachment = Instantiate(mouseAttachPrefab, selectionHighlight.transform) as GameObject;
+                                mouseAttachment = Instantiate(mouseAttachPrefab, selectionHighlight.transform);
                                 mouseAttachment.transform.localScale = Vector3.one;
                                 mouseAttachment.transform.localPosition = Vector3.zero;
                                 mouseAttachment.transform.SetAsLastSibling();
@@ -154,7 +154,7 @@ namespace PixelStarships
                             selectionHighlight.transform.localScale = Vector3.one;
                             selectionHighlight.transform.localPosition = new Vector3(room.transform.localPosition.x + room.GetComponent<RectTransform>().rect.center.x, room.transform.localPosition.y + room.GetComponent<RectTransform>().rect.center.y, 0);
 
-                            mouseAttachment = Instantiate(mouseAttachPrefab, selectionHighlight.transform) as GameObject;
+                            mouseAttachment = Instantiate(mouseAttachPrefab, selectionHighlight.transform);
                             mouseAttachment.transform.localScale = Vector3.one;
                             mouseAttachment.transform.localPosition = Vector3.zero;
                             mouseAttachment.transform.SetAsLastSibling();
@@ -260,7 +260,7 @@ namespace PixelStarships
                                         selection.transform.position = sharedManager.ConvertScreenToCanvasPosition(currentPos, gameManager.zoomCanvas[0]);
                                     }
 
-                                    mouseAttachment = Instantiate(mouseAttachPrefab, selectionHighlight.transform) as GameObject;
+                                    mouseAttachment = Instantiate(mouseAttachPrefab, selectionHighlight.transform);
                                     mouseAttachment.transform.localScale = Vector3.one;
                                     mouseAttachment.transform.localPosition = Vector3.zero;
                                     mouseAttachment.transform.SetAsLastSibling();
@@ -354,7 +354,7 @@ namespace PixelStarships
                                     crew.transform.localPosition.x + crew.GetComponent<RectTransform>().rect.center.x,
                                     crew.transform.localPosition.y + crew.GetComponent<RectTransform>().rect.center.y, 0);
 
-                                mouseAttachment = Instantiate(mouseAttachPrefab, selection.transform) as GameObject;
+                                mouseAttachment = Instantiate(mouseAttachPrefab, selection.transform);
                                 mouseAttachment.transform.localScale = Vector3.one;
                                 mouseAttachment.transform.localPosition = Vector3.zero;
                                 mouseAttachment.transform.SetAsLastSibling();

@@ -308,7 +308,7 @@ namespace PixelStarships
 
                     if (currentMineral - previousMinerals > 0)
                     {
-                        GameObject clone = (GameObject)Instantiate(prefab, victoryRewardsDefaultMineralIcon.transform);
+                        GameObject clone = Instantiate(prefab, victoryRewardsDefaultMineralIcon.transform);
                         sharedManager.SetImageWithUnitySprite(clone, mineralSprite);
                         clone.transform.localScale = Vector3.one;
                         clone.transform.position = victoryRewardsDefaultMineralIcon.transform.position;
@@ -328,7 +328,7 @@ namespace PixelStarships
 
                     if (currentGas - previousGas > 0)
                     {
-                        GameObject clone = (GameObject)Instantiate(prefab, victoryRewardsDefaultGasIcon.transform);
+                        GameObject clone = Instantiate(prefab, victoryRewardsDefaultGasIcon.transform);
                         sharedManager.SetImageWithUnitySprite(clone, gasSprite);
                         clone.transform.localScale = Vector3.one;
                         clone.transform.position = victoryRewardsDefaultGasIcon.transform.position;
@@ -346,7 +346,7 @@ namespace PixelStarships
                     victoryRewardsDefaultTrophyText.text = @"+" + currentTrophies.ToString();
                     if (currentTrophies - previousTrophies > 0)
                     {
-                        GameObject clone = (GameObject)Instantiate(victoryRewardsDefaultTrophyIcon, victoryRewardsDefaultTrophyPanel.transform);
+                        GameObject clone = Instantiate(victoryRewardsDefaultTrophyIcon, victoryRewardsDefaultTrophyPanel.transform);
 						clone.AddComponent<LayoutElement>().ignoreLayout = true;
                         clone.transform.localScale = Vector3.one;
                         clone.transform.localPosition = victoryRewardsDefaultTrophyIcon.transform.localPosition;
@@ -365,7 +365,7 @@ namespace PixelStarships
                     victoryRewardsDefaultStarbuxText.text = @"+" + currentStarbux.ToString();
                     if (currentStarbux - previousStarbux > 0)
                     {
-                        GameObject clone = (GameObject)Instantiate(victoryRewardsDefaultStarbuxIcon, victoryRewardsDefaultStarbuxPanel.transform);
+                        GameObject clone = Instantiate(victoryRewardsDefaultStarbuxIcon, victoryRewardsDefaultStarbuxPanel.transform);
 						clone.AddComponent<LayoutElement>().ignoreLayout = true;
                         clone.transform.localScale = Vector3.one;
                         clone.transform.localPosition = victoryRewardsDefaultStarbuxIcon.transform.localPosition;
@@ -418,7 +418,7 @@ namespace PixelStarships
 
                     if (currentMineral - previousMinerals > 0)
                     {
-                        GameObject clone = (GameObject)Instantiate(prefab, victoryRewardsVIPMineralIcon.transform);
+                        GameObject clone = Instantiate(prefab, victoryRewardsVIPMineralIcon.transform);
                         sharedManager.SetImageWithUnitySprite(clone, mineralSprite);
                         clone.transform.localScale = Vector3.one;
                         clone.transform.position = victoryRewardsVIPMineralIcon.transform.position;
@@ -436,7 +436,7 @@ namespace PixelStarships
                     victoryRewardsVIPGasText.text = @"+" + currentGas.ToString();
                     if (currentGas - previousGas > 0)
                     {
-                        GameObject clone = (GameObject)Instantiate(prefab, victoryRewardsVIPGasIcon.transform);
+                        GameObject clone = Instantiate(prefab, victoryRewardsVIPGasIcon.transform);
                         sharedManager.SetImageWithUnitySprite(clone, gasSprite);
                         clone.transform.localScale = Vector3.one;
                         clone.transform.position = victoryRewardsVIPGasIcon.transform.position;
@@ -459,14 +459,14 @@ namespace PixelStarships
             {
                 foreach (ItemGroup thisItemReward in itemRewards.ToArray())
                 {
-                    GameObject newRewardPanel = (GameObject)Instantiate(genericRewardPrefab, victoryRewardsDefaultOthersPanel.transform);
+                    GameObject newRewardPanel = Instantiate(genericRewardPrefab, victoryRewardsDefaultOthersPanel.transform);
                     newRewardPanel.transform.localPosition = Vector3.zero;
                     newRewardPanel.transform.localScale = Vector3.one;
                     VictoryRewardsGenericItem thisGenericItem = newRewardPanel.GetComponent<VictoryRewardsGenericItem>();
                     sharedManager.SetImageWithUnitySprite(thisGenericItem.icon, thisItemReward.ItemDesign.ImageSprite);
                     thisGenericItem.quantityText.text = @"+" + thisItemReward.quantity;
 
-                    newRewardPanel = (GameObject)Instantiate(genericRewardPrefab, victoryRewardsVIPOthersPanel.transform);
+                    newRewardPanel = Instantiate(genericRewardPrefab, victoryRewardsVIPOthersPanel.transform);
                     newRewardPanel.transform.localPosition = Vector3.zero;
                     newRewardPanel.transform.localScale = Vector3.one;
                     thisGenericItem = newRewardPanel.GetComponent<VictoryRewardsGenericItem>();
