@@ -50,7 +50,6 @@ namespace PixelStarships
 
         private Stack requiredArray;
 
-        private int downloadFails;
         private Dictionary<string, int> fileFails = new Dictionary<string, int>();
         private SimpleManager.DownloadDelegate Del;
         private DownloadAssetsDelegate AssetsDel;
@@ -74,7 +73,6 @@ namespace PixelStarships
 
         private void downloadNext()
         {
-            downloadFails = 0;
             if(requiredArray.Count > 0){
                 File file = requiredArray.Pop() as File;
                 this.StartCoroutine(downloadAsset(file.AwsFilename));
