@@ -27,6 +27,9 @@ namespace PixelStarships
 		/// <summary>Minerals or gas that one starbux buys.</summary>
 		const int ResourcesPerStarbux = 100;
 
+		/// <summary>How long a frame waits for the game's worker threads before it goes on without those still running.</summary>
+		const int WorkerWaitMilliseconds = 5000;
+
 		public Dictionary<string, Color> colorPresets = new Dictionary<string, Color>
 		{
 			{ "common", Color.white },
@@ -57,17 +60,19 @@ namespace PixelStarships
 
 		/// <summary>
 		/// Runs the work the game's threads handed to the main thread. The frame waits for the workers started before it,
-		/// so that what they hand over lands in the same frame on every run.
+		/// so that what they hand over lands in the same frame on every run; those still running after WorkerWaitMilliseconds
+		/// (a long request, a loop that never ends) are no longer waited for, and what they hand over lands in a later frame.
 		/// </summary>
 		void Update()
 		{
+			DateTime stopWaiting = DateTime.UtcNow.AddMilliseconds(WorkerWaitMilliseconds);
 			while (true)
 			{
 				RunMainThreadTasks();
 				Thread worker;
 				lock (mainThreadTasks)
 				{
-					workers.RemoveAll(t => !t.IsAlive);
+					workers.RemoveAll(t => !t.IsAlive || DateTime.UtcNow > stopWaiting);
 					if (workers.Count == 0 && mainThreadTasks.Count == 0)
 						break;
 					worker = workers.Count > 0 ? workers[0] : null;
