@@ -184,6 +184,15 @@ namespace PixelStarships
             {
                 list.Sort(new Comparison<Item>((Item x, Item y) => x.ItemDesignId.CompareTo(y.ItemDesignId)));
                 Item item = list[0];
+                foreach (Item current in list)
+                {
+                    MissileDesign valueDesign = item.ItemDesign.MissileDesign;
+                    MissileDesign iterateDesign = current.ItemDesign.MissileDesign;
+                    if (valueDesign != null && iterateDesign != null && iterateDesign.GetProperty(key) > valueDesign.GetProperty(key))
+                    {
+                        item = current;
+                    }
+                }
                 return item.ItemDesign;
             }
             return null;

@@ -89,6 +89,38 @@ namespace PixelStarships.Tests
 		}
 
 		[Fact]
+		public void AnAndroidRoomToldToWieldTheHighestCrewDamageWieldsIt()
+		{
+			using (var run = Run(editData: data =>
+			{
+				// The missile launcher made an android room, with a second missile (a higher crew damage, a later id) and the AI
+				// line "always wield the highest crew damage" (action 38).
+				Edit(data, "RoomService/ListRoomDesigns2.xml", x => x.Replace("RoomType=\"Missile\"", "RoomType=\"Android\""));
+				Edit(data, "RoomService/ListMissileDesigns.xml", x => x.Replace("</MissileDesigns>",
+					"<MissileDesign MissileDesignId=\"2\" MissileDesignName=\"Crew Missile\" MissileType=\"Rocket\" FlightType=\"Straight\" CharacterDamage=\"5\" SpriteId=\"1501\" /></MissileDesigns>"));
+				Edit(data, "ItemService/ListItemDesigns2.xml", x => x.Replace("</ItemDesigns>",
+					"<ItemDesign ItemDesignId=\"22\" ItemDesignName=\"Crew Missile\" ItemType=\"Missile\" Rarity=\"Common\" Rank=\"1\" ImageSpriteId=\"1305\" LogoSpriteId=\"1355\" MissileDesignId=\"2\" /></ItemDesigns>"));
+				Edit(data, "RoomService/ListActionTypes2.xml", x => x.Replace("</ActionTypes>",
+					"<ActionType ActionTypeId=\"38\" ActionTypeKey=\"SetItemCharacterDamage\" ActionTypeName=\"Highest Crew Damage\" ActionTypeCategory=\"SetItem\" ConditionTypeCategory=\"None\" RoomType=\"All\" IsAvailable=\"true\" /></ActionTypes>"));
+				string file = Path.Combine(data, "BattleService", "CreateBattle3.xml");
+				XDocument answer = XDocument.Load(file);
+				XElement battle = answer.Descendants("Battle").Single();
+				XElement ship = XElement.Parse((string)battle.Attribute("AttackingShipXml"));
+				ship.Descendants("Room").Single(r => (string)r.Attribute("RoomDesignId") == "11").Add(XElement.Parse(
+					"<RoomActions><RoomAction RoomActionId=\"11\" RoomId=\"11\" RoomActionIndex=\"0\" ConditionTypeId=\"1\" ActionTypeId=\"38\" /></RoomActions>"));
+				ship.Element("Items").Add(XElement.Parse("<Item ItemId=\"22\" ItemDesignId=\"22\" ShipId=\"1\" Quantity=\"5\" />"));
+				battle.SetAttributeValue("AttackingShipXml", ship.ToString(SaveOptions.DisableFormatting));
+				System.IO.File.WriteAllText(file, answer.ToString(SaveOptions.DisableFormatting));
+			}))
+			{
+				Attack(run);
+				AndroidRoomEntity android = Scene.attackingShipEntity.battleRooms.OfType<AndroidRoomEntity>().Single();
+				Assert.True(run.FramesUntil(() => android.androidItem != null), run.Log.ToString());
+				Assert.Equal(22, android.androidItem.ItemDesignId);
+			}
+		}
+
+		[Fact]
 		public void AStrongerShipDestroysThePlayersShip()
 		{
 			using (var run = Run(editData: data =>
