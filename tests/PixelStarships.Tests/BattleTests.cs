@@ -89,6 +89,21 @@ namespace PixelStarships.Tests
 		}
 
 		[Fact]
+		public void TheMatchFoundPreviewRatesTheMineralsAndTheGasEachByItsOwnWin()
+		{
+			using (var run = Run(editData: data => Edit(data, "BattleService/CreateBattle3.xml",
+				x => x.Replace("WinMineralsResult=\"100\" WinGasResult=\"100\"", "WinMineralsResult=\"100000\" WinGasResult=\"0\""))))
+			{
+				run.ToMainScene();
+				run.Do("call MainSceneUIManager.GoToScene BattleScene");
+				Assert.True(run.FramesUntil(() => run.Screen().Contains("Drifter")), run.Screen() + run.Log);
+				BattleSceneUIManager ui = Object.FindObjectOfType<BattleSceneUIManager>();
+				Assert.Equal("JACKPOT", ui.matchmakingMineralGainsText.text);
+				Assert.Equal("BARREN", ui.matchmakingGasGainsText.text);
+			}
+		}
+
+		[Fact]
 		public void AnAndroidRoomToldToWieldTheHighestCrewDamageWieldsIt()
 		{
 			using (var run = Run(editData: data =>

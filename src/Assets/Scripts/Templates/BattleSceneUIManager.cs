@@ -371,7 +371,7 @@ namespace PixelStarships
             }
             if (gasCap != 0)
             {
-                gasDiff = (float)battle.WinMineralsResult / (float)gasCap;
+                gasDiff = (float)battle.WinGasResult / (float)gasCap;
             }
 
             matchmakingMineralGainsText.text = GetRewardName(mineralDiff);
